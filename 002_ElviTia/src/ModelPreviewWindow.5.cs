@@ -1,0 +1,547 @@
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Media3D;
+using Microsoft.Win32;
+namespace ElviTia;
+
+public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
+{
+    /// <summary>
+    /// Picks the object under a viewport point and updates the selection. With menu set it also
+    /// builds and opens the edit menu; open opens the clicked object's group. Nothing happens
+    /// during a move or pending move, for an external mesh, or before a mesh and scene are loaded.
+    /// </summary>
+    private void SelectPreviewObject(Point point, bool menu, bool open = false)
+    {
+        if (moveActive || movePending || externalMesh || loadedMesh is null || editableScene is null)
+            return;
+        // Only triangles not hidden in the active camera can be picked. Positions.Count / 3 is the
+        // triangle count, three positions per triangle, so 300 positions give 100 triangles.
+        PreviewHit? hit = PreviewRuler.Pick(
+            loadedMesh, camera, point, viewport.ActualWidth, viewport.ActualHeight, false,
+            PreviewSelection.VisibilityFilter(objectRanges, cameraHidden,
+                loadedMesh.Geometry.Positions.Count / 3));
+        PreviewObjectRange? part = hit is null ? null : objectRanges.FirstOrDefault(
+            range => range.ContainsTriangle(hit.TriangleIndex));
+        SceneObject? obj = editableScene.Objects.FirstOrDefault(item =>
+            string.Equals(item.Id, part?.ObjectId, StringComparison.OrdinalIgnoreCase));
+        // Shift only extends the selection on left-click; a right-click never adds.
+        bool add = !menu && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+        if (obj is null)
+        {
+            // A plain left-click on empty space clears everything. Shift-click or right-click on
+            // empty space keeps the selection.
+            if (!menu && !add)
+            {
+                selectedObjects = [];
+                openGroup = [];
+                selectedWallFace = null;
+                wallPanel.ClearSelection();
+                RefreshSelectionHighlight();
+            }
+            return;
+        }
+        kitchenClickedPartId = obj.Id;
+        WallFace? clickedFace = null;
+        if (obj.WallCode.Length > 0 || obj.FinishFaceKey.Length > 0)
+            try
+            {
+                // Face picking works in millimetres. The hit is multiplied by this factor, but the
+                // eye vector below stays in model units.
+                double scale = PreviewWallFocus.MillimetersPerMeshUnit(project.CurrentModeler, outputUnits);
+                // The mesh is normalized, so a hit is mapped back to model units by scaling with
+                // SourceExtent and offsetting by SourceCenter. With center (10, 0, 0), extent 5
+                // and hit X 0.2, model X is 11. hit is non-null here because obj is only found
+                // through a matched range.
+                Point3D modelHit = loadedMesh.SourceCenter + (Vector3D)hit!.Point * loadedMesh.SourceExtent;
+                Point3D eyeModel = loadedMesh.SourceCenter + (Vector3D)camera.Position * loadedMesh.SourceExtent;
+                clickedFace = FaceTextureEdit.Pick(editableScene, obj.Id, new Point3D(
+                        modelHit.X * scale, modelHit.Y * scale, modelHit.Z * scale),
+                    eyeModel - modelHit, selectedWallFace?.Id);
+                selectedWallFace = clickedFace;
+                wallPanel.SelectFace(clickedFace.Id);
+            }
+            catch (Exception error) { status.Text = error.Message; return; }
+        else { selectedWallFace = null; wallPanel.ClearSelection(); }
+        if (add)
+        {
+            // While no group is open, loft fallback ids are dropped from Shift-click additions.
+            string[] targets = PreviewSelection.ClickTargets(editableScene, obj.Id, openGroup)
+                .Where(id => !(openGroup.Length == 0 && loadedMesh!.LoftFallbackIds.Contains(id)))
+                .ToArray();
+            selectedObjects = PreviewSelection.Extend(selectedObjects, targets);
+            // Shift-clicking a part outside the open group closes that group.
+            if (!openGroup.Contains(obj.Id))
+                openGroup = [];
+        }
+        else if (!PreviewSelection.KeepOnContextClick(menu, selectedObjects, obj.Id))
+        {
+            // The branches run in this order: a kitchen front is always selected alone, and an AC
+            // object selects its whole group. The open flag opens the group with one part
+            // selected. A part inside the open group selects just that part. Anything else closes
+            // the open group and selects the whole group.
+            if (PreviewSelection.IsIndividualKitchenFront(obj))
+            {
+                openGroup = [];
+                selectedObjects = [obj.Id];
+            }
+            else if (PelmetEditing.IsAc(editableScene, obj.Id))
+            {
+                openGroup = [];
+                selectedObjects = PreviewSelection.Group(editableScene, obj.Id);
+            }
+            else if (open)
+            {
+                openGroup = PreviewSelection.Group(editableScene, obj.Id);
+                selectedObjects = [obj.Id];
+            }
+            else if (openGroup.Contains(obj.Id))
+            {
+                // On right-click, a part already in the selection keeps the multi-selection so the
+                // menu acts on all of it.
+                if (!menu || !selectedObjects.Contains(obj.Id))
+                    selectedObjects = [obj.Id];
+            }
+            else
+            {
+                openGroup = [];
+                if (!menu || !selectedObjects.Contains(obj.Id))
+                    selectedObjects = PreviewSelection.Group(editableScene, obj.Id);
+            }
+        }
+        RefreshSelectionHighlight();
+        status.Text = $"{(openGroup.Length > 0 ? "Group open - Esc to close - " : "")}" +
+            $"Selected: {CustomerCopy.Clean(obj.Label)} - {selectedObjects.Length} part(s) - Shift+click: add to selection - M: move - right-click to edit";
+        // A picked face replaces the general selection status with a face-specific message.
+        if (clickedFace is not null)
+            status.Text = $"Selected face: {clickedFace.Id} - {clickedFace.Name} - this room section and side only";
+        // A left-click ends here; the menu is only built for a right-click.
+        if (!menu)
+            return;
+        ContextMenu context = new();
+        MenuItem hide = new()
+        {
+            Header = "Hide in this camera",
+            IsEnabled = activeCameraId is not null
+        };
+        hide.Click += (_, _) =>
+        {
+            // This is checked again at click time because activeCameraId can change while the menu
+            // is open.
+            if (activeCameraId is null) return;
+            FenroNixPreview.ApplyCameraVisibility(objectRanges, cameraHidden, obj, false);
+            SaveCameraVisibility();
+            ApplyEnvironmentObjectFilter();
+            status.Text = $"Hidden in this camera: {CustomerCopy.Clean(obj.Label)}";
+        };
+        context.Items.Add(hide);
+        if (openGroup.Length > 0)
+        {
+            MenuItem close = new() { Header = "Close group" };
+            close.Click += (_, _) => ClosePreviewGroup();
+            context.Items.Add(close);
+        }
+        MenuItem texture = new()
+        {
+            Header = obj.TextureId.Length > 0 ? "Replace texture..." : "Add texture...",
+            IsEnabled = EditRequested is not null && obj.Kind != "asset"
+        };
+        texture.Click += async (_, _) => await ApplyPreviewEdit([obj.Id], true);
+        context.Items.Add(texture);
+        if ((obj.TextureId.Length > 0 || clickedFace is not null) && obj.Kind != "asset")
+        {
+            MenuItem remove = new()
+            {
+                Header = "Remove texture / Restore default",
+                IsEnabled = RemoveTextureRequested is not null
+            };
+            remove.Click += async (_, _) =>
+            {
+                try
+                {
+                    // Every edit first flushes pending wall edits. When FlushWallSave returns
+                    // false, the edit is skipped.
+                    if (RemoveTextureRequested is not null && FlushWallSave())
+                        await RemoveTextureRequested([obj.Id]);
+                }
+                catch (Exception error) { status.Text = error.Message; }
+            };
+            context.Items.Add(remove);
+        }
+        if (obj.WallCode.Length > 0 && hit is not null)
+        {
+            foreach (string kind in new[] { "Door", "Window" })
+            {
+                MenuItem item = new()
+                {
+                    Header = $"Add {kind}...",
+                    IsEnabled = AddOpeningRequested is not null
+                };
+                // Openings get the clicked point in model units, without the millimetre scale used
+                // for face picking.
+                Point3D clicked = loadedMesh.SourceCenter + (Vector3D)hit.Point * loadedMesh.SourceExtent;
+                item.Click += async (_, _) => await AddOpenings(new AddOpeningRequest
+                {
+                    WallCode = obj.WallCode, Point = [clicked.X, clicked.Y, clicked.Z]
+                }, kind);
+                context.Items.Add(item);
+            }
+        }
+        if (clickedFace is not null)
+        {
+            MenuItem bins = new()
+            {
+                Header = "Mark area - add storage...",
+            };
+            bins.Click += (_, _) => InsertKitchenBins(clickedFace);
+            context.Items.Add(bins);
+        }
+        if (clickedFace is not null)
+        {
+            foreach (string kind in new[] { "Paneling", "Stuffs" })
+            {
+                MenuItem item = new()
+                {
+                    Header = $"Add {kind}...",
+                    IsEnabled = WallAdditionRequested is not null
+                };
+                item.Click += async (_, _) =>
+                {
+                    // If no scene object exists on the face's wall yet, the wall plan is rendered
+                    // first. Insertion stops when no saved plan exists.
+                    if (!editableScene.Objects.Any(candidate => string.Equals(
+                            candidate.WallCode, clickedFace.WallCode, StringComparison.Ordinal)))
+                    {
+                        StatusMessage.Info(status, "Rendering wall space before insertion...");
+                        if (!WallManualPanel.RenderWallNow(project, current))
+                        {
+                            StatusMessage.Action(status, "No saved wall plan exists for insertion");
+                            return;
+                        }
+                    }
+                    if (WallAdditionRequested is not null) await WallAdditionRequested(
+                        FaceTextureEdit.WallCode(clickedFace.Id), clickedFace.Id, kind);
+                };
+                context.Items.Add(item);
+            }
+        }
+        if (clickedFace is not null)
+        {
+            MenuItem elevation = new()
+            {
+                Header = "Create 3D from elevation...",
+                IsEnabled = ElevationRequested is not null
+            };
+            elevation.Click += async (_, _) =>
+            {
+                try
+                {
+                    if (ElevationRequested is not null) await ElevationRequested(
+                        FaceTextureEdit.WallCode(clickedFace.Id), clickedFace.Id);
+                }
+                catch (Exception error) { StatusMessage.Error(status, error); }
+            };
+            context.Items.Add(elevation);
+        }
+        // This stays null when nothing was hit, and the request carries it as is.
+        double[]? appliancePoint = null;
+        if (hit is not null)
+        {
+            Point3D clicked = loadedMesh.SourceCenter + (Vector3D)hit.Point * loadedMesh.SourceExtent;
+            appliancePoint = [clicked.X, clicked.Y, clicked.Z];
+        }
+        MenuItem appliances = new()
+        {
+            Header = "Ready appliances...",
+            IsEnabled = LocalKitchenRequested is not null
+        };
+        appliances.Click += async (_, _) =>
+        {
+            try
+            {
+                if (LocalKitchenRequested is not null && FlushWallSave())
+                    await LocalKitchenRequested(new LocalKitchenRequest
+                    {
+                        Kind = "appliance", Point = appliancePoint, Run = run
+                    });
+            }
+            catch (Exception error) { status.Text = error.Message; }
+        };
+        context.Items.Add(appliances);
+        AddWindowOptions(context, obj);
+        bool ceiling = PreviewContextTargets.IsCeiling(editableScene, obj);
+        if (ceiling)
+        {
+            MenuItem designs = new() { Header = "Ceiling designs..." };
+            designs.Click += (_, _) => LaunchCeilingDesigns();
+            context.Items.Add(designs);
+        }
+        // Only assembled objects that are neither ceilings nor lofts can be converted.
+        if (!ceiling && !LoftDepthEdit.IsLoft(obj) && obj.AssemblyId.Length > 0)
+        {
+            MenuItem convert = new() { Header = "Convert to Loft..." };
+            convert.Click += (_, _) => ConvertObjectsToLoft(
+                ConvertToLoft.TargetObjectIds(editableScene, selectedObjects, obj.Id));
+            context.Items.Add(convert);
+        }
+        if (!ceiling && LoftDepthEdit.IsLoft(obj))
+        {
+            MenuItem height = new() { Header = "Change loft height..." };
+            height.Click += (_, _) => ChangeLoftHeight([obj.Id]);
+            context.Items.Add(height);
+        }
+        if (!ceiling && LoftDepthEdit.IsLoft(obj))
+        {
+            MenuItem depth = new() { Header = selectedObjects.Length > 1
+                ? "Change selected loft depths..." : "Change loft depth..." };
+            depth.Click += (_, _) => ChangeLoftDepth(obj.Id);
+            context.Items.Add(depth);
+        }
+        // This matches "window" anywhere in the label, assembly name or id, in any case.
+        if (Regex.IsMatch($"{obj.Label} {obj.AssemblyName} {obj.Id}", "window", RegexOptions.IgnoreCase))
+        {
+            MenuItem above = new() { Header = "Add loft above window..." };
+            above.Click += (_, _) => AddLoftAboveWindow(obj);
+            context.Items.Add(above);
+        }
+        if (SinkSidePartition.IsTarget(obj))
+        {
+            MenuItem partition = new() { Header = "Add sink side partition..." };
+            partition.Click += (_, _) => AddSinkSidePartition(obj);
+            context.Items.Add(partition);
+        }
+        if (Regex.IsMatch($"{obj.Label} {obj.Id}", "chimney|duct|flue|hood", RegexOptions.IgnoreCase))
+        {
+            MenuItem shutter = new() { Header = "Hide chimney duct with shutters..." };
+            shutter.Click += (_, _) => AddShutteredHidingPanel(obj);
+            context.Items.Add(shutter);
+        }
+        AddPelmetEditing(context, obj);
+        MenuItem replace = new()
+        {
+            Header = "Replace model...",
+            IsEnabled = EditRequested is not null && obj.WallCode.Length == 0
+        };
+        replace.Click += async (_, _) => await ApplyPreviewEdit([obj.Id], false);
+        context.Items.Add(replace);
+        // This is shown when any object in the selection's countertop context is already designed.
+        if (selectedObjects.SelectMany(CountertopDesign.ContextObjectIds).Distinct().Any(CountertopDesign.IsDesigned))
+        {
+            MenuItem wardrobe = new() { Header = "Wardrobe design...",
+                IsEnabled = ObjectInstructionsRequested is not null };
+            wardrobe.Click += (_, _) => LaunchWardrobeWizard();
+            context.Items.Add(wardrobe);
+        }
+        if (!ceiling && obj.WallCode.Length == 0)
+        {
+            MenuItem design = new()
+            {
+                Header = CountertopDesign.IsCountertop(obj) ? "Countertop - Sink / Hob..." : "Kitchen design...",
+                IsEnabled = ObjectInstructionsRequested is not null
+            };
+            design.Click += (_, _) => LaunchKitchenDesign();
+            context.Items.Add(design);
+        }
+        if (!ceiling && !CountertopDesign.IsCountertop(obj) && BaseKitchenHandles.IsBase(obj))
+        {
+            MenuItem handles = new()
+            {
+                Header = "Change base cabinet handles...",
+                IsEnabled = LocalKitchenRequested is not null && ObjectInstructionsRequested is not null
+            };
+            handles.Click += (_, _) => ChangeBaseHandles();
+            context.Items.Add(handles);
+        }
+        MenuItem instruct = new()
+        {
+            Header = "Add instructions...",
+            IsEnabled = ObjectInstructionsRequested is not null && obj.WallCode.Length == 0
+        };
+        instruct.Click += async (_, _) =>
+        {
+            try
+            {
+                if (ObjectInstructionsRequested is not null && FlushWallSave())
+                    await ObjectInstructionsRequested(selectedObjects, run);
+            }
+            catch (Exception error) { status.Text = error.Message; }
+        };
+        context.Items.Add(instruct);
+        MenuItem environment = new() { Header = "Link render reference image..." };
+        environment.Click += (_, _) => ApplyReferenceImageSelection(selectedObjects);
+        context.Items.Add(environment);
+        MenuItem extract = new()
+        {
+            Header = "Redesign from reference image...",
+            IsEnabled = ReferenceRequested is not null && obj.WallCode.Length == 0
+        };
+        extract.Click += async (_, _) =>
+        {
+            try
+            {
+                if (ReferenceRequested is not null && FlushWallSave())
+                    await ReferenceRequested(selectedObjects, run);
+            }
+            catch (Exception error) { status.Text = error.Message; }
+        };
+        context.Items.Add(extract);
+        MenuItem transform = new() { Header = "Transform" };
+        MenuItem move = new()
+        {
+            Header = "Move",
+            InputGestureText = "M",
+            IsEnabled = ObjectMoveRequested is not null
+        };
+        move.Click += async (_, _) =>
+        {
+            try
+            {
+                if (ObjectMoveRequested is not null && FlushWallSave())
+                    await ObjectMoveRequested(selectedObjects, hit?.Position ?? [obj.Location[0], obj.Location[1], 0], run);
+            }
+            catch (Exception error) { status.Text = error.Message; }
+        };
+        transform.Items.Add(move);
+        MenuItem mirror = new()
+        {
+            Header = "Mirror...",
+            IsEnabled = ObjectTransformRequested is not null
+        };
+        mirror.Click += (_, _) => ChangePosition(obj, []);
+        transform.Items.Add(mirror);
+        MenuItem scaling = new()
+        {
+            Header = "Scale...",
+            IsEnabled = ObjectTransformRequested is not null
+        };
+        scaling.Click += (_, _) => ChangePosition(obj, []);
+        transform.Items.Add(scaling);
+        MenuItem copy = new()
+        {
+            Header = "Copy",
+            InputGestureText = "C",
+            IsEnabled = ObjectCopyRequested is not null
+        };
+        // Ids that no longer resolve to a scene object are dropped before copying.
+        copy.Click += async (_, _) => { try { if (ObjectCopyRequested is not null && FlushWallSave())
+                    await ObjectCopyRequested(selectedObjects.Select(editableScene.Object).Where(item => item is not null)
+                        .Cast<SceneObject>().ToList()); } catch (Exception error) { status.Text = error.Message; } };
+        transform.Items.Add(copy);
+        MenuItem plan = new()
+        {
+            Header = "Move in plan...",
+            IsEnabled = PlanMoveRequested is not null && obj.Kind == "asset"
+        };
+        plan.Click += async (_, _) =>
+        {
+            try
+            {
+                if (PlanMoveRequested is not null && FlushWallSave())
+                    await PlanMoveRequested([obj.Id], run);
+            }
+            catch (Exception error) { status.Text = error.Message; }
+        };
+        transform.Items.Add(plan);
+        context.Items.Add(transform);
+        if (!ceiling)
+        {
+            // Objects with a kitchen bay key get the boundary editor and need the local kitchen
+            // handler. Other objects get opening resize and need its handler.
+            MenuItem opening = new()
+            {
+                Header = obj.KitchenBayKey.Length > 0 ? "Adjust cabinet boundary (S)..." : "Resize opening (S)...",
+                IsEnabled = obj.KitchenBayKey.Length > 0
+                    ? LocalKitchenRequested is not null
+                    : OpeningResizeRequested is not null
+            };
+            opening.Click += (_, _) =>
+            {
+                if (obj.KitchenBayKey.Length > 0)
+                    ShowKitchenBoundaryEditor(selectedObjects);
+                else LaunchOpeningResize(selectedObjects);
+            };
+            context.Items.Add(opening);
+        }
+        if (!ceiling && obj.KitchenBayKey.Length > 0)
+        {
+            MenuItem size = new() { Header = "Exact group dimensions..." };
+            size.Click += (_, _) => ShowExactDimensions();
+            context.Items.Add(size);
+        }
+        if (selectedObjects.Length > 1)
+        {
+            MenuItem only = new() { Header = "Select only this part" };
+            only.Click += (_, _) =>
+            {
+                selectedObjects = [obj.Id];
+                RefreshSelectionHighlight();
+                status.Text = $"Selected only: {CustomerCopy.Clean(obj.Label)}";
+            };
+            context.Items.Add(only);
+        }
+        context.Items.Add(new Separator());
+        // The ids are snapshotted now, so "Select only this part" does not change what this item
+        // deletes. The other items read selectedObjects when they are clicked.
+        string[] deleteIds = [.. selectedObjects];
+        MenuItem delete = new()
+        {
+            Header = deleteIds.Length > 1
+                ? $"Delete selection ({deleteIds.Length} parts)..."
+                : "Delete selected object...",
+            IsEnabled = DeleteObjectsRequested is not null
+        };
+        delete.Click += async (_, _) =>
+        {
+            try { if (DeleteObjectsRequested is not null && FlushWallSave()) await DeleteObjectsRequested(deleteIds); }
+            catch (Exception error) { status.Text = error.Message; }
+        };
+        context.Items.Add(delete);
+        context.PlacementTarget = viewport;
+        context.IsOpen = true;
+    }
+
+    /// <summary>
+    /// Selects every part of the open group and closes it. Returns false, changing nothing, when no
+    /// group is open.
+    /// </summary>
+    private bool ClosePreviewGroup()
+    {
+        if (openGroup.Length == 0)
+            return false;
+        selectedObjects = openGroup;
+        openGroup = [];
+        RefreshSelectionHighlight();
+        status.Text = $"Group closed - {selectedObjects.Length} parts selected";
+        return true;
+    }
+
+    /// <summary>
+    /// Hands the ids to the host. texture chooses the texture edit over model replacement.
+    /// </summary>
+    private async Task ApplyPreviewEdit(string[] ids, bool texture)
+    {
+        try
+        {
+            if (EditRequested is null || !FlushWallSave())
+                return;
+            await EditRequested(ids, texture, run);
+            status.Text = "Preview ready. Queued edits run in the background.";
+        }
+        catch (Exception error) { status.Text = error.Message; }
+        finally
+        {
+            // The window is re-enabled on every exit, including an early return or a failure,
+            // unless it has been closed.
+            if (!closed)
+                IsEnabled = true;
+        }
+    }
+}

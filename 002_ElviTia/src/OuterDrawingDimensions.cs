@@ -1,0 +1,5 @@
+namespace ElviTia;
+
+public static class OuterDrawingDimensions
+{
+}
