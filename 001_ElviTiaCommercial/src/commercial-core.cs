@@ -83,6 +83,14 @@ public sealed record WalletEvent(
     decimal CreditDelta,
     decimal? ProviderCostInr);
 
+/// <summary>
+/// The wallet account that WalletJob.AccountId and WalletEvent.AccountId name.
+/// </summary>
+public sealed class WalletAccount
+{
+    public string Id { get; set; } = "";
+}
+
 public sealed class WalletState
 {
     public int Version { get; set; } = 1;

@@ -25,7 +25,7 @@ using System.Windows.Media.Media3D;
 
 namespace ElviTia {
 // MainWindow.xaml.cs
-public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
 	private sealed partial class PreviewCaptureHandlers {
 		internal Task OpenRealisticPreview(string id, RenderImage image) => Host.OpenRealisticPreviewRender(owner, id, image);
 		internal void OnPreviewWindowClosed(object a, System.EventArgs b) => Host.previewEditWindows.RemoveAll(MatchProjectPreview ??= IsSameWindow);
