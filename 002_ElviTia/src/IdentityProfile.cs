@@ -1,0 +1,3 @@
+namespace ElviTia.Identity;
+
+public sealed record IdentityProfile(string UserId, string Email, string? DisplayName, string? PhotoUrl);
