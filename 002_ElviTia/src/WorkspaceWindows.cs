@@ -173,7 +173,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     litWork.Token)
                 : (source.Resolve($"{nextRun}/preview.stl"), []);
             Scene nextScene = await Task.Run(() => MeshIO.ReadScene(source), litWork.Token);
-            PreviewMesh mesh = await Task.Run(() => MeshIO.Read(data.Path), litWork.Token);
+            PreviewMesh mesh = await Task.Run(() => PreviewMeshReader.Read(data.Path, litWork.Token), litWork.Token);
             // The window can close or switch to an external mesh while the loads are awaited, so
             // both are checked again.
             if (closed) return true;
