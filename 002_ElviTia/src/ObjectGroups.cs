@@ -3,8 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace ElviTia;
 
-public sealed partial record ObjectGroup(string Signature, string Name, string[] ObjectIds);
-
 public static class ObjectGroups
 {
     static readonly (string Name, string[] Words)[] Families =

@@ -20,6 +20,39 @@ public sealed class Scene
     public List<CadBlockEdit> CadBlockEdits { get; set; } = new();
     public List<NativeEdit> NativeEdits { get; set; } = new();
 
+    /// <summary>The run folder name and file time of the scene file this scene was read from.</summary>
+    [JsonIgnore] public string Id { get; private set; } = "";
+    [JsonIgnore] public DateTime Created { get; private set; }
+    /// <summary>The project's room heights; Read fills it from the project.</summary>
+    [JsonIgnore] public RoomSetup Room { get; set; } = RoomSetup.Defaults();
+
+    public SceneObject? Object(string id) => Objects.FirstOrDefault(o => o.Id == id);
+
+    public Scene Clone()
+    {
+        var copy = System.Text.Json.JsonSerializer.Deserialize<Scene>(Json.Encode(this), Json.Options)!;
+        copy.Id = Id; copy.Created = Created; copy.Room = Room;
+        return copy;
+    }
+
+    public static Scene From(string path)
+    {
+        var scene = Json.Read<Scene>(path);
+        scene.Id = Path.GetFileName(Path.GetDirectoryName(Path.GetFullPath(path)))!;
+        scene.Created = File.GetLastWriteTimeUtc(path);
+        return scene;
+    }
+
+    /// <summary>The current run's scene.</summary>
+    public static Scene Read(Project p)
+    {
+        var scene = From(p.CurrentModel);
+        scene.Room = p.RoomSetup;
+        return scene;
+    }
+
+    public void Save(Project p) => Json.Save(p.CurrentModel, this);
+
     public void Validate()
     {
         // Summary may be empty but not null. At most 50 assumptions of up to 2000 characters each,
@@ -175,6 +208,23 @@ public sealed class SceneObject
     public double[] FinishUv { get; set; } = Array.Empty<double>();
     public double TextureScale { get; set; } = 1;
     public double Opacity { get; set; } = 1;
+    public bool MoveLocked { get; set; }
+    public string Role { get; set; } = "";
+    public ObjectGeometry Geometry { get; set; } = new();
+
+    /// <summary>Plan centre and footprint: Position[0..1] and Size[0..1].</summary>
+    [JsonIgnore] public double[] Location { get => Position; set => Position = value; }
+    [JsonIgnore] public double X { get => Position[0]; set => Position[0] = value; }
+    [JsonIgnore] public double Y { get => Position[1]; set => Position[1] = value; }
+    [JsonIgnore] public double Width { get => Size[0]; set => Size[0] = value; }
+    [JsonIgnore] public double Depth { get => Size[1]; set => Size[1] = value; }
+}
+
+/// <summary>An explicit mesh: vertex positions and face indices, each base64-encoded.</summary>
+public sealed class ObjectGeometry
+{
+    public string PositionsBase64 { get; set; } = "";
+    public string FacesBase64 { get; set; } = "";
 }
 
 public sealed class Camera

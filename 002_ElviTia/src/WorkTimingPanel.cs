@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Controls;
 namespace ElviTia;
 
 public sealed record WorkTimingSnapshot(string Text, double Percent, bool Active, bool Visible);
