@@ -1,5 +1,5 @@
-using Commercial.Core;
-using Commercial.Identity;
+using ElviTia.Commercial;
+using ElviTia.Identity;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System;

@@ -1,8 +1,7 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using ElviTia.Universal;
-using Commercial.Core;
+using ElviTia.Commercial;
 
 namespace ElviTia;
 

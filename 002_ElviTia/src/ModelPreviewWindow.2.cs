@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using Commercial.Core;
+using ElviTia.Commercial;
 
 namespace ElviTia;
 

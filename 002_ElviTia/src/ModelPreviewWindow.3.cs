@@ -13,7 +13,6 @@ using System.Windows.Media.Media3D;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Automation;
-using ElviTia.Modeler;
 
 namespace ElviTia;
 

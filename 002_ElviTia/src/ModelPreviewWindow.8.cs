@@ -1,4 +1,4 @@
-using Commercial.Core;
+using ElviTia.Commercial;
 using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
@@ -9,7 +9,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
-using Commercial.Identity;
+using ElviTia.Identity;
 
 namespace ElviTia;
 

@@ -1,4 +1,4 @@
-using Commercial.Core;
+using ElviTia.Commercial;
 using System;
 using System.Linq;
 using System.Windows;

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
-using Commercial.Core;
+using ElviTia.Commercial;
 
 namespace ElviTia;
 public static class PreviewSnapshot
