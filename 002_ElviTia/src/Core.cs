@@ -166,6 +166,8 @@ public static class ProjectUnits
     /// Feet / Inches is stored and computed as inches.
     /// </summary>
     public static string Normalize(string units) => units == "Feet / Inches" ? "Inches" : units;
+    /// <summary>The project's display unit.</summary>
+    public static OutputUnits For(Project p) => OutputUnits.For(ForProject(p));
     public static string ForProject(Project p)
     {
         string selected = Normalize(p.Units);

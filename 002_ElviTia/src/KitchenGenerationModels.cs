@@ -4,6 +4,8 @@ using System.Text.Json;
 namespace ElviTia;
 
 public sealed record KitchenCard(string Category,string Name,string Kind,int Count);
+/// <summary>A plan rectangle in scene millimetres.</summary>
+public sealed record KitchenBounds(double X1,double Y1,double X2,double Y2);
 
 /// <summary>
 /// Properties that are not set keep the defaults given below.
@@ -63,6 +65,31 @@ public sealed class LocalKitchenRequest
     public bool LoftDepthOnly{get;set;}
     public bool ResizeInsertOnly{get;set;}
     public bool LoftHeightOnly{get;set;}
+    /// <summary>What the request makes ("appliance" …), the run it was drawn on and the point picked for it.</summary>
+    public string Kind{get;set;}="";
+    public string Run{get;set;}="";
+    public double[]? Point{get;set;}
+    /// <summary>
+    /// A kitchen drawn in plan: the room rectangle, the wall it runs along ("north", "south",
+    /// "east", "west", "northsouth" or "eastwest"), the part ids it sizes and its insets from the
+    /// room edges; a missing inset is zero.
+    /// </summary>
+    public KitchenBounds? Bounds{get;set;}
+    public string Boundary{get;set;}="";
+    public string[] Ids{get;set;}=Array.Empty<string>();
+    public double? Left{get;set;}
+    public double? Right{get;set;}
+    public double? Top{get;set;}
+    public double? Bottom{get;set;}
+    public string Description=>string.Join(" · ",new[]{Kind,Design,Addition,Boundary.Length>0?Boundary+" run":""}.Where(s=>s.Length>0)) is {Length:>0} d?d:"kitchen layout";
+    /// <summary>The drawn room must have a size, the wall must be known and each inset must fit inside the room.</summary>
+    public void Validate(Scene scene)
+    {
+        if(Bounds is not {} b||!(b.X2>b.X1)||!(b.Y2>b.Y1))throw new System.IO.InvalidDataException("Draw the kitchen area in the plan first.");
+        if(Boundary is not("north" or "south" or "east" or "west" or "northsouth" or "eastwest"))throw new System.IO.InvalidDataException("Choose the wall the kitchen runs along.");
+        foreach(var (inset,span) in new[]{(Left,b.X2-b.X1),(Right,b.X2-b.X1),(Top,b.Y2-b.Y1),(Bottom,b.Y2-b.Y1)})
+            if(inset is {} v&&(!double.IsFinite(v)||v<0||v>=span))throw new System.IO.InvalidDataException("Kitchen sizes must fit inside the drawn room.");
+    }
     /// <summary>
     /// This is a shallow copy. Arrays and nested requests such as Appliance, Ceiling and
     /// BoundaryBatch stay shared with the original, so replace them before changing them on the

@@ -202,6 +202,23 @@ public static class ModelingChat
         IsClarificationReply(p, text) ? Read(p).AsEnumerable().Reverse().TakeWhile(e => e.HistoryCount == p.History.Count && e.CompletedRun.Length == 0 && e.Status == "Needs attention" && e.Detail.Contains("Please clarify:", System.StringComparison.OrdinalIgnoreCase)).Select(e => e.Attachments).FirstOrDefault(a => a.Length > 0) ?? [] : [];
 
     static string PathFor(Project p) => p.Resolve("Chat/modeling-messages.json");
+
+    /// <summary>Whether another task holds the project's generation lock.</summary>
+    public static bool Lock(string root)
+    {
+        try { using var _ = new FileStream(Path.Combine(root, ".generation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); return false; }
+        catch (IOException) { return true; }
+    }
+
+    /// <summary>Saves a queued entry; false when the same text is already the newest queued entry.</summary>
+    public static bool Append(Project p, ModelingChatEntry entry)
+    {
+        var entries = Read(p);
+        if (entries.LastOrDefault() is { Status: "Queued" } last && last.Text == entry.Text && last.HistoryCount == entry.HistoryCount) return false;
+        entries.Add(entry);
+        Json.Save(PathFor(p), entries);
+        return true;
+    }
     /// <summary>
     /// Reads the file from disk on every call, so each caller gets its own list and changes persist
     /// only through Json.Save. A missing file gives an empty list.

@@ -21,4 +21,8 @@ public sealed class ModelingChatEntry
     public string Status { get; set; } = "Sent";
     public bool AdditionsOnly { get; set; } = false;
     public int HistoryCount { get; set; } = 0;
+    /// <summary>The manifest of the revision this message produced; empty until it has one.</summary>
+    public string Manifest { get; set; } = "";
+    /// <summary>The model that answered, or a ModelingChatStore marker.</summary>
+    public string Model { get; set; } = "";
 }

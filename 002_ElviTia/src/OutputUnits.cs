@@ -9,6 +9,8 @@ public sealed class OutputUnits
     public double MillimetersPerUnit { get; init; } = 1;
     [JsonIgnore] public int CadCode { get; init; } = 4;
     [JsonIgnore] public string Suffix { get; init; } = "mm";
+    /// <summary>Number format for values in this unit: whole millimeters, two decimals otherwise.</summary>
+    [JsonIgnore] public string Format => MillimetersPerUnit == 1 ? "0" : "0.##";
 
     public static readonly OutputUnits Millimeters = new();
     public static readonly OutputUnits Meters = new() { Name = "Meters", MillimetersPerUnit = 1000, CadCode = 6, Suffix = "m" };

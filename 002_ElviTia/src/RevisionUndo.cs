@@ -10,6 +10,10 @@ public static class RevisionUndo{
 static string PathFor(Project p)=>p.Resolve("Undo/stack.json");
 static string RedoPath(Project p)=>p.Resolve("Undo/redo.json");
 public static List<RedoRecord> ReadRedo(Project p)=>File.Exists(RedoPath(p))?Json.Read<List<RedoRecord>>(RedoPath(p)):new();
+/// <summary>
+/// Keeps the scene as it was before a local preview edit, under the chat entry that made it.
+/// </summary>
+public static void Capture(Project p,string entryId,Scene before)=>Json.Save(p.Resolve("Undo/Entries/"+entryId+".json"),before);
 public static List<UndoRecord> Read(Project p)=>File.Exists(PathFor(p))?Json.Read<List<UndoRecord>>(PathFor(p)):new();
 /// <summary>
 /// Any new correction clears redo first, even when no undo entry is added.

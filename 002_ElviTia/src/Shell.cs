@@ -79,7 +79,8 @@ public sealed class UsageRequest{
  [System.Text.Json.Serialization.JsonIgnore]public string PricingNote{get;set;}="Usage pending";
 }
 public sealed class UsageLedger{public int Version{get;set;}=1;public List<UsageStep>Steps{get;set;}=new();public string CreditTrackingError{get;set;}="";
- public static string PathFor(Project p)=>p.Resolve("Usage/token-usage.json");
+ public static string PathFor(Project p)=>Path(p.Root);
+ public static string Path(string root)=>System.IO.Path.GetFullPath(System.IO.Path.Combine(root,"Usage/token-usage.json"));
  /// <summary>
  /// A missing file gives an empty ledger and writes nothing.
  /// </summary>
@@ -95,4 +96,6 @@ public sealed class UsageLedger{public int Version{get;set;}=1;public List<Usage
 /// Id is a 32-hex-digit GUID with no dashes.
 /// </summary>
 public sealed class UsageStep{public string Id{get;set;}=Guid.NewGuid().ToString("N");public int Number{get;set;}public string Run{get;set;}="";public string Instruction{get;set;}="";
- public DateTime Time{get;set;}=DateTime.UtcNow;public string Outcome{get;set;}="Started";public List<UsageRequest>Requests{get;set;}=new();}
+ public DateTime Time{get;set;}=DateTime.UtcNow;public string Outcome{get;set;}="Started";public List<UsageRequest>Requests{get;set;}=new();
+ /// <summary>The design version label this step produced ("3" or "v3"), and its charge as reported and as billed.</summary>
+ public string Version{get;set;}="";public string Model{get;set;}="";public string Detail{get;set;}="";public decimal ServiceReported{get;set;}public decimal FinalCost{get;set;}}

@@ -1,0 +1,4 @@
+namespace ElviTia;
+
+/// <summary>Mesh file formats the preview reads.</summary>
+public enum FileFormat { Gltf }
