@@ -106,7 +106,7 @@ public static class KitchenBoundaryEdit
         // Positions map linearly from the old span to the new one. Moving the right edge of a 600
         // mm bay by +60 gives a scale of 660/600 = 1.1, so a part centred 150 mm from the left
         // edge ends up 165 mm from it.
-        var ids=LocalKitchenLibrary.Targets(source,m.o,onlyFitted:false,verticalOnly:true).ToHashSet();var scale=(m.r1-m.l1)/(m.r0-m.l0);
+        var ids=LocalKitchenLibrary.Targets(source,m.o,frontOnly:false,stacked:true).ToHashSet();var scale=(m.r1-m.l1)/(m.r0-m.l0);
         void ScaleObject(SceneObject o,bool metadata=false){
             var ya=o.Rotation[2]*Math.PI/180;var axis=Math.Abs(Math.Cos(ya)*b.Ux+Math.Sin(ya)*b.Uy);
             // An axis value strictly between 0 and 1 means the part is rotated off the bay's width

@@ -14,7 +14,7 @@ public static class WallFaceSections
         t.Children.Add(new System.Windows.Media.Media3D.RotateTransform3D(new System.Windows.Media.Media3D.AxisAngleRotation3D(new(0, 1, 0), o.Rotation[1])));
         t.Children.Add(new System.Windows.Media.Media3D.RotateTransform3D(new System.Windows.Media.Media3D.AxisAngleRotation3D(new(0, 0, 1), o.Rotation[2])));
         t.Children.Add(new System.Windows.Media.Media3D.TranslateTransform3D(o.Position[0], o.Position[1], o.Position[2]));
-        return [..from x in new double[] { -0.5, 0.5 } from y in new double[] { -0.5, 0.5 } from z in new double[] { 0, 1 } select t.Transform(new(x * o.Size[0], y * o.Size[1], z * o.Size[2]))];
+        return [..from x in new double[] { -0.5, 0.5 } from y in new double[] { -0.5, 0.5 } from z in new double[] { 0, 1 } select t.Transform(new System.Windows.Media.Media3D.Point3D(x * o.Size[0], y * o.Size[1], z * o.Size[2]))];
     }
 
     private static double U(System.Windows.Media.Media3D.Point3D p, double[] n) => p.X * n[1] - p.Y * n[0];
