@@ -36,6 +36,20 @@ public class ProjectTests
     }
 
     [Fact]
+    public void AttachedFilesAreCopiedAndMakeThePreparedRevisionStale()
+    {
+        var source = Directory.CreateTempSubdirectory().FullName;
+        var p = Project.Create(Directory.CreateTempSubdirectory().FullName, "Attach", Input(source, "plan.pdf"), []);
+        p.PendingRun = "Runs/pending"; p.PendingRevision = "Add a sofa";
+        RevisionFiles.Add(p, [Input(source, "wall.jpg"), Input(source, "notes.txt")]);
+        Assert.Equal(2, p.RevisionAttachments.Count(a => File.Exists(p.Resolve(a))));
+        Assert.Equal(("", ""), (p.PendingRun, p.PendingRevision));
+        Assert.True(RevisionFiles.HasImages(p));
+        Assert.Throws<InvalidDataException>(() => RevisionFiles.Add(p, [Input(source, "tool.exe")]));
+        Assert.Equal(2, p.RevisionAttachments.Count);
+    }
+
+    [Fact]
     public void RenameRefusesAStaleUpdatedStamp()
     {
         var source = Directory.CreateTempSubdirectory().FullName;
@@ -74,6 +88,14 @@ public class UnitsTests
         Assert.Equal("Depth must be at most 35.43 ″.", ProjectUnitText.Convert("Depth must be at most 900 mm (up to 35.43 inches).", "Inches"));
         Assert.Equal("Cabinet dimensions: width 15–150, depth 15–90, height 15–300 centimeters.",
             ProjectUnitText.Convert("Cabinet dimensions: width 150–1500, depth 150–900, height 150–3000 mm.", "Centimeters"));
+    }
+
+    [Fact]
+    public void EditBoxTextReadsBackAsTheSameLength()
+    {
+        var text = DimensionDisplay.FromMillimeters(900, "Feet / Inches");
+        Assert.Equal("35.43", text);
+        Assert.Equal(900, RoomSetup.ParseHeight(text, "Feet / Inches", "Depth")!.Value * 25.4, 0);
     }
 
     sealed class Tolerance : IEqualityComparer<(string, double, double, double)>
