@@ -59,6 +59,8 @@ public sealed class Project
     public string[] ActiveGeneratedIds { get; set; } = Array.Empty<string>();
     public string?[] ActiveNativeNames { get; set; } = Array.Empty<string>();
     public Dictionary<string, string> ActiveNativeTargets { get; set; } = new();
+    /// <summary>The customer contact shown on the project's chat bubbles.</summary>
+    public string BubbleContact { get; set; } = "";
 
     /// <summary>The modeler that built the current run; the chosen modeler before any run exists.</summary>
     [JsonIgnore] public string CurrentModeler => History.LastOrDefault(r => r.Run == CurrentRun)?.Modeler ?? Modeler;

@@ -150,7 +150,7 @@ public sealed class PreviewQueuedEdit
     /// Re-applies a queued edit to the newest scene. Every object snapshotted in Before must still
     /// exist and serialize identically, otherwise the edit is refused rather than merged.
     /// </summary>
-    public static Scene Rebase(Scene latest, PreviewQueuedEdit job, string assetId)
+    public static Scene Rebase(Scene latest, PreviewQueuedEdit job, string assetId = "")
     {
         foreach (var old in job.Before)
         {

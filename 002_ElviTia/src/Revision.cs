@@ -10,4 +10,12 @@ public sealed class Revision
     public string PlanningModel { get; set; } = "";
     public string[] Attachments { get; set; } = Array.Empty<string>();
     public DateTime Created { get; set; } = DateTime.UtcNow;
+    /// <summary>The version label usage steps are recorded under ("3"; steps may say "v3").</summary>
+    public string Label { get; set; } = "";
+    /// <summary>A ModelingChatStore marker for revisions made without the planning model, and the reply they showed.</summary>
+    public string Model { get; set; } = "";
+    public string Plan { get; set; } = "";
+    public bool OmittedBlueWindow { get; set; }
+    /// <summary>The file format of an imported model.</summary>
+    public string ModelFormat { get; set; } = "";
 }
