@@ -20,9 +20,9 @@ public static class CompactPlanning
         Regex.IsMatch(ObjectGroups.ActionText(revision), @"(?i)\b(add|create|place|insert|replace|swap|new|furnish|redesign)\b|जोड़|लगाओ|\b(?:lagao|lagado|laga\s+do)\b");
 
     /// <summary>
-    /// Explicit reference ids win; otherwise a window move, a unit move on the selected walls, or the
-    /// object groups the text names. Neighbours are the boundary walls, the selected faces' parts and
-    /// objects within 600 mm of a target.
+    /// Explicit reference ids win; otherwise a window move, a unit move on the selected walls, the
+    /// object groups the text names, or else the selected walls themselves. Neighbours are the
+    /// boundary walls, the selected faces' parts and objects within 600 mm of a target.
     /// </summary>
     public static RevisionContext Context(Scene scene, string revision, string[]? referenceIds, IEnumerable<string> selectedFaceIds)
     {
@@ -32,7 +32,7 @@ public static class CompactPlanning
         if (referenceIds is { Length: > 0 }) targets = scene.Objects.Where(o => referenceIds.Contains(o.Id)).ToList();
         else if (WallWindowMove.Targets(scene, revision, faces) is { } moved) { targets = moved; windowMove = true; }
         else if (UnitRevisionScope.Targets(scene, revision, faces) is { } units) { targets = units; unitEdit = true; }
-        targets ??= ObjectGroups.Targets(scene, revision, faces) ?? new List<SceneObject>();
+        targets ??= ObjectGroups.Targets(scene, revision, faces) ?? scene.Objects.Where(o => faces.Any(f => f.ObjectIds.Contains(o.Id))).ToList();
         var ids = targets.Select(o => o.Id).ToHashSet();
         var neighbors = scene.Objects.Where(o => !ids.Contains(o.Id) && (WallFaceSections.BoundaryWall(o)
             || faces.Any(f => f.ObjectIds.Contains(o.Id)) || targets.Any(t => t.Size.Length == 3 && o.Size.Length == 3 && WallRequest.Near(t, o)))).ToList();
