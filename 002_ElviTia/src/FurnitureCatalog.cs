@@ -2,6 +2,6 @@ namespace ElviTia;
 
 public static class FurnitureCatalog
 {
-    /// <summary>Whether the furniture bundle shipped beside the app (furniture-catalog.json) is present.</summary>
-    public static bool HasBundleData => File.Exists(Path.Combine(AppContext.BaseDirectory, "furniture-catalog.json"));
+    /// <summary>Whether the built-in library data shipped beside the app (BuiltInLibrary/wall-items.json) is present.</summary>
+    public static bool HasBundleData => File.Exists(Path.Combine(AppContext.BaseDirectory, "BuiltInLibrary", "wall-items.json"));
 }
