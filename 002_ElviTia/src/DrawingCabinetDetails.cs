@@ -4,7 +4,7 @@ namespace ElviTia;
 
 public static class DrawingCabinetDetails {
     public static (SceneObject piece, double[] b)[] Parts(Scene scene, WallFace face, double depth, DrawingSettings settings) {
-        var all = WorkingDrawings.Parts(scene, face, depth);
+        (SceneObject piece, double[] b)[] all = WorkingDrawings.Parts(scene, face, depth);
         // Recurses with fresh settings to build the usual set, then keeps only the parts whose ids
         // are selected.
         if (settings.Dimensions == "Selected parts + overall")
@@ -19,7 +19,7 @@ public static class DrawingCabinetDetails {
             pieces.AddRange(parts.Length > 0 ? parts : [g.First().piece.KitchenBayFront!]);
         }
         static bool sizeBearing(SceneObject o) => ElevationVisibility.IsExteriorFront(o) && !Regex.IsMatch(o.AssemblyName + " " + o.Label, "(?i)window|refrigerator|fridge|entrance");
-        var out1 = pieces.DistinctBy(o => o.Id).Where(sizeBearing).Select(o => (o, MarkedStorage.Bounds(o, face))).ToArray();
+        var out1 = pieces.DistinctBy(o => o.Id).Where(sizeBearing).Select(o => (piece: o, MarkedStorage.Bounds(o, face))).ToArray();
 
         // Appliance units are grouped by assembly; the bounds of their parts are merged into one box.
         var out2 = all.Where(x => Regex.IsMatch(x.piece.Label, @"(?i)refrigerator|fridge|microwave|\boven\b|\bhob\b|chimney|\bhood\b|\bsink\b")
@@ -65,7 +65,7 @@ public static class DrawingCabinetDetails {
             double display = settings.Format == "Decimal" ? Math.Round(mm, 1) : mm;
             return WorkingDrawings.Format(display, s.Units, settings.Format, settings.FractionDenominator);
         }
-        var deep = WorkingDrawings.Parts(scene, face, depth);
+        (SceneObject piece, double[] b)[] deep = WorkingDrawings.Parts(scene, face, depth);
         double h = s.LabelHeight;
         double belowSheet = -s.Texts.Where(t => t.Y < 0).Select(t => t.Y).DefaultIfEmpty(0).Min();
         // Notes start below any text already under the sheet, at least five label heights down,

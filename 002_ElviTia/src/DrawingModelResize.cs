@@ -92,7 +92,7 @@ public static class DrawingModelResize
         }
         // The stamp is refreshed to match the edited position, size and rotation.
         foreach (var a in result.Objects.Where(x => ids.Contains(x.Id) && x.KitchenBayKey.Length > 0)) a.KitchenPartStamp = Json.Encode(new[] { a.Position, a.Size, a.Rotation });
-        double[] BoundsOf(SceneObject x) => KitchenAdditions.Bounds(new(x), b.Angle * 180 / Math.PI);
+        double[] BoundsOf(SceneObject x) => KitchenAdditions.Bounds([x], b.Angle * 180 / Math.PI);
         foreach (var changed in result.Objects.Where(x => ids.Contains(x.Id)))
             foreach (var other in result.Objects.Where(x => !ids.Contains(x.Id)))
             {

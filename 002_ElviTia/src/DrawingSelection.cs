@@ -31,6 +31,38 @@ public static class DrawingSelection
         schema["required"]!.AsArray().Add("drawingCandidates"); schema["required"]!.AsArray().Add("drawingScale");
     }
     static string Normalize(string s) => Regex.Replace(s.ToLowerInvariant(), @"[^\p{L}\p{N}]+", " ").Trim();
+
+    /// <summary>
+    /// A reply without clarification must select exactly one candidate holding every requested room
+    /// type on one floor; with several such candidates, only the user's latest "Build only" choice
+    /// settles it. The scale must be read from that candidate with a positive reference length.
+    /// </summary>
+    public static void Validate(Project p, string json, string userContext)
+    {
+        var root = JsonNode.Parse(json) ?? throw new InvalidDataException("No drawing selection returned.");
+        if (!string.IsNullOrWhiteSpace(root["clarification"]?.GetValue<string>())) return;
+        string[] wanted = p.SpaceLayout switch
+        {
+            "Bedroom" => ["bedroom"], "Living room" => ["living"], "Living + Dining" => ["living", "dining"],
+            "Living + Dining + Kitchen" => ["living", "dining", "kitchen"], "Kitchen" => ["kitchen"], _ => []
+        };
+        string[] complete = (root["drawingCandidates"] as JsonArray ?? [])
+            .Where(c => c?["roomTypes"] is JsonArray types && wanted.All(w => types.Any(t => t?.GetValue<string>() == w)))
+            .Select(c => c!["floor"]!.GetValue<string>() + " — " + c["label"]!.GetValue<string>()).Distinct().ToArray();
+        string[] selected = root["selectedSourceRooms"] is JsonArray a ? a.Select(n => n?.GetValue<string>() ?? "").ToArray() : [];
+        if (complete.Length == 0)
+            throw new InvalidDataException("Please clarify: No floor in the drawing holds all the requested rooms. Which floor and rooms should be modeled?");
+        string? choice = Regex.Matches(userContext, @"(?im)My choice:\s*Build only ([^\r\n]+)").Cast<Match>().LastOrDefault()?.Groups[1].Value.Trim().TrimEnd('.');
+        if (selected.Length != 1 || !complete.Any(c => Normalize(c) == Normalize(selected[0]))
+            || complete.Length > 1 && (choice is null || Normalize(choice) != Normalize(selected[0])))
+            throw new InvalidDataException("Please clarify: Which floor and area should I model?\n" + string.Join("\n", complete.Take(26).Select((name, i) => "Option " + (char)('A' + i) + ": Build only " + name + ".")));
+        var scale = root["drawingScale"];
+        double length = scale?["lengthMm"]?.GetValue<double>() ?? 0;
+        if (Normalize(scale?["scope"]?.GetValue<string>() ?? "") != Normalize(selected[0]))
+            throw new InvalidDataException("The drawing scale was not read from the selected floor and area. No model was created.");
+        if (scale!["status"]?.GetValue<string>() is not ("drawing" or "provided") || !double.IsFinite(length) || length <= 0)
+            throw new InvalidDataException("Please clarify: What is one measured length in the selected area (for example a wall length in millimetres)?");
+    }
 }
 
 public static class DrawingSizeText
@@ -40,7 +72,7 @@ public static class DrawingSizeText
     /// millimetres per unit and show up to two decimals in invariant culture. For example, 2450 mm
     /// in a 1000 mm unit gives "2.45".
     /// </summary>
-    public static string Format(double mm, string units, int denominator) => units is "Inches" or "Feet"
+    public static string Format(double mm, string units, int denominator = 16) => units is "Inches" or "Feet"
         ? WorkingDrawings.Format(mm, units, "Feet / inches", denominator)
         : (mm / OutputUnits.For(units).MillimetersPerUnit).ToString("0.##",
             System.Globalization.CultureInfo.InvariantCulture);

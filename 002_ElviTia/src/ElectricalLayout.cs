@@ -33,6 +33,8 @@ public sealed class ElectricalBoard
     /// Each row is 45 plus 41. For example, 2 rows gives 131.
     /// </summary>
     public double PlateHeightMm => Rows * 45 + 41;
+    /// <summary>How many switches the board's schedule lists.</summary>
+    public int Switches => Devices.Count(d => d.Type == "Switch");
 }
 
 public static class ElectricalLayout
@@ -48,6 +50,21 @@ public static class ElectricalLayout
     {
         Directory.CreateDirectory(p.Resolve("WorkingDrawings"));
         Json.Save(p.Resolve("WorkingDrawings/electrical.json"), boards);
+    }
+
+    /// <summary>
+    /// Removes the board placed last and saves the rest. Refused when the preview shows an older run
+    /// than the project's current one.
+    /// </summary>
+    public static (List<ElectricalBoard> Boards, ElectricalBoard Removed) Undo(Project p, string run)
+    {
+        if (p.CurrentRun != run) throw new IOException("Open the current saved native preview to undo switchboard placement.");
+        var boards = Load(p);
+        if (boards.Count == 0) throw new IOException("No switchboard placement to undo.");
+        var removed = boards[^1];
+        boards.RemoveAt(boards.Count - 1);
+        Save(p, boards);
+        return (boards, removed);
     }
 
     public static void Validate(ElectricalBoard b, WallFace face)

@@ -364,7 +364,7 @@ public sealed class WallMapPanel : StackPanel
         foreach (var face in faces)
         {
             if (walls.Where(o => o.WallCode == face.WallCode).ToArray() is not { Length: > 0 } span) continue;
-            var surfaceCenter = face.Area?.SurfaceCenter(face.Normal);
+            var surfaceCenter = face.Area?.SurfaceCenter(face.Normal, 0);
             var start = P(surfaceCenter is null
                 ? new Point(span.Average(o => o.Position[0]), span.Average(o => o.Position[1]))
                 : new Point(surfaceCenter[0], surfaceCenter[1]));

@@ -77,7 +77,7 @@ async Task ExportDwg(){if(linkedBusy)return;try{string cad=Installation.Detect()
  if(!CommitExportDetails())throw new IOException("Complete the current detail entry before exporting.");Save();var picker=new SaveFileDialog{Title="Export current 2D view to DWG",Filter="AutoCAD 2018 drawing|*.dwg",DefaultExt=".dwg",FileName="Working-"+Face.Id+"-"+views.SelectedItem};
  // This local sheet is built fresh for export and shadows the on-screen field.
  if(picker.ShowDialog(DialogOwner)!=true)return;var sheet=WorkingDrawings.Build(scene,Face,(string)views.SelectedItem!,units,Value(depth),Value(cut),document);linkedBusy=true;SetDrawingEnabled(false);status.Text="Exporting DWG...";
- await DrawingDataExports.Dwg(sheet,picker.FileName,cad);status.Text="DWG exported: "+picker.FileName+(draftEdits.Count>0?" (unapplied 2D draft)":"");}
+ await DrawingDataExports.Dwg(sheet,picker.FileName,cad,CancellationToken.None);status.Text="DWG exported: "+picker.FileName+(draftEdits.Count>0?" (unapplied 2D draft)":"");}
  catch(Exception ex){status.Text=ex.Message;ThemedMessageBox.Show(DialogOwner,ex.Message,"DWG export",MessageBoxButton.OK,MessageBoxImage.Information);}finally{linkedBusy=false;SetDrawingEnabled(true);}}
 }
 public sealed partial class WorkingDrawingsWindow {
