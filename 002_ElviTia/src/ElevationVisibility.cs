@@ -12,7 +12,7 @@ public static class ElevationVisibility
     /// </summary>
     public static bool IsExteriorFront(SceneObject o)
     {
-        if (Regex.IsMatch(o.Label, "(?i)handle|pull|grip|knob|hinge|internal|interior")) return false;
+        if (Regex.IsMatch(o.Label, "(?i)handle|grip|knob|hinge|internal|interior")) return false;
         if (o.KitchenBayFront is not { } front) return LocalKitchenLibrary.IsFront(o);
         if (o.Size.Length != 3 || o.Position.Length != 3 || front.Position.Length != 3 || o.Size[1] > 25) return false;
         double angle = o.Rotation[2] * Math.PI / 180;
