@@ -102,6 +102,17 @@ var uid=userId();var state=await billing();
 // Null when nobody signs in or the account changes while billing loads.
 return uid!=null&&userId()==uid?state:null;
 }
+/// <summary>
+/// Throws CustomerWorkAccessException unless the backend confirms a live, verified account with at
+/// least minimum available credits. Nothing is shown; callers report the message.
+/// </summary>
+public static async System.Threading.Tasks.Task RequireAsync(decimal minimum,string action)
+{
+CustomerAccount.BillingState b;
+try{b=await CustomerAccount.Billing();}
+catch(System.Exception e){throw new CustomerWorkAccessException($"Sign in and confirm your available credits before {action}.",e);}
+if(!HasCredits(b,minimum))throw new CustomerWorkAccessException(b.Mode!="live"?"Live credits are required to start work. Test credits cannot be used.":$"Your account needs available coins before {action}. Recharge your account to continue.");
+}
 public static async System.Threading.Tasks.Task<bool> Ensure(System.Windows.Window owner,decimal minimum=1)
 {
 if(owner is WorkspaceDocumentWindow document)owner=document.DialogOwner;
