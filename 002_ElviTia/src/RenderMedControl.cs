@@ -113,6 +113,19 @@ try{b=await CustomerAccount.Billing();}
 catch(System.Exception e){throw new CustomerWorkAccessException($"Sign in and confirm your available credits before {action}.",e);}
 if(!HasCredits(b,minimum))throw new CustomerWorkAccessException(b.Mode!="live"?"Live credits are required to start work. Test credits cannot be used.":$"Your account needs available coins before {action}. Recharge your account to continue.");
 }
+/// <summary>
+/// Called once paid queued work has returned: the session must still confirm credits for the same
+/// account, or the queue stops with CustomerWorkAccessException. The run and entry become the user's
+/// local work stamp, so a retried commit of the same work changes nothing.
+/// </summary>
+public static async System.Threading.Tasks.Task CommitChargeAsync(CustomerWorkSession session,string? run,string entryId)
+{
+var uid=CustomerAccount.UserId;
+try{await session.EnforceAsync();}
+catch(System.Exception e){throw new CustomerWorkAccessException("Available credits could not be confirmed after this edit.",e);}
+if(!session.HasAccess||uid==null||CustomerAccount.UserId!=uid)throw new CustomerWorkAccessException("Available credits are not confirmed for this account.");
+LocalBalance.Spend(uid,run+"|"+entryId);
+}
 public static async System.Threading.Tasks.Task<bool> Ensure(System.Windows.Window owner,decimal minimum=1)
 {
 if(owner is WorkspaceDocumentWindow document)owner=document.DialogOwner;
