@@ -71,8 +71,9 @@ public sealed class CustomerAccountWindow : Window
         verify.IsEnabled = signOut.IsEnabled = CustomerAccount.Email is not null;
         if (CustomerAccount.Email is null) { account.Text = "Not signed in. Sign in or create an account to use Design Credits."; return; }
         if (email.Text.Length == 0) email.Text = CustomerAccount.Email;
-        account.Text = CustomerAccount.DisplayName is { Length: > 0 } name ? name + "\n" + CustomerAccount.Email : CustomerAccount.Email;
-        try { account.Text = (CustomerAccount.DisplayName is { Length: > 0 } n ? n + "\n" : "") + await CustomerAccount.Balance(); }
+        var name = CustomerAccount.DisplayName is { Length: > 0 } display ? display + "\n" : "";
+        account.Text = name + CustomerAccount.Email;
+        try { account.Text = name + await CustomerAccount.Balance(); }
         catch (Exception) { account.Text += "\nBalance unavailable. Reopen My account to retry."; }
     }
 }

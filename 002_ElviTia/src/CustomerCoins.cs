@@ -11,7 +11,7 @@ public static class CustomerCoins
     public static Border Create()
     {
         var pricing = new BusinessPricing();
-        var kinds = new[] { ("Base design", "base-design"), ("Upper design", "upper-design"), ("Loft edit", "loft-edit"), ("Pelmet / AC", "pelmet-ac"), ("Blinds", "blinds"), ("Wall art", "wall-art"), ("Render", "render-submission") };
+        var kinds = new[] { ("Base design", "base-design"), ("Upper design", "upper-design"), ("Loft edit", "loft-edit"), ("Pelmet / AC", "pelmet-ac"), ("Blinds", "blinds"), ("Wall art", "wall-art") };
         return new Border
         {
             Background = new SolidColorBrush(Color.FromRgb(236, 242, 235)), CornerRadius = new CornerRadius(12), Padding = new Thickness(13, 10, 13, 10),
