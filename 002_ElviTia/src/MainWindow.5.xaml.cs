@@ -18,6 +18,7 @@ using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using System.Runtime.InteropServices;
+using Environment = System.Environment;
 namespace ElviTia; public partial class MainWindow : Window{
 private static readonly string ConversationPaneFile=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ElviTia","conversation-pane.json");
 private static readonly string RecentFile=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ElviTia","recent.json");

@@ -152,9 +152,10 @@ public partial class MainWindow
         var sentMessages = ModelingChat.Read(project);
         var approvals = ApprovalHistory.Read(project);
         var reserveNotices = ReserveCoinsNotice.Read(project);
+        var history = new ChatHistoryRenderer { window4 = this, reserveNotices = reserveNotices, costs = costs, approvals = approvals, sentMessages = sentMessages };
         if (project.CurrentRun.Length == 0)
         {
-            foreach (var message in sentMessages) AddMessageRows(message);
+            foreach (var message in sentMessages) history.AddMessageRows(message);
             // The first version of a design is still a request, not a result.
             SetBriefVisible(true);
             chatPageRows.Add(() => ChatMessages.Children.Add(CustomerCoins.Create()));
@@ -176,7 +177,7 @@ public partial class MainWindow
         // first counted version.
         foreach (var revision in project.History.Where(item => item.Run.Length != 0))
         {
-            foreach (var message in sentMessages.Where(message => message.Manifest == revision.Manifest)) AddMessageRows(message);
+            foreach (var message in sentMessages.Where(message => message.Manifest == revision.Manifest)) history.AddMessageRows(message);
             versionNumber++;
             // The last message sent for a manifest is treated as the submitted attempt for that
             // version.
@@ -208,15 +209,15 @@ public partial class MainWindow
             if (revision.Instruction == "Imported existing model")
             {
                 chatPageRows.Add(() => AddAssistant($"Imported {RecordedFormat(revision.ModelFormat)} file."));
-                AddApprovalRows(revision.Run);
+                history.AddApprovalRows(revision.Run);
             }
             else
             {
                 chatPageRows.Add(() => AddCameraChatView(revision, previewSnapshot));
-                AddApprovalRows(revision.Run);
+                history.AddApprovalRows(revision.Run);
             }
         }
-        foreach (var message in sentMessages.Where(m => m.Model == ModelingChatStore.PendingMessage)) AddMessageRows(message);
+        foreach (var message in sentMessages.Where(m => m.Model == ModelingChatStore.PendingMessage)) history.AddMessageRows(message);
         if (project.History.Count == 0) AddAssistant("A saved model is available. Open it in the modeling software to inspect it.");
         chatPageRows.Add(AddPendingAiRecovery);
         chatPageRows.Add(AddPendingLocalEdits);

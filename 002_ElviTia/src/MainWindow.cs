@@ -280,7 +280,7 @@ partial class MainWindow
                 if (UserId is null)
                 {
                     ThemedMessageBox.Show(this, "Sign in before choosing a model option.", "Sign in",
-                        icon: MessageBoxImage.Information);
+                        image: MessageBoxImage.Information);
                     return;
                 }
                 // Project state can change between rendering and the click, so the guards are
@@ -296,7 +296,7 @@ partial class MainWindow
                 if (active is null || !SameProject(active.Root, root))
                 {
                     ThemedMessageBox.Show(this, "The project changed before the option was sent. Review the project and choose it again.", "Selection changed",
-                        icon: MessageBoxImage.Information);
+                        image: MessageBoxImage.Information);
                     return;
                 }
                 button.IsEnabled = false;
