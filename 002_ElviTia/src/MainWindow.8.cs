@@ -115,8 +115,8 @@ public partial class MainWindow
         WallHeightBox.Text = Height(opened.RoomSetup.WallHeight); LintelBox.Text = Height(opened.RoomSetup.LintelLevel);
         SillBox.Text = Height(opened.RoomSetup.SillLevel); KitchenSillBox.Text = Height(opened.RoomSetup.KitchenSillLevel);
         Select(DoorChoice, opened.RoomSetup.DoorPosition);
-        LoadSpaceLayout(opened.SpaceLayout, opened.ModelContentsSelection, opened.FloorFinish, opened.RoomFloorFinishes, opened.Staircase);
-        PlanHistory.ItemsSource = opened.History.Select(r => r.Run + " · " + r.Instruction).ToList();
+        LoadSpaceLayout(opened.SpaceLayout, opened.SpaceLayout.Length == 0 ? ModelContents.Defaults : opened.ModelContentsSelection, opened.FloorFinish, opened.RoomFloorFinishes, opened.Staircase);
+        PlanHistory.ItemsSource = opened.History.Select(r => new { Selected = r.Run == opened.CurrentRun ? "✓" : "", Preview = r.Modeler, Time = ChatTime(r.Created), Request = r.Instruction }).ToList();
         RenderHistory.ItemsSource = Directory.Exists(opened.Resolve("Renders/ChatGPT"))
             ? Directory.EnumerateFiles(opened.Resolve("Renders/ChatGPT"), "*.*", SearchOption.AllDirectories).Where(ChatGptRender.IsImage).ToList() : null;
         AddRecent(opened);
@@ -207,6 +207,22 @@ public partial class MainWindow
         if (project?.PendingRun is not { Length: > 0 }) return;
         ApplyButton.Content = "CONTINUE REVIEW";
         StatusText.Text = "A placement decision is waiting. Send with an empty message to continue the review.";
+    }
+
+    async Task UndoCorrection(Project owner)
+    {
+        if (!ReferenceEquals(project, owner)) throw new IOException("Open this project's preview again.");
+        if (RevisionUndo.Read(owner).Count == 0) throw new InvalidOperationException("No saved correction to undo yet.");
+        await Execute(async token => { await RevisionUndo.Undo(owner, token); Report("Last correction undone. Previous model restored."); });
+        RefreshQueuedPreviews();
+    }
+
+    async Task RedoCorrection(Project owner)
+    {
+        if (!ReferenceEquals(project, owner)) throw new IOException("Open this project's preview again.");
+        if (RevisionUndo.ReadRedo(owner).Count == 0) throw new InvalidOperationException("No undone correction to redo.");
+        await Execute(async token => { await RevisionUndo.Redo(owner, token); Report("Correction redone."); });
+        RefreshQueuedPreviews();
     }
 
     void AddCameraChatView(Revision revision, Project snapshot) => new RevisionVersionRow
@@ -302,6 +318,7 @@ public partial class MainWindow
         if (picker.ShowDialog(this) != true) return;
         Try(() =>
         {
+            File.Delete(picker.FileName);
             using var zip = ZipFile.Open(picker.FileName, ZipArchiveMode.Create);
             foreach (var asset in project.Assets) zip.CreateEntryFromFile(project.Resolve(asset.Path), asset.Path);
             using var list = new StreamWriter(zip.CreateEntry("assets.json").Open());
@@ -360,7 +377,8 @@ public partial class MainWindow
         "5 · The DXF / Floor Plan tab builds a plan from a DXF/DWG, PDF or image.", "Studio help");
 
     void ShowPreviewQueue(object sender, RoutedEventArgs e) => ThemedMessageBox.Show(this,
-        previewEdits.Count == 0 ? "No queued edits." : string.Join("\n", previewEdits.Select(j => j.Status + " · " + CustomerCopy.Clean(j.Entry.Text))), "Undo queue");
+        (previewEdits.Count == 0 ? "No queued edits." : string.Join("\n", previewEdits.Select(j => j.Status + " · " + CustomerCopy.Clean(j.Entry.Text))))
+        + (project == null ? "" : $"\n\nCorrections to undo: {RevisionUndo.Read(project).Count} · to redo: {RevisionUndo.ReadRedo(project).Count}"), "Undo queue");
 
     void PassRevision(string request, object sender, RoutedEventArgs e)
     {
@@ -401,7 +419,7 @@ public partial class MainWindow
     {
         var current = project!.Resolve("Chat/modeling-messages.json");
         Directory.CreateDirectory(SessionFolder);
-        if (File.Exists(current)) File.Move(current, Path.Combine(SessionFolder, DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json"));
+        if (File.Exists(current)) File.Move(current, Path.Combine(SessionFolder, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".json"));
     }
 
     void NewSession(object sender, RoutedEventArgs e)
@@ -447,7 +465,8 @@ public partial class MainWindow
     void GenerateAsset(object sender, RoutedEventArgs e)
     {
         if (project == null || SelectedAsset(sender)?.Tag is not ProjectAsset asset) return;
-        Try(() => { using (LockForEdit()) { RevisionFiles.Add(project, [project.Resolve(asset.Path)]); project.Save(); } UpdateRevisionAttachments(); });
+        var path = project.Resolve(asset.Path);
+        if (RevisionFiles.IsImage(path)) Try(() => { using (LockForEdit()) { RevisionFiles.Add(project, [path]); project.Save(); } UpdateRevisionAttachments(); });
         PassRevision((string)((MenuItem)sender).Tag == "texture"
             ? "Generate a new seamless texture from the attached reference " + asset.Name + "."
             : "Generate a new 3D model from the attached reference " + asset.Name + ".", sender, e);
