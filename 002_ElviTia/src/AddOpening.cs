@@ -125,6 +125,14 @@ public static class AddOpening
 		Validate(source, result, ids, r.Id);
 		return result;
 	}
+	/// <summary>Cuts a new opening and returns the result with the host walls it cut.</summary>
+	public static (Scene Scene, string[] Hosts) Insert(Scene source, AddOpeningRequest r) => (Create(source, r), Hosts(source, r));
+	/// <summary>Fits a window into an existing empty opening; the walls stay uncut.</summary>
+	public static (Scene Scene, string[] Hosts) FitWindow(Scene source, AddOpeningRequest r)
+	{
+		r.FillExistingGap = true;
+		return Insert(source, r);
+	}
 	public static void Validate(Scene original, Scene proposed, string[] hosts, string prefix)
 	{
 		proposed.Validate();

@@ -73,7 +73,7 @@ public sealed partial class KitchenDesignWindow:Window{
  /// ParseDimension multiplies the parsed value by this factor before Prompt checks it. Parts throws
  /// IOException here, before the window exists, so callers must handle it.
  /// </summary>
- public KitchenDesignWindow(Scene scene,string[] ids){const double factor=10;var units=DimensionDisplay.Normalize(WorkspaceSession.Settings.MeasurementUnits);var size=KitchenDesign.Size(KitchenDesign.Parts(scene,ids));var panel=new StackPanel{Margin=new Thickness(18)};Width=620;Height=650;Title="Design selected cabinet";
+ public KitchenDesignWindow(Scene scene,string[] ids,string units){var factor=OutputUnits.For(units).MillimetersPerUnit;var size=KitchenDesign.Size(KitchenDesign.Parts(scene,ids));var panel=new StackPanel{Margin=new Thickness(18)};Width=620;Height=650;Title="Design selected cabinet";
   Text("Changes cabinet/platform in place; locate and save the AlGuide for price.");var type=KitchenDesign.Detect(KitchenDesign.Parts(scene,ids));
   var category=AddChoiceRow("Design category",KitchenDesign.Categories);var preset=AddChoiceRow("Specific design",["Keep layout / resize"]);var section=AddChoiceRow("Section to design",KitchenDesign.Sections);var front=AddChoiceRow("Changed front",KitchenDesign.Fronts);
   var handle=AddChoiceRow("Changed handle",KitchenDesign.Handles);
@@ -94,6 +94,7 @@ public sealed partial class KitchenDesignWindow:Window{
   // failure the dialog stays open with the error shown.
   ok.Click+=(_,_)=>{try{if(section.SelectedItem==null)throw new IOException("Choose Whole assembly, Left, Middle or Right section first. No request has been sent.");Instructions=KitchenDesign.Prompt(scene,ids,new KitchenEditOptions{Category=(string)category.SelectedItem!,Preset=(string)preset.SelectedItem!,Front=front.IsEnabled?(string)front.SelectedItem!:"Keep existing",Handle=handle.IsEnabled?(string)handle.SelectedItem!:"Keep existing",Count=int.Parse((string)count.SelectedItem!),Resize=resize.IsChecked==true,Width=resize.IsChecked==true?ParseDimension(width):size.Width,Depth=resize.IsChecked==true?ParseDimension(depth):size.Depth,Height=resize.IsChecked==true?ParseDimension(height):size.Height,Notes=notes.Text,Section=(string)section.SelectedItem!});DialogResult=true;}catch(Exception x){error.Text=x is FormatException or InvalidOperationException?"Enter valid dimensions for the selected unit.":x.Message;}double ParseDimension(TextBox b)=>RoomSetup.ParseHeight(b.Text,units,"Cabinet size")!.Value*factor;};
   panel.Children.Add(ok);panel.Children.Add(error);Content=new System.Windows.Controls.ScrollViewer{Content=panel};
+  TextBlock Text(string text){var b=new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,4)};panel.Children.Add(b);return b;}
   ComboBox AddChoiceRow(string label,IEnumerable<string> choices){panel.Children.Add(new TextBlock{Text=label,Margin=new Thickness(0,8,0,4)});var b=new ComboBox{ItemsSource=choices.ToArray(),SelectedIndex=0};panel.Children.Add(b);return b;}
   // The boxes show the measured size converted from millimetres and stay disabled until Resize is
   // checked. RefreshPresets must run last, after every control and handler exists. The category

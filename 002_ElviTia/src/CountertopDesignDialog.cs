@@ -40,6 +40,25 @@ public static class CountertopDesign
 }
 public sealed class CountertopDesignWindow : System.Windows.Window{
     public string Instructions{get;private set;}="";public bool UseReadyModel{get;private set;}
+ public CountertopDesignWindow(SceneObject top,string units){
+  Title="Countertop - Sink / Hob";Width=460;SizeToContent=System.Windows.SizeToContent.Height;WindowStartupLocation=System.Windows.WindowStartupLocation.CenterOwner;
+  var panel=new System.Windows.Controls.StackPanel{Margin=new System.Windows.Thickness(18)};Content=panel;
+  var form=new InstructionFormHandlers{ReadyModel=new ReadyModelHandlers{OwnerWindow=this,top=top,units=units},category=new(){ItemsSource=new[]{"Sink","Hob"}},design=new(),
+   faucet=new(){Content="Add faucet",IsChecked=true},faucetOptions=new(),quantity=new(){ItemsSource=new[]{1,2},SelectedIndex=0},mounting=new(){ItemsSource=new[]{"Countertop-mounted","Wall-mounted"},SelectedIndex=0},
+   placement=new(){ItemsSource=new[]{"Use the existing cutout","Make a new opening"},SelectedIndex=0},width=new(),depth=new(),summary=new(){TextWrapping=System.Windows.TextWrapping.Wrap},error=new(){Foreground=System.Windows.Media.Brushes.Firebrick,TextWrapping=System.Windows.TextWrapping.Wrap}};
+  void Add(string label,System.Windows.UIElement control,System.Windows.Controls.Panel? into=null){(into??panel).Children.Add(new System.Windows.Controls.TextBlock{Text=label,Margin=new System.Windows.Thickness(0,8,0,2)});(into??panel).Children.Add(control);}
+  panel.Children.Add(new System.Windows.Controls.TextBlock{Text="Countertop: "+top.DisplayLabel,TextWrapping=System.Windows.TextWrapping.Wrap});
+  Add("Category",form.category);Add("Design",form.design);panel.Children.Add(form.faucet);
+  Add("Faucets",form.quantity,form.faucetOptions);Add("Mounting",form.mounting,form.faucetOptions);panel.Children.Add(form.faucetOptions);
+  Add("Placement",form.placement);Add("Width ("+units+", blank = automatic fit)",form.width);Add("Depth ("+units+", blank = automatic fit)",form.depth);
+  panel.Children.Add(form.summary);panel.Children.Add(form.error);
+  var buttons=new System.Windows.Controls.StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal,Margin=new System.Windows.Thickness(0,12,0,0)};
+  var confirm=new System.Windows.Controls.Button{Content="Add to countertop",IsDefault=true,Padding=new System.Windows.Thickness(10,4,10,4)};var ready=new System.Windows.Controls.Button{Content="Use ready model",Margin=new System.Windows.Thickness(8,0,0,0)};
+  buttons.Children.Add(confirm);buttons.Children.Add(ready);buttons.Children.Add(new System.Windows.Controls.Button{Content="Cancel",IsCancel=true,Margin=new System.Windows.Thickness(8,0,0,0)});panel.Children.Add(buttons);
+  form.category.SelectionChanged+=form.OnCategoryChanged;form.design.SelectionChanged+=form.OnDesignChanged;form.quantity.SelectionChanged+=form.OnQuantityChanged;form.mounting.SelectionChanged+=form.OnMountingChanged;
+  form.faucet.Checked+=form.OnFaucetChecked;form.faucet.Unchecked+=form.OnFaucetUnchecked;confirm.Click+=form.OnConfirmClicked;ready.Click+=form.ReadyModel.OnUseReadyModelClicked;
+  form.category.SelectedIndex=0;
+ }
  /// <summary>
  /// Blank means automatic fit. Invariant parsing rejects a comma as the decimal separator.
  /// </summary>

@@ -325,7 +325,7 @@ viewChoice.SelectedIndex=0;
  }
 internal void OnViewChangedAsync(object sender,SelectionChangedEventArgs e)
 {
- AppearanceChangeStateMachine machine=default;machine.Builder=System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();machine.Handler=this;machine.State=-1;machine.Builder.Start(ref machine);
+ AppearanceChanged(sender,e);
  }
 internal void OnRibbonSelectionChanged(object sender,SelectionChangedEventArgs e)
  {

@@ -25,12 +25,12 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             return;
         // Only triangles not hidden in the active camera can be picked. Positions.Count / 3 is the
         // triangle count, three positions per triangle, so 300 positions give 100 triangles.
-        PreviewHit? hit = PreviewRuler.Pick(
+        MeasureHit? hit = PreviewRuler.Pick(
             loadedMesh, camera, point, viewport.ActualWidth, viewport.ActualHeight, false,
             PreviewSelection.VisibilityFilter(objectRanges, cameraHidden,
                 loadedMesh.Geometry.Positions.Count / 3));
         PreviewObjectRange? part = hit is null ? null : objectRanges.FirstOrDefault(
-            range => range.ContainsTriangle(hit.TriangleIndex));
+            range => range.ContainsTriangle(hit.Triangle));
         SceneObject? obj = editableScene.Objects.FirstOrDefault(item =>
             string.Equals(item.Id, part?.ObjectId, StringComparison.OrdinalIgnoreCase));
         // Shift only extends the selection on left-click; a right-click never adds.
@@ -126,6 +126,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         // A left-click ends here; the menu is only built for a right-click.
         if (!menu)
             return;
+        AsyncCommands commands = new() { Owner = this, obj = obj, clickedFace = clickedFace };
         ContextMenu context = new();
         MenuItem hide = new()
         {
@@ -137,10 +138,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             // This is checked again at click time because activeCameraId can change while the menu
             // is open.
             if (activeCameraId is null) return;
-            FenroNixPreview.ApplyCameraVisibility(objectRanges, cameraHidden, obj, false);
-            SaveCameraVisibility();
-            ApplyEnvironmentObjectFilter();
-            status.Text = $"Hidden in this camera: {CustomerCopy.Clean(obj.Label)}";
+            ChangeCameraVisibility([obj.Id], false);
         };
         context.Items.Add(hide);
         if (openGroup.Length > 0)
@@ -154,7 +152,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Header = obj.TextureId.Length > 0 ? "Replace texture..." : "Add texture...",
             IsEnabled = EditRequested is not null && obj.Kind != "asset"
         };
-        texture.Click += async (_, _) => await ApplyPreviewEdit([obj.Id], true);
+        texture.Click += (_, _) => commands.OnFaceTexture();
         context.Items.Add(texture);
         if ((obj.TextureId.Length > 0 || clickedFace is not null) && obj.Kind != "asset")
         {
@@ -163,17 +161,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 Header = "Remove texture / Restore default",
                 IsEnabled = RemoveTextureRequested is not null
             };
-            remove.Click += async (_, _) =>
-            {
-                try
-                {
-                    // Every edit first flushes pending wall edits. When FlushWallSave returns
-                    // false, the edit is skipped.
-                    if (RemoveTextureRequested is not null && FlushWallSave())
-                        await RemoveTextureRequested([obj.Id]);
-                }
-                catch (Exception error) { status.Text = error.Message; }
-            };
+            remove.Click += commands.OnRemoveTextureClick;
             context.Items.Add(remove);
         }
         if (obj.WallCode.Length > 0 && hit is not null)
@@ -188,10 +176,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 // Openings get the clicked point in model units, without the millimetre scale used
                 // for face picking.
                 Point3D clicked = loadedMesh.SourceCenter + (Vector3D)hit.Point * loadedMesh.SourceExtent;
-                item.Click += async (_, _) => await AddOpenings(new AddOpeningRequest
-                {
-                    WallCode = obj.WallCode, Point = [clicked.X, clicked.Y, clicked.Z]
-                }, kind);
+                item.Click += new OpeningClickHandler { kind = kind, clicked = clicked, Commands = commands }.OnOpeningClicked;
                 context.Items.Add(item);
             }
         }
@@ -201,7 +186,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             {
                 Header = "Mark area - add storage...",
             };
-            bins.Click += (_, _) => InsertKitchenBins(clickedFace);
+            bins.Click += commands.OnOpenMarkedStorageClick;
             context.Items.Add(bins);
         }
         if (clickedFace is not null)
@@ -213,23 +198,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     Header = $"Add {kind}...",
                     IsEnabled = WallAdditionRequested is not null
                 };
-                item.Click += async (_, _) =>
-                {
-                    // If no scene object exists on the face's wall yet, the wall plan is rendered
-                    // first. Insertion stops when no saved plan exists.
-                    if (!editableScene.Objects.Any(candidate => string.Equals(
-                            candidate.WallCode, clickedFace.WallCode, StringComparison.Ordinal)))
-                    {
-                        StatusMessage.Info(status, "Rendering wall space before insertion...");
-                        if (!WallManualPanel.RenderWallNow(project, current))
-                        {
-                            StatusMessage.Action(status, "No saved wall plan exists for insertion");
-                            return;
-                        }
-                    }
-                    if (WallAdditionRequested is not null) await WallAdditionRequested(
-                        FaceTextureEdit.WallCode(clickedFace.Id), clickedFace.Id, kind);
-                };
+                item.Click += new WallAdditionHandler { kind = kind, Commands = commands }.OnWallAdditionClicked;
                 context.Items.Add(item);
             }
         }
@@ -240,15 +209,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 Header = "Create 3D from elevation...",
                 IsEnabled = ElevationRequested is not null
             };
-            elevation.Click += async (_, _) =>
-            {
-                try
-                {
-                    if (ElevationRequested is not null) await ElevationRequested(
-                        FaceTextureEdit.WallCode(clickedFace.Id), clickedFace.Id);
-                }
-                catch (Exception error) { StatusMessage.Error(status, error); }
-            };
+            elevation.Click += commands.OnElevationClick;
             context.Items.Add(elevation);
         }
         // This stays null when nothing was hit, and the request carries it as is.
@@ -258,70 +219,59 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Point3D clicked = loadedMesh.SourceCenter + (Vector3D)hit.Point * loadedMesh.SourceExtent;
             appliancePoint = [clicked.X, clicked.Y, clicked.Z];
         }
+        commands.appliancePoint = appliancePoint;
         MenuItem appliances = new()
         {
             Header = "Ready appliances...",
             IsEnabled = LocalKitchenRequested is not null
         };
-        appliances.Click += async (_, _) =>
-        {
-            try
-            {
-                if (LocalKitchenRequested is not null && FlushWallSave())
-                    await LocalKitchenRequested(new LocalKitchenRequest
-                    {
-                        Kind = "appliance", Point = appliancePoint, Run = run
-                    });
-            }
-            catch (Exception error) { status.Text = error.Message; }
-        };
+        appliances.Click += (_, _) => commands.OnReadyAppliance();
         context.Items.Add(appliances);
         AddWindowOptions(context, obj);
         bool ceiling = PreviewContextTargets.IsCeiling(editableScene, obj);
         if (ceiling)
         {
             MenuItem designs = new() { Header = "Ceiling designs..." };
-            designs.Click += (_, _) => LaunchCeilingDesigns();
+            designs.Click += commands.OnOpenCeilingDesignClick;
             context.Items.Add(designs);
         }
         // Only assembled objects that are neither ceilings nor lofts can be converted.
         if (!ceiling && !LoftDepthEdit.IsLoft(obj) && obj.AssemblyId.Length > 0)
         {
             MenuItem convert = new() { Header = "Convert to Loft..." };
-            convert.Click += (_, _) => ConvertObjectsToLoft(
-                ConvertToLoft.TargetObjectIds(editableScene, selectedObjects, obj.Id));
+            convert.Click += (_, _) => commands.OnConvertLoft();
             context.Items.Add(convert);
         }
         if (!ceiling && LoftDepthEdit.IsLoft(obj))
         {
             MenuItem height = new() { Header = "Change loft height..." };
-            height.Click += (_, _) => ChangeLoftHeight([obj.Id]);
+            height.Click += (_, _) => commands.OnLoftHeight();
             context.Items.Add(height);
         }
         if (!ceiling && LoftDepthEdit.IsLoft(obj))
         {
             MenuItem depth = new() { Header = selectedObjects.Length > 1
                 ? "Change selected loft depths..." : "Change loft depth..." };
-            depth.Click += (_, _) => ChangeLoftDepth(obj.Id);
+            depth.Click += (_, _) => commands.OnLoftDepth();
             context.Items.Add(depth);
         }
         // This matches "window" anywhere in the label, assembly name or id, in any case.
         if (Regex.IsMatch($"{obj.Label} {obj.AssemblyName} {obj.Id}", "window", RegexOptions.IgnoreCase))
         {
             MenuItem above = new() { Header = "Add loft above window..." };
-            above.Click += (_, _) => AddLoftAboveWindow(obj);
+            above.Click += (_, _) => commands.OnWindowLoft();
             context.Items.Add(above);
         }
         if (SinkSidePartition.IsTarget(obj))
         {
             MenuItem partition = new() { Header = "Add sink side partition..." };
-            partition.Click += (_, _) => AddSinkSidePartition(obj);
+            partition.Click += (_, _) => commands.OnSinkSidePartition();
             context.Items.Add(partition);
         }
         if (Regex.IsMatch($"{obj.Label} {obj.Id}", "chimney|duct|flue|hood", RegexOptions.IgnoreCase))
         {
             MenuItem shutter = new() { Header = "Hide chimney duct with shutters..." };
-            shutter.Click += (_, _) => AddShutteredHidingPanel(obj);
+            shutter.Click += (_, _) => commands.OnChimneyCover();
             context.Items.Add(shutter);
         }
         AddPelmetEditing(context, obj);
@@ -332,12 +282,12 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         };
         replace.Click += async (_, _) => await ApplyPreviewEdit([obj.Id], false);
         context.Items.Add(replace);
-        // This is shown when any object in the selection's countertop context is already designed.
-        if (selectedObjects.SelectMany(CountertopDesign.ContextObjectIds).Distinct().Any(CountertopDesign.IsDesigned))
+        // This is shown when any group of the selection holds a wardrobe.
+        if (selectedObjects.SelectMany(commands.GetPreviewGroup).Distinct().Any(commands.HasWardrobeWithId))
         {
             MenuItem wardrobe = new() { Header = "Wardrobe design...",
                 IsEnabled = ObjectInstructionsRequested is not null };
-            wardrobe.Click += (_, _) => LaunchWardrobeWizard();
+            wardrobe.Click += (_, _) => commands.OnEditWardrobe();
             context.Items.Add(wardrobe);
         }
         if (!ceiling && obj.WallCode.Length == 0)
@@ -347,7 +297,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 Header = CountertopDesign.IsCountertop(obj) ? "Countertop - Sink / Hob..." : "Kitchen design...",
                 IsEnabled = ObjectInstructionsRequested is not null
             };
-            design.Click += (_, _) => LaunchKitchenDesign();
+            design.Click += (_, _) => commands.OnEditKitchen();
             context.Items.Add(design);
         }
         if (!ceiling && !CountertopDesign.IsCountertop(obj) && BaseKitchenHandles.IsBase(obj))
@@ -357,7 +307,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 Header = "Change base cabinet handles...",
                 IsEnabled = LocalKitchenRequested is not null && ObjectInstructionsRequested is not null
             };
-            handles.Click += (_, _) => ChangeBaseHandles();
+            handles.Click += (_, _) => commands.OnEditKitchenAlt();
             context.Items.Add(handles);
         }
         MenuItem instruct = new()
@@ -365,18 +315,10 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Header = "Add instructions...",
             IsEnabled = ObjectInstructionsRequested is not null && obj.WallCode.Length == 0
         };
-        instruct.Click += async (_, _) =>
-        {
-            try
-            {
-                if (ObjectInstructionsRequested is not null && FlushWallSave())
-                    await ObjectInstructionsRequested(selectedObjects, run);
-            }
-            catch (Exception error) { status.Text = error.Message; }
-        };
+        instruct.Click += (_, _) => commands.OnObjectInstructions();
         context.Items.Add(instruct);
         MenuItem environment = new() { Header = "Link render reference image..." };
-        environment.Click += (_, _) => ApplyReferenceImageSelection(selectedObjects);
+        environment.Click += commands.OnLinkRenderReferenceClick;
         context.Items.Add(environment);
         MenuItem extract = new()
         {
@@ -400,29 +342,21 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             InputGestureText = "M",
             IsEnabled = ObjectMoveRequested is not null
         };
-        move.Click += async (_, _) =>
-        {
-            try
-            {
-                if (ObjectMoveRequested is not null && FlushWallSave())
-                    await ObjectMoveRequested(selectedObjects, hit?.Position ?? [obj.Location[0], obj.Location[1], 0], run);
-            }
-            catch (Exception error) { status.Text = error.Message; }
-        };
+        move.Click += commands.OnStartObjectMoveClick;
         transform.Items.Add(move);
         MenuItem mirror = new()
         {
             Header = "Mirror...",
             IsEnabled = ObjectTransformRequested is not null
         };
-        mirror.Click += (_, _) => ChangePosition(obj, []);
+        mirror.Click += commands.OnOpenTransformClick;
         transform.Items.Add(mirror);
         MenuItem scaling = new()
         {
             Header = "Scale...",
             IsEnabled = ObjectTransformRequested is not null
         };
-        scaling.Click += (_, _) => ChangePosition(obj, []);
+        scaling.Click += commands.OnOpenTransformAltClick;
         transform.Items.Add(scaling);
         MenuItem copy = new()
         {
@@ -430,10 +364,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             InputGestureText = "C",
             IsEnabled = ObjectCopyRequested is not null
         };
-        // Ids that no longer resolve to a scene object are dropped before copying.
-        copy.Click += async (_, _) => { try { if (ObjectCopyRequested is not null && FlushWallSave())
-                    await ObjectCopyRequested(selectedObjects.Select(editableScene.Object).Where(item => item is not null)
-                        .Cast<SceneObject>().ToList()); } catch (Exception error) { status.Text = error.Message; } };
+        copy.Click += commands.OnStartObjectCopyClick;
         transform.Items.Add(copy);
         MenuItem plan = new()
         {
@@ -462,18 +393,14 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     ? LocalKitchenRequested is not null
                     : OpeningResizeRequested is not null
             };
-            opening.Click += (_, _) =>
-            {
-                if (obj.KitchenBayKey.Length > 0)
-                    ShowKitchenBoundaryEditor(selectedObjects);
-                else LaunchOpeningResize(selectedObjects);
-            };
+            // Kitchen fronts go to the boundary editor, other bay parts to group resize.
+            opening.Click += commands.OnCloseOpeningResizeClick;
             context.Items.Add(opening);
         }
         if (!ceiling && obj.KitchenBayKey.Length > 0)
         {
             MenuItem size = new() { Header = "Exact group dimensions..." };
-            size.Click += (_, _) => ShowExactDimensions();
+            size.Click += commands.OnOpenOpeningResizeClick;
             context.Items.Add(size);
         }
         if (selectedObjects.Length > 1)
@@ -491,6 +418,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         // The ids are snapshotted now, so "Select only this part" does not change what this item
         // deletes. The other items read selectedObjects when they are clicked.
         string[] deleteIds = [.. selectedObjects];
+        commands.deleteIds = deleteIds;
         MenuItem delete = new()
         {
             Header = deleteIds.Length > 1
@@ -498,11 +426,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 : "Delete selected object...",
             IsEnabled = DeleteObjectsRequested is not null
         };
-        delete.Click += async (_, _) =>
-        {
-            try { if (DeleteObjectsRequested is not null && FlushWallSave()) await DeleteObjectsRequested(deleteIds); }
-            catch (Exception error) { status.Text = error.Message; }
-        };
+        delete.Click += commands.OnDeleteObjectsClick;
         context.Items.Add(delete);
         context.PlacementTarget = viewport;
         context.IsOpen = true;
