@@ -393,7 +393,6 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     ? LocalKitchenRequested is not null
                     : OpeningResizeRequested is not null
             };
-            // Kitchen fronts go to the boundary editor, other bay parts to group resize.
             opening.Click += commands.OnCloseOpeningResizeClick;
             context.Items.Add(opening);
         }
