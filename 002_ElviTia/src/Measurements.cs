@@ -5,6 +5,7 @@ public string Units{get;set;}="";
 public string Feature{get;set;}="";
 public string Size{get;set;}="";
 public string OtherSizes{get;set;}="";
+[System.Text.Json.Serialization.JsonIgnore]public string OtherDimensions{get=>OtherSizes;set=>OtherSizes=value;}
 /// <summary>
 /// Units must be accepted by OutputUnits.For. Feature and Size are required and capped at 300
 /// characters. OtherSizes may be empty but is capped at 3000.
