@@ -26,7 +26,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
         string baseRun = project.CurrentRun, modeler = project.Modeler;
         Scene? previous = baseRun.Length > 0 ? Scene.Read(project) : null;
         bool resume = draft == null && project.PendingRun.Length > 0 && (continuing || baseRun.Length == 0)
-            && Directory.Exists(project.Resolve(project.PendingRun));
+            && (instruction.Length == 0 || instruction == project.PendingRevision) && Directory.Exists(project.Resolve(project.PendingRun));
         if (resume && instruction.Length == 0) instruction = project.PendingRevision;
         string runName = resume ? project.PendingRun : "Runs/" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6];
         string run = project.Resolve(runName), renders = project.Resolve("Renders/" + Path.GetFileName(runName));
@@ -56,7 +56,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             if (additionsOnly && previous != null && !resume) ModelPlacement.Unchanged(previous, scene, []);
             token.ThrowIfCancellationRequested();
             if (modeler == "AutoCAD 2D Layout")
-                scene = await ChooseLayout(project, client, previous, scene, instruction, run, renders, resume, chooseLayout, token);
+                scene = await ChooseLayout(project, client, previous, scene, instruction, run, renders, resume, draft != null, chooseLayout, token);
             else
             {
                 scene.Validate();
@@ -69,22 +69,23 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
                     scene = await reviewPlacement(scene, token);
                     scene.Validate();
                     Json.Save(Path.Combine(run, "scene.json"), scene);
+                    File.Delete(Path.Combine(run, "draft-scene.json"));
                 }
             }
             if (billingCategory != null && billingId != null)
                 receipt = await (billing ?? new ServerWorkBillingGateway()).Reserve(project, billingId, billingCategory, runName);
-            using (var editLock = new FileStream(project.Resolve(".generation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            if (modeler != "AutoCAD 2D Layout")
             {
-                if (project.CurrentRun != baseRun) throw new IOException("The model changed while this request was running. Nothing was applied.");
-                if (modeler != "AutoCAD 2D Layout")
-                {
-                    var units = OutputUnits.For(project.OutputUnit.Length > 0 ? project.OutputUnit : "Millimeters");
-                    Json.Save(Path.Combine(run, "output-units.json"), units);
-                    Json.Save(Path.Combine(run, "changes.json"), ObjectChanges.Create(project.CurrentModeler == modeler ? previous : null, scene));
-                    report("Building the " + modeler + " model…");
-                    await Build(project, scene, run, renders, previous != null && project.CurrentModeler == modeler ? WorkingModel.Current(project) : null, reviewLivePreview, token);
-                }
-                token.ThrowIfCancellationRequested();
+                var units = OutputUnits.For(project.OutputUnit.Length > 0 ? project.OutputUnit : "Millimeters");
+                Json.Save(Path.Combine(run, "output-units.json"), units);
+                Json.Save(Path.Combine(run, "changes.json"), ObjectChanges.Create(project.CurrentModeler == modeler ? previous : null, scene));
+                report("Building the " + modeler + " model…");
+                await Build(project, scene, run, renders, previous != null && project.CurrentModeler == modeler ? WorkingModel.Current(project) : null, reviewLivePreview, token);
+            }
+            token.ThrowIfCancellationRequested();
+            using (new FileStream(project.Resolve(".generation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            {
+                if (Project.Open(project.Manifest).CurrentRun != baseRun) throw new IOException("The model changed while this request was running. Nothing was applied.");
                 Commit(project, runName, instruction, modeler, baseRun);
             }
             if (receipt != null) await (billing ?? new ServerWorkBillingGateway()).Complete(project, receipt);
@@ -157,10 +158,10 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
 
     /// <summary>
     /// 2D layouts: up to three alternatives are drawn into copies of the DWG and offered for choice.
-    /// Closing the choice keeps them as the pending run.
+    /// Closing the choice keeps them as the pending run. A prepared edit is drawn as the only option.
     /// </summary>
     async Task<Scene> ChooseLayout(Project project, OpenAi? client, Scene? previous, Scene first, string instruction, string run, string renders,
-        bool resume, Func<IReadOnlyList<LayoutOption>, CancellationToken, Task<int>>? choose, CancellationToken token)
+        bool resume, bool direct, Func<IReadOnlyList<LayoutOption>, CancellationToken, Task<int>>? choose, CancellationToken token)
     {
         string draftPath = Path.Combine(run, "layout-draft.json"), runName = Path.GetRelativePath(project.Root, run).Replace('\\', '/');
         LayoutDraft draft;
@@ -171,7 +172,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             string console = installed.CoreConsole ?? throw Missing("AutoCAD Core Console");
             var units = OutputUnits.For(project.OutputUnit.Length > 0 ? project.OutputUnit : "Millimeters");
             draft = new LayoutDraft { Source = input, SourceStamp = WorkingModel.Stamp(input), Units = units.Name, Signature = CadAgentGeometry.Fingerprint(first) };
-            int count = client == null ? 1 : Math.Clamp(project.LayoutOptions, 1, 3);
+            int count = direct || client == null ? 1 : Math.Clamp(project.LayoutOptions, 1, 3);
             for (int n = 1; n <= count; n++)
             {
                 token.ThrowIfCancellationRequested();
@@ -191,8 +192,8 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             }
             Json.Save(draftPath, draft);
         }
-        Pending(project, runName, instruction);
-        int index = choose == null ? -1 : await choose(draft.Options, token);
+        if (!direct) Pending(project, runName, instruction);
+        int index = direct ? 0 : choose == null ? -1 : await choose(draft.Options, token);
         if (index < 0 || index >= draft.Options.Count) throw new OperationCanceledException("Layout options kept for review.");
         var chosen = draft.Options[index];
         if (WorkingModel.Stamp(chosen.Drawing) != chosen.DrawingStamp) throw new IOException("Option " + chosen.Number + " was changed outside the app. Generate the layouts again.");
