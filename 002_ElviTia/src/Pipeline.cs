@@ -176,7 +176,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             for (int n = 1; n <= count; n++)
             {
                 token.ThrowIfCancellationRequested();
-                var scene = n == 1 ? first : await client!.Plan(project, File.Exists(Path.Combine(run, "drawing.txt")) ? await File.ReadAllTextAsync(Path.Combine(run, "drawing.txt"), token) : "", previous,
+                var scene = n == 1 ? first : await client!.Plan(project, File.Exists(Path.Combine(run, "drawing.txt")) ? Cad.ForAi(await File.ReadAllTextAsync(Path.Combine(run, "drawing.txt"), token)) : "", previous,
                     instruction + "\nAlternative layout " + n + ". Earlier options: " + string.Join(" | ", draft.Options.Select(o => o.Summary)), token, null, run);
                 scene.Objects.ForEach(CadAgentGeometry.Validate);
                 string folder = Path.Combine(run, "option-" + n);
