@@ -13,7 +13,7 @@ public static class EditablePreview
     /// preview.stl.
     /// </summary>
     static readonly SemaphoreSlim Gate = new(1);
-    public static async Task<(string MeshPath, List<PreviewObjectRange> Objects)> Load(
+    public static async Task<(string Path, List<PreviewObjectRange> Ranges)> Load(
         Project p, string blender, CancellationToken token)
     {
         await Gate.WaitAsync(token);

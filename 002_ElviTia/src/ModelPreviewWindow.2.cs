@@ -138,7 +138,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     if (!FlushWallSave()) throw new IOException("Save the current view before rendering.");
                     if (savedPreviewCamera is null)
                         savedPreviewCamera = PreviewCameras.Add(project, "Realistic preview", pose, previewMesh, previewUnits);
-                    await RenderRealisticPreviewRequested(savedPreviewCamera,
+                    await RenderRealisticPreviewRequested(previewRun,
                         new RenderImage(image.Path, "Model view", "Realistic preview", ""));
                 });
             window.Show();
@@ -321,7 +321,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             if (!FlushWallSave()) return;
             if (project.CurrentRun != run)
             {
-                await RefreshSavedInPlace();
+                await RefreshSavedPreview();
                 return;
             }
             string source=project.CurrentModeler=="Blender" && !project.ImportedMax && !project.LiveMax

@@ -132,9 +132,9 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         // `sync` stops the three handlers from re-triggering each other. Lintel and sill edits
         // recompute height, and a height edit recomputes lintel from the sill. The lintel stays
         // fixed when the sill changes.
-        lintel.TextChanged += (_, _) => { if (sync) return; sync = true; if (double.TryParse(lintel.Text, out double top)) height.Text = (top - sill.Value).ToString("0.##"); sync = false; };
-        sill.TextChanged += (_, _) => { if (sync) return; sync = true; height.Text = (lintel.Value - sill.Value).ToString("0.##"); sync = false; };
-        height.TextChanged += (_, _) => { if (sync) return; sync = true; if (double.TryParse(height.Text, out double h)) { lintel.Text = (sill.Value + h).ToString("0.##"); } sync = false; };
+        lintel.TextChanged += (_, _) => { if (sync) return; sync = true; if (double.TryParse(lintel.Text, out double top)) height.Text = (top - Value(sill)).ToString("0.##"); sync = false; };
+        sill.TextChanged += (_, _) => { if (sync) return; sync = true; height.Text = (Value(lintel) - Value(sill)).ToString("0.##"); sync = false; };
+        height.TextChanged += (_, _) => { if (sync) return; sync = true; if (double.TryParse(height.Text, out double h)) { lintel.Text = (Value(sill) + h).ToString("0.##"); } sync = false; };
         ComboBox align = new ComboBox { ItemsSource = new[] { "Center at clicked point", "Left edge at clicked point", "Right edge at clicked point" }, SelectedIndex = 0, Margin = new Thickness(0, 10, 0, 0) };
         panel.Children.Add(align);
         TextBlock message = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 8) };
@@ -163,8 +163,8 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 request = existing ?? new AddOpeningRequest
                 {
                     WallId = wall.Id, Kind = kind,
-                    Along = at + (left ? width.Value / 2 : right ? -width.Value / 2 : 0),
-                    Width = width.Value, Sill = sill.Value, Lintel = lintel.Value
+                    Along = at + (left ? Value(width) / 2 : right ? -Value(width) / 2 : 0),
+                    Width = Value(width), Sill = Value(sill), Lintel = Value(lintel)
                 };
                 // A draft already shown is reused. Otherwise FitWindow or Insert builds one, and
                 // any exception goes to the message line with the dialog left open.
@@ -188,6 +188,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             panel.Children.Add(box);
             return box;
         }
+        static double Value(TextBox box) => double.TryParse(box.Text, out double value) ? value : double.NaN;
     }
     void ShowDraftScene(Scene scene)
     {
@@ -269,8 +270,10 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             catch (Exception e) { status.Text = e.Message; }
         });
         ribbon.Command("Electrical", "Finish placing switchboards", "\uE711", () => { electricalModules = 0; status.Text = "Electrical placement complete."; });
-        ribbon.SelectionChanged += (selectedTool, _) =>
+        ribbon.SelectionChanged += (_, e) =>
         {
+            if (e.Source != ribbon) return;
+            string? selectedTool = (ribbon.SelectedItem as TabItem)?.Header as string;
             // Leaving the Electrical tab ends placement, and the overlay takes focus only on that
             // tab.
             if (electricalModules > 0 && selectedTool != "Electrical") { electricalModules = 0; status.Text = "Electrical placement cancelled."; }
@@ -289,8 +292,8 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             // geometry.
             if (EditingMove || HasQueuedMovePreview || loadedMesh == null || editableScene == null || externalMesh || project.CurrentRun != run)
                 throw new IOException("Open the current saved native preview to place switchboards.");
-            MeasureHit? hit = PreviewRuler.Pick(loadedMesh, camera, point, viewport.ActualWidth, viewport.ActualHeight,
-                filter: PreviewSelection.VisibilityFilter(objectRanges, cameraHidden, loadedMesh.Geometry.Positions.Count / 3));
+            MeasureHit? hit = PreviewRuler.Pick(loadedMesh, camera, point, viewport.ActualWidth, viewport.ActualHeight, false,
+                PreviewSelection.VisibilityFilter(objectRanges, cameraHidden, loadedMesh.Geometry.Positions.Count / 3));
             // Object ranges are half-open triangle spans [Start, Start + Count).
             PreviewObjectRange? part = hit == null ? null : objectRanges.FirstOrDefault(r => hit.Triangle >= r.Start && hit.Triangle < r.Start + r.Count);
             SceneObject? source = editableScene.Objects.FirstOrDefault(o => o.Id == part?.Id);
@@ -394,7 +397,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             externalMesh = false; run = project.CurrentRun; outputUnits = project.CurrentModeler.StartsWith("BIM", StringComparison.OrdinalIgnoreCase) ? OutputUnits.Meters : OutputUnits.Millimeters;
             loadedMesh = await Task.Run(() => LoadPreferredMesh(run, editableScene.Created)?.Mesh);
             if (loadedMesh == null) return false;
-            DrawMesh(loadedMesh, FileFormat.Gltf);
+            DrawMesh();
             // Boards are drawn after the new mesh because the occlusion test picks against it.
             DrawElectrical();
             MapIntoRoomButton.IsEnabled = FurnitureCatalog.HasBundleData;

@@ -284,7 +284,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         controlPanel.Children.Add(moveInfo);controlPanel.Children.Add(boundaryShrink);
         var commands=new StackPanel { Orientation = Orientation.Horizontal };
         var finish=new Button { Content = "Apply · Enter",Margin=new Thickness(3) };
-        finish.Click+=async(_,_)=>await ApplyObjectMove();
+        finish.Click+=async(_,_)=>await CommitObjectMove();
         var cancel=new Button { Content = "Cancel · Esc",Margin=new Thickness(3) };
         cancel.Click+=(_,_)=>CancelObjectMove();
         commands.Children.Add(finish);commands.Children.Add(cancel);

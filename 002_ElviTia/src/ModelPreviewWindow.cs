@@ -72,7 +72,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     PreviewMesh? copyOriginalMesh;
     List<PreviewObjectRange>? copyOriginalRanges;
     string[]? copyOriginalSelection;
-    (Point3D, Point3D, double, double, double, string)? queuedView;
+    (Point3D Position, Point3D Target, double FieldOfView, double Near, double Aspect, string? Camera)? queuedView;
     string? kitchenClickedPartId;
     List<PreviewObjectRange> objectRanges;
     Scene? editableScene;
@@ -172,7 +172,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         var hidden = ElviTia.PreviewCameras
             .Hidden(project, activeCameraId);
         list.ItemsSource = hidden
-            .Select(ParseSceneObject)
+            .Select(new HiddenObjectsDialog { Owner = this }.CreateObject)
             .ToArray();
         panel.Children.Add(list);
         var show = new Button

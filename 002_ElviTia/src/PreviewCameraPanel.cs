@@ -1,4 +1,5 @@
 using System; using System.Collections.Generic; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 namespace ElviTia;
 public sealed class PreviewCameraPanel : DockPanel {
     /// <summary>

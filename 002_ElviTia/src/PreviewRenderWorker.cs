@@ -19,5 +19,5 @@ public static class PreviewRenderWorker
 		return ready.Task;
 	});
 	/// <summary>Runs one rendering operation on the worker and waits for its result.</summary>
-	public static async Task<T> Run<T>(Func<Task<T>> work)=>await await((await Worker.Value.ConfigureAwait(false)).InvokeAsync<Task<T>>(work).Task.ConfigureAwait(false)).ConfigureAwait(false);
+	public static async Task<T> Run<T>(Func<Task<T>> work)=>await(await(await Worker.Value.ConfigureAwait(false)).InvokeAsync<Task<T>>(work).Task.ConfigureAwait(false)).ConfigureAwait(false);
 }

@@ -4,6 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Media;
 using System.Windows.Markup;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 namespace ElviTia;
 /// <summary>
 /// Maps each tab name to its content panel. Child 0 of every panel is a WrapPanel that holds

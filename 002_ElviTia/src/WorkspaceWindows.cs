@@ -172,7 +172,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     ?? throw new IOException("Blender is not installed."),
                     litWork.Token)
                 : (source.Resolve($"{nextRun}/preview.stl"), []);
-            Scene nextScene = await Task.Run(() => MeshIO.ReadScene(source), litWork.Token);
+            Scene nextScene = await Task.Run(() => Scene.Read(source), litWork.Token);
             PreviewMesh mesh = await Task.Run(() => PreviewMeshReader.Read(data.Path, litWork.Token), litWork.Token);
             // The window can close or switch to an external mesh while the loads are awaited, so
             // both are checked again.
