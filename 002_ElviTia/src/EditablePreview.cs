@@ -3,7 +3,10 @@ using System.Windows.Media.Media3D;
 
 namespace ElviTia;
 // Bound one selectable triangle range to its owning object and colour.
-public sealed class PreviewObjectRange { public string Id { get; set; } = ""; public int Start { get; set; } public int Count { get; set; } public int[] Color { get; set; } = { 180, 180, 180 }; }
+public sealed class PreviewObjectRange { public string Id { get; set; } = ""; public int Start { get; set; } public int Count { get; set; } public int[] Color { get; set; } = { 180, 180, 180 };
+    public string ObjectId => Id;
+    /// <summary>Start and Count are in triangles, so the range is [Start, Start + Count).</summary>
+    public bool ContainsTriangle(int triangle) => triangle >= Start && triangle < Start + Count; }
 
 // Prepares Blender's indexed STL off the UI thread and validates it before trusting the list.
 public static class EditablePreview
