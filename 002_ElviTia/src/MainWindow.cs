@@ -303,10 +303,9 @@ partial class MainWindow
                 RevisionInput.Text = Revisions.Message(choice, refinement: false);
                 if (RevisionFiles.HasImages(active)) RevisionFiles.Clear(active);
                 using var edit = LockForEdit();
-                if (ModelingChat.Append(active, new ModelingChatEntry(
-                        DateTime.UtcNow, "user", RevisionInput.Text, "Queued",
-                        active.History.Count, "", "", "", "", [], 0, false, "",
-                        HistoryCount: ++queuedPreviewHistoryOffset)))
+                if (ModelingChat.Append(active, new ModelingChatEntry
+                        { SentAt = DateTime.UtcNow, Text = RevisionInput.Text, Status = "Queued",
+                        HistoryCount = active.History.Count + ++queuedPreviewHistoryOffset }))
                     DrainPreviewEditQueue();
             };
             panel.Children.Add(button);

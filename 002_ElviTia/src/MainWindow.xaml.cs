@@ -378,7 +378,7 @@ public partial class MainWindow
                 : ModelReplacement.Prepare(scene, asset, choices);
             // The placed objects are found by their reference to the new asset id. Indexing
             // placed[0] assumes Prepare added at least one.
-            var placed = preview.Objects.Where(o => o.Assets?.Any(a => a.AssetId == asset.Id) == true).ToList();
+            var placed = preview.Objects.Where(o => o.AssetId == asset.Id).ToList();
             // A new placement is labelled with the file name without its extension, cut to 140
             // characters. A 200-character name keeps its first 140.
             if (choices.Count == 0) placed[0].Label = Path.GetFileNameWithoutExtension(picker.FileName)[..Math.Min(140, Path.GetFileNameWithoutExtension(picker.FileName).Length)];
