@@ -155,13 +155,15 @@ public partial class MainWindow
         ConnectWorkProgress(window, owner);
         // Undo and redo are silently ignored while anything is running, queued or being captured.
         window.UndoModelRequested = async () =>
-        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) await UndoCorrection(owner); } catch (Exception ex) { AddAssistant("Undo failed: " + ex.Message); } };
+        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) UndoCorrection(owner, new RoutedEventArgs()); } catch (Exception ex) { AddAssistant("Undo failed: " + ex.Message); } };
         window.RedoModelRequested = async () =>
-        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) await RedoCorrection(owner); } catch (Exception ex) { AddAssistant("Redo failed: " + ex.Message); } };
+        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) RedoCorrection(owner, new RoutedEventArgs()); } catch (Exception ex) { AddAssistant("Redo failed: " + ex.Message); } };
         window.FaceTextureRequested = async (face, multiple) =>
         {
             try
             {
+                // The preview raises true for "Remove texture" on a clicked face.
+                if (multiple) { await CaptureFaceTexture(window, owner, face, true); return; }
                 if (!ReferenceEquals(project, owner)) throw new IOException("Open this project's preview again.");
                 ModelPlacement.CheckProject(owner);
                 var current = Json.Read<Scene>(owner.Resolve(owner.CurrentRun + "/scene.json"));
@@ -206,7 +208,7 @@ public partial class MainWindow
         {
             try
             {
-                EnsureDrawingReady(window, owner, run);
+                EnsureDrawingReady(window, owner, window.DisplayedRun ?? "");
                 var copied = await window.RequestCurrentViewCaptureAsync(run) ?? throw new IOException("Reload this preview.");
                 await CurrentViewRender.SaveAsync(owner, run, copied);
                 await window.ShowSavingDockAsync();
@@ -215,20 +217,6 @@ public partial class MainWindow
             {
                 if (ReferenceEquals(project, owner)) await window.ShowLoadFailureAsync("Save current view failed: " + exception.Message);
                 else MessageBox.Show(this, "Save current view failed: " + exception.Message, "Save Current View", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-        };
-        window.RenderRealisticPreviewRequested = async (run, image) =>
-        {
-            try
-            {
-                EnsureDrawingReady(window, owner, run);
-                await CurrentViewRender.SaveAsync(owner, run, image);
-                await window.ShowSavingDockAsync();
-            }
-            catch (Exception exception)
-            {
-                if (ReferenceEquals(project, owner)) await window.ShowLoadFailureAsync("Save preview failed: " + exception.Message);
-                else MessageBox.Show(this, "Save preview failed: " + exception.Message, "Save Preview", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         };
         previewEditWindows.Add((window, owner));
@@ -240,192 +228,20 @@ public partial class MainWindow
             previewEditWindows.RemoveAll(p => ReferenceEquals(p.Window, window));
             if (ReferenceEquals(project, owner)) project = null;
         };
-        window.LocalKitchenRequested = async request =>
-        {
-            if (!ReferenceEquals(project, owner))
-                throw new IOException("Project changed. Open its preview again before drawing here.");
-            await CustomerWorkAccess.RequireAsync(1, "editing a kitchen plan");
-            // The credit check awaits, so the project may have changed or closed in the meantime.
-            if (project == null || !ReferenceEquals(project, owner))
-                throw new IOException("Project changed. Open its preview again before drawing here.");
-            var entry = new ModelingChatEntry
-            {
-                SentAt = DateTime.UtcNow,
-                Text = "Kitchen plan: " + request.Description,
-                Status = "Queued", HistoryCount = owner.History.Count
-            };
-            // The plan is prepared here only to learn the ids of the parts it will create. The
-            // fixed task values just let it prepare.
-            var provisional = LocalKitchenEdit.Prepare(request, new LocalModelingResponse(new ModelingTask("1.1 Functional planning", "Kitchen plan", 1m, "Use a counter height of 36 in and sink location 2 ft from the wall.", RevisionKinds.AddSmallObject, true, "Draft", [60, 24, 36], "Kitchen", [])), 0, DateTime.UtcNow, owner.CurrentRun);
-            var job = new PreviewQueuedEdit
-            {
-                Owner = owner,
-                LocalKitchen = request,
-                TargetIds = provisional.Instructions.Select(part => part.Id).ToArray(),
-                Entry = entry
-            };
-            var chat = ModelingChat.Read(owner);
-            chat.Add(entry);
-            Json.Save(owner.Resolve("Chat/modeling-messages.json"), chat);
-            EnqueuePreviewEdit(job);
-            AddSentMessage(entry);
-            AddAssistant("Queued: kitchen plan — " + entry.Text);
-        };
-        window.DrawingResizeRequested = async (request, applyId) =>
-        {
-            try
-            {
-                EnsureDrawingReady(window, owner, request.Run);
-                // Access is checked before and after enforcing the session, because enforcing can
-                // revoke it.
-                if (!_session.HasAccess) throw new IOException("Sign in with available credits before resizing.");
-                await _session.EnforceAsync();
-                if (!_session.HasAccess) throw new IOException("Not enough available credits.");
-                await window.ShowSavingDockAsync();
-                var resized = await Task.Run(() => LocalKitchenEdit.Apply(new LocalKitchenRequest(request.Run,
-                    request.OriginalInstruction, null, null, request.Width, request.Depth, request.Height,
-                    request.WorkingWidth, request.WorkingDepth, request.WorkingHeight,
-                    request.Sink, request.Stove, request.Fridge, request.Regenerate,
-                    RegenerateSpacing: request.RegenerateSpacing, RegenerateArrangement: request.RegenerateArrangement,
-                    RegenerateSize: request.RegenerateSize, RegenerateColors: request.RegenerateColors,
-                    RegenerateLayout: request.RegenerateLayout,
-                    KitchenRun: request.KitchenRun, ResizeAction: request.Action)));
-                var resizeRun = resized.Run;
-                // Artifacts and saved views of the source run are carried over to the new run
-                // before the charge is consumed.
-                await _jobs.PreserveRunArtifactsAsync(owner, request.Run, resizeRun);
-                await CurrentViewRender.PreserveForCopyAsync(owner, request.Run, resizeRun);
-                await _session.EnforceAsync();
-                _jobs.ConsumeSuccessful(owner, applyId);
-                AddReceipt();
-                ShowCustomerText(resizeRun.StartsWith("kitchen-plan-", StringComparison.Ordinal) ? "Working kitchen plan size applied." : "Kitchen drawing resized and saved as a new version.");
-                // The preview reloads only when the new run became current and the project is
-                // still open.
-                if (project != null && ReferenceEquals(project, owner) && owner.CurrentRun == resizeRun)
-                {
-                    await RefreshLinkedDrawingPreview(window, owner);
-                    RefreshOutputs();
-                }
-                window.ResetDrawingResizerAfterSave();
-            }
-            catch (Exception exception) { window.FailApply(exception.Message); }
-        };
-        window.DrawingUndoRequested = async undoId =>
-        {
-            string? restoredRun = null;
-            try
-            {
-                EnsureDrawingReady(window, owner, window.DisplayedRun ?? "");
-                if (!_session.HasAccess) throw new IOException("Sign in with available credits before undoing.");
-                await _session.EnforceAsync();
-                if (!_session.HasAccess) throw new IOException("Not enough available credits.");
-                await window.ShowSavingDockAsync();
-                var restoredDrawing = await Task.Run(() => HistoryCorrection.Undo(owner));
-                restoredRun = restoredDrawing.Run;
-                await _session.EnforceAsync();
-                _jobs.ConsumeSuccessful(owner, undoId);
-                AddReceipt();
-                await RefreshLinkedDrawingPreview(window, owner);
-                RefreshOutputs();
-                window.ResetDrawingResizerAfterSave();
-            }
-            catch (Exception exception) { window.ShowMessage(restoredRun == null ? exception.Message : $"Drawing undo finished, but the preview could not refresh: {exception.Message}"); }
-        };
         // The kitchen queue may continue only on the current kitchen run. If work is already
         // running, it must belong to this project and this window.
         window.CanContinueKitchenQueue = () => ReferenceEquals(project, owner) && owner.CurrentRun == owner.CurrentKitchenRun && (work == null || (ReferenceEquals(workProject, owner) && ReferenceEquals(workDestination, window)));
         window.ObjectTransformRequested = request => CaptureObjectTransform(window, owner, request);
         window.WardrobeCeilingInches = WardrobeDesign.Ceiling(owner.RoomSetup);
         window.ObjectInstructionsRequested = (ids, instructions) => CaptureObjectInstructions(window, owner, ids, instructions);
-        window.WindowOptionRequested = async (ids, run, values) =>
-        {
-            try
-            {
-                EnsureDrawingReady(window, owner, run);
-                await CustomerWorkAccess.RequireAsync(1, "editing a drawing");
-                var original = Json.Read<Scene>(owner.Resolve(run + "/scene.json"));
-                var prepared = await Task.Run(() => WindowOptionEdit.Prepare(original, ids, values));
-                var entry = new ModelingChatEntry { SentAt = DateTime.UtcNow, Text = prepared.Summary, Status = "Queued", HistoryCount = owner.History.Count };
-                var job = new PreviewQueuedEdit { Owner = owner, Scene = prepared.Scene, TargetIds = ids, Entry = entry };
-                var chat = ModelingChat.Read(owner);
-                chat.Add(entry);
-                Json.Save(owner.Resolve("Chat/modeling-messages.json"), chat);
-                EnqueuePreviewEdit(job);
-                AddSentMessage(entry);
-            }
-            catch (Exception exception) { window.ShowTextureUploadFailure(exception); }
-        };
-        window.MarkedStorageRequested = async request =>
-        {
-            try
-            {
-                EnsureDrawingReady(window, owner, request.Run);
-                await CustomerWorkAccess.RequireAsync(1, "editing a drawing");
-                currentCharacterModel.Text = request.Size + " " + request.Control;
-                await SubmitModel(true);
-            }
-            catch (Exception exception) { window.ShowMessage(exception.Message); }
-        };
-        window.WallAdditionRequested = (text, kind, run) =>
-            AddDrawingItem(window, owner, currentCharacterModel, text, kind, run);
-        window.ElevationRequested = async (direction, run) =>
-        {
-            try
-            {
-                EnsureDrawingReady(window, owner, run);
-                // Fails early when the scene has no exterior wall in that direction.
-                if (!Elevations.Wall(Json.Read<Scene>(owner.Resolve(run + "/scene.json")), direction)) throw new InvalidOperationException("Could not find that exterior wall.");
-                project?.Save();
-                // The flag is reset only when loading succeeds.
-                window.LoadingElevationSide = true;
-                await window.LoadSavedDrawingAsync(owner, Elevations.Document(owner, run, direction));
-                window.LoadingElevationSide = false;
-            }
-            catch (Exception exception) { window.ShowMessage(exception.Message); }
-        };
-        window.ReferenceRequested = async (ids, run) =>
-        {
-            try
-            {
-                EnsureDrawingReady(window, owner, run);
-                // Called only to validate the selection before the file dialog opens.
-                ChairSelection.Replacements(Json.Read<Scene>(owner.Resolve(run + "/scene.json")), ids);
-                var dialog = new OpenFileDialog { Filter = "Chair references|*.jpg;*.jpeg;*.png|JPG|*.jpg;*.jpeg|PNG|*.png", Multiselect = true };
-                if (dialog.ShowDialog(window.DialogOwner) != true) return;
-                await CustomerWorkAccess.RequireAsync(1, "assigning references");
-                Directory.CreateDirectory(owner.Resolve("references"));
-                foreach (var item in dialog.FileNames)
-                {
-                    // Copies get fresh random names, so repeated picks never overwrite each other.
-                    var target = Path.Combine(owner.Resolve("references"), Guid.NewGuid().ToString("N") + Path.GetExtension(item));
-                    File.Copy(item, target);
-                }
-            }
-            catch (Exception exception) { window.ShowMessage(exception.Message); }
-        };
         window.AddOpeningRequested = (request, run) => CaptureAddOpening(owner, request, run);
-        window.OpeningResizeRequested = (_, _, _) => Task.CompletedTask;
         window.ObjectCopyRequested = copies => CaptureObjectCopy(owner, copies);
-        window.ObjectMoveRequested = async (ids, offset, run) =>
-        {
-            // Only single-object moves are queued; other selections are dropped.
-            if (ids.Length != 1) return;
-            var entry = new ModelingChatEntry { SentAt = DateTime.UtcNow, Text = $"Move {ids.Length} objects (attached)", Status = "Queued" };
-            var job = new PreviewQueuedEdit { Owner = owner, LocalMove = new LocalMoveRequest(run, ids, offset[0], offset[1]), TargetIds = ids, Before = [], Entry = entry };
-            var chat = ModelingChat.Read(owner);
-            chat.Add(entry);
-            Json.Save(owner.Resolve("Chat/modeling-messages.json"), chat);
-            EnqueuePreviewEdit(job);
-            AddSentMessage(entry);
-            await Task.CompletedTask;
-        };
-        window.PlanMoveRequested = (_, _) => Task.CompletedTask;
-        window.EditRequested = (ids, replace, path) => CapturePreviewEdit(window, owner, ids, false, window.DisplayedRun!);
+        ConnectPreviewHandlers(window, owner);
     }
 
     /// <summary>
-    /// Offers a resume button only for kitchen edits whose receipt shows accepted-design.json was
-    /// already billed. The saved entry is reused so the charge is committed against the same entry
+    /// Offers a resume button only for kitchen edits the current user holds a billing receipt for.
+    /// The saved entry is reused so the charge is committed against the same entry
     /// id.
     /// </summary>
     void AddPendingLocalEdits()
@@ -435,8 +251,7 @@ public partial class MainWindow
         var receipts = WorkBilling.Read(owner);
         foreach (var saved in Json.Read<List<PreviewQueuedEdit>>(QueuePath(owner))
             .Where(edit => edit.LocalKitchen != null &&
-                receipts.TryGetValue(edit.Entry.Id, out var receipt) &&
-                receipt.File == "accepted-design.json" && receipt.Billed))
+                receipts.Any(r => r.Id == WorkBilling.Id(edit) && r.UserId == CustomerAccount.UserId)))
         {
             // Enabled state is fixed when the button is built. It is not updated later when work
             // starts or ends.
@@ -621,6 +436,7 @@ public partial class MainWindow
                        && next.NumericEdit && (job.LocalKitchen != null) == (next.LocalKitchen != null)
                        && ReferenceEquals(next.Owner, job.Owner)) batch.Add(previewEdits.Dequeue());
                 var success = false;
+                (drainingJob, drainingBatch) = (job, batch);
                 await Execute(async token =>
                 {
                     try
@@ -628,14 +444,14 @@ public partial class MainWindow
                         // The open project may have changed while the job waited in the queue.
                         if (!ReferenceEquals(project, job.Owner)) throw new IOException("Saving failed: project changed before queued edit started.");
                         if (job.LocalKitchen != null) await SubmitLocalKitchen(job.LocalKitchen, job, token);
-                        else if (job.OpeningCreation != null || job.ObjectInstructions != null || job.ObjectTransform != null || job.ObjectCopy != null || job.Scene != null || job.LocalMove != null || job.DeleteTargets != null || job.RemoveTexture || job.Face != null || job.ReferenceBounds != null || job.ReferenceEntity != null)
+                        else if (job.OpeningCreation != null || job.InstructionRemodel || job.ObjectTransform != null || job.CopiedObjects.Count > 0 || job.WindowCovering != null || job.LibraryAddition != null || job.MovedObjects.Count > 0 || job.DeleteObjects || job.RemoveTexture || job.Face != null || job.FaceTexture != null)
                         {
-                            if (job.OpeningCreation != null || job.ObjectTransform != null || job.ObjectCopy != null || job.Scene != null || job.LocalMove != null || job.DeleteTargets != null || job.ObjectInstructions != null)
+                            if (job.OpeningCreation != null || job.ObjectTransform != null || job.CopiedObjects.Count > 0 || job.WindowCovering != null || job.LibraryAddition != null || job.MovedObjects.Count > 0 || job.DeleteObjects || job.InstructionRemodel)
                             {
-                                await Execute(inner => SubmitLocalMove(job, inner));
+                                await SubmitLocalMove(job, token);
                                 // Delete jobs also wait for delete recovery to finish before the
                                 // job counts as done.
-                                if (job.DeleteTargets != null) await DeleteRecovery.WaitAsync(job.Owner);
+                                if (job.DeleteObjects) await DeleteRecovery.WaitAsync(job.Owner);
                             }
                             else await RunLocalTexture(job);
                         }
@@ -679,7 +495,7 @@ public partial class MainWindow
                             }
                             if (preview?.DisplayedRun == job.Owner.CurrentRun)
                             {
-                                refreshed = await preview.RefreshSavedInPlace(force: true);
+                                refreshed = await preview.RefreshSavedInPlace();
                                 if (refreshed) break;
                             }
                             RecreatePreview();
