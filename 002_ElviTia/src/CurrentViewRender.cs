@@ -8,13 +8,13 @@ public static class CurrentViewRender
 {
     static string Folder(Project owner, string run) => Path.Combine(owner.Resolve("Renders/" + Path.GetFileName(run)), "Preview");
 
-    /// <summary>Copies the image into the current run's previews as "yyyyMMdd-HHmmss-xxxxxx-camera.png".</summary>
-    public static Task SaveAsync(Project owner, string camera, RenderImage image) => Task.Run(() =>
+    /// <summary>Copies the image into the run's previews as "yyyyMMdd-HHmmss-xxxxxx-name.png".</summary>
+    public static Task SaveAsync(Project owner, string run, RenderImage image) => Task.Run(() =>
     {
         if (!File.Exists(image.Path)) throw new IOException("The captured view image is missing.");
-        var folder = Folder(owner, owner.CurrentRun);
+        var folder = Folder(owner, run);
         Directory.CreateDirectory(folder);
-        var name = Regex.Replace(camera, @"[^\w\- ]+", "_").Trim();
+        var name = Regex.Replace(image.Name, @"[^\w\- ]+", "_").Trim();
         File.Copy(image.Path, Path.Combine(folder, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..6]}-{(name.Length > 0 ? name : "view")}.png"));
     });
 }

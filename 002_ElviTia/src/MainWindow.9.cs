@@ -127,7 +127,6 @@ public partial class MainWindow
         window.ObjectMoveRequested = handlers.RunObjectMove;
         window.PlanMoveRequested = handlers.RunPlanMove;
         window.EditRequested = handlers.RunPreviewEdit;
-        window.RenderRealisticPreviewRequested = handlers.OpenRealisticPreview;
     }
 
     /// <summary>Saves the chat entry as Queued, then queues the job.</summary>
@@ -177,12 +176,16 @@ public partial class MainWindow
         if (!ReferenceEquals(project, owner)) throw new IOException("Open this project's preview again.");
         ModelPlacement.CheckProject(owner);
         var current = snapshot ?? Json.Read<Scene>(owner.Resolve(run + "/scene.json"));
-        var moved = OpeningGeometry.Copy(current);
-        foreach (var o in moved.Objects.Where(o => ids.Contains(o.Id)))
-            for (var k = 0; k < 3; k++) o.Position[k] += delta[k];
-        PreviewObjectMove.Validate(current, moved, ids);
-        var job = CapturedJob(owner, current, ids, $"Move {ids.Length} object(s)");
-        job.MovedObjects = moved.Objects.Where(o => ids.Contains(o.Id)).ToList();
+        // Windows and doors slide along their wall with their opening; other objects move by delta.
+        var openings = OpeningGeometry.Groups(current, ids).Where(g => g.Name is "Window" or "Door").ToList();
+        var moved = OpeningGeometry.Move(current, ids, delta, openings);
+        var changed = ChangedObjects(current, moved);
+        var targets = ids.Union(changed.Select(o => o.Id)).ToArray();
+        if (openings.Count > 0) OpeningGeometry.Validate(current, moved, targets);
+        else PreviewObjectMove.Validate(current, moved, targets);
+        var job = CapturedJob(owner, current, targets, $"Move {ids.Length} object(s)");
+        job.MovedObjects = changed;
+        job.OpeningChange = openings.Count > 0;
         QueueCaptured(job);
         return Task.CompletedTask;
     }
@@ -285,11 +288,11 @@ public partial class MainWindow
         QueueCaptured(job);
     }
 
-    /// <summary>The realistic preview image is saved under the camera's name, then ChatGPT Render opens for it.</summary>
-    async Task OpenRealisticPreviewRender(Project owner, string id, RenderImage image)
+    /// <summary>The realistic preview image of the run is saved with its views, then ChatGPT Render opens for it.</summary>
+    async Task OpenRealisticPreviewRender(Project owner, string run, RenderImage image)
     {
-        if (!ReferenceEquals(project, owner)) throw new IOException("Open this project's preview again.");
-        await CurrentViewRender.SaveAsync(owner, id, image);
+        if (!ReferenceEquals(project, owner) || owner.CurrentRun != run) throw new IOException("The model changed. Open a fresh realistic preview.");
+        await CurrentViewRender.SaveAsync(owner, run, image);
         if (!await CustomerWorkAccess.Ensure(this, 50)) return;
         var snapshot = Project.Open(owner.Manifest);
         OpenWorkspaceTab($"render:{snapshot.Manifest}", $"ChatGPT Render - {snapshot.Name}", () => new ChatGptRenderWindow(snapshot));
