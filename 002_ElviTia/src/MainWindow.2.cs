@@ -211,7 +211,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			job.LocalKitchen!.Validate(s);
 			await LocalKitchen.Capture(job.Owner!, job.LocalKitchen, token);
 			foreach (var window in Window.previewEditWindows.Where(IsJobOwnerWindow)) {
-				await window.Item1.ReloadAll(300, token);
+				await window.Item1.RefreshSavedInPlace();
 				// Only the first preview window of the owner is reloaded.
 				break;
 			}

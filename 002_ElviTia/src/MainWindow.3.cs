@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             // The ledger's last-write time in round-trip format acts as a change stamp. An
             // unchanged stamp skips the reload.
             if (walletStamp == creditReadStamp) return;
-            var (wallet, ledger) = await Task.Run(() => (CreditWallet.Load(current.Root), UsageLedger.Load(current.Root)));
+            var (wallet, ledger) = await Task.Run(() => (CreditWallet.Load(null), UsageLedger.Load(current)));
             if (project != current) return;
             // Record the stamp only after a successful load for the same project, so a failed or
             // discarded read is retried next time.

@@ -471,10 +471,10 @@ public partial class MainWindow
                         }
                         else
                         {
-                            var preview = job.Owner.ModelPreviewWindow;
+                            var preview = previewEditWindows.FirstOrDefault(p => ReferenceEquals(p.Project, job.Owner)).Window;
                             if (project != null && preview?.DisplayedRun != null)
                             {
-                                await preview.EnsureLatestSceneAssets();
+                                await preview.RefreshSavedInPlace();
                                 var current = preview.MoveSnapshot();
                                 // Model submissions check that every original part still exists in
                                 // the preview's opened version.
@@ -518,11 +518,10 @@ public partial class MainWindow
                         if (!refreshed) AddAssistant("Saved edit is complete; the preview will refresh from the saved drawing when the 3D viewer is ready.");
                         success = true;
                         // When more numeric edits for this project are still queued, this waits
-                        // for the viewer document and up to 30 × 100 ms for it to show the new
+                        // up to 30 × 100 ms for the preview to show the new
                         // run. That way the next edit starts from the saved result.
                         if (job.NumericEdit && previewEdits.Any(p => p.Owner == job.Owner && p.NumericEdit))
                         {
-                            await VisualRefresh.WaitForCoreWebView2DocumentCompleteAsync(() => outputs.LastOrDefault()?.Window.ModelBrowser.CoreWebView2);
                             for (var i = 0; i < 30 && outputs.Count > 0 && outputs[^1].Window.DisplayedRun != job.Owner.CurrentRun; i++)
                             {
                                 RecreatePreview();
