@@ -161,7 +161,8 @@ public partial class MainWindow
         if (!ReferenceEquals(project, owner)) throw new IOException("Project changed. Open its preview again before editing.");
         ModelPlacement.CheckProject(owner);
         var result = await Task.Run(() => LocalKitchenLibrary.Create(current, request));
-        var ids = current.Objects.Where(o => result.Objects.FirstOrDefault(r => r.Id == o.Id) is not { } r || Json.Encode(r) != Json.Encode(o)).Select(o => o.Id).ToArray();
+        // The selected front stays a target even when unchanged, so billing can tell its cabinet kind.
+        var ids = current.Objects.Where(o => o.Id == request.FrontId || result.Objects.FirstOrDefault(r => r.Id == o.Id) is not { } r || Json.Encode(r) != Json.Encode(o)).Select(o => o.Id).ToArray();
         var job = CapturedJob(owner, current, ids, "Kitchen: " + (request.Design.Length > 0 ? request.Design : "library edit"));
         job.LocalKitchen = request;
         if (WorkBilling.Category(job) != null) await CustomerWorkAccess.RequireAsync(1, "editing the kitchen");
@@ -238,6 +239,7 @@ public partial class MainWindow
         try
         {
             var current = Json.Read<Scene>(owner.Resolve(run + "/scene.json"));
+            ids = ids.SelectMany(id => PreviewSelection.Group(current, id)).Distinct().ToArray();
             var targets = ids.Select(id => current.Objects.Single(o => o.Id == id)).ToList();
             var dialog = new OpenFileDialog { Title = "Choose reference image", Filter = "Reference images|*.jpg;*.jpeg;*.png" };
             if (dialog.ShowDialog(window.DialogOwner) != true) return;
@@ -299,7 +301,7 @@ public partial class MainWindow
     }
 
     /// <summary>Queues deleting the selected objects; DeleteRecovery keeps a copy of them first.</summary>
-    internal Task QueueObjectDelete(Project owner, string[] ids, Func<Scene, Task> recover)
+    internal async Task QueueObjectDelete(Project owner, string[] ids, Func<Scene, Task> recover)
     {
         if (!ReferenceEquals(project, owner)) throw new IOException("Open this project's preview again.");
         ModelPlacement.CheckProject(owner);
@@ -307,8 +309,8 @@ public partial class MainWindow
         LocalObjectDelete.Create(current, ids);
         var job = CapturedJob(owner, current, ids, "Delete: " + string.Join(", ", current.Objects.Where(o => ids.Contains(o.Id)).Select(o => o.Label)));
         job.DeleteObjects = true;
-        var saving = recover(current);
+        await recover(current);
+        if (!ReferenceEquals(project, owner)) throw new IOException("Project changed. Open its preview again.");
         QueueCaptured(job);
-        return saving;
     }
 }

@@ -49,7 +49,7 @@ public sealed class WallLibraryDialog : Window
                 BuiltInWallLibrary.Create(scene, Request);
                 DialogResult = true;
             }
-            catch (IOException ex) { error.Text = ex.Message; }
+            catch (Exception ex) { error.Text = ex.Message; }
         };
         bottom.Children.Add(custom); bottom.Children.Add(add);
     }
