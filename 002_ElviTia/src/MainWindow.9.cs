@@ -82,15 +82,10 @@ public partial class MainWindow
     Task RunLocalTexture(PreviewQueuedEdit job) => SubmitQueued(job, work?.Token ?? CancellationToken.None);
 
     /// <summary>
-    /// Runs the job being drained: a file replacement or texture when replace is false, otherwise
-    /// an AI edit with the instruction box's text.
+    /// Runs the job being drained, whose text the drain put in the instruction box: a model
+    /// replacement when aiEdit is false, otherwise a texture file or an AI edit.
     /// </summary>
-    Task SubmitModel(bool aiEdit)
-    {
-        var job = drainingJob ?? throw new IOException("No queued edit is running.");
-        if (aiEdit && instructionBox.Text.Length > 0) job.Entry.Text = instructionBox.Text;
-        return SubmitQueued(job, work?.Token ?? CancellationToken.None);
-    }
+    Task SubmitModel(bool aiEdit) => SubmitQueued(drainingJob ?? throw new IOException("No queued edit is running."), work?.Token ?? CancellationToken.None);
 
     async Task SubmitQueued(PreviewQueuedEdit job, CancellationToken token)
     {
