@@ -6,7 +6,7 @@ namespace ElviTia;
 /// A project folder holding project.json (camelCase: "name", "updated", ...) beside its inputs,
 /// references and run folders. Paths stored in the manifest are relative to the folder.
 /// </summary>
-public sealed class Project
+public sealed partial class Project
 {
     public const string ManifestName = "project.json";
     static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".webp"];
@@ -127,34 +127,6 @@ public sealed class Project
             return relative;
         }
     }
-
-    /// <summary>
-    /// Fetches the result of the saved AI request that could not be confirmed, in read-only mode so no
-    /// new request is sent, and applies it as a model version. Null when no saved request exists.
-    /// </summary>
-    public async Task<string?> ResumePendingAiRequest(CancellationToken token)
-    {
-        var saved = PendingAiRecovery.Read(this);
-        if (saved == null) return null;
-        if (saved.CurrentRun != CurrentRun || saved.Modeler != Modeler)
-            throw new InvalidOperationException("The project model changed after this request. No new request was sent.");
-        var attachments = RevisionAttachments;
-        PendingAiRecovery.ReadOnly.Value = true;
-        try
-        {
-            RevisionAttachments = saved.Attachments.ToList();
-            await new Pipeline(Installation.Detect(), _ => { }, null, true, null).Generate(this, saved.Revision, token,
-                referenceIds: saved.ReferenceIds.Length > 0 ? saved.ReferenceIds : null, additionsOnly: saved.AdditionsOnly, windowAction: saved.WindowAction);
-        }
-        finally
-        {
-            PendingAiRecovery.ReadOnly.Value = false;
-            RevisionAttachments = attachments;
-            Save();
-        }
-        return CurrentRun;
-    }
-
     /// <summary>Reference files are sent as images: each must be an existing, non-empty PNG, JPG or WebP of at most 10 MB.</summary>
     public static void ValidateReferences(List<string> files)
     {
