@@ -218,7 +218,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
                 await MaxRunner.Build("", scene, run, renders, previous, token, assets, null, project, CadAgentGeometry.Fingerprint(scene));
                 string relative = Path.GetRelativePath(project.Root, run);
                 bool apply = reviewLive == null || await reviewLive(renders, token);
-                await MaxLive.Send(project, apply ? "apply" : "discard", new() { ["run"] = relative }, token);
+                await MaxLive.Send(project, apply ? "commit" : "discard", new() { ["run"] = relative }, token);
                 if (!apply) throw new OperationCanceledException("Live correction discarded.");
                 return;
             case "3ds Max": await MaxRunner.Build(installed.MaxBatch ?? throw Missing("3ds Max"), scene, run, renders, previous, token, assets); break;
