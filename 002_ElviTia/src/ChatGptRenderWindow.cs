@@ -39,7 +39,9 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
         send.Click += async (_, _) => await Send();
         var retry = new Button { Content = "Download latest render again", Margin = new Thickness(0, 6, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
         retry.Click += (_, _) => downloads?.RetryCurrent();
-        side.Children.Add(send); side.Children.Add(retry); side.Children.Add(status);
+        var completed = new Button { Content = "Render Completed…", Margin = new Thickness(0, 6, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
+        completed.Click += (_, _) => MarkRenderCompleted();
+        side.Children.Add(send); side.Children.Add(retry); side.Children.Add(completed); side.Children.Add(status);
         var layout = new DockPanel();
         DockPanel.SetDock(side, Dock.Left);
         layout.Children.Add(side); layout.Children.Add(browser);
@@ -87,5 +89,16 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
         }
         catch (Exception ex) { Report(ex.Message); }
         finally { sending.Dispose(); sending = null; }
+    }
+
+    void MarkRenderCompleted()
+    {
+        try
+        {
+            var cameras = PreviewCameras.Visible(project, PreviewCameras.ReadScene(project, project.CurrentRun));
+            var dialog = new RenderCompletedDialog(this, cameras, PreviewCameras.Completed(project));
+            if (dialog.ShowDialog() == true) PreviewCameras.SetRenderCompleted(project, cameras.Select(c => c.Id), dialog.CompletedIds);
+        }
+        catch (Exception ex) { Report(ex.Message); }
     }
 }
