@@ -41,7 +41,9 @@ public sealed partial class WorkingDrawingsWindow {
             // Only exterior fronts and countertops can be picked. Overlaps go to the largest
             // Item2[5], then the smallest area, so a drawer front inside a bigger part wins.
             var hit=WorkingDrawings.Parts(scene,Face,Value(depth)).Where(p=>ElevationVisibility.IsExteriorFront(p.Item1)||CountertopDesign.IsCountertop(p.Item1)).Where(p=>x>=(a.EndMm-p.Item2[1])/factor&&x<=(a.EndMm-p.Item2[0])/factor&&y>=(p.Item2[2]-a.BottomMm)/factor&&y<=(p.Item2[3]-a.BottomMm)/factor).OrderByDescending(p=>p.Item2[5]).ThenBy(p=>(p.Item2[1]-p.Item2[0])*(p.Item2[3]-p.Item2[2])).FirstOrDefault().Item1;
-            if(hit==null)throw new IOException("Click a shutter, drawer front or platform.");draftSelection=hit?.Id;Render();}catch(Exception ex){if(project.CurrentRun!=sceneRun)Try(ReloadLinkedModel);status.Text=ex.Message;}finally{linkedBusy=false;SetDrawingEnabled(true);}};
+            if(hit==null)throw new IOException("Click a shutter, drawer front or platform.");draftSelection=hit?.Id;Render();
+            // A double click opens the inline popup that applies one size straight to 2D and 3D.
+            if(e.ClickCount==2)OpenInlineResize(hit.Id,point);}catch(Exception ex){if(project.CurrentRun!=sceneRun)Try(ReloadLinkedModel);status.Text=ex.Message;}finally{linkedBusy=false;SetDrawingEnabled(true);}};
 }
 async Task UndoDrawing(){if(linkedBusy)return;if(draftEdits.Count>0){UndoDraft();return;}try{if(UndoLinkedResize==null)throw new IOException("Reopen from the editable 3D preview to undo.");Save();linkedBusy=true;SetDrawingEnabled(false);status.Text="Restoring previous model…";await UndoLinkedResize(sceneRun);ReloadLinkedModel();status.Text="Previous model restored in 2D and 3D.";}
  catch(Exception ex){status.Text=ex.Message;}finally{linkedBusy=false;SetDrawingEnabled(true);}}
