@@ -36,6 +36,17 @@ public class ProjectTests
     }
 
     [Fact]
+    public void InputsAreLimitedBySizeForTheirKind()
+    {
+        var source = Directory.CreateTempSubdirectory().FullName;
+        ProjectInputs.Validate(Input(source, "plan.dwg", 11 * 1024 * 1024));
+        Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "plan.png", 11 * 1024 * 1024)));
+        Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "brief.pdf", 0)));
+        Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "model.skp")));
+        Assert.Throws<FileNotFoundException>(() => ProjectInputs.Validate(Path.Combine(source, "missing.dwg")));
+    }
+
+    [Fact]
     public void AttachedFilesAreCopiedAndMakeThePreparedRevisionStale()
     {
         var source = Directory.CreateTempSubdirectory().FullName;
