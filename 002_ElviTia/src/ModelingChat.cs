@@ -277,7 +277,7 @@ public static class ModelingChat
         entries[i].FinishedAt = DateTime.UtcNow;
         // Growth in history marks a completed run. The run of the newest history item is recorded,
         // and a non-empty CompletedRun closes this entry to every clarification chain.
-        if (p.History.Count > entry.HistoryCount) entries[i].CompletedRun = p.History.Last().Run;
+        if (p.History.Count > entry.HistoryCount) { entries[i].CompletedRun = p.History.Last().Run; entries[i].Manifest = p.History.Last().Manifest; entries[i].Model = p.History.Last().PlanningModel; }
         Json.Save(PathFor(p), entries);
     }
 }

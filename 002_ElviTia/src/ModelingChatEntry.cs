@@ -24,5 +24,5 @@ public sealed class ModelingChatEntry
     /// <summary>The manifest of the revision this message produced; empty until it has one.</summary>
     public string Manifest { get; set; } = "";
     /// <summary>The model that answered, or a ModelingChatStore marker.</summary>
-    public string Model { get; set; } = "";
+    public string Model { get; set; } = ModelingChatStore.PendingMessage;
 }

@@ -223,7 +223,7 @@ public sealed class OpenAi : IDisposable
   // content. Only the first two carry cache_control, so anything that varies per call belongs in
   // content, not in request or systemInstructions. The schema name follows patch or full mode.
   var body=new{model=p.PlanningModel,reasoning=new{effort=budget.Effort},store=false,cache_control=new{type="explicit"},input=new object[]{new{role="developer",content=new[]{new{type="input_text",text=systemInstructions,cache_control=new{type="explicit"}}}},new{role="user",content=new[]{new{type="input_text",text=request,cache_control=new{type="explicit"}}}},new{role="user",content}},max_output_tokens=budget.Tokens,text=new{format=new{type="json_schema",name=usedPatch?"architectural_patch":"architectural_scene",strict=true,schema=sceneSchema}}};
-  if(!OwnerApi.Enabled&&!PendingAiRecovery.ReadOnly.Value)Json.Save(PendingAiRecovery.PathFor(p),new PendingAiRecovery{Revision=revision!,ReferenceIds=referenceObjectIds??[],Attachments=p.RevisionAttachments.ToArray(),CurrentRun=p.CurrentRun!,Modeler=p.Modeler});
+  if(!OwnerApi.Enabled&&!PendingAiRecovery.ReadOnly.Value)Json.Save(PendingAiRecovery.PathFor(p),new PendingAiRecovery{Revision=revision??"",ReferenceIds=referenceObjectIds??[],Attachments=p.RevisionAttachments.ToArray(),CurrentRun=p.CurrentRun!,Modeler=p.Modeler});
   using var document=await Send("responses",new StringContent(Json.Encode(body),Encoding.UTF8,"application/json"),token);
   if(!OwnerApi.Enabled&&File.Exists(PendingAiRecovery.PathFor(p)))File.Delete(PendingAiRecovery.PathFor(p));
   // The reply status is saved with its token budget before the text is read, so an incomplete

@@ -38,6 +38,8 @@ using var call=new System.Net.Http.HttpRequestMessage(PendingAiRecovery.Method(p
 call.Headers.Authorization=new("Bearer",await CustomerAccount.Token(false));
 if(!poll)
 {
+// Nothing was submitted under this id yet, so a refused check drops it; a retry then quotes again.
+try{
 var billing=await CustomerAccount.Billing();
 if(CustomerAccount.UserId!=uid||billing.Mode!="live"||!billing.EmailVerified)throw new System.InvalidOperationException("Sign in with a verified account before starting AI work.");
 // The quote runs once per call; a failed or short quote stops before any generation request is
@@ -57,6 +59,7 @@ call.Headers.Add("Idempotency-Key",id);
 // Base64 lets non-ASCII context text travel in a header.
 if(request.Options.TryGetValue(new System.Net.Http.HttpRequestOptionsKey<string>("Console3DWork"),out string context))call.Headers.Add("X-Console3D-Context",System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(context)));
 call.Content=new System.Net.Http.ByteArrayContent(bytes);call.Content.Headers.ContentType=new("application/json");
+}catch{lock(PendingLock)System.IO.File.Delete(file);throw;}
 }
 System.Net.Http.HttpResponseMessage response;
 try{response=await base.SendAsync(call,cancellationToken);}
