@@ -247,7 +247,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
         string beforeModeler = project.CurrentModeler;
         if (File.Exists(built)) WorkingModel.Publish(project, built, modeler);
         RevisionUndo.Record(project, baseRun, runName, beforeModeler, backup);
-        project.History.Add(new Revision { Run = runName, Manifest = runName, Label = (project.History.Count + 1).ToString(), Instruction = instruction, Modeler = modeler, PlanningModel = project.PlanningModel, Attachments = project.RevisionAttachments.ToArray() });
+        project.History.Add(new Revision { Run = runName, Manifest = runName, Label = (project.History.Count + 1).ToString(), Instruction = instruction.Length > 0 ? instruction : "Initial generation", Modeler = modeler, PlanningModel = project.PlanningModel, Attachments = project.RevisionAttachments.ToArray() });
         project.CurrentRun = runName; project.PendingRun = ""; project.PendingRevision = ""; project.ApprovedRun = "";
         project.OutputUnit = OutputUnits.Read(project.Resolve(runName)).Name;
         project.Status = "Model version " + project.History.Count + " ready";

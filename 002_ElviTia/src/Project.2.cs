@@ -17,7 +17,7 @@ public sealed partial class Project
         try
         {
             RevisionAttachments = saved.Attachments.ToList();
-            await new Pipeline(Installation.Detect(), _ => { }, null, true, null).Generate(this, saved.Revision, token,
+            await new Pipeline(Installation.Detect(), _ => { }, null, true, null).Generate(this, saved.Revision, token, measurements: (name, _) => throw new InvalidDataException("Measurements are required for " + name + "."),
                 referenceIds: saved.ReferenceIds.Length > 0 ? saved.ReferenceIds : null, additionsOnly: saved.AdditionsOnly, windowAction: saved.WindowAction);
         }
         finally
