@@ -507,11 +507,12 @@ public partial class MainWindow
                                 RefreshOutputs(false);
                                 preview = outputs.LastOrDefault()?.Window;
                             }
-                            if (preview?.DisplayedRun == job.Owner.CurrentRun)
+                            if (preview != null)
                             {
                                 refreshed = await preview.RefreshSavedInPlace();
                                 if (refreshed) break;
                             }
+                            else break;
                             RecreatePreview();
                             await Task.Delay(i < 20 ? 50 : 250);
                         }

@@ -23,7 +23,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         requestedFace = face!;
         outputUnits = OutputUnits.Read(project.Resolve(run));
         Title = ToolTitle + run; Width = 1280; Height = 820;
-        objectRanges = []; selectedObjects = []; openGroup = []; moveTargets = []; moveOpeningGroups = [];
+        objectRanges = []; cameraHidden = []; selectedObjects = []; openGroup = []; moveTargets = []; moveOpeningGroups = [];
         highlightedObjects = []; electricalBoards = []; electricalUnits = ""; initialElectricalHeight = "";
         textureImages = []; editGeometry = []; editModels = []; selectionBaseMaterials = []; moveTransforms = [];
         materialColors = true; frameAspect = 4d / 3; yaw = -.85; pitch = .5; distance = 2.6;
@@ -165,8 +165,8 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     public Func<string[], string, string, Task>? WindowOptionRequested { get; set; }
     public double WardrobeCeilingInches { get; set; }
     public bool LoadingElevationSide { get; set; }
-    /// <summary>The window hosting this preview as a workspace page, or null when it stands alone.</summary>
-    public Window? OwnerPage => ReferenceEquals(DialogOwner, this) ? null : DialogOwner;
+    /// <summary>The window hosting this preview as a workspace page or owning it, or null when it stands alone.</summary>
+    public Window? OwnerPage => ReferenceEquals(DialogOwner, this) ? Owner : DialogOwner;
 
     /// <summary>Opens the current run's working drawings in a workspace tab, linked to this preview's resize and undo.</summary>
     void OpenDrawingTab()

@@ -386,6 +386,8 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     }
     public async Task<bool> RefreshSavedInPlace()
     {
+        // Native Blender previews need their object ranges rebuilt with the mesh.
+        if (project.CurrentModeler == "Blender" && !project.ImportedMax && !project.LiveMax) return await RefreshSavedPreview();
         try
         {
             // A contract failure is rethrown with its missing list. An empty list falls back to
