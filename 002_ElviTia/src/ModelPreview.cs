@@ -275,6 +275,8 @@ internal async void OnLoadSavedClick(object sender,System.Windows.RoutedEventArg
 internal void OnClosed(object sender,EventArgs e)
  {
  Owner.closed=true;
+ // A closed preview holds no draft, so it no longer blocks undo or drawing edits of its project.
+ Owner.moveActive=false; Owner.HasQueuedMovePreview=false;
  Owner.wallSaveTimer.Stop();
  Owner.loading?.Cancel();
   Owner.litWork.Cancel();
