@@ -103,6 +103,7 @@ public partial class MainWindow
         storage = Path.GetDirectoryName(opened.Root);
         ProjectName.Text = opened.Name; ProjectName.IsReadOnly = true;
         BrowseInputButton.IsEnabled = FolderButton.IsEnabled = false;
+        GenerateButton.IsEnabled = true;
         Heading.Text = ProjectText.Text = opened.Name;
         StorageLabel.Text = opened.Root;
         Select(ProjectType, opened.Type); Select(Units, opened.Units); Select(ModelerChoice, opened.Modeler);
@@ -111,6 +112,7 @@ public partial class MainWindow
         CadAgentCheck.IsChecked = opened.CadAgent;
         LayoutOptionsChoice.SelectedIndex = opened.LayoutOptions - 1;
         kitchenSettings = opened.Kitchen;
+        KitchenConfigurationButton.Content = null; KitchenConfigurationButton.IsExpanded = false;
         string Height(double? value) => value?.ToString(CultureInfo.InvariantCulture) ?? "";
         WallHeightBox.Text = Height(opened.RoomSetup.WallHeight); LintelBox.Text = Height(opened.RoomSetup.LintelLevel);
         SillBox.Text = Height(opened.RoomSetup.SillLevel); KitchenSillBox.Text = Height(opened.RoomSetup.KitchenSillLevel);

@@ -444,7 +444,7 @@ public partial class MainWindow
             {
                 kitchenSettings.Items = [.. kitchenSettings.Items, "Service counter"];
             }
-            KitchenConfigurationButton.Content = new KitchenConfigurationEditor(this, kitchenSettings, Choice(Units), ReadRoomSetup(),
+            KitchenConfigurationButton.Content = new KitchenConfigurationEditor(this, kitchenSettings, ReadRoomSetup().Units, ReadRoomSetup(),
                 next =>
                 {
                     // A change is committed only after it validates against the current room
