@@ -43,7 +43,7 @@ public static class RenderSubmissionBilling
         if (CustomerAccount.UserId != r.UserId) throw new IOException("Sign in with the account that submitted this render to sync coins.");
         using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(CustomerAccount.Configuration.Backend(), $"v1/work/{r.Id}/{action}"));
         request.Headers.Authorization = new("Bearer", access);
-        request.Content = JsonContent.Create(new { productType = "render-submission", productName = r.ProjectName });
+        request.Content = JsonContent.Create(new { kind = "render-submission", projectName = r.ProjectName });
         using var response = await http.SendAsync(request);
         var json = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
