@@ -148,7 +148,8 @@ public partial class MainWindow
         window.OpenDrawingTabRequested = factory =>
         {
             var drawing = factory();
-            var tab = new TabItem { Header = "2D Plans / Elevations", Content = drawing };
+            var tab = new TabItem { Header = "2D Plans / Elevations", Tag = drawing };
+            workspaceViews!.Children.Add(drawing);
             workspaceTabs.Items.Add(tab);
             workspaceTabs.SelectedItem = tab;
         };
