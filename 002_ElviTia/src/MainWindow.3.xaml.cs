@@ -283,6 +283,7 @@ public partial class MainWindow
                         Owner = owner,
                         LocalKitchen = saved.LocalKitchen,
                         TargetIds = saved.TargetIds,
+                        Before = saved.Before,
                         Entry = saved.Entry
                     };
                     EnqueuePreviewEdit(job);

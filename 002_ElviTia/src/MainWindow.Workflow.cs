@@ -98,7 +98,7 @@ public partial class MainWindow
         try { await action(workToken); }
         catch (OperationCanceledException) when (workToken.IsCancellationRequested) { StatusText.Text = "Stopped by you."; }
         catch (Exception ex) { StatusText.Text = ex.Message; }
-        finally { SetBusy(false); work?.Dispose(); work = null; RefreshOutputs(); await Suggestions(); AlertPendingPlacementDecision(); }
+        finally { SetBusy(false); work?.Dispose(); work = null; RefreshOutputs(); DrainPreviewEditQueue(); await Suggestions(); AlertPendingPlacementDecision(); }
     }
 
     private void SetBusy(bool busy)

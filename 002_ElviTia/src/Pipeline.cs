@@ -49,10 +49,10 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             {
                 report("Applying the prepared change…");
                 scene = draft.Clone();
-                if (reviewDraft != null) scene = await reviewDraft(scene, token);
                 foreach (var id in deleteObject ?? []) if (scene.Object(id) != null) throw new InvalidDataException("A deleted object is still in the model.");
             }
             else scene = await Plan(project, client!, previous, instruction, run, measurements, referenceIds, token);
+            if (reviewDraft != null && !resume) scene = await reviewDraft(scene, token);
             if (additionsOnly && previous != null && !resume) ModelPlacement.Unchanged(previous, scene, []);
             token.ThrowIfCancellationRequested();
             if (modeler == "AutoCAD 2D Layout")
