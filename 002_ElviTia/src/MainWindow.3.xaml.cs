@@ -656,6 +656,7 @@ public partial class MainWindow
                 if (job.Status != "Completed") job.Status = "Interrupted";
             }
         }
+        previewEditJournal.AddRange(journal);
         Json.Save(QueuePath(owner), journal);
     }
 

@@ -9,7 +9,7 @@ namespace ElviTia;
 public partial class MainWindow
 {
     readonly Queue<PreviewQueuedEdit> previewEdits = new();
-    /// <summary>Every job queued in this session, finished ones included; saved per owner as the queue file.</summary>
+    /// <summary>Every job queued in this session or read back from the queue file, finished ones included; saved per owner as the queue file.</summary>
     readonly List<PreviewQueuedEdit> previewEditJournal = [];
     readonly List<(ModelPreviewWindow Window, Project Project)> previewEditWindows = [];
     int capturingPreviewEdits;
