@@ -284,6 +284,7 @@ public partial class MainWindow
                         Owner = owner,
                         LocalKitchen = saved.LocalKitchen,
                         TargetIds = saved.TargetIds,
+                        Before = saved.Before,
                         Entry = saved.Entry
                     };
                     EnqueuePreviewEdit(job);
@@ -656,6 +657,7 @@ public partial class MainWindow
                 if (job.Status != "Completed") job.Status = "Interrupted";
             }
         }
+        previewEditJournal.AddRange(journal);
         Json.Save(QueuePath(owner), journal);
     }
 
