@@ -21,7 +21,7 @@ public static class RhinoRunner
         if (previous is not null && file.Settings.ModelUnitSystem != unit)
         {
             var scale = Rhino.RhinoMath.UnitScale(file.Settings.ModelUnitSystem, unit);
-            foreach (var obj in file.Objects) if (!obj.Geometry.Transform(Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, scale))) throw new IOException("Could not convert existing Rhino geometry units.");
+            foreach (var (g, a, id) in file.Objects.Where(o => o.Geometry != null).Select(o => (o.Geometry.Duplicate(), o.Attributes.Duplicate(), o.Id)).ToArray()) if (!g.Transform(Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, scale)) || !file.Objects.Delete(id) || file.Objects.Add(g, a) == Guid.Empty) throw new IOException("Could not convert existing Rhino geometry units.");
         }
         file.Settings.ModelUnitSystem = unit;
         var changes = ObjectChanges.Read(run); var keep = changes.KeepIds.ToHashSet();
