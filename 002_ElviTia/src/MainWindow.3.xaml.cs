@@ -156,9 +156,9 @@ public partial class MainWindow
         ConnectWorkProgress(window, owner);
         // Undo and redo are silently ignored while anything is running, queued or being captured.
         window.UndoModelRequested = async () =>
-        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) UndoCorrection(owner, new RoutedEventArgs()); } catch (Exception ex) { AddAssistant("Undo failed: " + ex.Message); } };
+        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) await UndoCorrection(owner); } catch (Exception ex) { AddAssistant("Undo failed: " + ex.Message); } };
         window.RedoModelRequested = async () =>
-        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) RedoCorrection(owner, new RoutedEventArgs()); } catch (Exception ex) { AddAssistant("Redo failed: " + ex.Message); } };
+        { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) await RedoCorrection(owner); } catch (Exception ex) { AddAssistant("Redo failed: " + ex.Message); } };
         window.FaceTextureRequested = async (face, multiple) =>
         {
             try

@@ -37,7 +37,7 @@ public partial class MainWindow
     StaircaseConfiguration stairSettings = new();
     FrameworkElement? stairSettingsPanel;
     FloorFinishEditor? floorEditor;
-    int balanceRevision, activeHistoryCount, queuedPreviewHistoryOffset;
+    int balanceRevision, activeHistoryCount;
     string? lastBalanceText;
     readonly DispatcherTimer creditTimer = new() { Interval = TimeSpan.FromMinutes(1) };
     string? dxfDrawing;
@@ -530,8 +530,9 @@ public partial class MainWindow
             Generate(sender, e);
             return;
         }
-        Try(() => { using (LockForEdit()) { RevisionFiles.Add(project, [dxfDrawing]); project.Save(); } UpdateRevisionAttachments(); });
-        PassRevision(request, sender, e);
+        var attached = false;
+        Try(() => { using (LockForEdit()) { RevisionFiles.Add(project, [dxfDrawing]); project.Save(); } UpdateRevisionAttachments(); attached = true; });
+        if (attached) PassRevision(request, sender, e);
     }
 
     void GenerateFromDxf(object sender, RoutedEventArgs e)

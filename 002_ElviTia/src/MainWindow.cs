@@ -300,13 +300,9 @@ partial class MainWindow
                     return;
                 }
                 button.IsEnabled = false;
-                RevisionInput.Text = Revisions.Message(choice, refinement: false);
+                RevisionInput.Text = "Answer to the pending clarification: " + Revisions.Message(choice, refinement: false);
                 if (RevisionFiles.HasImages(active)) RevisionFiles.Clear(active);
-                using var edit = LockForEdit();
-                if (ModelingChat.Append(active, new ModelingChatEntry
-                        { SentAt = DateTime.UtcNow, Text = RevisionInput.Text, Status = "Queued",
-                        HistoryCount = active.History.Count + ++queuedPreviewHistoryOffset }))
-                    DrainPreviewEditQueue();
+                ApplyChange(button, new RoutedEventArgs());
             };
             panel.Children.Add(button);
             choiceRows.Add(button);
