@@ -23,6 +23,8 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
     readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
     ChatGptAutoDownload? downloads;
     CancellationTokenSource? sending;
+    readonly RenderAppearancePanel look;
+    readonly ObjectReferencePanel objects;
 
     public ChatGptRenderWindow(Project project)
     {
@@ -42,9 +44,11 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
         var completed = new Button { Content = "Render Completed…", Margin = new Thickness(0, 6, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
         completed.Click += (_, _) => MarkRenderCompleted();
         side.Children.Add(send); side.Children.Add(retry); side.Children.Add(completed); side.Children.Add(status);
+        side.Children.Add(look = new RenderAppearancePanel(project)); side.Children.Add(objects = new ObjectReferencePanel(project));
         var layout = new DockPanel();
-        DockPanel.SetDock(side, Dock.Left);
-        layout.Children.Add(side); layout.Children.Add(browser);
+        var scroll = new ScrollViewer { Content = side, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        DockPanel.SetDock(scroll, Dock.Left);
+        layout.Children.Add(scroll); layout.Children.Add(browser);
         Content = layout;
         Loaded += async (_, _) => await Initialize();
         Closed += (_, _) => { sending?.Cancel(); downloads?.Dispose(); browser.Dispose(); };
@@ -58,7 +62,7 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElviTia", "ChatGptBrowser"));
             await browser.EnsureCoreWebView2Async(environment);
             downloads = new ChatGptAutoDownload(browser.CoreWebView2, project, Report);
-            downloads.Saved += (_, path) => Report("Render saved: " + path);
+            downloads.Saved += (path, _) => Report("Render saved: " + path);
             browser.CoreWebView2.DownloadStarting += async (_, e) =>
             {
                 try { e.ResultFilePath = ChatGptRender.DownloadPath(project, e.ResultFilePath); }
@@ -67,6 +71,7 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
             };
             browser.CoreWebView2.Navigate("https://chatgpt.com/");
             await RenderBilling.Recover(project);
+            await RenderSubmissionBilling.Recover(project);
         }
         catch (Exception ex) { Report(ex.Message); }
     }
@@ -76,12 +81,12 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
     async Task Send()
     {
         if (sending != null || browser.CoreWebView2 is null) return;
-        var selected = images.SelectedItems.Cast<ListBoxItem>().Select(i => (RenderImage)i.Tag).ToList();
+        var selected = images.SelectedItems.Cast<ListBoxItem>().Select(i => (RenderImage)i.Tag).Concat(look.Images()).Concat(objects.Images()).ToList();
         sending = new CancellationTokenSource();
         try
         {
             if (selected.Count == 0) throw new InvalidOperationException("Select a camera view first.");
-            var prompt = ChatGptRender.Prompt(project, selected, instruction.Text, project.ColourTheme);
+            var prompt = ChatGptRender.Prompt(project, selected, (instruction.Text + "\n" + look.Instructions()).Trim(), project.ColourTheme);
             var package = ChatGptRender.Prepare(project, selected, prompt);
             var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(project.CurrentRun + "|" + prompt + "|" + string.Join("|", selected.Select(s => s.Path)))));
             await RenderSubmissionBilling.Transfer(project, browser.CoreWebView2, package, key, selected[0].Name, sending.Token, Report,

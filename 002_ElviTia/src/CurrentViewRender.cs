@@ -15,6 +15,8 @@ public static class CurrentViewRender
         var folder = Folder(owner, run);
         Directory.CreateDirectory(folder);
         var name = Regex.Replace(image.Name, @"[^\w\- ]+", "_").Trim();
-        File.Copy(image.Path, Path.Combine(folder, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..6]}-{(name.Length > 0 ? name : "view")}.png"));
+        var target = Path.Combine(folder, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..6]}-{(name.Length > 0 ? name : "view")}.png");
+        File.Copy(image.Path, target);
+        if (File.Exists(image.Path + ".visibility.json")) File.Copy(image.Path + ".visibility.json", target + ".visibility.json");
     });
 }
