@@ -155,6 +155,7 @@ public partial class MainWindow
     {
         if (!ReferenceEquals(project, owner)) throw new IOException("Project changed. Open its preview again before editing.");
         ModelPlacement.CheckProject(owner);
+        if (LocalKitchenLibrary.Cards.Any(c => c.Name == request.Design && c.Kind is "tallmicro" or "talloven" or "tallboth")) TallApplianceFaces.Attach(owner, request);
         var result = await Task.Run(() => LocalKitchenLibrary.Create(current, request));
         // The selected front stays a target even when unchanged, so billing can tell its cabinet kind.
         var ids = current.Objects.Where(o => o.Id == request.FrontId || result.Objects.FirstOrDefault(r => r.Id == o.Id) is not { } r || Json.Encode(r) != Json.Encode(o)).Select(o => o.Id).ToArray();

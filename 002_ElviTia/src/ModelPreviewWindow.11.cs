@@ -141,7 +141,8 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             if (EditingMove || HasQueuedMovePreview || project.CurrentRun != run)
                 throw new IOException("Finish current edits and reload the latest model first.");
             string[] ids = [.. selectedObjects];
-            WardrobeDesignWindow dialog = new(MoveSnapshot() ?? editableScene, ids) { Owner = DialogOwner };
+            var wardrobeScene = MoveSnapshot() ?? editableScene; wardrobeScene.Room = project.RoomSetup;
+            WardrobeDesignWindow dialog = new(wardrobeScene, ids) { Owner = DialogOwner };
             if (DialogLayout.Show(dialog) != true) return;
             if (project.CurrentRun != run) throw new IOException("Model changed. Reopen wardrobe design.");
             await ObjectInstructionsRequested(ids, dialog.Instructions);
