@@ -43,7 +43,16 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
         retry.Click += (_, _) => downloads?.RetryCurrent();
         var completed = new Button { Content = "Render Completed…", Margin = new Thickness(0, 6, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
         completed.Click += (_, _) => MarkRenderCompleted();
-        side.Children.Add(send); side.Children.Add(retry); side.Children.Add(completed); side.Children.Add(status);
+        var pending = new Button { Content = "Check pending submission", Margin = new Thickness(0, 6, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
+        pending.Click += async (_, _) => await CheckPending(pending);
+        side.Children.Add(send); side.Children.Add(retry); side.Children.Add(completed); side.Children.Add(pending); side.Children.Add(status);
+        side.Children.Add(new TextBlock { Text = "360 panoramas", Margin = new Thickness(0, 8, 0, 2) });
+        foreach (var record in PanoramaRenders.Read(project))
+        {
+            var panorama = new Button { Content = record.Name, Margin = new Thickness(0, 2, 0, 0), ToolTip = record.Image };
+            panorama.Click += (_, _) => { try { PanoramaRenders.Open(project, record, DialogOwner); } catch (Exception ex) { Report(ex.Message); } };
+            side.Children.Add(panorama);
+        }
         side.Children.Add(look = new RenderAppearancePanel(project)); side.Children.Add(objects = new ObjectReferencePanel(project));
         var layout = new DockPanel();
         var scroll = new ScrollViewer { Content = side, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -94,6 +103,15 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
         }
         catch (Exception ex) { Report(ex.Message); }
         finally { sending.Dispose(); sending = null; }
+    }
+
+    async Task CheckPending(Button button)
+    {
+        if (sending != null || browser.CoreWebView2 is null) return;
+        button.IsEnabled = false;
+        try { await RenderSubmissionBilling.ConfirmPending(project, browser.CoreWebView2); Report("Pending submissions checked. Render coins are synced."); }
+        catch (Exception ex) { Report(ex.Message); }
+        finally { button.IsEnabled = true; }
     }
 
     void MarkRenderCompleted()
