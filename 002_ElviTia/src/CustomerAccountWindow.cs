@@ -37,6 +37,7 @@ public sealed class CustomerAccountWindow : Window
         Add("Sign in", () => CustomerAccount.SignIn(email.Text.Trim(), password.Password, false), "Signed in.");
         Add("Create account", () => CustomerAccount.SignIn(email.Text.Trim(), password.Password, true), "Account created. Open the link in the verification email we sent you.");
         Add("Sign in with Google", SignInGoogle, "Signed in with Google.");
+        Add("Update session", () => CustomerAccount.Token(true), "Session updated.");
         Add("Reset password", () => CustomerAccount.Reset(email.Text.Trim()), "Password reset email sent.");
         verify = Add("Verify email", CustomerAccount.VerifyEmail, "Verification email sent. Open its link, then reopen My account.");
         signOut = Add("Sign out", CustomerAccount.SignOut, "Signed out.");

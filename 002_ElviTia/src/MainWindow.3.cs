@@ -56,6 +56,8 @@ public partial class MainWindow : Window
         catch (Exception ex) { ThemedMessageBox.Show(this, ex.Message, "Model library", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
+    private void OpenLibrarySettings(object sender, RoutedEventArgs e) => new LibrarySettingsWindow { Owner = this }.ShowDialog();
+
     private async Task PreselectLibrary(CancellationToken token)
     {
         string modeler = Choice(ModelerChoice);

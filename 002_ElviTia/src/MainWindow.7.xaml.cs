@@ -63,6 +63,7 @@ public partial class MainWindow
             window.AddSentMessage(entry);
             try
             {
+                using var reserve = ReserveNotices(window.project, entry);
                 await new Pipeline(window.installed, window.Report, null, true, null).Generate(
                     window.project, instruction, token, null, null, null, null, ready, replacedIds, null, null, false, null, false, null, null, "", false, null, false, null, null, null, null, null, null, null, null);
                 ModelingChat.Finish(window.project, entry, "Completed", "");

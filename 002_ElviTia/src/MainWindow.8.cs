@@ -126,8 +126,15 @@ public partial class MainWindow
         UpdateAssets();
         UpdateRevisionAttachments();
         RecoverPreviewEdits(opened);
+        if (previewEdits.Count == 0 && !drainingPreviewEdits) RecoverWorkBilling(opened);
         RefreshOutputs();
         UpdateLayoutControls();
+    }
+
+    async void RecoverWorkBilling(Project owner)
+    {
+        try { await WorkBilling.Recover(owner); }
+        catch (Exception ex) { ThemedMessageBox.Show(this, ex.Message, "Console3D"); }
     }
 
     void BuildModelContents(IEnumerable<string> selected)

@@ -56,6 +56,9 @@ public partial class MainWindow
 
     void AddReserveCoins(ReserveCoinsNotice reserve) => AddMessage(reserve.Message, false);
 
+    static ReserveCoinsScope ReserveNotices(Project owner, ModelingChatEntry entry) =>
+        new(notice => { notice.TaskId = entry.Id; ReserveCoinsNotice.Save(owner, notice); return Task.CompletedTask; });
+
     void DrainPreviewEditQueue() => Dispatcher.BeginInvoke(new Action(() => _ = DrainPreviewEdits()));
 
     /// <summary>Mirrors the open previews of the current project, newest last.</summary>
@@ -94,7 +97,7 @@ public partial class MainWindow
         workDestination = previewEditWindows.FirstOrDefault(p => ReferenceEquals(p.Project, job.Owner)).Window;
         WorkTiming.Begin("Model edit", batch.Count);
         var done = false;
-        try { await ApplyQueuedPreviewJob(job, batch, token); done = true; }
+        try { using var reserve = ReserveNotices(job.Owner, job.Entry); await ApplyQueuedPreviewJob(job, batch, token); done = true; }
         finally { WorkTiming.Finish(done); (workProject, workDestination) = (null, null); }
         RecreatePreview();
     }

@@ -51,6 +51,7 @@ public partial class MainWindow
                 try
                 {
                     if (restoreAttachments) project!.RevisionAttachments = sent.Attachments.ToList();
+                    using var reserve = ReserveNotices(project!, sent);
                     await new Pipeline(installed, Report, null, true, null).Generate(project!,
                         sent.EffectiveText.Length > 0 ? sent.EffectiveText : instruction, token,
                         ReviewPlacement, AskMeasurements, ReviewLivePreview,
@@ -155,7 +156,9 @@ public partial class MainWindow
         var history = new ChatHistoryRenderer { window4 = this, reserveNotices = reserveNotices, costs = costs, approvals = approvals, sentMessages = sentMessages };
         if (project.CurrentRun.Length == 0)
         {
+            chatPageRows.Add(history.AddCreateRequest);
             foreach (var message in sentMessages) history.AddMessageRows(message);
+            chatPageRows.Add(history.AddNextStepPrompt);
             // The first version of a design is still a request, not a result.
             SetBriefVisible(true);
             chatPageRows.Add(() => ChatMessages.Children.Add(CustomerCoins.Create()));
