@@ -14,7 +14,6 @@ using System.Windows.Media.Media3D;
 
 namespace ElviTia;
 
-public sealed class CadBlockEdit { public string Handle { get; set; } = ""; public string Operation { get; set; } = "move"; public double X { get; set; } public double Y { get; set; } public double Angle { get; set; } }
 public sealed record CadBuildReceipt(string Geometry, string ModelStamp, string BaseStamp);
 public static class CadAgentGeometry {
  /// <summary>
