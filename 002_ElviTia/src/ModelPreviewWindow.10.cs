@@ -164,7 +164,6 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     public Func<string, Task>? DrawingUndoRequested { get; set; }
     public Func<string[], string, string, Task>? WindowOptionRequested { get; set; }
     public double WardrobeCeilingInches { get; set; }
-    public bool LoadingElevationSide { get; set; }
     /// <summary>The window hosting this preview as a workspace page or owning it, or null when it stands alone.</summary>
     public Window? OwnerPage => ReferenceEquals(DialogOwner, this) ? Owner : DialogOwner;
 
@@ -188,20 +187,6 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         ApplyLinkedResize = DrawingResizeRequested,
         UndoLinkedResize = DrawingUndoRequested
     }.Mount(Owner ?? DialogOwner);
-
-    /// <summary>Opens a saved drawing (its scene file) in a workspace tab.</summary>
-    public async Task LoadSavedDrawingAsync(Project owner, string path)
-    {
-        if (OpenDrawingTabRequested is null) throw new IOException("Open the preview from your project to view drawings.");
-        status.Text = LoadingElevationSide ? "Opening the saved elevation…" : "Opening the saved drawing…";
-        var scene = await Task.Run(() => Json.Read<Scene>(path));
-        OpenDrawingTabRequested(() => LinkedDrawing(owner, scene));
-        status.Text = "Drawing opened in its own tab.";
-    }
-
-    public void ResetDrawingResizerAfterSave() => status.Text = "Drawing change saved. 2D and 3D show the new model.";
-
-    public void FailApply(string message) => ShowMessage("Drawing change failed: " + message);
 
     public void ShowMessage(string message)
     {
