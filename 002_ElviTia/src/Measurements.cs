@@ -21,7 +21,9 @@ public static async Task<MeasurementInfo> Ensure(Project p,string file,Func<stri
 if(p.Measurements.TryGetValue(file,out var existing)){existing.Validate();return existing;}
 if(ask==null)throw new InvalidDataException("Measurements are required for "+Path.GetFileName(file)+". Specify units and a known dimension before modeling.");
 // A null answer counts as cancellation. Nothing is stored until the answer passes validation.
-var m=await ask(Path.GetFileName(file),token)??throw new OperationCanceledException(token);token.ThrowIfCancellationRequested();m.Validate();
+var m=await ask(Path.GetFileName(file),token)??throw new OperationCanceledException(token);token.ThrowIfCancellationRequested();
+// An answer without units follows the project setting, resolved as ProjectUnits.ForProject does ("From drawing" is no length unit).
+if(m.Units.Length==0)m.Units=ProjectUnits.ForProject(p);m.Validate();
 p.Measurements[file]=m;p.Save();return m;
 }
 }

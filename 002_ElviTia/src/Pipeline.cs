@@ -141,12 +141,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
         string[] files = previous == null ? (dwg || project.ImportedMax ? [] : [project.Input]) : measurements == null ? [] : project.RevisionAttachments.ToArray();
         foreach (var file in files)
         {
-            Func<string, CancellationToken, Task<MeasurementInfo?>>? ask = measurements == null ? null : async (name, t) =>
-            {
-                var answer = await measurements(name, t);
-                if (answer.Units.Length == 0) answer.Units = project.Units;
-                return answer;
-            };
+            Func<string, CancellationToken, Task<MeasurementInfo?>>? ask = measurements == null ? null : async (name, t) => await measurements(name, t);
             var known = await Measurements.Ensure(project, file, ask, token);
             content.Add(new { type = "input_text", text = known.Context });
         }

@@ -61,6 +61,17 @@ public class ProjectTests
     }
 
     [Fact]
+    public async Task AFromDrawingProjectsMeasurementAnswerTakesTheResolvedUnit()
+    {
+        var source = Directory.CreateTempSubdirectory().FullName;
+        var p = Project.Create(Directory.CreateTempSubdirectory().FullName, "Measured", Input(source, "plan.png"), []);
+        p.Units = "From drawing";
+        var answer = await Measurements.Ensure(p, p.Input, (_, _) => Task.FromResult<MeasurementInfo?>(new() { Feature = "Left wall", Size = "12 ft" }), default);
+        Assert.Equal("Feet", answer.Units);
+        Assert.Same(answer, p.Measurements[p.Input]);
+    }
+
+    [Fact]
     public void RenameRefusesAStaleUpdatedStamp()
     {
         var source = Directory.CreateTempSubdirectory().FullName;
