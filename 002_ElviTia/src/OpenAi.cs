@@ -107,8 +107,8 @@ public sealed class OpenAi : IDisposable
   if(usedPatch&&p.EconomyRevisions&&p.RevisionAttachments.Count==0&&RevisionEconomy.Simple(revision!)&&!p.LiveMax&&!p.ImportedMax)
    drawing="Use saved target dimensions and original coordinate system. No raw DWG is sent for this numeric correction; do not infer unprovided wall clearances.";
   if(p.Modeler=="AutoCAD 2D Layout"&&previous?.Objects.Any(o=>o.PlanOutline.Length>0)==true)throw new InvalidDataException("Use AutoCAD 2D agent for this custom-profile drawing; Quick correction remains available.");
-  var paths=(usedPatch?[]:p.References).Select(p.Resolve).Concat(p.RevisionAttachments.Select(p.Resolve).Where(x=>!Path.GetExtension(x).Equals(".dwg",StringComparison.OrdinalIgnoreCase))).ToList();
-  if(previous==null&&!p.ImportedMax&&!Path.GetExtension(p.Input).Equals(".dwg",StringComparison.OrdinalIgnoreCase))paths.Add(p.Resolve(p.Input));
+  var paths=(usedPatch?[]:p.References).Select(p.Resolve).Concat(p.RevisionAttachments.Select(p.Resolve).Where(x=>!ProjectInputs.IsCad(x))).ToList();
+  if(previous==null&&!p.ImportedMax&&!ProjectInputs.IsCad(p.Input))paths.Add(p.Resolve(p.Input));
   // The limit applies to the raw file sizes: 45 × 1024 × 1024 = 47,185,920 bytes. Base64 encoding
   // makes the sent payload roughly a third larger, so 45 MB of files becomes about 60 MB of
   // request text.
@@ -144,7 +144,7 @@ public sealed class OpenAi : IDisposable
   // Content order is: dynamic text, primary input, references, then revision content.
   content.Add(new{type="input_text",text=input});
   string input2=p.Resolve(p.Input);
-  if(previous==null&&!p.ImportedMax&&!Path.GetExtension(input2).Equals(".dwg",StringComparison.OrdinalIgnoreCase))
+  if(previous==null&&!p.ImportedMax&&!ProjectInputs.IsCad(input2))
   {
    ProjectInputs.Validate(input2);
    // An image input is sent as input_image. Anything else is sent as a file, with a MIME type

@@ -131,7 +131,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
         Func<string, CancellationToken, Task<MeasurementInfo>>? measurements, string[]? referenceIds, CancellationToken token)
     {
         string input = project.Resolve(project.Input), drawing = "";
-        bool dwg = Path.GetExtension(input).Equals(".dwg", StringComparison.OrdinalIgnoreCase);
+        bool dwg = ProjectInputs.IsCad(input);
         if (dwg && !project.ImportedMax && (previous == null || project.Modeler == "AutoCAD 2D Layout"))
         {
             report("Reading the drawing in AutoCAD…");
