@@ -52,6 +52,12 @@ public sealed class OpenAi : IDisposable
  /// </summary>
  public static async Task<string> DataUrl(string path,CancellationToken token) { string m=Mime(path); var content=await File.ReadAllBytesAsync(path,token); return $"data:{m};base64,{Convert.ToBase64String(content)}";}
  /// <summary>
+ /// A file as a request part: an image is sent as input_image. Anything else is sent as a file, with
+ /// a MIME type looked up by its lowercase extension.
+ /// </summary>
+ public static async Task<object> FilePart(string path,CancellationToken token)=>RevisionFiles.IsImage(path)?new{type="input_image",image_url=await DataUrl(path,token)}
+  :new{type="input_file",filename=Path.GetFileName(path),file_data=$"data:{RevisionFiles.Documents[Path.GetExtension(path).ToLowerInvariant()]};base64,{Convert.ToBase64String(await File.ReadAllBytesAsync(path,token))}"};
+ /// <summary>
  /// This asks the model to pick catalog entries by position and returns the matching candidates, at
  /// most limit of them, with no repeats.
  /// </summary>
@@ -147,10 +153,7 @@ public sealed class OpenAi : IDisposable
   if(previous==null&&!p.ImportedMax&&!ProjectInputs.IsCad(input2))
   {
    ProjectInputs.Validate(input2);
-   // An image input is sent as input_image. Anything else is sent as a file, with a MIME type
-   // looked up by its lowercase extension.
-   if(RevisionFiles.IsImage(input2))content.Add(new{type="input_image",image_url=await DataUrl(input2,token)});
-   else content.Add(new{type="input_file",filename=Path.GetFileName(input2),file_data=$"data:{RevisionFiles.Documents[Path.GetExtension(input2).ToLowerInvariant()]};base64,{Convert.ToBase64String(await File.ReadAllBytesAsync(input2,token))}"});
+   content.Add(await FilePart(input2,token));
   }
   Project.ValidateReferences((usedPatch?[]:p.References).Select(p.Resolve).ToList());
   // References are always sent as images, and only for a new or converted scene.
