@@ -53,6 +53,9 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             }
             else scene = await Plan(project, client!, previous, instruction, run, measurements, referenceIds, token);
             if (reviewDraft != null && !resume) scene = await reviewDraft(scene, token);
+            // A marked-storage or wall-face addition only adds objects inside its marked volume or on the chosen face.
+            if (markedStorage != null) MarkedStorage.Validate(previous!, scene, markedStorage);
+            else if (wallFace != null) FaceAdditionBounds.Validate(previous!, scene, wallFace);
             if (additionsOnly && previous != null && !resume) ModelPlacement.Unchanged(previous, scene, []);
             token.ThrowIfCancellationRequested();
             if (modeler == "AutoCAD 2D Layout")
