@@ -52,6 +52,12 @@ public sealed class OpenAi : IDisposable
  /// </summary>
  public static async Task<string> DataUrl(string path,CancellationToken token) { string m=Mime(path); var content=await File.ReadAllBytesAsync(path,token); return $"data:{m};base64,{Convert.ToBase64String(content)}";}
  /// <summary>
+ /// A file as a request part: an image is sent as input_image. Anything else is sent as a file, with
+ /// a MIME type looked up by its lowercase extension.
+ /// </summary>
+ public static async Task<object> FilePart(string path,CancellationToken token)=>RevisionFiles.IsImage(path)?new{type="input_image",image_url=await DataUrl(path,token)}
+  :new{type="input_file",filename=Path.GetFileName(path),file_data=$"data:{RevisionFiles.Documents[Path.GetExtension(path).ToLowerInvariant()]};base64,{Convert.ToBase64String(await File.ReadAllBytesAsync(path,token))}"};
+ /// <summary>
  /// This asks the model to pick catalog entries by position and returns the matching candidates, at
  /// most limit of them, with no repeats.
  /// </summary>
@@ -107,8 +113,8 @@ public sealed class OpenAi : IDisposable
   if(usedPatch&&p.EconomyRevisions&&p.RevisionAttachments.Count==0&&RevisionEconomy.Simple(revision!)&&!p.LiveMax&&!p.ImportedMax)
    drawing="Use saved target dimensions and original coordinate system. No raw DWG is sent for this numeric correction; do not infer unprovided wall clearances.";
   if(p.Modeler=="AutoCAD 2D Layout"&&previous?.Objects.Any(o=>o.PlanOutline.Length>0)==true)throw new InvalidDataException("Use AutoCAD 2D agent for this custom-profile drawing; Quick correction remains available.");
-  var paths=(usedPatch?[]:p.References).Select(p.Resolve).Concat(p.RevisionAttachments.Select(p.Resolve).Where(x=>!Path.GetExtension(x).Equals(".dwg",StringComparison.OrdinalIgnoreCase))).ToList();
-  if(previous==null&&!p.ImportedMax&&!Path.GetExtension(p.Input).Equals(".dwg",StringComparison.OrdinalIgnoreCase))paths.Add(p.Resolve(p.Input));
+  var paths=(usedPatch?[]:p.References).Select(p.Resolve).Concat(p.RevisionAttachments.Select(p.Resolve).Where(x=>!ProjectInputs.IsCad(x))).ToList();
+  if(previous==null&&!p.ImportedMax&&!ProjectInputs.IsCad(p.Input))paths.Add(p.Resolve(p.Input));
   // The limit applies to the raw file sizes: 45 × 1024 × 1024 = 47,185,920 bytes. Base64 encoding
   // makes the sent payload roughly a third larger, so 45 MB of files becomes about 60 MB of
   // request text.
@@ -144,13 +150,10 @@ public sealed class OpenAi : IDisposable
   // Content order is: dynamic text, primary input, references, then revision content.
   content.Add(new{type="input_text",text=input});
   string input2=p.Resolve(p.Input);
-  if(previous==null&&!p.ImportedMax&&!Path.GetExtension(input2).Equals(".dwg",StringComparison.OrdinalIgnoreCase))
+  if(previous==null&&!p.ImportedMax&&!ProjectInputs.IsCad(input2))
   {
    ProjectInputs.Validate(input2);
-   // An image input is sent as input_image. Anything else is sent as a file, with a MIME type
-   // looked up by its lowercase extension.
-   if(RevisionFiles.IsImage(input2))content.Add(new{type="input_image",image_url=await DataUrl(input2,token)});
-   else content.Add(new{type="input_file",filename=Path.GetFileName(input2),file_data=$"data:{RevisionFiles.Documents[Path.GetExtension(input2).ToLowerInvariant()]};base64,{Convert.ToBase64String(await File.ReadAllBytesAsync(input2,token))}"});
+   content.Add(await FilePart(input2,token));
   }
   Project.ValidateReferences((usedPatch?[]:p.References).Select(p.Resolve).ToList());
   // References are always sent as images, and only for a new or converted scene.

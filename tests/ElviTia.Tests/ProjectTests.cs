@@ -40,6 +40,7 @@ public class ProjectTests
     {
         var source = Directory.CreateTempSubdirectory().FullName;
         ProjectInputs.Validate(Input(source, "plan.dwg", 11 * 1024 * 1024));
+        ProjectInputs.Validate(Input(source, "plan.dxf", 11 * 1024 * 1024));
         Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "plan.png", 11 * 1024 * 1024)));
         Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "brief.pdf", 0)));
         Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "model.skp")));
@@ -58,6 +59,17 @@ public class ProjectTests
         Assert.True(RevisionFiles.HasImages(p));
         Assert.Throws<InvalidDataException>(() => RevisionFiles.Add(p, [Input(source, "tool.exe")]));
         Assert.Equal(2, p.RevisionAttachments.Count);
+    }
+
+    [Fact]
+    public async Task AFromDrawingProjectsMeasurementAnswerTakesTheResolvedUnit()
+    {
+        var source = Directory.CreateTempSubdirectory().FullName;
+        var p = Project.Create(Directory.CreateTempSubdirectory().FullName, "Measured", Input(source, "plan.png"), []);
+        p.Units = "From drawing";
+        var answer = await Measurements.Ensure(p, p.Input, (_, _) => Task.FromResult<MeasurementInfo?>(new() { Feature = "Left wall", Size = "12 ft" }), default);
+        Assert.Equal("Feet", answer.Units);
+        Assert.Same(answer, p.Measurements[p.Input]);
     }
 
     [Fact]
