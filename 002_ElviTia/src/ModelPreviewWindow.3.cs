@@ -262,7 +262,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             try
             {
                 if (editableScene == null || externalMesh) return;
-                (List<ElectricalBoard> boards, ElectricalBoard removed) = ElectricalLayout.Undo(project, editableScene.Id);
+                (List<ElectricalBoard> boards, ElectricalBoard removed) = ElectricalLayout.Undo(project, run);
                 electricalBoards = boards;
                 DrawElectrical();
                 status.Text = removed.Switches + "-switch schedule restored to the original position.";
