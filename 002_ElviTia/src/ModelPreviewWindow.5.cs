@@ -212,12 +212,14 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             elevation.Click += commands.OnElevationClick;
             context.Items.Add(elevation);
         }
-        // This stays null when nothing was hit, and the request carries it as is.
+        // This stays null when nothing was hit. The hit is in preview-mesh units; as for face
+        // picking above, it is scaled to the millimetres the request uses.
         double[]? appliancePoint = null;
         if (hit is not null)
         {
             Point3D clicked = loadedMesh.SourceCenter + (Vector3D)hit.Point * loadedMesh.SourceExtent;
-            appliancePoint = [clicked.X, clicked.Y, clicked.Z];
+            double mm = PreviewWallFocus.MillimetersPerMeshUnit(project.CurrentModeler, outputUnits);
+            appliancePoint = [clicked.X * mm, clicked.Y * mm, clicked.Z * mm];
         }
         commands.appliancePoint = appliancePoint;
         MenuItem appliances = new()
