@@ -167,6 +167,8 @@ public partial class MainWindow
         if (WorkBilling.Category(job) != null) await CustomerWorkAccess.RequireAsync(1, "editing the kitchen");
         // The credit check awaits, so the project may have changed or closed in the meantime.
         if (!ReferenceEquals(project, owner)) throw new IOException("Project changed. Open its preview again before editing.");
+        // The preview may chain further kitchen edits while the run stays this one.
+        owner.CurrentKitchenRun = owner.CurrentRun;
         QueueCaptured(job);
     }
 

@@ -86,6 +86,8 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             using (new FileStream(project.Resolve(".generation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             {
                 if (Project.Open(project.Manifest).CurrentRun != baseRun) throw new IOException("The model changed while this request was running. Nothing was applied.");
+                // A kitchen edit's own run keeps the kitchen queue open; any other run closes it.
+                if (localKitchen != null) project.CurrentKitchenRun = runName;
                 Commit(project, runName, instruction, modeler, baseRun);
             }
             if (receipt != null) await (billing ?? new ServerWorkBillingGateway()).Complete(project, receipt);
