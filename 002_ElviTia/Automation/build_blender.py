@@ -50,10 +50,13 @@ def geometry(o):
         return bm
     if o["kind"] == "cylinder":
         verts, faces = prism([(w / 2 * math.cos(math.pi * k / 24), d / 2 * math.sin(math.pi * k / 24)) for k in range(48)], h)
-    elif o.get("profile") in ("arched_panel", "arched_frame"):
+    elif o.get("profile") in ("arched_panel", "arched_frame", "sink_partition"):
         rise, f = o["archRise"], o.get("frameWidth", 0)
         if o["profile"] == "arched_frame":
             loop = [(w / 2, 0)] + arc(w / 2, h, rise) + [(-w / 2, 0), (f - w / 2, 0)] + arc(w / 2 - f, h - f, rise - f)[::-1] + [(w / 2 - f, 0)]
+        elif o["profile"] == "sink_partition":
+            # Local -X is the counter front: a quarter arch rises from h - rise there to h at the back.
+            loop = [(-w / 2, 0), (w / 2, 0)] + [(a + w / 2, b) for a, b in arc(w, h, rise)[32:]]
         else:
             loop = [(-w / 2, 0), (w / 2, 0)] + arc(w / 2, h, rise)
         verts, faces = prism(clean(loop), d)
