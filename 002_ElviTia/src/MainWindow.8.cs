@@ -262,7 +262,7 @@ public partial class MainWindow
     void CreateProject(object sender, RoutedEventArgs e)
     {
         if (work != null) return;
-        var picker = new Microsoft.Win32.OpenFileDialog { Title = "Choose the drawing for a new project", Filter = ProjectInputs.Filter };
+        var picker = new Microsoft.Win32.OpenFileDialog { Title = "Choose the drawing for a new project", Filter = ProjectInputs.ImportFilter };
         if (picker.ShowDialog(this) != true) return;
         Try(() =>
         {
@@ -284,7 +284,7 @@ public partial class MainWindow
 
     void BrowseInput(object sender, RoutedEventArgs e)
     {
-        var picker = new Microsoft.Win32.OpenFileDialog { Title = "Choose the drawing", Filter = ProjectInputs.Filter };
+        var picker = new Microsoft.Win32.OpenFileDialog { Title = "Choose the drawing", Filter = ProjectInputs.ImportFilter };
         if (picker.ShowDialog(this) != true) return;
         Try(() => { ProjectInputs.Validate(picker.FileName); input = picker.FileName; AssignDrawingFolder(input); });
     }

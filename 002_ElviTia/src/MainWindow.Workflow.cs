@@ -156,7 +156,7 @@ public partial class MainWindow
         var history = new ChatHistoryRenderer { window4 = this, reserveNotices = reserveNotices, costs = costs, approvals = approvals, sentMessages = sentMessages };
         if (project.CurrentRun.Length == 0)
         {
-            chatPageRows.Add(history.AddCreateRequest);
+            chatPageRows.Add(project.ImportedMax ? history.AddImportRequest : history.AddCreateRequest);
             foreach (var message in sentMessages) history.AddMessageRows(message);
             chatPageRows.Add(history.AddNextStepPrompt);
             // The first version of a design is still a request, not a result.
@@ -194,7 +194,7 @@ public partial class MainWindow
             else if (revision.Instruction == "Initial generation" && versionNumber == 1)
                 chatPageRows.Add(() => AddAssistant("I generated the proposed building shape from the brief. Review it below before adding details."));
             else if (revision.Instruction == "Imported existing model")
-                chatPageRows.Add(() => AddAssistant("I imported this existing file. Its scale and orientation were checked against its source. The next paid edit will record its 3D context in a new design version."));
+                chatPageRows.Add(() => { history.AddImportRequest(); AddAssistant("I imported this existing file. Its scale and orientation were checked against its source. The next paid edit will record its 3D context in a new design version."); });
             else if (revision.Instruction != "Initial generation") chatPageRows.Add(() => AddAssistant(revision.Model == ModelingChatStore.AppearanceModel
                 ? revision.Plan
                 : revision.OmittedBlueWindow
@@ -212,6 +212,7 @@ public partial class MainWindow
             if (revision.Instruction == "Imported existing model")
             {
                 chatPageRows.Add(() => AddAssistant($"Imported {RecordedFormat(revision.ModelFormat)} file."));
+                chatPageRows.Add(history.AddImportedModelReply);
                 history.AddApprovalRows(revision.Run);
             }
             else

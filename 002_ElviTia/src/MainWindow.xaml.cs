@@ -69,6 +69,8 @@ public partial class MainWindow
         project.ModelContentsSelection = selection;
         project.Type = Choice(ProjectType);
         project.Units = Choice(Units);
+        // An imported 3ds Max model is changed in 3ds Max.
+        if (project.ImportedMax) Select(ModelerChoice, "3ds Max");
         project.Modeler = Choice(ModelerChoice);
         project.PlanningModel = "gpt-6-astra";
         project.Instructions = Instructions.Text;

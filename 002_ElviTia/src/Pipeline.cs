@@ -24,13 +24,29 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
     {
         token.ThrowIfCancellationRequested();
         string baseRun = project.CurrentRun, modeler = project.Modeler;
-        Scene? previous = baseRun.Length > 0 ? Scene.Read(project) : null;
+        // An imported 3ds Max version has no scene yet, so its first change is planned from its inventory.
+        Scene? previous = baseRun.Length > 0 && (!project.ImportedMax || File.Exists(project.CurrentModel)) ? Scene.Read(project) : null;
         bool resume = draft == null && project.PendingRun.Length > 0 && (continuing || baseRun.Length == 0)
             && (instruction.Length == 0 || instruction == project.PendingRevision) && Directory.Exists(project.Resolve(project.PendingRun));
         if (resume && instruction.Length == 0) instruction = project.PendingRevision;
         string runName = resume ? project.PendingRun : "Runs/" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6];
         string run = project.Resolve(runName), renders = project.Resolve("Renders/" + Path.GetFileName(runName));
         Directory.CreateDirectory(run);
+        if (project.ImportedMax && baseRun.Length == 0)
+        {
+            // The existing .max is the first version as it is: its inventory, original node names
+            // and overview view are read, and later changes build on it in 3ds Max.
+            report("Importing the 3ds Max model…");
+            await MaxRunner.Inspect(installed.MaxBatch ?? throw Missing("3ds Max"), project.Resolve(project.Input), run, project.Resolve("Renders/imported"), token);
+            File.Copy(project.Resolve(project.Input), Path.Combine(run, "model.max"), true);
+            using (new FileStream(project.Resolve(".generation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            {
+                Commit(project, runName, "Imported existing model", "3ds Max", baseRun);
+                project.History[^1].ModelFormat = "max"; project.Save();
+            }
+            report("Existing 3ds Max model imported.");
+            return;
+        }
         bool ownClient = api == null && draft == null && !resume;
         OpenAi? client = ownClient ? new OpenAi("") : api;
         UsageSession? usage = ownClient || (api != null && draft == null && !resume) ? new UsageSession(project, runName, instruction) : null;
@@ -80,7 +96,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
                 Json.Save(Path.Combine(run, "output-units.json"), units);
                 Json.Save(Path.Combine(run, "changes.json"), ObjectChanges.Create(project.CurrentModeler == modeler ? previous : null, scene));
                 report("Building the " + modeler + " model…");
-                await Build(project, scene, run, renders, previous != null && project.CurrentModeler == modeler ? WorkingModel.Current(project) : null, reviewLivePreview, token);
+                await Build(project, scene, run, renders, baseRun.Length > 0 && project.CurrentModeler == modeler ? WorkingModel.Current(project) : null, reviewLivePreview, token);
             }
             token.ThrowIfCancellationRequested();
             using (new FileStream(project.Resolve(".generation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
@@ -137,6 +153,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             report("Reading the drawing in AutoCAD…");
             drawing = await Cad.Extract(installed.CoreConsole ?? throw Missing("AutoCAD Core Console"), input, run, token);
         }
+        if (project.ImportedMax && previous == null) drawing = await File.ReadAllTextAsync(project.Resolve(project.CurrentRun + "/inventory.json"), token);
         var content = new List<object>();
         string[] files = previous == null ? (dwg || project.ImportedMax ? [] : [project.Input]) : measurements == null ? [] : project.RevisionAttachments.ToArray();
         foreach (var file in files)
@@ -153,7 +170,7 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
         token.ThrowIfCancellationRequested();
         await AutomaticLibrary.Prepare(project, installed, client, drawing, instruction, run, report, token);
         report(previous == null ? "Planning the model…" : "Planning the change…");
-        return await client.Plan(project, drawing, previous, previous == null ? null : instruction, token, content, run, referenceIds);
+        return await client.Plan(project, drawing, previous, previous == null && !project.ImportedMax ? null : instruction, token, content, run, referenceIds);
     }
 
     /// <summary>
@@ -221,7 +238,8 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
                 await MaxLive.Send(project, apply ? "commit" : "discard", new() { ["run"] = relative }, token);
                 if (!apply) throw new OperationCanceledException("Live correction discarded.");
                 return;
-            case "3ds Max": await MaxRunner.Build(installed.MaxBatch ?? throw Missing("3ds Max"), scene, run, renders, previous, token, assets); break;
+            case "3ds Max": await MaxRunner.Build(installed.MaxBatch ?? throw Missing("3ds Max"), scene, run, renders, previous, token, assets,
+                project.ImportedMax ? Json.Read<string[]>(project.Resolve(project.History[0].Run + "/protected-names.json")) : null); break;
             default: throw new NotSupportedException("Unsupported modeler: " + project.Modeler);
         }
     }

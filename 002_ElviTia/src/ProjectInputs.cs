@@ -10,9 +10,9 @@ public static class ProjectInputs
     {
         if (!File.Exists(path)) throw new FileNotFoundException("Select an existing file.");
         string extension = Path.GetExtension(path).ToLowerInvariant();
-        if (extension != ".dwg" && !RevisionFiles.IsImage(path) && !RevisionFiles.Documents.ContainsKey(extension))
+        if (extension != ".dwg" && extension != ".max" && !RevisionFiles.IsImage(path) && !RevisionFiles.Documents.ContainsKey(extension))
             throw new InvalidDataException("Unsupported input format. Import a DWG, PDF, JPG/PNG/WebP, Word, text, spreadsheet or presentation. Existing native model editing currently accepts .max.");
-        long limit = extension == ".dwg" ? 250 : RevisionFiles.IsImage(path) ? 10 : 25;
+        long limit = extension == ".dwg" || extension == ".max" ? 250 : RevisionFiles.IsImage(path) ? 10 : 25;
         long length = new FileInfo(path).Length;
         // The limit is in MiB, so 10 allows up to 10,485,760 bytes. Empty files are rejected.
         if (length < 1 || length > limit * 1024 * 1024) throw new InvalidDataException($"Input must be non-empty and at most {limit} MB.");

@@ -40,6 +40,7 @@ public class ProjectTests
     {
         var source = Directory.CreateTempSubdirectory().FullName;
         ProjectInputs.Validate(Input(source, "plan.dwg", 11 * 1024 * 1024));
+        ProjectInputs.Validate(Input(source, "existing.max", 26 * 1024 * 1024));
         Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "plan.png", 11 * 1024 * 1024)));
         Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "brief.pdf", 0)));
         Assert.Throws<InvalidDataException>(() => ProjectInputs.Validate(Input(source, "model.skp")));
