@@ -23,7 +23,13 @@ public static class RevisionFiles
     /// <summary>Each file must be a supported, non-empty input within its size limit.</summary>
     public static void Validate(IEnumerable<string> files)
     {
-        foreach (var file in files) ProjectInputs.Validate(file);
+        foreach (var file in files)
+        {
+            // A 3ds Max model starts a project (ProjectInputs accepts it for that); it is no reference for a change.
+            if (Path.GetExtension(file).Equals(".max", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Attach a DWG/DXF, PDF, JPG/PNG/WebP or document. A 3ds Max model can only start a project.");
+            ProjectInputs.Validate(file);
+        }
     }
 
     /// <summary>Copies the files into the project (at most 10 attachments) and makes any prepared revision stale.</summary>

@@ -56,6 +56,7 @@ public class ProjectTests
         p.PendingRun = "Runs/pending"; p.PendingRevision = "Add a sofa";
         RevisionFiles.Add(p, [Input(source, "wall.jpg"), Input(source, "notes.txt")]);
         Assert.Equal(2, p.RevisionAttachments.Count(a => File.Exists(p.Resolve(a))));
+        Assert.Throws<InvalidDataException>(() => RevisionFiles.Add(p, [Input(source, "existing.max")]));
         Assert.Equal(("", ""), (p.PendingRun, p.PendingRevision));
         Assert.True(RevisionFiles.HasImages(p));
         Assert.Throws<InvalidDataException>(() => RevisionFiles.Add(p, [Input(source, "tool.exe")]));
