@@ -235,12 +235,11 @@ public partial class MainWindow
             }
         };
         previewEditWindows.Add((window, owner));
-        // Windows hosted in a page stay registered after Closed. A standalone window unregisters
-        // itself and clears the open project if that project was its own.
+        // Every preview unregisters itself on Closed (ConnectPreviewHandlers). A standalone window
+        // also clears the open project if that project was its own.
         window.Closed += (_, _) =>
         {
             if (window.OwnerPage != null) return;
-            previewEditWindows.RemoveAll(p => ReferenceEquals(p.Window, window));
             if (ReferenceEquals(project, owner)) project = null;
         };
         // The kitchen queue may continue only on the current kitchen run. If work is already

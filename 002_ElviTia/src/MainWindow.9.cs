@@ -125,6 +125,7 @@ public partial class MainWindow
         window.ObjectMoveRequested = handlers.RunObjectMove;
         window.PlanMoveRequested = handlers.RunPlanMove;
         window.EditRequested = handlers.RunPreviewEdit;
+        window.Closed += handlers.OnPreviewWindowClosed;
     }
 
     /// <summary>Saves the chat entry as Queued, then queues the job.</summary>
