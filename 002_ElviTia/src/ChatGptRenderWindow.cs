@@ -32,8 +32,6 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
         Title = "ChatGPT Render - " + project.Name;
         var side = new StackPanel { Width = 340, Margin = new Thickness(10) };
         side.Children.Add(new TextBlock { Text = "Select the camera view first, then any references.", TextWrapping = TextWrapping.Wrap });
-        foreach (var image in ChatGptRender.Images(project))
-            images.Items.Add(new ListBoxItem { Content = image.Role + " · " + image.Name, Tag = image, ToolTip = image.Path });
         side.Children.Add(images);
         side.Children.Add(new TextBlock { Text = "Render instruction", Margin = new Thickness(0, 8, 0, 2) });
         side.Children.Add(instruction);
@@ -59,6 +57,9 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
         DockPanel.SetDock(scroll, Dock.Left);
         layout.Children.Add(scroll); layout.Children.Add(browser);
         Content = layout;
+        // The tab is reselected, not rebuilt, when it is opened again, so images saved since then
+        // are listed each time it is shown.
+        layout.IsVisibleChanged += (_, e) => { if ((bool)e.NewValue) ListImages(); };
         Loaded += async (_, _) => await Initialize();
         Closed += (_, _) => { sending?.Cancel(); downloads?.Dispose(); browser.Dispose(); };
     }
@@ -83,6 +84,18 @@ public sealed class ChatGptRenderWindow : WorkspaceDocumentWindow
             await RenderSubmissionBilling.Recover(project);
         }
         catch (Exception ex) { Report(ex.Message); }
+    }
+
+    void ListImages()
+    {
+        var chosen = images.SelectedItems.Cast<ListBoxItem>().Select(i => ((RenderImage)i.Tag).Path).ToHashSet();
+        images.Items.Clear();
+        foreach (var image in ChatGptRender.Images(project))
+        {
+            var item = new ListBoxItem { Content = image.Role + " · " + image.Name, Tag = image, ToolTip = image.Path };
+            images.Items.Add(item);
+            if (chosen.Contains(image.Path)) images.SelectedItems.Add(item);
+        }
     }
 
     void Report(string text) => Dispatcher.Invoke(() => status.Text = CustomerCopy.Clean(text));

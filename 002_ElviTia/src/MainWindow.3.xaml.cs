@@ -211,27 +211,12 @@ public partial class MainWindow
             {
                 EnsureDrawingReady(window, owner, run);
                 var copied = await window.RequestCurrentViewCaptureAsync(run) ?? throw new IOException("Reload this preview.");
-                await CurrentViewRender.SaveAsync(owner, run, copied);
-                await window.ShowSavingDockAsync();
+                await OpenRealisticPreviewRender(owner, run, copied);
             }
             catch (Exception exception)
             {
                 if (ReferenceEquals(project, owner)) await window.ShowLoadFailureAsync("Save current view failed: " + exception.Message);
                 else MessageBox.Show(this, "Save current view failed: " + exception.Message, "Save Current View", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-        };
-        window.RenderRealisticPreviewRequested = async (run, image) =>
-        {
-            try
-            {
-                EnsureDrawingReady(window, owner, run);
-                await CurrentViewRender.SaveAsync(owner, run, image);
-                await window.ShowSavingDockAsync();
-            }
-            catch (Exception exception)
-            {
-                if (ReferenceEquals(project, owner)) await window.ShowLoadFailureAsync("Save preview failed: " + exception.Message);
-                else MessageBox.Show(this, "Save preview failed: " + exception.Message, "Save Preview", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         };
         previewEditWindows.Add((window, owner));

@@ -125,6 +125,7 @@ public partial class MainWindow
         window.ObjectMoveRequested = handlers.RunObjectMove;
         window.PlanMoveRequested = handlers.RunPlanMove;
         window.EditRequested = handlers.RunPreviewEdit;
+        window.RenderRealisticPreviewRequested = handlers.OpenRealisticPreview;
         window.Closed += handlers.OnPreviewWindowClosed;
     }
 

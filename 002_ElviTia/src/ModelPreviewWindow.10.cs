@@ -206,13 +206,6 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         ThemedMessageBox.Show(DialogOwner, message, "Texture", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
-    public async Task ShowSavingDockAsync()
-    {
-        status.Text = "Saving in the background…";
-        // Lets the notice render before the caller continues with its work.
-        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
-    }
-
     public async Task ShowLoadFailureAsync(string message)
     {
         status.Text = message;
