@@ -159,48 +159,11 @@ public partial class MainWindow
         { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) await UndoCorrection(owner); } catch (Exception ex) { AddAssistant("Undo failed: " + ex.Message); } };
         window.RedoModelRequested = async () =>
         { try { if (work == null && !drainingPreviewEdits && previewEdits.Count == 0 && capturingPreviewEdits == 0) await RedoCorrection(owner); } catch (Exception ex) { AddAssistant("Redo failed: " + ex.Message); } };
-        window.FaceTextureRequested = async (face, multiple) =>
+        // The preview raises true for "Remove texture" on a clicked face and false for "Add
+        // texture"; both change only that face's finish panels.
+        window.FaceTextureRequested = async (face, remove) =>
         {
-            try
-            {
-                // The preview raises true for "Remove texture" on a clicked face.
-                if (multiple) { await CaptureFaceTexture(window, owner, face, true); return; }
-                if (!ReferenceEquals(project, owner)) throw new IOException("Open this project's preview again.");
-                ModelPlacement.CheckProject(owner);
-                var current = Json.Read<Scene>(owner.Resolve(owner.CurrentRun + "/scene.json"));
-                var ids = multiple ? FlatPlan.Coplanar(current, face).Select(p => p.Id).ToArray() : new[] { face.ObjectId };
-                List<SceneObject> targets;
-                // Targets expand to whole object groups. Distinct drops objects reached through
-                // more than one selected face.
-                try { targets = current.Objects.Where(o => ids.Contains(o.Id)).Select(o => ObjectGroups.Closure(current, o.Id)).SelectMany(x => x).Distinct().ToList(); }
-                catch (Exception exception) { window.ShowTextureUploadFailure(exception); return; }
-                // Locked objects, openings and wall parts are refused before the file dialog
-                // opens.
-                var invalid = targets.FirstOrDefault(o => o.MoveLocked || o.Role == ObjectRole.Opening || o.Role == ObjectRole.WallPart);
-                if (invalid != null) { window.ShowTextureUploadIssue(invalid.Label + " cannot receive a whole-object texture."); return; }
-                var dialog = new OpenFileDialog { Title = "Choose interior texture", Filter = "Texture images|*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff", CheckFileExists = true };
-                if (dialog.ShowDialog(window.DialogOwner) != true) return;
-                var source = File.ReadAllBytes(dialog.FileName);
-                if (!LocalTextureEdit.Analyze(Path.GetExtension(dialog.FileName), source).Success)
-                { window.ShowTextureUploadIssue($"{Path.GetFileName(dialog.FileName)} must be ordinary JPG, PNG, BMP, or TIFF under 48 MB."); return; }
-                var entry = new ModelingChatEntry
-                {
-                    SentAt = DateTime.UtcNow,
-                    Text = $"Apply texture to {face.Face.ToString().ToLowerInvariant()} face: " + Path.GetFileName(dialog.FileName),
-                    Status = "Queued", HistoryCount = owner.History.Count
-                };
-                var job = new PreviewQueuedEdit
-                {
-                    Owner = owner, Texture = true, Source = dialog.FileName, SourceStamp = WorkingModel.Stamp(dialog.FileName),
-                    Face = face, AllCoplanar = multiple, TargetIds = targets.Select(o => o.Id).ToArray(),
-                    Before = targets, Entry = entry
-                };
-                var chat = ModelingChat.Read(owner);
-                chat.Add(entry);
-                Json.Save(owner.Resolve("Chat/modeling-messages.json"), chat);
-                EnqueuePreviewEdit(job);
-                AddSentMessage(entry);
-            }
+            try { await CaptureFaceTexture(window, owner, face, remove); }
             catch (Exception exception) { window.ShowTextureUploadFailure(exception); }
         };
         window.DeleteObjectsRequested = ids => DeleteRecovery.QueueAsync(this, owner, ids);

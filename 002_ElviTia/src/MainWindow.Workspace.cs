@@ -332,7 +332,7 @@ public partial class MainWindow
                     Title = "Texture for " + face.Id + " — " + face.Name,
                     Filter = "Texture image|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff"
                 };
-                if (picker.ShowDialog(window) != true)
+                if (picker.ShowDialog(window.DialogOwner) != true)
                 {
                     return;
                 }

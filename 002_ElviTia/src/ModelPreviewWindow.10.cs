@@ -200,12 +200,6 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         ThemedMessageBox.Show(DialogOwner, status.Text, "Texture", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
-    public void ShowTextureUploadIssue(string message)
-    {
-        status.Text = message;
-        ThemedMessageBox.Show(DialogOwner, message, "Texture", MessageBoxButton.OK, MessageBoxImage.Information);
-    }
-
     public async Task ShowLoadFailureAsync(string message)
     {
         status.Text = message;

@@ -59,12 +59,6 @@ public static class ObjectGroups
         // it by its own name.
         return o.Category is "furniture" or "decorative_prop" ? Clean(o.Label.Length > 0 ? o.Label : o.Id) : "";
     }
-    /// <summary>The object with the rest of the smallest group holding it (floors and ceilings excepted); the object alone when it is in none.</summary>
-    public static List<SceneObject> Closure(Scene scene, string id)
-    {
-        var ids = Build(scene).Where(g => g.ObjectIds.Contains(id) && g.Name is not ("Floor" or "Ceiling")).OrderBy(g => g.ObjectIds.Length).FirstOrDefault()?.ObjectIds ?? [id];
-        return scene.Objects.Where(o => ids.Contains(o.Id)).ToList();
-    }
     public static string ReferenceFamily(SceneObject obj)
     {
         var family = Family(obj);

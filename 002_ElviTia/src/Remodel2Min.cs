@@ -48,17 +48,6 @@ public static class PreviewContextTargets
 
 public static class LocalTextureEdit
 {
-    public sealed record TextureFile(bool Success, string Format);
-
-    /// <summary>An ordinary JPG, PNG, BMP or TIFF under 48 MB whose content matches its extension.</summary>
-    public static TextureFile Analyze(string extension, byte[] data)
-    {
-        bool Starts(params byte[] magic) => data.Length >= magic.Length && data.AsSpan(0, magic.Length).SequenceEqual(magic);
-        string format = Starts(0xFF, 0xD8, 0xFF) ? "jpg" : Starts(0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A) ? "png" : Starts(0x42, 0x4D) ? "bmp"
-            : Starts(0x49, 0x49, 0x2A, 0x00) || Starts(0x4D, 0x4D, 0x00, 0x2A) ? "tif" : "";
-        string expected = extension.ToLowerInvariant() switch { ".jpg" or ".jpeg" => "jpg", ".png" => "png", ".bmp" => "bmp", ".tif" or ".tiff" => "tif", _ => "?" };
-        return new(format.Length > 0 && format == expected && data.Length < 48L * 1024 * 1024, format);
-    }
     /// <summary>
     /// Works on a copy. Every id must exist, and each target must be a modeled surface that
     /// currently has a texture.
@@ -135,9 +124,8 @@ public sealed class PreviewQueuedEdit
     public ElevationImportRequest? ElevationImport { get; set; }
     public MarkedStorageRequest? MarkedStorage { get; set; }
     public WallFace? AdditionFace { get; set; }
-    /// <summary>The face a texture goes on, and whether every coplanar face takes it too.</summary>
+    /// <summary>The face a texture goes on.</summary>
     public WallFace? Face { get; set; }
-    public bool AllCoplanar { get; set; }
     public LocalMoveRequest? LocalMove { get; set; }
     /// <summary>The run the completed edit produced.</summary>
     public string Run { get; set; } = "";
