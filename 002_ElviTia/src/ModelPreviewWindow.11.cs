@@ -107,8 +107,9 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     }
 
     /// <summary>
-    /// Opens the pelmet width dialog for the given pelmet parts. Left and right are swapped when the
-    /// camera looks at the pelmet from behind its axis.
+    /// Opens the pelmet width dialog for the whole pelmet the given parts belong to; the dialog's
+    /// left and right edges say which end changes. Left and right are swapped when the camera looks
+    /// at the pelmet from behind its axis.
     /// </summary>
     async void EditScale(string[] ids)
     {
@@ -121,7 +122,8 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             SceneObject front = scene.Objects.Single(o => ids.Contains(o.Id) && o.Label == "Pelmet front fascia");
             double angle = front.Rotation[2] * Math.PI / 180;
             Vector3D right = Vector3D.CrossProduct(camera.LookDirection, camera.UpDirection);
-            PelmetWidthDialog dialog = new(this, scene, ids, right.X * Math.Cos(angle) + right.Y * Math.Sin(angle) < 0);
+            string[] group = PelmetEditing.Parts(scene, front.Id) ?? throw new IOException("Select the complete pelmet again.");
+            PelmetWidthDialog dialog = new(this, scene, group, right.X * Math.Cos(angle) + right.Y * Math.Sin(angle) < 0);
             if (DialogLayout.Show(dialog) != true || dialog.Request is null) return;
             if (project.CurrentRun != run) throw new IOException("Model changed. Reopen the pelmet width.");
             await ObjectTransformRequested(dialog.Request);
