@@ -145,14 +145,7 @@ public partial class MainWindow
 
     void ConnectPreviewEditing(ModelPreviewWindow window, Project owner)
     {
-        window.OpenDrawingTabRequested = factory =>
-        {
-            var drawing = factory();
-            var tab = new TabItem { Header = "2D Plans / Elevations", Tag = drawing };
-            workspaceViews!.Children.Add(drawing);
-            workspaceTabs.Items.Add(tab);
-            workspaceTabs.SelectedItem = tab;
-        };
+        window.OpenDrawingTabRequested = factory => OpenWorkspaceTab("drawings:" + owner.Manifest, "2D Working Drawings (Beta) - " + owner.Name, factory);
         ConnectWorkProgress(window, owner);
         // Undo and redo are silently ignored while anything is running, queued or being captured.
         window.UndoModelRequested = async () =>

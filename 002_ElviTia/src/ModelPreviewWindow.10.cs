@@ -159,7 +159,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         status.Text = "Loading the saved model…";
     }
 
-    public Action<Func<FrameworkElement>>? OpenDrawingTabRequested { get; set; }
+    public Action<Func<WorkspaceDocumentWindow>>? OpenDrawingTabRequested { get; set; }
     public Func<LocalKitchenRequest, string, Task>? DrawingResizeRequested { get; set; }
     public Func<string, Task>? DrawingUndoRequested { get; set; }
     public Func<string[], string, string, Task>? WindowOptionRequested { get; set; }
@@ -182,11 +182,11 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         catch (Exception ex) { status.Text = ex.Message; }
     }
 
-    FrameworkElement LinkedDrawing(Project owner, Scene scene) => new WorkingDrawingsWindow(owner, scene)
+    WorkspaceDocumentWindow LinkedDrawing(Project owner, Scene scene) => new WorkingDrawingsWindow(owner, scene)
     {
         ApplyLinkedResize = DrawingResizeRequested,
         UndoLinkedResize = DrawingUndoRequested
-    }.Mount(Owner ?? DialogOwner);
+    };
 
     public void ShowMessage(string message)
     {
