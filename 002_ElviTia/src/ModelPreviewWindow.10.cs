@@ -159,7 +159,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         status.Text = "Loading the saved model…";
     }
 
-    public Action<Func<FrameworkElement>>? OpenDrawingTabRequested { get; set; }
+    public Action<Func<WorkspaceDocumentWindow>>? OpenDrawingTabRequested { get; set; }
     public Func<LocalKitchenRequest, string, Task>? DrawingResizeRequested { get; set; }
     public Func<string, Task>? DrawingUndoRequested { get; set; }
     public Func<string[], string, string, Task>? WindowOptionRequested { get; set; }
@@ -182,11 +182,11 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         catch (Exception ex) { status.Text = ex.Message; }
     }
 
-    FrameworkElement LinkedDrawing(Project owner, Scene scene) => new WorkingDrawingsWindow(owner, scene)
+    WorkspaceDocumentWindow LinkedDrawing(Project owner, Scene scene) => new WorkingDrawingsWindow(owner, scene)
     {
         ApplyLinkedResize = DrawingResizeRequested,
         UndoLinkedResize = DrawingUndoRequested
-    }.Mount(Owner ?? DialogOwner);
+    };
 
     public void ShowMessage(string message)
     {
@@ -198,19 +198,6 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     {
         status.Text = "Texture could not be queued: " + exception.Message;
         ThemedMessageBox.Show(DialogOwner, status.Text, "Texture", MessageBoxButton.OK, MessageBoxImage.Warning);
-    }
-
-    public void ShowTextureUploadIssue(string message)
-    {
-        status.Text = message;
-        ThemedMessageBox.Show(DialogOwner, message, "Texture", MessageBoxButton.OK, MessageBoxImage.Information);
-    }
-
-    public async Task ShowSavingDockAsync()
-    {
-        status.Text = "Saving in the background…";
-        // Lets the notice render before the caller continues with its work.
-        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
     }
 
     public async Task ShowLoadFailureAsync(string message)
