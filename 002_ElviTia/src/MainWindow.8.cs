@@ -450,9 +450,12 @@ public partial class MainWindow
 
     void DeleteSession(object sender, RoutedEventArgs e)
     {
-        if (project == null || work != null || ChatCombo.SelectedIndex < 1) return;
-        if (ThemedMessageBox.Show(this, "Delete the chat thread " + ChatCombo.SelectedItem + "?", "Delete chat", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-        Try(() => { File.Delete(Path.Combine(SessionFolder, ChatCombo.SelectedItem + ".json")); RefreshSessions(); });
+        if (project == null || work != null || previewEdits.Count > 0) return;
+        // A picked thread is loaded as the current chat, so with no archived thread selected Delete removes the current one.
+        var name = ChatCombo.SelectedIndex < 1 ? "Current chat" : (string)ChatCombo.SelectedItem;
+        var file = ChatCombo.SelectedIndex < 1 ? project.Resolve("Chat/modeling-messages.json") : Path.Combine(SessionFolder, name + ".json");
+        if (ThemedMessageBox.Show(this, "Delete the chat thread " + name + "?", "Delete chat", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+        Try(() => { using (LockForEdit()) File.Delete(file); RefreshSessions(); RefreshOutputs(); });
     }
 
     void ShowDetailedWork(object sender, RoutedEventArgs e) => DockTabs.SelectedIndex = 2;
