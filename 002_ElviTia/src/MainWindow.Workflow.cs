@@ -187,9 +187,8 @@ public partial class MainWindow
             var submitted = sentMessages.LastOrDefault(message => message.Manifest == revision.Manifest);
             if (submitted is not null)
             {
-                // A skipped prompt is not a model change. Show the submitted
-                // attempt and the AI explanation without adding a "done" row.
-                chatPageRows.Add(() => AddSentMessage(submitted));
+                // The submitted attempt is already drawn by AddMessageRows above. A skipped prompt
+                // is not a model change, so no "done" row is added.
             }
             else if (revision.Instruction == "Initial generation" && versionNumber == 1)
                 chatPageRows.Add(() => AddAssistant("I generated the proposed building shape from the brief. Review it below before adding details."));
