@@ -106,8 +106,9 @@ public partial class MainWindow
     {
         Editor.IsEnabled = !busy; Navigation.IsEnabled = !busy; ConnectionButton.IsEnabled = !busy;
         RevisionPanel.IsEnabled = !busy && project != null;
-        CancelButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
-        Progress.Visibility = Visibility.Collapsed; Progress.IsIndeterminate = false;
+        CancelButton.Visibility = WorkProgressButton.Visibility = ChatActivity.Visibility = Progress.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        Progress.IsIndeterminate = busy;
+        if (busy) ActiveProgressText.Text = WorkProgressText.Text = ProgressText.Text = CustomerCopy.Working("");
     }
 
     private void Report(string text)
@@ -118,7 +119,7 @@ public partial class MainWindow
         {
             // Working copy is used while a job or preview-edit drain is active. Otherwise the
             // cleaned text is shown.
-            StatusText.Text = work != null || drainingPreviewEdits
+            StatusText.Text = ActiveProgressText.Text = WorkProgressText.Text = ProgressText.Text = work != null || drainingPreviewEdits
                 ? CustomerCopy.Working(text) : CustomerCopy.Clean(text);
             AddAssistant(text);
         });
