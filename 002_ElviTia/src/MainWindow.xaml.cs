@@ -164,7 +164,10 @@ public partial class MainWindow
             // The brief is saved inside Execute, so validation errors from SaveBrief are handled
             // like any other pipeline failure.
             SaveBrief();
-            await new Pipeline(installed, Report, null, project!.CurrentRun.Length > 0, null).Generate(project!, "", token, ReviewPlacement, AskMeasurements, ReviewLivePreview, ChooseLayout);
+            var startedAt = DateTime.UtcNow;
+            // A "Please clarify" failure is recorded in the chat, so its question and option buttons show there.
+            try { await new Pipeline(installed, Report, null, project!.CurrentRun.Length > 0, null).Generate(project!, "", token, ReviewPlacement, AskMeasurements, ReviewLivePreview, ChooseLayout); }
+            catch (Exception ex) { ModelingChat.RecordUntrackedClarification(project!, ex.Message, startedAt); throw; }
         });
     }
 
