@@ -264,9 +264,12 @@ public partial class MainWindow
         if (project == null || !File.Exists(QueuePath(project))) return;
         var owner = project;
         var receipts = WorkBilling.Read(owner);
-        foreach (var saved in Json.Read<List<PreviewQueuedEdit>>(QueuePath(owner))
-            .Where(edit => edit.LocalKitchen != null &&
-                receipts.Any(r => r.Id == WorkBilling.Id(edit) && r.UserId == CustomerAccount.UserId)))
+        var journal = Json.Read<List<PreviewQueuedEdit>>(QueuePath(owner));
+        // A resumed edit is journalled again under the same chat entry, so an edit counts as done
+        // when any of its journal rows completed.
+        foreach (var saved in journal
+            .Where(edit => edit.LocalKitchen != null && !journal.Any(done => done.Entry.Id == edit.Entry.Id && done.Status == "Completed") &&
+                receipts.Any(r => r.Id == WorkBilling.Id(edit) && r.UserId == CustomerAccount.UserId)).DistinctBy(edit => edit.Entry.Id))
         {
             // Enabled state is fixed when the button is built. It is not updated later when work
             // starts or ends.
