@@ -95,6 +95,8 @@ public partial class MainWindow
         return setup;
     }
 
+    static string HeightText(double? value) => value?.ToString("0.######", CultureInfo.InvariantCulture) ?? "";
+
     void LoadProject(string manifest)
     {
         var opened = Project.Open(manifest);
@@ -113,9 +115,8 @@ public partial class MainWindow
         LayoutOptionsChoice.SelectedIndex = opened.LayoutOptions - 1;
         kitchenSettings = opened.Kitchen;
         KitchenConfigurationButton.Content = null; KitchenConfigurationButton.IsExpanded = false;
-        string Height(double? value) => value?.ToString(CultureInfo.InvariantCulture) ?? "";
-        WallHeightBox.Text = Height(opened.RoomSetup.WallHeight); LintelBox.Text = Height(opened.RoomSetup.LintelLevel);
-        SillBox.Text = Height(opened.RoomSetup.SillLevel); KitchenSillBox.Text = Height(opened.RoomSetup.KitchenSillLevel);
+        WallHeightBox.Text = HeightText(opened.RoomSetup.WallHeight); LintelBox.Text = HeightText(opened.RoomSetup.LintelLevel);
+        SillBox.Text = HeightText(opened.RoomSetup.SillLevel); KitchenSillBox.Text = HeightText(opened.RoomSetup.KitchenSillLevel);
         Select(DoorChoice, opened.RoomSetup.DoorPosition);
         LoadSpaceLayout(opened.SpaceLayout, opened.SpaceLayout.Length == 0 ? ModelContents.Defaults : opened.ModelContentsSelection, opened.FloorFinish, opened.RoomFloorFinishes, opened.Staircase);
         PlanHistory.ItemsSource = opened.History.Select(r => new { Selected = r.Run == opened.CurrentRun ? "✓" : "", Preview = r.Modeler, Time = ChatTime(r.Created), Request = r.Instruction }).ToList();
@@ -308,11 +309,16 @@ public partial class MainWindow
         ModelerChoice.Focus(); ModelerChoice.IsDropDownOpen = true;
     }
 
-    void SetUnits(object sender, RoutedEventArgs e)
+    void SetUnits(object sender, RoutedEventArgs e) => Try(() =>
     {
+        // The room heights are read in the old unit and written back in the new one before saving.
+        var setup = ReadRoomSetup();
         Select(Units, (string)((MenuItem)sender).Tag switch { "in" => "Inches", "ft" => "Feet", "mm" => "Millimeters", "cm" => "Centimeters", _ => "Meters" });
-        if (project != null && work == null) Try(SaveBrief);
-    }
+        setup = ProjectUnits.Convert(setup, Choice(Units));
+        WallHeightBox.Text = HeightText(setup.WallHeight); LintelBox.Text = HeightText(setup.LintelLevel);
+        SillBox.Text = HeightText(setup.SillLevel); KitchenSillBox.Text = HeightText(setup.KitchenSillLevel);
+        if (project != null && work == null) SaveBrief();
+    });
 
     async void OpenAccount(object sender, RoutedEventArgs e)
     {
