@@ -119,7 +119,6 @@ public partial class MainWindow
         SillBox.Text = HeightText(opened.RoomSetup.SillLevel); KitchenSillBox.Text = HeightText(opened.RoomSetup.KitchenSillLevel);
         Select(DoorChoice, opened.RoomSetup.DoorPosition);
         LoadSpaceLayout(opened.SpaceLayout, opened.SpaceLayout.Length == 0 ? ModelContents.Defaults : opened.ModelContentsSelection, opened.FloorFinish, opened.RoomFloorFinishes, opened.Staircase);
-        PlanHistory.ItemsSource = opened.History.Select(r => new { Selected = r.Run == opened.CurrentRun ? "✓" : "", Preview = r.Modeler, Time = ChatTime(r.Created), Request = r.Instruction }).ToList();
         RenderHistory.ItemsSource = Directory.Exists(opened.Resolve("Renders/ChatGPT"))
             ? Directory.EnumerateFiles(opened.Resolve("Renders/ChatGPT"), "*.*", SearchOption.AllDirectories).Where(ChatGptRender.IsImage).ToList() : null;
         AddRecent(opened);

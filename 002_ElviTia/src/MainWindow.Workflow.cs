@@ -147,6 +147,10 @@ public partial class MainWindow
         // emptied along with the panel.
         ChatMessages.Children.Clear(); chatPageRows.Clear();
         if (project is null) { AddAssistant("Choose a project to start modeling."); return; }
+        // The DXF / Floor Plan tab follows every refresh: its history and the current run's first view.
+        PlanHistory.ItemsSource = project.History.Select(r => new { Selected = r.Run == project.CurrentRun ? "✓" : "", Preview = r.Modeler, Time = ChatTime(r.Created), Request = r.Instruction }).ToList();
+        var planView = project.Resolve("Renders/" + Path.GetFileName(project.CurrentRun) + "/view-01.png");
+        PlanPreview.Source = project.CurrentRun.Length > 0 && File.Exists(planView) ? LayoutImage(planView) : null;
         // Never resume camera renders while another AI request is still running.
         if (work is null) BackgroundCameraRenders.Resume(project);
         RevisionPanel.IsEnabled = work is null; Preview3DButton.IsEnabled = OpenModelButton.IsEnabled = project.CurrentRun.Length != 0 && work is null;
