@@ -11,9 +11,9 @@ public static class CreditPricing
 
     public static CostQuote Quote(UsageRequest r)
     {
-        // Local operations cost zero before any token or model check, so they are priced even with
-        // missing counts or an unknown model.
-        if (r.Status.StartsWith("Local ")) {return new(0, "Model operation");}
+        // Local operations, cache hits and skipped steps (UsageSession.Cached) cost zero before any
+        // token or model check, so they are priced even with missing counts or an unknown model.
+        if (r.Status.StartsWith("Local ") || r.Status is "cache;" or "operation;") {return new(0, "Model operation");}
         if (r.Input is null || r.Output is null) {return new(null, "Usage unavailable/pending; reconcile with provider");}
         if (r.Input < 0 || r.Output < 0) {return new(null, "Invalid token counts");}
         var input = r.Model switch {"gpt-6-astra" => 10m, "gpt-6-sol" => 2m, "gpt-6-luna" => 0.1m, _ => -1m};
@@ -150,6 +150,7 @@ public static class CreditWallet
             foreach (var step in ledger.Steps)
             foreach (var request in step.Requests.Where(r => r.Time >= w.Started.Value))
             {
+                (request.EstimatedUsd, request.PricingNote) = CreditPricing.Quote(request);
                 // The key is stable for a project root (case-insensitive), step and request
                 // number, so a later sync replaces a record in place instead of adding a
                 // duplicate.

@@ -24,7 +24,7 @@ public partial class MainWindow
     {
         Try(() =>
         {
-            CreditWalletState wallet = CreditWallet.Load(null);
+            var (wallet, _) = new CreditSnapshotContext { current = project }.LoadCreditState();
             var dialog = new Window
             {
                 Owner = this,

@@ -79,7 +79,10 @@ public sealed class UsageSession
     public void Finish(string outcome) { step.Outcome = outcome; Save(); }
     private void Save()
     {
-        ledger.CreditTrackingError = ""; Json.Save(UsageLedger.PathFor(project), ledger);
+        // The trial wallet follows every save; a failed sync is kept for LoadCreditState to retry.
+        ledger.CreditTrackingError = "";
+        try { CreditWallet.Sync(project, ledger); } catch (Exception ex) { ledger.CreditTrackingError = ex.Message; }
+        Json.Save(UsageLedger.PathFor(project), ledger);
     }
 }
 
