@@ -355,6 +355,8 @@ public partial class MainWindow
             using var _ = LockForEdit();
             AssetLibrary.Add(project, candidates);
             AssetLibrary.Prefer(project, candidates.Where((c, i) => assets[i].Preferred));
+            // Prefer changes categorized assets only; an uncategorized one keeps the pack's flag too.
+            foreach (var asset in project.Assets.Where(p => p.Category.Length == 0 && assets.Any(a => a.Preferred && a.Kind == p.Kind && a.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase)))) asset.Preferred = true;
             project.Save(); UpdateAssets();
         });
     }
