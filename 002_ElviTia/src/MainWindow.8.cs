@@ -95,6 +95,8 @@ public partial class MainWindow
         return setup;
     }
 
+    static string HeightText(double? value) => value?.ToString("0.######", CultureInfo.InvariantCulture) ?? "";
+
     void LoadProject(string manifest)
     {
         var opened = Project.Open(manifest);
@@ -113,12 +115,10 @@ public partial class MainWindow
         LayoutOptionsChoice.SelectedIndex = opened.LayoutOptions - 1;
         kitchenSettings = opened.Kitchen;
         KitchenConfigurationButton.Content = null; KitchenConfigurationButton.IsExpanded = false;
-        string Height(double? value) => value?.ToString(CultureInfo.InvariantCulture) ?? "";
-        WallHeightBox.Text = Height(opened.RoomSetup.WallHeight); LintelBox.Text = Height(opened.RoomSetup.LintelLevel);
-        SillBox.Text = Height(opened.RoomSetup.SillLevel); KitchenSillBox.Text = Height(opened.RoomSetup.KitchenSillLevel);
+        WallHeightBox.Text = HeightText(opened.RoomSetup.WallHeight); LintelBox.Text = HeightText(opened.RoomSetup.LintelLevel);
+        SillBox.Text = HeightText(opened.RoomSetup.SillLevel); KitchenSillBox.Text = HeightText(opened.RoomSetup.KitchenSillLevel);
         Select(DoorChoice, opened.RoomSetup.DoorPosition);
         LoadSpaceLayout(opened.SpaceLayout, opened.SpaceLayout.Length == 0 ? ModelContents.Defaults : opened.ModelContentsSelection, opened.FloorFinish, opened.RoomFloorFinishes, opened.Staircase);
-        PlanHistory.ItemsSource = opened.History.Select(r => new { Selected = r.Run == opened.CurrentRun ? "✓" : "", Preview = r.Modeler, Time = ChatTime(r.Created), Request = r.Instruction }).ToList();
         RenderHistory.ItemsSource = Directory.Exists(opened.Resolve("Renders/ChatGPT"))
             ? Directory.EnumerateFiles(opened.Resolve("Renders/ChatGPT"), "*.*", SearchOption.AllDirectories).Where(ChatGptRender.IsImage).ToList() : null;
         AddRecent(opened);
@@ -308,11 +308,16 @@ public partial class MainWindow
         ModelerChoice.Focus(); ModelerChoice.IsDropDownOpen = true;
     }
 
-    void SetUnits(object sender, RoutedEventArgs e)
+    void SetUnits(object sender, RoutedEventArgs e) => Try(() =>
     {
+        // The room heights are read in the old unit and written back in the new one before saving.
+        var setup = ReadRoomSetup();
         Select(Units, (string)((MenuItem)sender).Tag switch { "in" => "Inches", "ft" => "Feet", "mm" => "Millimeters", "cm" => "Centimeters", _ => "Meters" });
-        if (project != null && work == null) Try(SaveBrief);
-    }
+        setup = ProjectUnits.Convert(setup, Choice(Units));
+        WallHeightBox.Text = HeightText(setup.WallHeight); LintelBox.Text = HeightText(setup.LintelLevel);
+        SillBox.Text = HeightText(setup.SillLevel); KitchenSillBox.Text = HeightText(setup.KitchenSillLevel);
+        if (project != null && work == null) SaveBrief();
+    });
 
     async void OpenAccount(object sender, RoutedEventArgs e)
     {
@@ -350,6 +355,8 @@ public partial class MainWindow
             using var _ = LockForEdit();
             AssetLibrary.Add(project, candidates);
             AssetLibrary.Prefer(project, candidates.Where((c, i) => assets[i].Preferred));
+            // Prefer changes categorized assets only; an uncategorized one keeps the pack's flag too.
+            foreach (var asset in project.Assets.Where(p => p.Category.Length == 0 && assets.Any(a => a.Preferred && a.Kind == p.Kind && a.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase)))) asset.Preferred = true;
             project.Save(); UpdateAssets();
         });
     }
@@ -450,9 +457,12 @@ public partial class MainWindow
 
     void DeleteSession(object sender, RoutedEventArgs e)
     {
-        if (project == null || work != null || ChatCombo.SelectedIndex < 1) return;
-        if (ThemedMessageBox.Show(this, "Delete the chat thread " + ChatCombo.SelectedItem + "?", "Delete chat", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-        Try(() => { File.Delete(Path.Combine(SessionFolder, ChatCombo.SelectedItem + ".json")); RefreshSessions(); });
+        if (project == null || work != null || previewEdits.Count > 0) return;
+        // A picked thread is loaded as the current chat, so with no archived thread selected Delete removes the current one.
+        var name = ChatCombo.SelectedIndex < 1 ? "Current chat" : (string)ChatCombo.SelectedItem;
+        var file = ChatCombo.SelectedIndex < 1 ? project.Resolve("Chat/modeling-messages.json") : Path.Combine(SessionFolder, name + ".json");
+        if (ThemedMessageBox.Show(this, "Delete the chat thread " + name + "?", "Delete chat", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+        Try(() => { using (LockForEdit()) File.Delete(file); RefreshSessions(); RefreshOutputs(); });
     }
 
     void ShowDetailedWork(object sender, RoutedEventArgs e) => DockTabs.SelectedIndex = 2;

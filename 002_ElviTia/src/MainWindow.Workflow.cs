@@ -106,8 +106,9 @@ public partial class MainWindow
     {
         Editor.IsEnabled = !busy; Navigation.IsEnabled = !busy; ConnectionButton.IsEnabled = !busy;
         RevisionPanel.IsEnabled = !busy && project != null;
-        CancelButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
-        Progress.Visibility = Visibility.Collapsed; Progress.IsIndeterminate = false;
+        CancelButton.Visibility = WorkProgressButton.Visibility = ChatActivity.Visibility = Progress.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        Progress.IsIndeterminate = busy;
+        if (busy) ActiveProgressText.Text = WorkProgressText.Text = ProgressText.Text = CustomerCopy.Working("");
     }
 
     private void Report(string text)
@@ -118,7 +119,7 @@ public partial class MainWindow
         {
             // Working copy is used while a job or preview-edit drain is active. Otherwise the
             // cleaned text is shown.
-            StatusText.Text = work != null || drainingPreviewEdits
+            StatusText.Text = ActiveProgressText.Text = WorkProgressText.Text = ProgressText.Text = work != null || drainingPreviewEdits
                 ? CustomerCopy.Working(text) : CustomerCopy.Clean(text);
             AddAssistant(text);
         });
@@ -146,6 +147,10 @@ public partial class MainWindow
         // emptied along with the panel.
         ChatMessages.Children.Clear(); chatPageRows.Clear();
         if (project is null) { AddAssistant("Choose a project to start modeling."); return; }
+        // The DXF / Floor Plan tab follows every refresh: its history and the current run's first view.
+        PlanHistory.ItemsSource = project.History.Select(r => new { Selected = r.Run == project.CurrentRun ? "✓" : "", Preview = r.Modeler, Time = ChatTime(r.Created), Request = r.Instruction }).ToList();
+        var planView = project.Resolve("Renders/" + Path.GetFileName(project.CurrentRun) + "/view-01.png");
+        PlanPreview.Source = project.CurrentRun.Length > 0 && File.Exists(planView) ? LayoutImage(planView) : null;
         // Never resume camera renders while another AI request is still running.
         if (work is null) BackgroundCameraRenders.Resume(project);
         RevisionPanel.IsEnabled = work is null; Preview3DButton.IsEnabled = OpenModelButton.IsEnabled = project.CurrentRun.Length != 0 && work is null;
@@ -187,9 +192,8 @@ public partial class MainWindow
             var submitted = sentMessages.LastOrDefault(message => message.Manifest == revision.Manifest);
             if (submitted is not null)
             {
-                // A skipped prompt is not a model change. Show the submitted
-                // attempt and the AI explanation without adding a "done" row.
-                chatPageRows.Add(() => AddSentMessage(submitted));
+                // The submitted attempt is already drawn by AddMessageRows above. A skipped prompt
+                // is not a model change, so no "done" row is added.
             }
             else if (revision.Instruction == "Initial generation" && versionNumber == 1)
                 chatPageRows.Add(() => AddAssistant("I generated the proposed building shape from the brief. Review it below before adding details."));
