@@ -111,7 +111,7 @@ public sealed class ChatGptAutoDownload : IDisposable
             string page = RenderBatchNavigation.Canonical(core.Source);
             // A different page gets a fresh baseline, fresh stability counts and no open viewer
             // walk.
-            if (document != page) { document = page; baseline = false; stable.Clear(); viewerKey = ""; }
+            if (document != page) { if (document.Length > 0) retryLatest = false; document = page; baseline = false; stable.Clear(); viewerKey = ""; }
             // Once a Download click is out, nothing else happens until Track consumes pending or
             // 15 s pass, which counts as a failed attempt.
             if (pending.Length > 0)
