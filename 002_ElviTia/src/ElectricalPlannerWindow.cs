@@ -182,7 +182,7 @@ namespace ElviTia
             // A board with the same Id is replaced and the board moves to the end of the list. The
             // snapshot is retaken after writing, so this window's own save does not trip Guard on
             // the next save.
-            boards = boards.Where(b => b.Id != current.Id).Append(current).ToList(); ElectricalLayout.Save(project, boards); original = Snapshot(); Refresh(); status.Text = "Proposed board saved. " + string.Join(" ", warnings); }
+            boards = boards.Where(b => b.Id != current.Id).Append(JsonSerializer.Deserialize<ElectricalBoard>(JsonSerializer.Serialize(current))!).ToList(); ElectricalLayout.Save(project, boards); original = Snapshot(); Refresh(); status.Text = "Proposed board saved. " + string.Join(" ", warnings); }
         private void Remove()
         {
             Guard(); if (saved.SelectedItem is not ElectricalBoard b) throw new IOException("Select a saved board."); boards = boards.Where(v => v.Id != b.Id).ToList(); ElectricalLayout.Save(project, boards); original = Snapshot(); Refresh(); status.Text = "Selected board removed."; }
