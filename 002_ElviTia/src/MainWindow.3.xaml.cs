@@ -433,10 +433,10 @@ public partial class MainWindow
                         // list is shorter.
                         for (var i = 0; i < Math.Min(batch.Count, outputs.Count); i++) outputs[i].Entry = batch[i].Entry;
                         // The charge is committed under the job's chat entry id, and only after
-                        // the edit itself returned without throwing. Status becomes Completed only
-                        // after that.
+                        // the edit itself returned without throwing. Every job of the batch
+                        // becomes Completed only after that.
                         await CustomerWorkAccess.CommitChargeAsync(_session, currentModelingRunId, job.Entry.Id);
-                        UpdateQueuedChat(job, "Completed");
+                        foreach (var queued in batch) UpdateQueuedChat(queued, "Completed");
                         var refreshed = false;
                         // Up to 80 refresh attempts: the first 20 wait 50 ms and the rest 250 ms.
                         // That is at most about 1 s + 15 s of waiting. Each failed attempt
