@@ -46,7 +46,7 @@ private void OnWindowClosed(object sender,EventArgs e){BackgroundCameraRenders.S
 /// </summary>
 private void OnWindowClosing(object sender,System.ComponentModel.CancelEventArgs e){if(work!=null||previewEdits.Count>0||drainingPreviewEdits){e.Cancel=true;StatusText.Text="Use Stop and wait for the active job to end before closing.";}}
 
-private bool IsPendingAsset(LibraryCandidate c){return !pendingAssets.Any(p=>p.Path.Equals(c.Path,StringComparison.OrdinalIgnoreCase));}
+private bool IsPendingAsset(LibraryCandidate c){return pendingAssets.Any(p=>p.Path.Equals(c.Path,StringComparison.OrdinalIgnoreCase));}
 /// <summary>
 /// Multiply a length by this to get millimetres, e.g. 2 Feet × 304.8 = 609.6. Names match
 /// case-sensitively, and any other name throws.
