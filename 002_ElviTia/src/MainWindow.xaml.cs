@@ -372,7 +372,7 @@ public partial class MainWindow
             };
             var scene = Json.Read<Scene>(project.Resolve(project.CurrentRun + "/scene.json"));
             var choices = targetIds != null
-                ? [new ObjectGroup("preview", scene.Objects.Single(o => targetIds.Contains(o.Id)).Label, targetIds)]
+                ? [new ObjectGroup("preview", scene.Objects.First(o => targetIds.Contains(o.Id)).Label, targetIds)]
                 : ChooseReplacement(scene);
             // A null result means the chooser was cancelled. An empty list means place the model
             // as a new object rather than replace.
