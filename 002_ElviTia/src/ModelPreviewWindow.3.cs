@@ -38,7 +38,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 "Yes = right end.\nNo = left end.\nCancel = both ends.",
                 "Pelmet ends",
                 MessageBoxButton.YesNoCancel,
-                MessageBoxImage.Question) is not System.Windows.MessageBoxResult.Cancel;
+                MessageBoxImage.Question) is System.Windows.MessageBoxResult.Yes;
             // Only Yes sets `both`; No and Cancel both limit the trim.
             bool both = System.Windows.MessageBox.Show(
                 DialogOwner,
