@@ -524,6 +524,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         {
             if (editableScene is null
                 || LocalKitchenRequested is null
+                || !FlushWallSave()
                 || EditingMove || HasQueuedMovePreview
                 || project.CurrentRun != run)
                 throw new System.IO.IOException(
