@@ -144,6 +144,7 @@ public static class ObjectGroups
         var cleaned = Regex.Replace(WithoutSurfaceBounds(text), @"(?i)door\s+(?:handle|knob)|डोर\s*हैंडल", "handle");
         // "ceiling pendant" should request only the light, not the Ceiling.
         if (Regex.IsMatch(cleaned, @"(?i)pendant|hanging light|chandelier|पेंडेंट|झूमर")) cleaned = Regex.Replace(cleaned, @"(?i)ceiling|सीलिंग", "");
+        cleaned = Regex.Replace(cleaned, @"(?i)(?:ceiling|सीलिंग)\s*(fan|पंखा)", "$1");
         return Families.Where(f => f.Words.Any(a => Has(cleaned, a))).Select(f => f.Name).ToHashSet();
     }
     public static HashSet<string> AnchorIds(Scene scene, string text)
@@ -217,8 +218,8 @@ public static class ObjectGroups
         => Has(text, r.Name) || Regex.Matches(r.Name, @"[\p{L}]+").Select(m => m.Value).Where(w => w.Length > 3 && !new ReadOnlySpan<string>(new[] { "room", "area", "plain", "bounds", "open", "plan", "rectangle", "stepped", "supplied" }).Contains(w.ToLowerInvariant())).Any(w => Has(text, w));
     static bool InRoom(SceneObject o, CameraRoom r)
     {
-        // A room without a 3-value centre contains nothing.
-        if (r.Center.Length != 3) return false;
+        // A room without a 3-value centre contains nothing, and an object without a position is in no room.
+        if (r.Center.Length != 3 || o.Position.Length < 2) return false;
         // The offset is rotated into the room frame. At 90°, an offset of (0, 2) becomes (2, 0).
         // The edges are excluded.
         var a = -r.Rotation * Math.PI / 180; var x = o.Position[0] - r.Center[0]; var y = o.Position[1] - r.Center[1];
