@@ -101,7 +101,7 @@ public sealed class WallMapPanel : StackPanel
         try
         {
             var sceneFile = project.Resolve(run + "/scene.json");
-            if (!File.Exists(sceneFile)) { message.Text = "Wall names are available for models generated from a plan."; return; }
+            if (!File.Exists(sceneFile)) { scene = null; visibleFaces = []; list.Items.Clear(); Draw(); hide.IsEnabled = false; message.Text = "Wall names are available for models generated from a plan."; return; }
             scene = Json.Read<Scene>(sceneFile); WallIdentity.Ensure(scene); list.Items.Clear();
             var faces = WallNameVisibility.Visible(project, scene);
             // After SelectFace, a face whose name is hidden is still listed so it can be shown as
