@@ -109,7 +109,7 @@ public sealed class WardrobeDesignWindow:Window
         var grid=new UniformGrid{Columns=3,Rows=3,Margin=new Thickness(0,0,0,10)};
         // refresh starts as a no-op so the field helpers can capture it. Their handlers call
         // whatever delegate it holds when they fire, which by then is the real one.
-        int selected=0;var fields=new UniformGrid{Columns=4,Rows=2};Action refresh=()=>{};
+        int selected=0;var fields=new UniformGrid{Columns=5,Rows=2};Action refresh=()=>{};
         var buttons=new List<Button>();
         for(int i=0;i<WardrobeDesign.Presets.Length;i++){int index=i;var p=WardrobeDesign.Presets[i];var b=new Button{ToolTip=p.Name,Margin=new Thickness(4),Content=Thumbnail(p)};b.Click+=(_,_)=>{selected=index;refresh();};buttons.Add(b);grid.Children.Add(b);}
         var height=AddTextField("Height","84");
