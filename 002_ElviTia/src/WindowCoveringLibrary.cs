@@ -71,7 +71,7 @@ public static class WindowCoveringLibrary
         {
             double yaw = (w.Rotation[2] + (w.Size[1] > w.Size[0] ? 90 : 0)) * Math.PI / 180;
             // Skip walls whose long side runs along the normal rather than across it.
-            if (Math.Abs(Math.Cos(yaw) * n[0] + Math.Sin(yaw) * n[1]) <= .01) continue;
+            if (Math.Abs(Math.Cos(yaw) * n[0] + Math.Sin(yaw) * n[1]) > .01) continue;
             var c = WallFaceSections.Corners(w);
             double u = (c.Min(p => p.X * n[0] + p.Y * n[1]) + c.Max(p => p.X * n[0] + p.Y * n[1])) / 2;
             // Only walls whose centre along the normal is within 300 of the window's centre count.
