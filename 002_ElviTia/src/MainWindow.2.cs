@@ -74,7 +74,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		internal Task RunMarkedStorage(MarkedStorageRequest r) => Host.CaptureMarkedStorage(window, owner, r);
 		internal Task RunWallAddition(string id, string kind, string run) => Host.CaptureWallAddition(window, owner, id, kind, run);
 		internal Task RunElevation(string id, string run) => Host.CaptureElevation(window, owner, id, run);
-		internal Task RunReferenceEdit2(string[] ids, string run) => Host.CaptureReferenceEdit(window, owner, ids, run);
+		internal Task RunReferenceCapture(string[] ids, string run) => Host.CaptureReferenceEdit(window, owner, ids, run);
 		internal Task RunAddOpening(AddOpeningRequest request, string run) => Host.CaptureAddOpening(owner, request, run);
 		internal Task RunOpeningResize(string[] ids, double[] edges, string run) => Host.CaptureOpeningResize(owner, ids, edges, run, window.MoveSnapshot());
 		internal Task RunObjectCopy(List<SceneObject> copies) => Host.CaptureObjectCopy(owner, copies);

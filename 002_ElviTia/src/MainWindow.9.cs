@@ -120,7 +120,7 @@ public partial class MainWindow
         window.MarkedStorageRequested = handlers.RunMarkedStorage;
         window.WallAdditionRequested = handlers.RunWallAddition;
         window.ElevationRequested = handlers.RunElevation;
-        window.ReferenceRequested = handlers.RunReferenceEdit2;
+        window.ReferenceRequested = handlers.RunReferenceCapture;
         window.OpeningResizeRequested = handlers.RunOpeningResize;
         window.ObjectMoveRequested = handlers.RunObjectMove;
         window.PlanMoveRequested = handlers.RunPlanMove;
