@@ -24,7 +24,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Media3D;
 
 namespace ElviTia {
-// MainWindow.xaml.cs
 public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
 	private sealed partial class PreviewCaptureHandlers {
 		internal Task OpenRealisticPreview(string id, RenderImage image) => Host.OpenRealisticPreviewRender(owner, id, image);
