@@ -82,7 +82,7 @@ public partial class MainWindow
     {
         public string failureDetail;
         public DateTime startedAt;
-        public MainWindow window3;
+        public MainWindow host;
 
         /// <summary>
         /// This matches only entries that failed with the same detail and finished at or after
@@ -98,13 +98,13 @@ public partial class MainWindow
 
         internal void DrainEdits()
         {
-            window3.DrainPreviewEdits();
+            host.DrainPreviewEdits();
         }
     }
 
     private sealed class ChatHistoryRenderer
     {
-        public MainWindow window4;
+        public MainWindow host;
         public List<ReserveCoinsNotice> reserveNotices;
         public UsageLedger costs;
         public List<ModelApproval> approvals;
@@ -119,11 +119,11 @@ public partial class MainWindow
         internal void AddMessageRows(ModelingChatEntry message)
         {
             var context = new SentMessageContext { owner3 = this, message = message };
-            window4.chatPageRows.Add(context.AddMessageToChat);
+            host.chatPageRows.Add(context.AddMessageToChat);
             foreach (ReserveCoinsNotice reserve in reserveNotices.Where(context.reserveFilter ??= new Func<ReserveCoinsNotice, bool>(context.IsReserveForMessage)))
             {
                 var row = new ReserveNoticeRow { parent = context, reserve = reserve };
-                window4.chatPageRows.Add(row.AddReserveRow);
+                host.chatPageRows.Add(row.AddReserveRow);
             }
             // Every unfinished request gets a status reply, except when the detail calls for a
             // credit top-up and this user already has an unpaid reserve notice for it. In that
@@ -131,13 +131,13 @@ public partial class MainWindow
             if (context.message.Status != "Completed"
                 && (!CreditTopUps.Needed(context.message.Detail) || !reserveNotices.Any(context.IsUnpaidReserveForMessage)))
             {
-                window4.chatPageRows.Add(context.AddStatusReply);
+                host.chatPageRows.Add(context.AddStatusReply);
             }
-            window4.chatPageRows.Add(context.AddClarificationRow);
-            foreach (UsageStep failed in CreditPricing.FailedSteps(costs, context.message, window4.project.History.Select(r => r.Run)))
+            host.chatPageRows.Add(context.AddClarificationRow);
+            foreach (UsageStep failed in CreditPricing.FailedSteps(costs, context.message, host.project.History.Select(r => r.Run)))
             {
                 var row = new FailedStepRow { parent = context, failed = failed };
-                window4.chatPageRows.Add(row.AddFailedStepReply);
+                host.chatPageRows.Add(row.AddFailedStepReply);
             }
         }
 
@@ -147,7 +147,7 @@ public partial class MainWindow
             foreach (ModelApproval approval in approvals.Where(filter.approvalFilter ??= new Func<ModelApproval, bool>(filter.IsRunMatch)))
             {
                 var row = new ApprovalRow { parent = filter, approval = approval };
-                window4.chatPageRows.Add(row.AddApprovalMessage);
+                host.chatPageRows.Add(row.AddApprovalMessage);
             }
         }
 
@@ -155,37 +155,37 @@ public partial class MainWindow
         {
             // Prompts are checked in priority order: a pending placement review first, then
             // requests already sent without a first model, then a fresh project (2D layout or 3D).
-            window4.AddAssistant(window4.project.PendingRun != ""
+            host.AddAssistant(host.project.PendingRun != ""
                 ? "Placement review is waiting. Continue with the review button."
                 : sentMessages.Count > 0
                     ? "The first model is not ready yet. Reply below with the missing details; earlier requirements are kept."
-                    : window4.project.Modeler == "AutoCAD 2D Layout"
+                    : host.project.Modeler == "AutoCAD 2D Layout"
                         ? "Your wall plan is ready. Choose 1–3 layouts and describe furniture positions, then Generate 2D Layout."
                         : "Your project is ready. Click Generate 3D Model; I will show model views here for review before anything else.");
         }
 
         internal bool IsNotUndone(Revision r)
         {
-            return !window4.project.UndoneRuns.Contains(r.Run);
+            return !host.project.UndoneRuns.Contains(r.Run);
         }
 
         internal void AddCreateRequest()
         {
-            window4.AddUser("Create a " + window4.project.Type.ToLowerInvariant() + " model from " + Path.GetFileName(window4.project.Input) + ". " + window4.project.Instructions);
+            host.AddUser("Create a " + host.project.Type.ToLowerInvariant() + " model from " + Path.GetFileName(host.project.Input) + ". " + host.project.Instructions);
         }
 
         internal void AddImportRequest()
         {
-            window4.AddUser("Import existing 3ds Max model: " + Path.GetFileName(window4.project.Input));
+            host.AddUser("Import existing 3ds Max model: " + Path.GetFileName(host.project.Input));
         }
 
         internal void AddImportedModelReply()
         {
-            window4.AddAssistant("Existing 3ds Max model imported. The source file is preserved in Input. Review this native preview, then describe the changes you want. Changes update the main model and keep a backup.");
-            string preview = window4.project.Resolve("Renders/imported/view-01.png");
+            host.AddAssistant("Existing 3ds Max model imported. The source file is preserved in Input. Review this native preview, then describe the changes you want. Changes update the main model and keep a backup.");
+            string preview = host.project.Resolve("Renders/imported/view-01.png");
             if (File.Exists(preview))
             {
-                window4.AddCameraView(preview, false, "", null);
+                host.AddCameraView(preview, false, "", null);
             }
         }
 
@@ -193,7 +193,7 @@ public partial class MainWindow
         {
             // An open entry has no completed run and was sent when history was at least as long as
             // it is now. That means no revision has been recorded for it yet.
-            return m.CompletedRun == "" && m.HistoryCount >= window4.project.History.Count;
+            return m.CompletedRun == "" && m.HistoryCount >= host.project.History.Count;
         }
     }
 
@@ -205,7 +205,7 @@ public partial class MainWindow
 
         internal void AddMessageToChat()
         {
-            owner3.window4.AddSentMessage(message);
+            owner3.host.AddSentMessage(message);
         }
 
         internal bool IsReserveForMessage(ReserveCoinsNotice n)
@@ -222,7 +222,7 @@ public partial class MainWindow
 
         internal void AddStatusReply()
         {
-            owner3.window4.AddAssistant(
+            owner3.host.AddAssistant(
                 (message.Status == "Sent" ? "Submitted · completion not recorded" : message.Status)
                 + (message.FinishedAt.HasValue ? " · " + ChatTime(message.FinishedAt) : "")
                 + (message.Detail.Length > 0 ? "\n" + message.Detail : ""));
@@ -230,7 +230,7 @@ public partial class MainWindow
 
         internal void AddClarificationRow()
         {
-            owner3.window4.AddClarificationChoices(message);
+            owner3.host.AddClarificationChoices(message);
         }
     }
 
@@ -241,7 +241,7 @@ public partial class MainWindow
 
         internal void AddReserveRow()
         {
-            parent.owner3.window4.AddReserveCoins(reserve);
+            parent.owner3.host.AddReserveCoins(reserve);
         }
     }
 
@@ -252,7 +252,7 @@ public partial class MainWindow
 
         internal void AddFailedStepReply()
         {
-            parent.owner3.window4.AddAssistant(CreditPricing.StepSummary(failed, parent.owner3.window4.project)
+            parent.owner3.host.AddAssistant(CreditPricing.StepSummary(failed, parent.owner3.host.project)
                 + "\nModel change was not completed; the AI charge is separate from model validation.");
         }
     }
@@ -276,7 +276,7 @@ public partial class MainWindow
 
         internal void AddApprovalMessage()
         {
-            parent.owner4.window4.AddAssistant("Model approved by you · " + ChatTime(approval.At));
+            parent.owner4.host.AddAssistant("Model approved by you · " + ChatTime(approval.At));
         }
     }
 
@@ -293,7 +293,7 @@ public partial class MainWindow
             // This selects the request sent when history held exactly this revision's index, i.e.
             // the request whose result became this revision. If the revision is not in History,
             // IndexOf gives -1 and no non-negative count matches.
-            return m.CompletedRun == "" && m.HistoryCount == owner5.window4.project.History.IndexOf(revision);
+            return m.CompletedRun == "" && m.HistoryCount == owner5.host.project.History.IndexOf(revision);
         }
 
         internal bool IsCompletedByRevision(ModelingChatEntry m)
@@ -303,7 +303,7 @@ public partial class MainWindow
 
         internal void AddRevisionInstruction()
         {
-            owner5.window4.AddUser(revision.Instruction);
+            owner5.host.AddUser(revision.Instruction);
         }
 
         internal bool IsStepOfRun(UsageStep s)
@@ -313,7 +313,7 @@ public partial class MainWindow
 
         internal void AddReferenceImageRow()
         {
-            owner5.window4.AddReferenceImages(revision.Attachments);
+            owner5.host.AddReferenceImages(revision.Attachments);
         }
 
         internal bool IsRevisionRunStep(UsageStep s)
@@ -330,12 +330,12 @@ public partial class MainWindow
 
         internal void AddSubmittedMessage()
         {
-            context.owner5.window4.AddSentMessage(submitted);
+            context.owner5.host.AddSentMessage(submitted);
         }
 
         internal void AddVersionDetails()
         {
-            MainWindow window = context.owner5.window4;
+            MainWindow window = context.owner5.host;
             Revision revision = context.revision;
             try
             {
@@ -433,7 +433,7 @@ public partial class MainWindow
 
         internal void AddStepSummary()
         {
-            parent.context.owner5.window4.AddAssistant(CreditPricing.StepSummary(step, parent.context.owner5.window4.project));
+            parent.context.owner5.host.AddAssistant(CreditPricing.StepSummary(step, parent.context.owner5.host.project));
         }
     }
 
@@ -453,7 +453,7 @@ public partial class MainWindow
                 Text = "Loading saved camera previews…",
                 Margin = new System.Windows.Thickness(12)
             });
-            owner6.context.owner5.window4.ShowSavedChatCameras(owner6.context.owner5.previewSnapshot, owner6.context.revision, cameraHost, previewToken);
+            owner6.context.owner5.host.ShowSavedChatCameras(owner6.context.owner5.previewSnapshot, owner6.context.revision, cameraHost, previewToken);
         }
 
         internal void OnPreviewButtonClick(object sender, System.Windows.RoutedEventArgs e)
@@ -464,7 +464,7 @@ public partial class MainWindow
 
     private sealed class PendingRecoveryScope
     {
-        public MainWindow window5;
+        public MainWindow host;
         public Project target;
         public PendingAiRecovery saved;
         public Func<CancellationToken, Task> generateRunner;
@@ -473,8 +473,8 @@ public partial class MainWindow
         {
             // Clicks are ignored while other work is running, or if a different project has been
             // opened since the button was built.
-            if (window5.work != null || window5.project != target) return;
-            await window5.Execute(generateRunner ??= new Func<CancellationToken, Task>(RunRetryGeneration));
+            if (host.work != null || host.project != target) return;
+            await host.Execute(generateRunner ??= new Func<CancellationToken, Task>(RunRetryGeneration));
         }
 
         internal async Task RunRetryGeneration(CancellationToken token)
@@ -501,9 +501,9 @@ public partial class MainWindow
                 {
                     target.RevisionAttachments = saved.Attachments.ToList();
                 }
-                await new Pipeline(window5.installed, window5.Report, null, true, null).Generate(
+                await new Pipeline(host.installed, host.Report, null, true, null).Generate(
                     target, saved?.Revision ?? "", token,
-                    window5.ReviewPlacement, window5.AskMeasurements, window5.ReviewLivePreview, window5.ChooseLayout,
+                    host.ReviewPlacement, host.AskMeasurements, host.ReviewLivePreview, host.ChooseLayout,
                     null, null, null, saved?.ReferenceIds, saved?.AdditionsOnly ?? false, null, false, null, null, saved?.WindowAction ?? "", false, null, false, null, null, null, null, null, null, null, null);
             }
             finally

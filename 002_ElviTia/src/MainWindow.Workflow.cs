@@ -158,7 +158,7 @@ public partial class MainWindow
         var sentMessages = ModelingChat.Read(project);
         var approvals = ApprovalHistory.Read(project);
         var reserveNotices = ReserveCoinsNotice.Read(project);
-        var history = new ChatHistoryRenderer { window4 = this, reserveNotices = reserveNotices, costs = costs, approvals = approvals, sentMessages = sentMessages };
+        var history = new ChatHistoryRenderer { host = this, reserveNotices = reserveNotices, costs = costs, approvals = approvals, sentMessages = sentMessages };
         if (project.CurrentRun.Length == 0)
         {
             chatPageRows.Add(project.ImportedMax ? history.AddImportRequest : history.AddCreateRequest);
