@@ -118,7 +118,7 @@ public partial class MainWindow
 
         internal void AddMessageRows(ModelingChatEntry message)
         {
-            var context = new SentMessageContext { owner3 = this, message = message };
+            var context = new SentMessageContext { renderer = this, message = message };
             host.chatPageRows.Add(context.AddMessageToChat);
             foreach (ReserveCoinsNotice reserve in reserveNotices.Where(context.reserveFilter ??= new Func<ReserveCoinsNotice, bool>(context.IsReserveForMessage)))
             {
@@ -143,7 +143,7 @@ public partial class MainWindow
 
         internal void AddApprovalRows(string run)
         {
-            var filter = new ApprovalRunFilter { owner4 = this, run = run };
+            var filter = new ApprovalRunFilter { renderer = this, run = run };
             foreach (ModelApproval approval in approvals.Where(filter.approvalFilter ??= new Func<ModelApproval, bool>(filter.IsRunMatch)))
             {
                 var row = new ApprovalRow { parent = filter, approval = approval };
@@ -200,12 +200,12 @@ public partial class MainWindow
     private sealed class SentMessageContext
     {
         public ModelingChatEntry message;
-        public ChatHistoryRenderer owner3;
+        public ChatHistoryRenderer renderer;
         public Func<ReserveCoinsNotice, bool> reserveFilter;
 
         internal void AddMessageToChat()
         {
-            owner3.host.AddSentMessage(message);
+            renderer.host.AddSentMessage(message);
         }
 
         internal bool IsReserveForMessage(ReserveCoinsNotice n)
@@ -222,7 +222,7 @@ public partial class MainWindow
 
         internal void AddStatusReply()
         {
-            owner3.host.AddAssistant(
+            renderer.host.AddAssistant(
                 (message.Status == "Sent" ? "Submitted · completion not recorded" : message.Status)
                 + (message.FinishedAt.HasValue ? " · " + ChatTime(message.FinishedAt) : "")
                 + (message.Detail.Length > 0 ? "\n" + message.Detail : ""));
@@ -230,7 +230,7 @@ public partial class MainWindow
 
         internal void AddClarificationRow()
         {
-            owner3.host.AddClarificationChoices(message);
+            renderer.host.AddClarificationChoices(message);
         }
     }
 
@@ -241,7 +241,7 @@ public partial class MainWindow
 
         internal void AddReserveRow()
         {
-            parent.owner3.host.AddReserveCoins(reserve);
+            parent.renderer.host.AddReserveCoins(reserve);
         }
     }
 
@@ -252,7 +252,7 @@ public partial class MainWindow
 
         internal void AddFailedStepReply()
         {
-            parent.owner3.host.AddAssistant(CreditPricing.StepSummary(failed, parent.owner3.host.project)
+            parent.renderer.host.AddAssistant(CreditPricing.StepSummary(failed, parent.renderer.host.project)
                 + "\nModel change was not completed; the AI charge is separate from model validation.");
         }
     }
@@ -260,7 +260,7 @@ public partial class MainWindow
     private sealed class ApprovalRunFilter
     {
         public string run;
-        public ChatHistoryRenderer owner4;
+        public ChatHistoryRenderer renderer;
         public Func<ModelApproval, bool> approvalFilter;
 
         internal bool IsRunMatch(ModelApproval approval)
@@ -276,14 +276,14 @@ public partial class MainWindow
 
         internal void AddApprovalMessage()
         {
-            parent.owner4.host.AddAssistant("Model approved by you · " + ChatTime(approval.At));
+            parent.renderer.host.AddAssistant("Model approved by you · " + ChatTime(approval.At));
         }
     }
 
     private sealed class RevisionContext2
     {
         public Revision revision;
-        public ChatHistoryRenderer owner5;
+        public ChatHistoryRenderer renderer;
         public Func<ModelingChatEntry, bool> entryFilter;
         public Func<UsageStep, bool> stepRunFilter;
         public Func<UsageStep, bool> costStepFilter;
@@ -293,7 +293,7 @@ public partial class MainWindow
             // This selects the request sent when history held exactly this revision's index, i.e.
             // the request whose result became this revision. If the revision is not in History,
             // IndexOf gives -1 and no non-negative count matches.
-            return m.CompletedRun == "" && m.HistoryCount == owner5.host.project.History.IndexOf(revision);
+            return m.CompletedRun == "" && m.HistoryCount == renderer.host.project.History.IndexOf(revision);
         }
 
         internal bool IsCompletedByRevision(ModelingChatEntry m)
@@ -303,7 +303,7 @@ public partial class MainWindow
 
         internal void AddRevisionInstruction()
         {
-            owner5.host.AddUser(revision.Instruction);
+            renderer.host.AddUser(revision.Instruction);
         }
 
         internal bool IsStepOfRun(UsageStep s)
@@ -313,7 +313,7 @@ public partial class MainWindow
 
         internal void AddReferenceImageRow()
         {
-            owner5.host.AddReferenceImages(revision.Attachments);
+            renderer.host.AddReferenceImages(revision.Attachments);
         }
 
         internal bool IsRevisionRunStep(UsageStep s)
@@ -330,17 +330,17 @@ public partial class MainWindow
 
         internal void AddSubmittedMessage()
         {
-            context.owner5.host.AddSentMessage(submitted);
+            context.renderer.host.AddSentMessage(submitted);
         }
 
         internal void AddVersionDetails()
         {
-            MainWindow window = context.owner5.host;
+            MainWindow window = context.renderer.host;
             Revision revision = context.revision;
             try
             {
                 Scene scene = Json.Read<Scene>(window.project.Resolve(revision.Run + "/scene.json"));
-                UsageStep[] steps = context.owner5.costs.Steps
+                UsageStep[] steps = context.renderer.costs.Steps
                     .Where(context.costStepFilter ??= new Func<UsageStep, bool>(context.IsRevisionRunStep))
                     .ToArray();
                 // AI counts as used if any request carries a model name or a response id.
@@ -433,7 +433,7 @@ public partial class MainWindow
 
         internal void AddStepSummary()
         {
-            parent.context.owner5.host.AddAssistant(CreditPricing.StepSummary(step, parent.context.owner5.host.project));
+            parent.context.renderer.host.AddAssistant(CreditPricing.StepSummary(step, parent.context.renderer.host.project));
         }
     }
 
@@ -453,7 +453,7 @@ public partial class MainWindow
                 Text = "Loading saved camera previews…",
                 Margin = new System.Windows.Thickness(12)
             });
-            owner6.context.owner5.host.ShowSavedChatCameras(owner6.context.owner5.previewSnapshot, owner6.context.revision, cameraHost, previewToken);
+            owner6.context.renderer.host.ShowSavedChatCameras(owner6.context.renderer.previewSnapshot, owner6.context.revision, cameraHost, previewToken);
         }
 
         internal void OnPreviewButtonClick(object sender, System.Windows.RoutedEventArgs e)
