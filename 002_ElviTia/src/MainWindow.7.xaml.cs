@@ -386,7 +386,7 @@ public partial class MainWindow
                 // views immediately.
                 if (revision.Modeler != "AutoCAD 2D Layout")
                 {
-                    var loader = new CameraPreviewLoader { owner6 = this, cameraHost = new StackPanel() };
+                    var loader = new CameraPreviewLoader { row = this, cameraHost = new StackPanel() };
                     window.ChatMessages.Children.Add(loader.cameraHost);
                     // The token is captured when the row is built, so a later click still uses the
                     // preview work that was current at that time.
@@ -441,7 +441,7 @@ public partial class MainWindow
     {
         public StackPanel cameraHost;
         public CancellationToken previewToken;
-        public RevisionVersionRow owner6;
+        public RevisionVersionRow row;
 
         internal void LoadCameraPreviews()
         {
@@ -453,7 +453,7 @@ public partial class MainWindow
                 Text = "Loading saved camera previews…",
                 Margin = new System.Windows.Thickness(12)
             });
-            owner6.context.renderer.host.ShowSavedChatCameras(owner6.context.renderer.previewSnapshot, owner6.context.revision, cameraHost, previewToken);
+            row.context.renderer.host.ShowSavedChatCameras(row.context.renderer.previewSnapshot, row.context.revision, cameraHost, previewToken);
         }
 
         internal void OnPreviewButtonClick(object sender, System.Windows.RoutedEventArgs e)
