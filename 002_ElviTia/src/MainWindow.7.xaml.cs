@@ -280,7 +280,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed class RevisionContext2
+    private sealed class RevisionRowContext
     {
         public Revision revision;
         public ChatHistoryRenderer renderer;
@@ -326,7 +326,7 @@ public partial class MainWindow
     {
         public ModelingChatEntry submitted;
         public int versionNumber;
-        public RevisionContext2 context;
+        public RevisionRowContext context;
 
         internal void AddSubmittedMessage()
         {

@@ -237,7 +237,7 @@ public partial class MainWindow
     void AddCameraChatView(Revision revision, Project snapshot) => new RevisionVersionRow
     {
         versionNumber = project!.History.Where(r => r.Run.Length != 0).ToList().IndexOf(revision) + 1,
-        context = new RevisionContext2 { revision = revision, renderer = new ChatHistoryRenderer { host = this, previewSnapshot = snapshot, costs = UsageLedger.Load(snapshot) } }
+        context = new RevisionRowContext { revision = revision, renderer = new ChatHistoryRenderer { host = this, previewSnapshot = snapshot, costs = UsageLedger.Load(snapshot) } }
     }.AddVersionDetails();
 
     async void CheckSoftwareUpdates(object sender, RoutedEventArgs e)
