@@ -46,10 +46,10 @@ public partial class MainWindow : Window
 {
     private sealed class EditJobContext
     {
-        public MainWindow window2 = null!;
+        public MainWindow host = null!;
         public PreviewQueuedEdit job = null!;
 
-        internal Task<Scene> ReviewDraft(Scene draft, CancellationToken ct) => window2.ReviewElevation(job, draft, ct);
+        internal Task<Scene> ReviewDraft(Scene draft, CancellationToken ct) => host.ReviewElevation(job, draft, ct);
     }
 
     private sealed class ProgressRefreshContext

@@ -106,7 +106,7 @@ public partial class MainWindow
     Task RunReferenceEdit(PreviewQueuedEdit job, CancellationToken token) => RunEditJob(job, token);
 
     Task<Scene> ReviewDraft(PreviewQueuedEdit job, Scene draft, CancellationToken token) =>
-        new EditJobContext { window2 = this, job = job }.ReviewDraft(draft, token);
+        new EditJobContext { host = this, job = job }.ReviewDraft(draft, token);
 
     // ---------------- Capture: each preview request becomes a queued job ----------------
 
