@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             window.ShowWorkProgress(ReferenceEquals(mainWindow.progressOwner, owner) ? mainWindow.WorkTiming.Snapshot : null, mainWindow.StatusText.Text);
         }
 
-        internal void HandleWorkTimingChanged(object sender, EventArgs e)
+        internal void DetachWorkProgress(object sender, EventArgs e)
         {
             // This detaches the progress refresh from WorkTiming; the sender and arguments are
             // ignored.

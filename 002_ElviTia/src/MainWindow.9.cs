@@ -50,7 +50,7 @@ public partial class MainWindow
     {
         var context = new ProgressRefreshContext { window = window, mainWindow = this, owner = owner };
         WorkTiming.Changed += context.PushWorkProgress;
-        window.Closed += context.HandleWorkTimingChanged;
+        window.Closed += context.DetachWorkProgress;
         context.PushWorkProgress();
     }
 
