@@ -51,7 +51,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			Host.EnsureDrawingReady(window, owner, expected);
 			// An empty undo list stops here, before any work is started.
 			if (RevisionUndo.Read(owner).Count == 0) throw new IOException("No saved model edit to undo.");
-			await Host.Execute(CancelPreviewRender ??= UndoRevision);
+			await Host.Execute(UndoRevisionWork ??= UndoRevision);
 			// If the current run still equals the expected one after Execute, the undo is treated
 			// as not applied.
 			if (owner.CurrentRun == expected) throw new IOException("Undo did not complete. Check the task details.");

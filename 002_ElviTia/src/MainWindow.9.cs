@@ -41,7 +41,7 @@ public partial class MainWindow
         public Project owner = null!;
         public ModelPreviewWindow window = null!;
         public Predicate<ValueTuple<ModelPreviewWindow, Project>>? MatchProjectPreview;
-        public Func<CancellationToken, Task>? CancelPreviewRender;
+        public Func<CancellationToken, Task>? UndoRevisionWork;
         public Func<PreviewQueuedEdit, bool>? BoundaryResizeFilter, OwnerEditFilter;
     }
 
