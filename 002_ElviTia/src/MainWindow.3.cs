@@ -11,15 +11,15 @@ public partial class MainWindow : Window
     {
         try
         {
-            var project2 = this.project;
+            var startProject = this.project;
             var settings = LibrarySettings.Load();
-            string libraryName = Choice(ModelerChoice);
-            if (libraryName is "AutoCAD 3D" or "Rhino" or "AutoCAD 2D Layout")
+            string modeler = Choice(ModelerChoice);
+            if (modeler is "AutoCAD 3D" or "Rhino" or "AutoCAD 2D Layout")
                 throw new InvalidOperationException("AutoCAD and Rhino library assets are not supported yet; generate solids from the drawing instead.");
-            LibraryCatalog catalog = await LibraryCache.Load(settings, libraryName, true);
+            LibraryCatalog catalog = await LibraryCache.Load(settings, modeler, true);
             // The picker and the scan are awaited. If the user switched project or modeler
             // meanwhile, drop the result rather than apply it to the wrong one.
-            if (this.project != project2 || Choice(ModelerChoice) != libraryName) return;
+            if (this.project != startProject || Choice(ModelerChoice) != modeler) return;
             var candidates = catalog.Entries.Select(e => e.Candidate()).OrderBy(x => x.Kind).ThenBy(x => x.Display, StringComparer.OrdinalIgnoreCase).ToList();
             if (candidates.Count == 0)
             {
@@ -29,10 +29,10 @@ public partial class MainWindow : Window
             }
             foreach (var candidate in candidates)
                 candidate.IsSelected = project?.Assets.Any(a => a.Preferred && a.Name == candidate.Display) == true;
-            var picker = new AssetPickerWindow(libraryName, candidates) { Owner = this };
+            var picker = new AssetPickerWindow(modeler, candidates) { Owner = this };
             if (picker.ShowDialog() != true) return;
-            var selected = await PrepareLocalModels(picker.SelectedCandidates, libraryName, CancellationToken.None);
-            if (this.project != project2 || Choice(ModelerChoice) != libraryName) return;
+            var selected = await PrepareLocalModels(picker.SelectedCandidates, modeler, CancellationToken.None);
+            if (this.project != startProject || Choice(ModelerChoice) != modeler) return;
             if (this.project == null)
             {
                 // A search during project setup is not a concrete revision. Keep the
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
             {
                 // The edit lock stays held through Add, Prefer, Save and the UI refresh until the
                 // end of this block.
-                using var meta = LockForEdit();
+                using var editLock = LockForEdit();
                 AssetLibrary.Add(this.project, selected);
                 AssetLibrary.Prefer(this.project, selected);
                 this.project.LocalLibrarySelection = true;
@@ -117,57 +117,57 @@ public partial class MainWindow : Window
 
     private async Task RunEditJob(PreviewQueuedEdit job, CancellationToken token)
     {
-        var project3 = job.Owner;
+        var owner = job.Owner;
         // Snapshot the user's attachments. The job swaps in its own single attachment, and the
         // finally block puts these back even when generation throws or is cancelled.
-        var revisionAttachments = project3.RevisionAttachments.ToList();
+        var revisionAttachments = owner.RevisionAttachments.ToList();
         // Copy the dictionary rather than keep a reference, because the wall-addition step below
         // writes into the live ReferenceTargets and the finally block must restore the pre-job
         // entries.
-        var referenceTargets = new Dictionary<string, string>(project3.ReferenceTargets);
+        var referenceTargets = new Dictionary<string, string>(owner.ReferenceTargets);
         try
         {
-            project3.RevisionAttachments = job.Source.Length > 0
-                ? new List<string> { Path.GetRelativePath(project3.Root, job.Source) }
+            owner.RevisionAttachments = job.Source.Length > 0
+                ? new List<string> { Path.GetRelativePath(owner.Root, job.Source) }
                 : new List<string>();
-            if (job.WallAddition && project3.RevisionAttachments.Count > 0)
-                project3.ReferenceTargets[project3.RevisionAttachments[0]] = job.WallFaceId;
+            if (job.WallAddition && owner.RevisionAttachments.Count > 0)
+                owner.ReferenceTargets[owner.RevisionAttachments[0]] = job.WallFaceId;
             // These checks run before anything is saved. A throw here still passes through the
             // finally block, which restores the snapshot.
             if (job.AdditionFace is not null)
-                FaceTextureEdit.Resolve(Json.Read<Scene>(project3.Resolve(project3.CurrentRun + "/scene.json")), job.AdditionFace);
+                FaceTextureEdit.Resolve(Json.Read<Scene>(owner.Resolve(owner.CurrentRun + "/scene.json")), job.AdditionFace);
             if (job.MarkedStorage != null)
-                MarkedStorage.Check(Json.Read<Scene>(project3.Resolve(project3.CurrentRun + "/scene.json")), job.MarkedStorage);
+                MarkedStorage.Check(Json.Read<Scene>(owner.Resolve(owner.CurrentRun + "/scene.json")), job.MarkedStorage);
             Scene? draft = null;
             var elevation = job.ElevationImport;
             if (elevation != null)
             {
                 // The elevation was set up against a specific run. Any newer run invalidates the
                 // wall it measured.
-                if (project3.CurrentRun != elevation.BaselineRun)
+                if (owner.CurrentRun != elevation.BaselineRun)
                     throw new IOException("Model changed since elevation setup. Reopen the current wall.");
-                string draftPath = project3.Resolve(elevation.Folder + "/draft-scene.json");
+                string draftPath = owner.Resolve(elevation.Folder + "/draft-scene.json");
                 if (File.Exists(draftPath))
                 {
                     draft = Json.Read<Scene>(draftPath);
-                    elevation.Validate(Json.Read<Scene>(project3.Resolve(project3.CurrentRun + "/scene.json")), draft);
+                    elevation.Validate(Json.Read<Scene>(owner.Resolve(owner.CurrentRun + "/scene.json")), draft);
                 }
             }
             // Persist the job's temporary attachments before generation, while the originals stay
             // held in memory.
-            RevisionFiles.InvalidateDraft(project3);
-            project3.Save();
+            RevisionFiles.InvalidateDraft(owner);
+            owner.Save();
             var pipeline = new Pipeline(installed, Report, null, false, null);
             var measurements = job.ElevationImport == null
                 ? null
                 : new Func<string, CancellationToken, Task<MeasurementInfo>>(AskMeasurements);
             WallFace? face = job.AdditionFace ?? (job.WallAddition
-                ? BuiltInWallLibrary.Face(Json.Read<Scene>(project3.Resolve(project3.CurrentRun + "/scene.json")), job.WallFaceId)
+                ? BuiltInWallLibrary.Face(Json.Read<Scene>(owner.Resolve(owner.CurrentRun + "/scene.json")), job.WallFaceId)
                 : null);
             var review = job.ElevationImport == null
                 ? null
                 : new Func<Scene, CancellationToken, Task<Scene>>((scene, ct) => ReviewDraft(job, scene, ct));
-            await pipeline.Generate(project3, job.Entry.Text, token, null, measurements, null, null, draft, null, null,
+            await pipeline.Generate(owner, job.Entry.Text, token, null, measurements, null, null, draft, null, null,
                 job.TargetIds, job.WallAddition || WindowOptions.IsAddition(job.WindowAction), null, false, null, null,
                 job.WindowAction, false, null, false, null, face, null, null, job.MarkedStorage, null, null, review);
         }
@@ -175,9 +175,9 @@ public partial class MainWindow : Window
         {
             // Restore and save again, so the temporary attachment and target never remain on disk
             // after the job.
-            project3.RevisionAttachments = revisionAttachments;
-            project3.ReferenceTargets = referenceTargets;
-            project3.Save();
+            owner.RevisionAttachments = revisionAttachments;
+            owner.ReferenceTargets = referenceTargets;
+            owner.Save();
             UpdateRevisionAttachments();
         }
     }
