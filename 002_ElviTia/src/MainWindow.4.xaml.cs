@@ -62,9 +62,9 @@ public partial class MainWindow : Window
         ModelPlacement.CheckProject(owner);
         // When the window has no snapshot, the run's saved scene is read instead.
         Scene current = window.MoveSnapshot() ?? Json.Read<Scene>(owner.Resolve(run + "/scene.json"));
-        var out2 = OpeningGeometry.Copy(current);
-        WallIdentity.Ensure(out2);
-        var faces = WallFaces.All(out2).Where(f => f.Id == id).ToList();
+        var identified = OpeningGeometry.Copy(current);
+        WallIdentity.Ensure(identified);
+        var faces = WallFaces.All(identified).Where(f => f.Id == id).ToList();
         // faces[0] below relies on at least one match.
         if (faces.Count == 0) throw new IOException("Select a named wall first.");
         // Present every queued library addition, even when it is no
