@@ -29,7 +29,7 @@ private void ScrollChatToEnd(){ChatScroll.ScrollToEnd();}
 /// Size and UTC write ticks joined by a colon, so a 2048-byte file gives "2048:" plus its ticks. A
 /// file that does not exist gives "missing", which never equals a real signature.
 /// </summary>
-internal static string GetFileSignature(string path){var image=new System.IO.FileInfo(path);return image.Exists?image.Length+":"+image.LastWriteTimeUtc.Ticks:"missing";}
+internal static string GetFileSignature(string path){var info=new System.IO.FileInfo(path);return info.Exists?info.Length+":"+info.LastWriteTimeUtc.Ticks:"missing";}
 
 private void ApplyKitchenConfiguration(KitchenConfiguration next){
  // Validation runs before the assignment, so if it throws, the previous settings stay and nothing
