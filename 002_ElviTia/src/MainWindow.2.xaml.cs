@@ -90,10 +90,10 @@ void RefreshRecent(){
 }
 void AddRecent(Project p){
     try{
-        var project=File.Exists(RecentFile)?Json.Read<List<RecentProject>>(RecentFile):new List<RecentProject>();
-        project.RemoveAll(x=>x.Path.Equals(p.Manifest,StringComparison.OrdinalIgnoreCase));
-        project.Insert(0,new RecentProject(p.Name,p.Manifest));
-        Json.Save(RecentFile,project.Take(100).ToList());
+        var recents=File.Exists(RecentFile)?Json.Read<List<RecentProject>>(RecentFile):new List<RecentProject>();
+        recents.RemoveAll(x=>x.Path.Equals(p.Manifest,StringComparison.OrdinalIgnoreCase));
+        recents.Insert(0,new RecentProject(p.Name,p.Manifest));
+        Json.Save(RecentFile,recents.Take(100).ToList());
         RefreshRecent();
     }catch(IOException){}
 }
