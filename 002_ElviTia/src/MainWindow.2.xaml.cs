@@ -117,8 +117,7 @@ ModelPlacement.CheckProject(owner);
 var scene=window.MoveSnapshot()??throw new IOException("Reload the editable model.");
 MarkedStorage.Check(scene,request);
 var face=MarkedStorage.Face(scene,request);
-var treatment=request.Design;
-if(treatment!=MarkedStorage.Designs[^1])
+if(request.Design!=MarkedStorage.Designs[^1])
     return CaptureLocalKitchen(window,owner,new LocalKitchenRequest{MarkedStorage=request,FrontId=face.ObjectIds[0],Design=request.Design});
 if(string.IsNullOrWhiteSpace(request.Notes)||request.Notes.Length>4000)
     throw new IOException("Enter instructions up to 4,000 characters.");
