@@ -397,8 +397,8 @@ public partial class MainWindow
     {
         Try(() =>
         {
-            var manifest = project?.CurrentRun;
-            if (manifest is not { Length: > 0 }) throw new InvalidOperationException("Generate or import a model first.");
+            var run = project?.CurrentRun;
+            if (run is not { Length: > 0 }) throw new InvalidOperationException("Generate or import a model first.");
             // 2D layouts use the 2D preview and never open a 3D tab.
             if (project!.CurrentModeler == "AutoCAD 2D Layout") { Open2DPreview(); return; }
             OpenWorkspaceTab("preview:" + project.Manifest, "3D Preview - " + project.Name,
