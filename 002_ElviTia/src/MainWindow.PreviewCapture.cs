@@ -41,7 +41,7 @@ public partial class MainWindow
         public Project owner = null!;
         public ModelPreviewWindow window = null!;
         public Predicate<ValueTuple<ModelPreviewWindow, Project>>? MatchProjectPreview;
-        public Func<CancellationToken, Task>? CancelPreviewRender;
+        public Func<CancellationToken, Task>? UndoRevisionWork;
         public Func<PreviewQueuedEdit, bool>? BoundaryResizeFilter, OwnerEditFilter;
     }
 
@@ -50,7 +50,7 @@ public partial class MainWindow
     {
         var context = new ProgressRefreshContext { window = window, mainWindow = this, owner = owner };
         WorkTiming.Changed += context.PushWorkProgress;
-        window.Closed += context.HandleWorkTimingChanged;
+        window.Closed += context.DetachWorkProgress;
         context.PushWorkProgress();
     }
 
@@ -106,7 +106,7 @@ public partial class MainWindow
     Task RunReferenceEdit(PreviewQueuedEdit job, CancellationToken token) => RunEditJob(job, token);
 
     Task<Scene> ReviewDraft(PreviewQueuedEdit job, Scene draft, CancellationToken token) =>
-        new EditJobContext { window2 = this, job = job }.ReviewDraft(draft, token);
+        new EditJobContext { host = this, job = job }.ReviewDraft(draft, token);
 
     // ---------------- Capture: each preview request becomes a queued job ----------------
 
@@ -120,7 +120,7 @@ public partial class MainWindow
         window.MarkedStorageRequested = handlers.RunMarkedStorage;
         window.WallAdditionRequested = handlers.RunWallAddition;
         window.ElevationRequested = handlers.RunElevation;
-        window.ReferenceRequested = handlers.RunReferenceEdit2;
+        window.ReferenceRequested = handlers.RunReferenceCapture;
         window.OpeningResizeRequested = handlers.RunOpeningResize;
         window.ObjectMoveRequested = handlers.RunObjectMove;
         window.PlanMoveRequested = handlers.RunPlanMove;

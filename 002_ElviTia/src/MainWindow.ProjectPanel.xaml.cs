@@ -90,10 +90,10 @@ void RefreshRecent(){
 }
 void AddRecent(Project p){
     try{
-        var project=File.Exists(RecentFile)?Json.Read<List<RecentProject>>(RecentFile):new List<RecentProject>();
-        project.RemoveAll(x=>x.Path.Equals(p.Manifest,StringComparison.OrdinalIgnoreCase));
-        project.Insert(0,new RecentProject(p.Name,p.Manifest));
-        Json.Save(RecentFile,project.Take(100).ToList());
+        var recents=File.Exists(RecentFile)?Json.Read<List<RecentProject>>(RecentFile):new List<RecentProject>();
+        recents.RemoveAll(x=>x.Path.Equals(p.Manifest,StringComparison.OrdinalIgnoreCase));
+        recents.Insert(0,new RecentProject(p.Name,p.Manifest));
+        Json.Save(RecentFile,recents.Take(100).ToList());
         RefreshRecent();
     }catch(IOException){}
 }
@@ -117,8 +117,7 @@ ModelPlacement.CheckProject(owner);
 var scene=window.MoveSnapshot()??throw new IOException("Reload the editable model.");
 MarkedStorage.Check(scene,request);
 var face=MarkedStorage.Face(scene,request);
-var treatment=request.Design;
-if(treatment!=MarkedStorage.Designs[^1])
+if(request.Design!=MarkedStorage.Designs[^1])
     return CaptureLocalKitchen(window,owner,new LocalKitchenRequest{MarkedStorage=request,FrontId=face.ObjectIds[0],Design=request.Design});
 if(string.IsNullOrWhiteSpace(request.Notes)||request.Notes.Length>4000)
     throw new IOException("Enter instructions up to 4,000 characters.");

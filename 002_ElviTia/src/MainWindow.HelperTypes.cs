@@ -24,7 +24,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Media3D;
 
 namespace ElviTia {
-// MainWindow.xaml.cs
 public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
 	private sealed partial class PreviewCaptureHandlers {
 		internal Task OpenRealisticPreview(string id, RenderImage image) => Host.OpenRealisticPreviewRender(owner, id, image);
@@ -52,7 +51,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 			Host.EnsureDrawingReady(window, owner, expected);
 			// An empty undo list stops here, before any work is started.
 			if (RevisionUndo.Read(owner).Count == 0) throw new IOException("No saved model edit to undo.");
-			await Host.Execute(CancelPreviewRender ??= UndoRevision);
+			await Host.Execute(UndoRevisionWork ??= UndoRevision);
 			// If the current run still equals the expected one after Execute, the undo is treated
 			// as not applied.
 			if (owner.CurrentRun == expected) throw new IOException("Undo did not complete. Check the task details.");
@@ -74,7 +73,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
 		internal Task RunMarkedStorage(MarkedStorageRequest r) => Host.CaptureMarkedStorage(window, owner, r);
 		internal Task RunWallAddition(string id, string kind, string run) => Host.CaptureWallAddition(window, owner, id, kind, run);
 		internal Task RunElevation(string id, string run) => Host.CaptureElevation(window, owner, id, run);
-		internal Task RunReferenceEdit2(string[] ids, string run) => Host.CaptureReferenceEdit(window, owner, ids, run);
+		internal Task RunReferenceCapture(string[] ids, string run) => Host.CaptureReferenceEdit(window, owner, ids, run);
 		internal Task RunAddOpening(AddOpeningRequest request, string run) => Host.CaptureAddOpening(owner, request, run);
 		internal Task RunOpeningResize(string[] ids, double[] edges, string run) => Host.CaptureOpeningResize(owner, ids, edges, run, window.MoveSnapshot());
 		internal Task RunObjectCopy(List<SceneObject> copies) => Host.CaptureObjectCopy(owner, copies);
