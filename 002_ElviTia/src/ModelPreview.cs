@@ -39,34 +39,34 @@ internal System.ValueTuple<System.Collections.Generic.List<ObjectGroup>,System.W
 private sealed class MoveApplier
 {
 public System.ValueTuple<System.Collections.Generic.List<ObjectGroup>,System.Windows.Media.Media3D.Vector3D,Scene> result;
-public ModelPreviewWindow.MoveRequest Source2;
+public ModelPreviewWindow.MoveRequest Request;
 internal void ApplyMove()
 {
  // A result is dropped if the window has closed, the move has ended or a newer session has
  // started. A late result then cannot overwrite newer move state.
- if(Source2.Context.Window.closed||!Source2.Context.Window.moveActive||Source2.session!=Source2.Context.Window.moveSession)return;
- Source2.Context.Window.moveOpeningGroups=result.Item1;Source2.Context.Window.openingPreview=result.Item3;Source2.Context.Window.moveDelta=result.Item2;
- Source2.Context.Window.moveTransforms.Clear();
- if(Source2.Context.Window.openingPreview!=null&&Source2.scene!=null)
+ if(Request.Context.Window.closed||!Request.Context.Window.moveActive||Request.session!=Request.Context.Window.moveSession)return;
+ Request.Context.Window.moveOpeningGroups=result.Item1;Request.Context.Window.openingPreview=result.Item3;Request.Context.Window.moveDelta=result.Item2;
+ Request.Context.Window.moveTransforms.Clear();
+ if(Request.Context.Window.openingPreview!=null&&Request.scene!=null)
  {
-var original=Source2.scene.Objects.ToDictionary(o=>o.Id);
+var original=Request.scene.Objects.ToDictionary(o=>o.Id);
 // Transforms are kept only for objects whose position or size changed. ToDictionary throws if the
 // source scene repeats an id.
-foreach(SceneObject moved in Source2.Context.Window.openingPreview.Objects)if(original.TryGetValue(moved.Id,out var before)&&(!before.Position.SequenceEqual(moved.Position)||!before.Size.SequenceEqual(moved.Size)))Source2.Context.Window.moveTransforms[moved.Id]=Source2.Context.Window.OpeningPreviewTransform(moved.Id);
+foreach(SceneObject moved in Request.Context.Window.openingPreview.Objects)if(original.TryGetValue(moved.Id,out var before)&&(!before.Position.SequenceEqual(moved.Position)||!before.Size.SequenceEqual(moved.Size)))Request.Context.Window.moveTransforms[moved.Id]=Request.Context.Window.OpeningPreviewTransform(moved.Id);
  }
  // The delta is divided by millimetres per unit for display. A value of 1500 with 1000 mm per unit
  // shows 1.50.
- double millimeters=OutputUnits.For(ProjectUnits.ForProject(Source2.Context.Window.project)).MillimetersPerUnit;Source2.Context.Window.moveInfo.Text=$"Offset: X {Source2.Context.Window.moveDelta.X/millimeters:F2}, Y {Source2.Context.Window.moveDelta.Y/millimeters:F2}, Z {Source2.Context.Window.moveDelta.Z/millimeters:F2} {ProjectUnitText.Label(ProjectUnits.ForProject(Source2.Context.Window.project))}";foreach(KeyValuePair<string,GeometryModel3D> model in Source2.Context.Window.editModels)model.Value.Transform=Source2.Context.Window.MoveTransform(model.Key);
- Source2.Context.Window.UpdateMoveGizmo();
+ double millimeters=OutputUnits.For(ProjectUnits.ForProject(Request.Context.Window.project)).MillimetersPerUnit;Request.Context.Window.moveInfo.Text=$"Offset: X {Request.Context.Window.moveDelta.X/millimeters:F2}, Y {Request.Context.Window.moveDelta.Y/millimeters:F2}, Z {Request.Context.Window.moveDelta.Z/millimeters:F2} {ProjectUnitText.Label(ProjectUnits.ForProject(Request.Context.Window.project))}";foreach(KeyValuePair<string,GeometryModel3D> model in Request.Context.Window.editModels)model.Value.Transform=Request.Context.Window.MoveTransform(model.Key);
+ Request.Context.Window.UpdateMoveGizmo();
 }
 }
 private sealed class MoveErrorHandler
 {
 public System.Exception ex;
-public ModelPreviewWindow.MoveRequest Source3;
+public ModelPreviewWindow.MoveRequest Request;
 internal void ShowError()
 {
- if (!Source3.Context.Window.closed && Source3.session == Source3.Context.Window.moveSession) Source3.Context.Window.status.Text = ex.Message;
+ if (!Request.Context.Window.closed && Request.session == Request.Context.Window.moveSession) Request.Context.Window.status.Text = ex.Message;
 }
 }
 private sealed class WindowFilter

@@ -134,13 +134,13 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         {
             try
             {
-                var applier = new MoveApplier { Source2 = request };
-                applier.result = await Task.Run(applier.Source2.ComputeMove);
+                var applier = new MoveApplier { Request = request };
+                applier.result = await Task.Run(applier.Request.ComputeMove);
                 await Dispatcher.InvokeAsync(applier.ApplyMove);
             }
             catch (Exception error)
             {
-                var handler = new MoveErrorHandler { Source3 = request, ex = error };
+                var handler = new MoveErrorHandler { Request = request, ex = error };
                 await Dispatcher.InvokeAsync(handler.ShowError);
             }
         }
