@@ -106,7 +106,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         ribbon.Command("Home", "Redo", "\uE7A6", RequestModelRedo);
         Click("Edit", "Move (M)", "\uE7C2", commands.OnStartObjectMoveClick);
         Click("Edit", "Copy (C)", "\uE8C8", commands.OnStartObjectCopyClick);
-        Click("Edit", "Mirror…", "\uE8AB", commands.OnOpenTransformClick);
+        Click("Edit", "Mirror…", "\uE8AB", commands.OnMirrorClick);
         Click("Edit", "Scale…", "\uE740", commands.OnOpenTransformAltClick);
         ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenObjectTransformForward);
         Click("Edit", "Move in plan…", "\uE809", commands.OnOpenMovePlanClick);

@@ -351,7 +351,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Header = "Mirror...",
             IsEnabled = ObjectTransformRequested is not null
         };
-        mirror.Click += commands.OnOpenTransformClick;
+        mirror.Click += commands.OnMirrorClick;
         transform.Items.Add(mirror);
         MenuItem scaling = new()
         {

@@ -106,7 +106,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Owner.StartObjectMove();
         }
 
-        internal async void OnOpenTransformClick(object? a, RoutedEventArgs b)
+        internal async void OnMirrorClick(object? a, RoutedEventArgs b)
         {
             await Owner.OpenObjectTransform(true, false);
         }
