@@ -107,7 +107,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         Click("Edit", "Move (M)", "\uE7C2", commands.OnStartObjectMoveClick);
         Click("Edit", "Copy (C)", "\uE8C8", commands.OnStartObjectCopyClick);
         Click("Edit", "Mirror…", "\uE8AB", commands.OnMirrorClick);
-        Click("Edit", "Scale…", "\uE740", commands.OnOpenTransformAltClick);
+        Click("Edit", "Scale…", "\uE740", commands.OnScaleClick);
         ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenObjectTransformForward);
         Click("Edit", "Move in plan…", "\uE809", commands.OnOpenMovePlanClick);
         Click("Edit", "Resize opening / cabinet boundary (S)…", "\uE80A", commands.OnCloseOpeningResizeClick);

@@ -358,7 +358,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Header = "Scale...",
             IsEnabled = ObjectTransformRequested is not null
         };
-        scaling.Click += commands.OnOpenTransformAltClick;
+        scaling.Click += commands.OnScaleClick;
         transform.Items.Add(scaling);
         MenuItem copy = new()
         {

@@ -111,7 +111,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             await Owner.OpenObjectTransform(true, false);
         }
 
-        internal async void OnOpenTransformAltClick(object? a, RoutedEventArgs b)
+        internal async void OnScaleClick(object? a, RoutedEventArgs b)
         {
             await Owner.OpenObjectTransform(false, false);
         }
