@@ -110,7 +110,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         Click("Edit", "Scale…", "\uE740", commands.OnScaleClick);
         ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenObjectTransformForward);
         Click("Edit", "Move in plan…", "\uE809", commands.OnOpenMovePlanClick);
-        Click("Edit", "Resize opening / cabinet boundary (S)…", "\uE80A", commands.OnCloseOpeningResizeClick);
+        Click("Edit", "Resize opening / cabinet boundary (S)…", "\uE80A", commands.OnResizeOpeningClick);
         Click("Edit", "Exact group dimensions…", "\uE8D3", commands.OnOpenOpeningResizeClick);
         ribbon.Command("Edit", "Add window into an empty opening…", "\uE710", ChooseWindowOpening);
         Click("Edit", "Replace model…", "\uE8AB", (_, _) => commands.OnApplySelection());

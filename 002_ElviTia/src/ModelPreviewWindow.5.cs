@@ -395,7 +395,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     ? LocalKitchenRequested is not null
                     : OpeningResizeRequested is not null
             };
-            opening.Click += commands.OnCloseOpeningResizeClick;
+            opening.Click += commands.OnResizeOpeningClick;
             context.Items.Add(opening);
         }
         if (!ceiling && obj.KitchenBayKey.Length > 0)

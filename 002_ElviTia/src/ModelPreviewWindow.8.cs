@@ -126,7 +126,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             await Owner.OpenMovePlan();
         }
 
-        internal void OnCloseOpeningResizeClick(object? a, RoutedEventArgs b) =>
+        internal void OnResizeOpeningClick(object? a, RoutedEventArgs b) =>
             Owner.OpenOpeningResize(false);
         internal void OnOpenOpeningResizeClick(object? a, RoutedEventArgs b) =>
             Owner.OpenOpeningResize(true);
