@@ -111,7 +111,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenObjectTransformForward);
         Click("Edit", "Move in plan…", "\uE809", commands.OnOpenMovePlanClick);
         Click("Edit", "Resize opening / cabinet boundary (S)…", "\uE80A", commands.OnResizeOpeningClick);
-        Click("Edit", "Exact group dimensions…", "\uE8D3", commands.OnOpenOpeningResizeClick);
+        Click("Edit", "Exact group dimensions…", "\uE8D3", commands.OnExactDimensionsClick);
         ribbon.Command("Edit", "Add window into an empty opening…", "\uE710", ChooseWindowOpening);
         Click("Edit", "Replace model…", "\uE8AB", (_, _) => commands.OnApplySelection());
         Click("Edit", "Add instructions…", "\uE70F", (_, _) => commands.OnObjectInstructions());

@@ -401,7 +401,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         if (!ceiling && obj.KitchenBayKey.Length > 0)
         {
             MenuItem size = new() { Header = "Exact group dimensions..." };
-            size.Click += commands.OnOpenOpeningResizeClick;
+            size.Click += commands.OnExactDimensionsClick;
             context.Items.Add(size);
         }
         if (selectedObjects.Length > 1)

@@ -128,7 +128,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
 
         internal void OnResizeOpeningClick(object? a, RoutedEventArgs b) =>
             Owner.OpenOpeningResize(false);
-        internal void OnOpenOpeningResizeClick(object? a, RoutedEventArgs b) =>
+        internal void OnExactDimensionsClick(object? a, RoutedEventArgs b) =>
             Owner.OpenOpeningResize(true);
 
         internal void OnSelectPartClick(object? a, RoutedEventArgs b)
