@@ -309,7 +309,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 Header = "Change base cabinet handles...",
                 IsEnabled = LocalKitchenRequested is not null && ObjectInstructionsRequested is not null
             };
-            handles.Click += (_, _) => commands.OnEditKitchenAlt();
+            handles.Click += (_, _) => commands.OnEditBaseHandles();
             context.Items.Add(handles);
         }
         MenuItem instruct = new()

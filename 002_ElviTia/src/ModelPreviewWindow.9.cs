@@ -20,7 +20,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         internal async void OnChimneyCover() => await Owner.OpenKitchenAddition(obj.Id, "Chimney cover");
         internal async void OnEditWardrobe() => await Owner.OpenWardrobeDesign();
         internal async void OnEditKitchen() => await Owner.OpenKitchenDesign();
-        internal async void OnEditKitchenAlt() => await Owner.OpenKitchenDesign();
+        internal async void OnEditBaseHandles() => await Owner.OpenKitchenDesign();
 
         internal async void OnFaceTexture()
         {
