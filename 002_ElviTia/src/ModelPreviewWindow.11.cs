@@ -111,7 +111,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     /// left and right edges say which end changes. Left and right are swapped when the camera looks
     /// at the pelmet from behind its axis.
     /// </summary>
-    async void EditScale(string[] ids)
+    async void EditPelmetWidth(string[] ids)
     {
         try
         {

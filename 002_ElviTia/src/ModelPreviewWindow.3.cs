@@ -51,8 +51,8 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             // Parts are reordered by the two answers. When both flags are set and there are four
             // ids, they become [0, 2, 1, 3]; any other count is passed as is. The single-end cases
             // take only the first one or two ids.
-            if (right) EditScale(both ? ids.Length == 4 ? [ids[0], ids[2], ids[1], ids[3]] : ids : [ids[0], ids[1]]);
-            else EditScale(both ? [ids[0], ids[2]] : [ids[0]]);
+            if (right) EditPelmetWidth(both ? ids.Length == 4 ? [ids[0], ids[2], ids[1], ids[3]] : ids : [ids[0], ids[1]]);
+            else EditPelmetWidth(both ? [ids[0], ids[2]] : [ids[0]]);
         };
         menu.Items.Add(item);
     }
