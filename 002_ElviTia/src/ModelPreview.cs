@@ -163,7 +163,7 @@ public Project project;
 internal void OnRenderClick(object sender,RoutedEventArgs e)=>Owner.OpenCurrentViewRender();
 internal void OnCeilingClick()=>Owner.OpenCeilingDesign();
 internal void OnLoadClick()=>Owner.LoadSaved();
-internal void OpenObjectTransformForward()=>Owner.OpenObjectTransform(false,true);
+internal void OpenRotate()=>Owner.OpenObjectTransform(false,true);
 internal void OpenObjectTransformBackward()=>Owner.OpenObjectTransform(true,false);
 internal void OpenObjectTransformStandard()=>Owner.OpenObjectTransform(false,false);
 internal void OnMovePlanClick()=>Owner.OpenMovePlan();

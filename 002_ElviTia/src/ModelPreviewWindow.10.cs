@@ -108,7 +108,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         Click("Edit", "Copy (C)", "\uE8C8", commands.OnStartObjectCopyClick);
         Click("Edit", "Mirror…", "\uE8AB", commands.OnMirrorClick);
         Click("Edit", "Scale…", "\uE740", commands.OnScaleClick);
-        ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenObjectTransformForward);
+        ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenRotate);
         Click("Edit", "Move in plan…", "\uE809", commands.OnOpenMovePlanClick);
         Click("Edit", "Resize opening / cabinet boundary (S)…", "\uE80A", commands.OnResizeOpeningClick);
         Click("Edit", "Exact group dimensions…", "\uE8D3", commands.OnExactDimensionsClick);
