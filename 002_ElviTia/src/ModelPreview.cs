@@ -164,7 +164,7 @@ internal void OnRenderClick(object sender,RoutedEventArgs e)=>Owner.OpenCurrentV
 internal void OnCeilingClick()=>Owner.OpenCeilingDesign();
 internal void OnLoadClick()=>Owner.LoadSaved();
 internal void OpenRotate()=>Owner.OpenObjectTransform(false,true);
-internal void OpenObjectTransformBackward()=>Owner.OpenObjectTransform(true,false);
+internal void OpenMirror()=>Owner.OpenObjectTransform(true,false);
 internal void OpenObjectTransformStandard()=>Owner.OpenObjectTransform(false,false);
 internal void OnMovePlanClick()=>Owner.OpenMovePlan();
 internal void OnRatioChanged(object sender,SelectionChangedEventArgs e)
