@@ -165,7 +165,7 @@ internal void OnCeilingClick()=>Owner.OpenCeilingDesign();
 internal void OnLoadClick()=>Owner.LoadSaved();
 internal void OpenRotate()=>Owner.OpenObjectTransform(false,true);
 internal void OpenMirror()=>Owner.OpenObjectTransform(true,false);
-internal void OpenObjectTransformStandard()=>Owner.OpenObjectTransform(false,false);
+internal void OpenScale()=>Owner.OpenObjectTransform(false,false);
 internal void OnMovePlanClick()=>Owner.OpenMovePlan();
 internal void OnRatioChanged(object sender,SelectionChangedEventArgs e)
 {
