@@ -39,9 +39,9 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         // FieldOfView is in degrees, and *PI/360 gives half the angle in radians. For example,
         // with a 90° FOV, an 800 px width and a distance of 1, the result is 800 / (2·1·1) = 400
         // px per unit.
-        double pixelsPerMillimetre = viewport.ActualWidth / (2 * Math.Tan(camera.FieldOfView * Math.PI / 360) * distance);
-        double x = viewport.ActualWidth / 2 + Vector3D.DotProduct(offset, right) * pixelsPerMillimetre;
-        double y = viewport.ActualHeight / 2 - Vector3D.DotProduct(offset, up) * pixelsPerMillimetre;
+        double pixelsPerUnit = viewport.ActualWidth / (2 * Math.Tan(camera.FieldOfView * Math.PI / 360) * distance);
+        double x = viewport.ActualWidth / 2 + Vector3D.DotProduct(offset, right) * pixelsPerUnit;
+        double y = viewport.ActualHeight / 2 - Vector3D.DotProduct(offset, up) * pixelsPerUnit;
         // The 57/51 offsets centre the 114×102 gizmo on the point. Math.Max(0, …) keeps the clamp
         // range valid when the viewport is smaller than the gizmo, since Math.Clamp throws if min
         // exceeds max.
