@@ -28,11 +28,11 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         if (points.Length == 0) return;
         // moveDelta is in millimetres, and the mesh is normalised by SourceExtent. For example,
         // with a SourceExtent of 5, a 500 mm move shifts the mesh by 0.1.
-        var half = new Point3D((points.Min(p => p.X) + points.Max(p => p.X)) / 2, (points.Min(p => p.Y) + points.Max(p => p.Y)) / 2, (points.Min(p => p.Z) + points.Max(p => p.Z)) / 2) + moveDelta / (1000 * loadedMesh.SourceExtent);
+        var center = new Point3D((points.Min(p => p.X) + points.Max(p => p.X)) / 2, (points.Min(p => p.Y) + points.Max(p => p.Y)) / 2, (points.Min(p => p.Z) + points.Max(p => p.Z)) / 2) + moveDelta / (1000 * loadedMesh.SourceExtent);
         var forward = camera.LookDirection; forward.Normalize();
         var right = Vector3D.CrossProduct(forward, camera.UpDirection); right.Normalize();
         var up = Vector3D.CrossProduct(right, forward);
-        var offset = half - camera.Position;
+        var offset = center - camera.Position;
         double distance = Vector3D.DotProduct(offset, forward);
         // A point at or behind the camera has no valid projection, so the gizmo stays hidden.
         if (distance <= 0) return;
