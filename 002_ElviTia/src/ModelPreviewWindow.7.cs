@@ -399,7 +399,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             }
 
             // The scene is re-read so a camera just added by AddCamera is found.
-            var current = PreviewCameras.RequireFixedCamera(project, PreviewCameras.ReadScene(project, run), activeCameraId);
+            PreviewCameras.RequireFixedCamera(project, PreviewCameras.ReadScene(project, run), activeCameraId);
             await RenderCurrentViewRequested!(run);
         }
         catch (OperationCanceledException)
