@@ -309,7 +309,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                 Header = "Change base cabinet handles...",
                 IsEnabled = LocalKitchenRequested is not null && ObjectInstructionsRequested is not null
             };
-            handles.Click += (_, _) => commands.OnEditKitchenAlt();
+            handles.Click += (_, _) => commands.OnEditBaseHandles();
             context.Items.Add(handles);
         }
         MenuItem instruct = new()
@@ -351,14 +351,14 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Header = "Mirror...",
             IsEnabled = ObjectTransformRequested is not null
         };
-        mirror.Click += commands.OnOpenTransformClick;
+        mirror.Click += commands.OnMirrorClick;
         transform.Items.Add(mirror);
         MenuItem scaling = new()
         {
             Header = "Scale...",
             IsEnabled = ObjectTransformRequested is not null
         };
-        scaling.Click += commands.OnOpenTransformAltClick;
+        scaling.Click += commands.OnScaleClick;
         transform.Items.Add(scaling);
         MenuItem copy = new()
         {
@@ -395,13 +395,13 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
                     ? LocalKitchenRequested is not null
                     : OpeningResizeRequested is not null
             };
-            opening.Click += commands.OnCloseOpeningResizeClick;
+            opening.Click += commands.OnResizeOpeningClick;
             context.Items.Add(opening);
         }
         if (!ceiling && obj.KitchenBayKey.Length > 0)
         {
             MenuItem size = new() { Header = "Exact group dimensions..." };
-            size.Click += commands.OnOpenOpeningResizeClick;
+            size.Click += commands.OnExactDimensionsClick;
             context.Items.Add(size);
         }
         if (selectedObjects.Length > 1)

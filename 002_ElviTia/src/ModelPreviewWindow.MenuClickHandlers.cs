@@ -106,12 +106,12 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             Owner.StartObjectMove();
         }
 
-        internal async void OnOpenTransformClick(object? a, RoutedEventArgs b)
+        internal async void OnMirrorClick(object? a, RoutedEventArgs b)
         {
             await Owner.OpenObjectTransform(true, false);
         }
 
-        internal async void OnOpenTransformAltClick(object? a, RoutedEventArgs b)
+        internal async void OnScaleClick(object? a, RoutedEventArgs b)
         {
             await Owner.OpenObjectTransform(false, false);
         }
@@ -126,9 +126,9 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             await Owner.OpenMovePlan();
         }
 
-        internal void OnCloseOpeningResizeClick(object? a, RoutedEventArgs b) =>
+        internal void OnResizeOpeningClick(object? a, RoutedEventArgs b) =>
             Owner.OpenOpeningResize(false);
-        internal void OnOpenOpeningResizeClick(object? a, RoutedEventArgs b) =>
+        internal void OnExactDimensionsClick(object? a, RoutedEventArgs b) =>
             Owner.OpenOpeningResize(true);
 
         internal void OnSelectPartClick(object? a, RoutedEventArgs b)

@@ -28,20 +28,20 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         if (points.Length == 0) return;
         // moveDelta is in millimetres, and the mesh is normalised by SourceExtent. For example,
         // with a SourceExtent of 5, a 500 mm move shifts the mesh by 0.1.
-        var half = new Point3D((points.Min(p => p.X) + points.Max(p => p.X)) / 2, (points.Min(p => p.Y) + points.Max(p => p.Y)) / 2, (points.Min(p => p.Z) + points.Max(p => p.Z)) / 2) + moveDelta / (1000 * loadedMesh.SourceExtent);
+        var center = new Point3D((points.Min(p => p.X) + points.Max(p => p.X)) / 2, (points.Min(p => p.Y) + points.Max(p => p.Y)) / 2, (points.Min(p => p.Z) + points.Max(p => p.Z)) / 2) + moveDelta / (1000 * loadedMesh.SourceExtent);
         var forward = camera.LookDirection; forward.Normalize();
         var right = Vector3D.CrossProduct(forward, camera.UpDirection); right.Normalize();
         var up = Vector3D.CrossProduct(right, forward);
-        var offset = half - camera.Position;
+        var offset = center - camera.Position;
         double distance = Vector3D.DotProduct(offset, forward);
         // A point at or behind the camera has no valid projection, so the gizmo stays hidden.
         if (distance <= 0) return;
         // FieldOfView is in degrees, and *PI/360 gives half the angle in radians. For example,
         // with a 90° FOV, an 800 px width and a distance of 1, the result is 800 / (2·1·1) = 400
         // px per unit.
-        double pixelsPerMillimetre = viewport.ActualWidth / (2 * Math.Tan(camera.FieldOfView * Math.PI / 360) * distance);
-        double x = viewport.ActualWidth / 2 + Vector3D.DotProduct(offset, right) * pixelsPerMillimetre;
-        double y = viewport.ActualHeight / 2 - Vector3D.DotProduct(offset, up) * pixelsPerMillimetre;
+        double pixelsPerUnit = viewport.ActualWidth / (2 * Math.Tan(camera.FieldOfView * Math.PI / 360) * distance);
+        double x = viewport.ActualWidth / 2 + Vector3D.DotProduct(offset, right) * pixelsPerUnit;
+        double y = viewport.ActualHeight / 2 - Vector3D.DotProduct(offset, up) * pixelsPerUnit;
         // The 57/51 offsets centre the 114×102 gizmo on the point. Math.Max(0, …) keeps the clamp
         // range valid when the viewport is smaller than the gizmo, since Math.Clamp throws if min
         // exceeds max.
@@ -399,7 +399,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             }
 
             // The scene is re-read so a camera just added by AddCamera is found.
-            var current = PreviewCameras.RequireFixedCamera(project, PreviewCameras.ReadScene(project, run), activeCameraId);
+            PreviewCameras.RequireFixedCamera(project, PreviewCameras.ReadScene(project, run), activeCameraId);
             await RenderCurrentViewRequested!(run);
         }
         catch (OperationCanceledException)

@@ -106,12 +106,12 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         ribbon.Command("Home", "Redo", "\uE7A6", RequestModelRedo);
         Click("Edit", "Move (M)", "\uE7C2", commands.OnStartObjectMoveClick);
         Click("Edit", "Copy (C)", "\uE8C8", commands.OnStartObjectCopyClick);
-        Click("Edit", "Mirror…", "\uE8AB", commands.OnOpenTransformClick);
-        Click("Edit", "Scale…", "\uE740", commands.OnOpenTransformAltClick);
-        ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenObjectTransformForward);
+        Click("Edit", "Mirror…", "\uE8AB", commands.OnMirrorClick);
+        Click("Edit", "Scale…", "\uE740", commands.OnScaleClick);
+        ribbon.Command("Edit", "Rotate…", "\uE7AD", handlers.OpenRotate);
         Click("Edit", "Move in plan…", "\uE809", commands.OnOpenMovePlanClick);
-        Click("Edit", "Resize opening / cabinet boundary (S)…", "\uE80A", commands.OnCloseOpeningResizeClick);
-        Click("Edit", "Exact group dimensions…", "\uE8D3", commands.OnOpenOpeningResizeClick);
+        Click("Edit", "Resize opening / cabinet boundary (S)…", "\uE80A", commands.OnResizeOpeningClick);
+        Click("Edit", "Exact group dimensions…", "\uE8D3", commands.OnExactDimensionsClick);
         ribbon.Command("Edit", "Add window into an empty opening…", "\uE710", ChooseWindowOpening);
         Click("Edit", "Replace model…", "\uE8AB", (_, _) => commands.OnApplySelection());
         Click("Edit", "Add instructions…", "\uE70F", (_, _) => commands.OnObjectInstructions());
