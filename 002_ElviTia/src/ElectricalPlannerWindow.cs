@@ -52,8 +52,8 @@ namespace ElviTia
             panel.Children.Add(status);
             var body = new StackPanel();
             panel.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-            Clo("Electrical planning · proposals from your model", body);
-            Clo("Design proposal, not an installation approval. Heights are editable design starting points measured from finished floor. Confirm appliance rating, plug, access, wet zones, earthing, RCD, circuit and cable sizing with the electrical designer. Generic plate dimensions are schematic; verify the selected manufacturer's box/plate and module widths.", body);
+            AddText("Electrical planning · proposals from your model", body);
+            AddText("Design proposal, not an installation approval. Heights are editable design starting points measured from finished floor. Confirm appliance rating, plug, access, wet zones, earthing, RCD, circuit and cable sizing with the electrical designer. Generic plate dimensions are schematic; verify the selected manufacturer's box/plate and module widths.", body);
             var controls = new WrapPanel(); body.Children.Add(controls);
             Field(controls, "Wall / room face", face); Field(controls, "Point type", use);
             Button(controls, "Suggest on this wall", () => { suggestions.ItemsSource = ElectricalPlanner.Suggest(scene, Face); status.Text = "Select a detected item below, or use New point for an item missing from the model."; });
@@ -64,7 +64,7 @@ namespace ElviTia
             var fields = new WrapPanel(); body.Children.Add(fields);
             Field(fields, "Board ID", tag); Field(fields, $"From left ({(units == "Inches" || units == "Feet" ? "ft / in" : ProjectUnitText.Label(units))})", left); Field(fields, "Centre AFF (model Z = 0)", height);
             Field(fields, "Plate modules", modules); Field(fields, "Rows", rows); Field(fields, "Circuit / DB reference", circuit); Field(fields, "Switch series / catalogue", series);
-            Clo("Accessories: edit Code, Type, Modules and Rating. Use Load for the exact light group/appliance; link actual model items below. Blank rows are not issued as controls.", body);
+            AddText("Accessories: edit Code, Type, Modules and Rating. Use Load for the exact light group/appliance; link actual model items below. Blank rows are not issued as controls.", body);
             body.Children.Add(devices);
             var link = new WrapPanel(); body.Children.Add(link);
             Field(link, "Model item for selected control", load);
@@ -81,7 +81,7 @@ namespace ElviTia
                 devices.Items.Refresh();
             });
             body.Children.Add(plate);
-            Clo("Installation notes / access / unresolved checks", body); body.Children.Add(notes);
+            AddText("Installation notes / access / unresolved checks", body); body.Children.Add(notes);
             var actions = new WrapPanel(); body.Children.Add(actions);
             Button(actions, "Check / preview modules", Check);
             Button(actions, "Save proposed board", Save);
@@ -186,6 +186,6 @@ namespace ElviTia
         private void Remove()
         {
             Guard(); if (saved.SelectedItem is not ElectricalBoard b) throw new IOException("Select a saved board."); boards = boards.Where(v => v.Id != b.Id).ToList(); ElectricalLayout.Save(project, boards); original = Snapshot(); Refresh(); status.Text = "Selected board removed."; }
-        private static void Clo(string t, StackPanel a) => a.Children.Add(new TextBlock { Text = t, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 5), });
+        private static void AddText(string text, StackPanel panel) => panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 5), });
     }
 }
