@@ -149,7 +149,7 @@ namespace ElviTia
             current.X = DrawingSizeText.Parse(left.Text, units);
             // If nothing is selected, the plate defaults to 2 modules and 1 row.
             current.Height = DrawingSizeText.Parse(height.Text, units) - Face.Area!.BottomMm; current.Modules = (int)(modules.SelectedItem ?? 2); current.Rows = (int)(rows.SelectedItem ?? 1);
-            current.Circuit = circuit.Text.Trim(); current.Series = series.Text.Trim(); current.Notes = notes.Text.Trim(); current.Devices = ((System.Collections.IEnumerable)devices.ItemsSource).Cast<ElectricalDevice>().ToList();
+            current.Circuit = circuit.Text.Trim(); current.Series = series.Text.Trim(); current.Notes = notes.Text.Trim(); current.Devices = devices.ItemsSource.Cast<ElectricalDevice>().ToList();
         }
         private void Check()
         {
