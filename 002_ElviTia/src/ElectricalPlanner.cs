@@ -255,14 +255,14 @@ public static class ElectricalPlanner
             bool heat = text.Contains("hob") || text.Contains("cooktop");
             if (!wet && !heat) continue;
             var c = WallFaceSections.Corners(o);
-            double top = c.Min(p => p.X * face.Normal[1] - p.Y * face.Normal[0]);
-            double bottom = c.Max(p => p.X * face.Normal[1] - p.Y * face.Normal[0]);
+            double start = c.Min(p => p.X * face.Normal[1] - p.Y * face.Normal[0]);
+            double end = c.Max(p => p.X * face.Normal[1] - p.Y * face.Normal[0]);
             double surface = Math.Abs(o.Position[0] * face.Normal[0] + o.Position[1] * face.Normal[1] - wall.SurfaceMm);
             double mm = wall.EndMm - b.X;
             // The hazard span is widened by 300 mm on each side. Wet objects flag at any height.
             // Heat flags only below the object's top plus 900 mm, so a hob top at 900 flags boards
             // under 1800.
-            if (surface < 1200 && mm + b.Width / 2 > top - 300 && mm - b.Width / 2 < bottom + 300 &&
+            if (surface < 1200 && mm + b.Width / 2 > start - 300 && mm - b.Width / 2 < end + 300 &&
                 (wet || heightMm < o.Position[2] + o.Size[2] + 900))
                 result.Add((wet ? "Wet-area" : "Heat-area") + $" proximity: {o.Label}. Move to a dry/accessibly separated position; 300 mm screening margin is a design flag, not regulatory clearance.");
         }
