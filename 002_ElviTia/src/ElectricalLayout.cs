@@ -73,7 +73,7 @@ public static class ElectricalLayout
         var area = face.Area ?? throw new IOException("Select a wall face.");
         // X and Height are the plate centre, measured from the face start and bottom. The whole
         // plate must fit on the face. Modules must divide evenly by Rows, so every row is full.
-        if (b.Modules is not (1 or 2 or 3 or 4 or 6 or 8 or 12 or 16 or 18) || b.Rows is < 1 or > 3
+        if (!ElectricalPlanner.Plates.Contains(b.Modules) || b.Rows is < 1 or > 3
             || b.Modules % b.Rows != 0 || !double.IsFinite(b.X) || !double.IsFinite(b.Height)
             || b.X < b.Width / 2 || b.X + b.Width / 2 > area.WidthMm
             || b.Height < b.PlateHeightMm / 2 || b.Height + b.PlateHeightMm / 2 > area.TopMm - area.BottomMm)
