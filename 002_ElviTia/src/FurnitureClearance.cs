@@ -133,13 +133,13 @@ public static class FurnitureClearance
                 var boundaries = scene.Objects.Where(o => o.WallCode.Length > 0
                         || (o.Category == "architecture" && !System.Text.RegularExpressions.Regex.IsMatch(o.Label + " " + o.Id,
                             "(?i)floor|ceiling"))).Select(o => shapes[o.Id]).ToArray();
-                bool valid = false;
+                bool crossesBoundary = false;
                 // The path is sampled at 10%…100% of the offset, so a table never jumps through a
                 // wall or architecture.
                 foreach (int step in Enumerable.Range(1, 10))
                     if (ownShapes.Any(a => boundaries.Any(b => Hits(a, b, dx * step / 10, dy * step / 10))))
-                        valid = true;
-                if (!valid) { move = (dx, dy); break; }
+                        crossesBoundary = true;
+                if (!crossesBoundary) { move = (dx, dy); break; }
             }
             if (move is null)
                 throw new InvalidDataException("No clear nearby position was found for " + table.Name + " beside the sofa (within 1.5 m). No model was applied; give a preferred location.");
