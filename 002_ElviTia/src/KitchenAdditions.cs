@@ -45,9 +45,9 @@ public static class KitchenAdditions
   {
     if(o.Kind!="box"||o.Size.Length!=3||o.Rotation.Length!=3||
       Math.Abs(o.Rotation[0])>.001||Math.Abs(o.Rotation[1])>.001||o.Size[2]<=Math.Max(o.Size[0],o.Size[1]))return false;
-    string id=o.Label+" "+o.Id;
+    string text=o.Label+" "+o.Id;
     if(Regex.IsMatch(o.Label,@"(?i)\b(hood|canopy|hob|cabinet|shutter|shelf)\b"))return false;
-    return Regex.IsMatch(id,@"(?i)\b(duct|flue)\b|chimney.*(enclosure|upper|stack|shaft)|(upper|vertical).*chimney");
+    return Regex.IsMatch(text,@"(?i)\b(duct|flue)\b|chimney.*(enclosure|upper|stack|shaft)|(upper|vertical).*chimney");
   }
   public static Scene Create(Scene source,LocalKitchenRequest r)
   {
