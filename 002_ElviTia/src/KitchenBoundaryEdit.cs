@@ -18,8 +18,8 @@ public static class KitchenBoundaryEdit
             Math.Abs(r.LeftEdgeDelta) > 600 || Math.Abs(r.RightEdgeDelta) > 600)
             throw new IOException("Adjust a cabinet edge by up to 600 mm per edit.");
         var b = LocalKitchenLibrary.Resolve(source, r.FrontId);
-        var base0 = BaseKitchenHandles.IsBase(b.Front);
-        var run = base0
+        var isBase = BaseKitchenHandles.IsBase(b.Front);
+        var run = isBase
             ? source.Objects.Where(BaseKitchenHandles.IsBase).ToArray()
             : b.Group;
         var all = run.Where(LocalKitchenLibrary.IsFront)
