@@ -80,17 +80,17 @@ public static class LocalCeilingLibrary
         // not overlap.
         void Border(double inset,double band){double x=-w/2+inset,y=-d/2+inset,ww=w-2*inset,dd=d-2*inset;
             Add(x,y,ww,band);Add(x,y+dd-band,ww,band);Add(x,y+band,band,dd-2*band);Add(x+ww-band,y+band,band,dd-2*band);}
-        double portrait=r.RoomType=="Living room"?350:r.RoomType=="Bedroom"?280:220;
+        double borderWidth=r.RoomType=="Living room"?350:r.RoomType=="Bedroom"?280:220;
         switch(r.Design)
         {
             case 0:Add(-w/2,-d/2,w,d);break;
-            case 1:Border(0,portrait);break;
-            case 2:Border(0,portrait*.55);Border(portrait+100,portrait*.4);break;
+            case 1:Border(0,borderWidth);break;
+            case 2:Border(0,borderWidth*.55);Border(borderWidth+100,borderWidth*.4);break;
             case 3:for(int i=-1;i<=1;i++)Add(i*w/4-70,-d/2,140,d);break;
             case 4:Add(-w/2,-90,w,180);Add(-90,-d/2,180,d);break;
             case 5:Add(-w*.3,-d*.3,w*.6,d*.6);break;
             case 6:Add(-w*.36,-d*.32,w*.3,d*.64);Add(w*.06,-d*.32,w*.3,d*.64);break;
-            case 7:Border(0,portrait);Border(Math.Min(w,d)*.22,120);break;
+            case 7:Border(0,borderWidth);Border(Math.Min(w,d)*.22,120);break;
             case 8:Border(0,120);for(int i=-1;i<=1;i++){Add(i*w/4-45,-d/2,90,d);Add(-w/2,i*d/4-45,w,90);}break;
             default:Border(0,150);Add(-w*.3,-d*.22,w*.6,d*.44);break;
         }
