@@ -301,9 +301,8 @@ public static class LocalKitchenLibrary
             if (r.Handle == "Handleless") return;
             if (recessed || r.Handle == "Edge profile")
             {
-                var lipWidth = width;
-                if (r.Handle == "Edge profile") { AddInsertBox("handle edge lip", x, 0, z + 16, lipWidth, 18, 2, metal); AddInsertBox("handle edge return", x, 8, z + 16, lipWidth, 2, 5, metal); }
-                else { AddInsertBox("handle recessed back", x, 3.5, z - 3, lipWidth, 3, 24, metal); AddInsertBox("handle recessed lower lip", x, -2, z - 3, lipWidth, 14, 3, metal); if (r.Handle != "J-profile recessed") AddInsertBox("handle recessed upper lip", x, -2, z + 18, lipWidth, 14, 3, metal); if (r.Handle == "G-profile recessed") AddInsertBox("handle recessed return", x, -7.5, z + 13, lipWidth, 3, 8, metal); }
+                if (r.Handle == "Edge profile") { AddInsertBox("handle edge lip", x, 0, z + 16, width, 18, 2, metal); AddInsertBox("handle edge return", x, 8, z + 16, width, 2, 5, metal); }
+                else { AddInsertBox("handle recessed back", x, 3.5, z - 3, width, 3, 24, metal); AddInsertBox("handle recessed lower lip", x, -2, z - 3, width, 14, 3, metal); if (r.Handle != "J-profile recessed") AddInsertBox("handle recessed upper lip", x, -2, z + 18, width, 14, 3, metal); if (r.Handle == "G-profile recessed") AddInsertBox("handle recessed return", x, -7.5, z + 13, width, 3, 8, metal); }
             }
             else AddInsertBox("handle", x, r.Handle == "Edge profile" ? -12 : -24, z, r.Handle == "Knob" ? 16 : r.Handle == "Edge profile" ? width - 8 : Math.Min(150, width * .5), r.Handle == "Edge profile" ? 8 : 12, r.Handle == "Knob" ? 16 : 8, metal);
         }
