@@ -432,7 +432,7 @@ public static class LocalKitchenLibrary
             if (right <= 0 && Math.Abs(right + b.Width / 2) <= 100) ax = Math.Max(ax, right + 2);
             if (left >= 0 && Math.Abs(left - b.Width / 2) <= 100) bx = Math.Min(bx, left - 2);
         }
-        double insertCenter = (ax + bx) / 2; insertCentre = insertCenter;
+        insertCentre = (ax + bx) / 2;
         // The insert width is the clear span minus 28, which leaves room for the 8 mm runners on
         // each side. A span from -292 to 292 gives 556.
         w = bx - ax - 28;
@@ -507,7 +507,7 @@ public static class LocalKitchenLibrary
             {
                 AddInsertBox("shelf appliance support", 0, d / 2 + 18, level, w, d, 18);
                 // Use the approved appliance media as material on true appliance proportions.
-                AddInsertBox(label + " body", insertCenter, Math.Min(d, 500) / 2 + 22, level + 20, w - 8, Math.Min(d, 500), applianceHeight - 24, new[] { 38.0, 40, 43 });
+                AddInsertBox(label + " body", insertCentre, Math.Min(d, 500) / 2 + 22, level + 20, w - 8, Math.Min(d, 500), applianceHeight - 24, new[] { 38.0, 40, 43 });
                 AddInsertBox(label + " image front", 0, 0, level + 20, b.Width - 8, 8, applianceHeight - 24, new[] { 255.0, 255, 255 }); scene.Objects[^1].TextureId = texture; scene.Objects[^1].FinishUv = new[] { 0.0, 0, 1, 1 };
                 level += applianceHeight;
             }
