@@ -23,14 +23,14 @@ public sealed class LocalKitchenWindow : Window {
  root.Children.Add(new TextBlock { Text = "Choose a kitchen design", FontSize = 24, FontWeight = FontWeights.SemiBold }); root.Children.Add(new TextBlock { Text = "Console 3D kitchen designs", Margin = new(0,6,0,14) });
  // Shutters that share a bay key collapse into one entry. Fronts without a bay key stay separate,
  // keyed by Id.
- var first = LocalKitchenLibrary.Fronts(scene, ids).DistinctBy(o => o.KitchenBayKey.Length > 0 ? o.KitchenBayKey : o.Id).ToArray();
- var target = new ComboBox { ItemsSource = first, DisplayMemberPath = "DisplayLabel", Margin = new(0, 4, 0, 10) };
+ var fronts = LocalKitchenLibrary.Fronts(scene, ids).DistinctBy(o => o.KitchenBayKey.Length > 0 ? o.KitchenBayKey : o.Id).ToArray();
+ var target = new ComboBox { ItemsSource = fronts, DisplayMemberPath = "DisplayLabel", Margin = new(0, 4, 0, 10) };
  // Preselect the clicked front or the entry for the clicked object's bay. With no match, a lone
  // entry is chosen; otherwise nothing is selected.
- root.Children.Add(new TextBlock { Text = "Selected shutter / bay" }); root.Children.Add(target); target.SelectedItem = first.FirstOrDefault(f => f.Id == clicked || (f.KitchenBayKey.Length > 0 && scene.Objects.Any(o => o.Id == clicked && o.KitchenBayKey == f.KitchenBayKey))) ?? (first.Length == 1 ? first[0] : null);
+ root.Children.Add(new TextBlock { Text = "Selected shutter / bay" }); root.Children.Add(target); target.SelectedItem = fronts.FirstOrDefault(f => f.Id == clicked || (f.KitchenBayKey.Length > 0 && scene.Objects.Any(o => o.Id == clicked && o.KitchenBayKey == f.KitchenBayKey))) ?? (fronts.Length == 1 ? fronts[0] : null);
  var dimensions = new TextBlock { TextWrapping = TextWrapping.Wrap }; root.Children.Add(dimensions);
  var category = new ComboBox { ItemsSource = new[] { "Base cabinet", "Upper cabinet", "Tall unit" }, SelectedIndex = 0, Margin = new(0, 12, 0, 8) }; var categoryLabel = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new(0, 12, 0, 8) }; root.Children.Add(categoryLabel);
- if (first.Length > 0) { string design = KitchenDesign.Detect(first); if (category.Items.Contains(design)) category.SelectedItem = design; }
+ if (fronts.Length > 0) { string design = KitchenDesign.Detect(fronts); if (category.Items.Contains(design)) category.SelectedItem = design; }
  var gallery = new WrapPanel(); root.Children.Add(gallery); string chosen = "";
  // factor converts display units to millimetres; with a factor of 10, an entered depth of 60
  // becomes 600.
