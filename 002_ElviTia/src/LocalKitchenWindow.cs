@@ -99,12 +99,12 @@ public sealed class LocalKitchenWindow : Window {
   SetOptionVisible(compartments, card?.Kind is "drawer" or "wicker" or "cutlery" or "pullout" or "wire" or "shelf" or "crockery"); SetOptionVisible(basketFront, basket); SetOptionVisible(finish, card!=null);
   // Before any card is picked, the handle section shows only for base cabinets. After a pick, it
   // is hidden for special, shelf, wicker and rolling cards.
-  bool advanced = (isBase&&card==null) || (card!=null&&!special&&card.Kind is not ("shelf" or "wicker" or "rolling"));
-  handleSection.Visibility = advanced ? Visibility.Visible : Visibility.Collapsed;
-  handleCards.IsEnabled = advanced;
+  bool showHandles = (isBase&&card==null) || (card!=null&&!special&&card.Kind is not ("shelf" or "wicker" or "rolling"));
+  handleSection.Visibility = showHandles ? Visibility.Visible : Visibility.Collapsed;
+  handleCards.IsEnabled = showHandles;
   // Only base cabinets offer every style; other cabinets are limited to bar, knob and handleless.
   // A card's name is read back from its last TextBlock.
-  optionLabels[handles].Text = isBase ? "Handle · all base cabinets" : "Shutter handle"; optionLabels[handles].Visibility = handleCards.Visibility = advanced ? Visibility.Visible : Visibility.Collapsed; foreach (Button choice in handleCards.Children) { string name=((StackPanel)choice.Content).Children.OfType<TextBlock>().Last().Text; choice.Visibility = isBase || (name is "Bar handle" or "Knob" or "Handleless") ? Visibility.Visible : Visibility.Collapsed; } allHandles.Visibility = isBase&advanced?Visibility.Visible:Visibility.Collapsed;
+  optionLabels[handles].Text = isBase ? "Handle · all base cabinets" : "Shutter handle"; optionLabels[handles].Visibility = handleCards.Visibility = showHandles ? Visibility.Visible : Visibility.Collapsed; foreach (Button choice in handleCards.Children) { string name=((StackPanel)choice.Content).Children.OfType<TextBlock>().Last().Text; choice.Visibility = isBase || (name is "Bar handle" or "Knob" or "Handleless") ? Visibility.Visible : Visibility.Collapsed; } allHandles.Visibility = isBase&showHandles?Visibility.Visible:Visibility.Collapsed;
   convertLoft.Visibility=SelectedCategory()!="Loft"&&target.SelectedItem is SceneObject?Visibility.Visible:Visibility.Collapsed;loftDepth.Visibility=loftHeight.Visibility=SelectedCategory()=="Loft"?Visibility.Visible:Visibility.Collapsed;
   // Resize applies only to objects with a bay key, and gap filling only to base cabinets.
   resize.Visibility = target.SelectedItem is SceneObject selected && selected.KitchenBayKey.Length > 0 ? Visibility.Visible : Visibility.Collapsed; gapSection.Visibility = isBase ? Visibility.Visible : Visibility.Collapsed;
