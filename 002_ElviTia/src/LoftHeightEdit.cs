@@ -44,8 +44,8 @@ public static class LoftHeightEdit
         var changed = result.Objects.Where(o => ids.Contains(o.Id)).ToArray();
         // Only pairs that overlap now but did not overlap in the source are rejected. Fittings
         // that already overlapped are allowed.
-        for (int i = 0; i < changed.Length; i++) for (int j = i + 1; j < changed.Length; j++) if (Adjacent(changed[i], changed[j], g) && !Adjacent(source.Objects.Single(o => o.Id == changed[i].Id), source.Objects.Single(o => o.Id == changed[j].Id), g)) throw new IOException("The new height would squeeze panels or fittings together. Choose a taller loft.");
-        foreach (var part in changed) foreach (var other in result.Objects.Where(o => !ids.Contains(o.Id))) if (Adjacent(part, other, g)) throw new IOException("New loft height overlaps " + other.Label + ". Choose another height or fixed edge.");
+        for (int i = 0; i < changed.Length; i++) for (int j = i + 1; j < changed.Length; j++) if (Overlaps(changed[i], changed[j], g) && !Overlaps(source.Objects.Single(o => o.Id == changed[i].Id), source.Objects.Single(o => o.Id == changed[j].Id), g)) throw new IOException("The new height would squeeze panels or fittings together. Choose a taller loft.");
+        foreach (var part in changed) foreach (var other in result.Objects.Where(o => !ids.Contains(o.Id))) if (Overlaps(part, other, g)) throw new IOException("New loft height overlaps " + other.Label + ". Choose another height or fixed edge.");
         if (extend > 0)
         {
             var add = KitchenAdditions.Bounds(changed, g.Facing);
@@ -63,7 +63,7 @@ public static class LoftHeightEdit
     /// <summary>
     /// Counts only an overlap of more than 1 on every axis. Faces that merely touch do not count.
     /// </summary>
-    static bool Adjacent(SceneObject a, SceneObject b, LoftDepthEdit.Geometry g)
+    static bool Overlaps(SceneObject a, SceneObject b, LoftDepthEdit.Geometry g)
     { var x = KitchenAdditions.Bounds(new[] { a }, g.Facing); var y = KitchenAdditions.Bounds(new[] { b }, g.Facing); return Enumerable.Range(0,3).All(i => Math.Min(x[2*i+1], y[2*i+1]) - Math.Max(x[2*i], y[2*i]) > 1); }
 }
 public sealed class LoftHeightWindow : Window
