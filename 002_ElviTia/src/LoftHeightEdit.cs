@@ -52,10 +52,10 @@ public static class LoftHeightEdit
             // Limits the box to the newly added band, below the old bottom or above the old top.
             // Objects inside it but touching no panel are also caught.
             if (r.KeepLoftTop) add[5] = old0; else add[4] = old1;
-            foreach (var ceiling in result.Objects.Where(o => !ids.Contains(o.Id)))
+            foreach (var other in result.Objects.Where(o => !ids.Contains(o.Id)))
             {
-                var c = KitchenAdditions.Bounds(new[] { ceiling }, g.Facing);
-                if (Enumerable.Range(0, 3).All(i => Math.Min(add[2*i+1], c[2*i+1]) - Math.Max(add[2*i], c[2*i]) > 1)) throw new IOException("The taller loft would enclose " + ceiling.Label);
+                var c = KitchenAdditions.Bounds(new[] { other }, g.Facing);
+                if (Enumerable.Range(0, 3).All(i => Math.Min(add[2*i+1], c[2*i+1]) - Math.Max(add[2*i], c[2*i]) > 1)) throw new IOException("The taller loft would enclose " + other.Label);
             }
         }
         result.Validate(); return result;
