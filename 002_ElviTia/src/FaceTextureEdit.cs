@@ -100,11 +100,10 @@ public static class FaceTextureEdit
             // mm. First throws if no section qualifies.
             var host = source.Objects.First(o => face.ObjectIds.Contains(o.Id) && WallFaceSections.Corners(o).Min(p => p.X * n[1] - p.Y * n[0]) <= x
                 && WallFaceSections.Corners(o).Max(p => p.X * n[1] - p.Y * n[0]) >= x && o.Position[2] <= tile.Bottom + .1 && o.Position[2] + o.Size[2] >= tile.Top - .1);
-            var obj = new SceneObject { Id = $"{r.Id}_{number++}", AssemblyId = r.Id, AssemblyName = "Wall finish · " + face.Id, Label = FinishLabel(host, face, r.Remove), Kind = "box", Category = "decorative_prop",
+            model.Objects.Add(new SceneObject { Id = $"{r.Id}_{number++}", AssemblyId = r.Id, AssemblyName = "Wall finish · " + face.Id, Label = FinishLabel(host, face, r.Remove), Kind = "box", Category = "decorative_prop",
                 Position = new[] { nx * x + n[0] * offset, ny * x + n[1] * offset, tile.Bottom }, Size = new[] { tile.Right - tile.Left, 1, tile.Top - tile.Bottom }, Rotation = new[] { 0, 0, rotation },
                 Color = host.Color.ToArray(), TextureId = r.Remove ? "" : r.TextureId, FinishFaceKey = face.NameKey, FinishFaceId = face.Id,
-                FinishNormal = n.ToArray(), FinishUv = new[] { (area.EndMm - tile.Right) / area.WidthMm, (tile.Bottom - area.BottomMm) / (area.TopMm - area.BottomMm), (tile.Right - tile.Left) / area.WidthMm, (tile.Top - tile.Bottom) / (area.TopMm - area.BottomMm) } };
-            model.Objects.Add(obj);
+                FinishNormal = n.ToArray(), FinishUv = new[] { (area.EndMm - tile.Right) / area.WidthMm, (tile.Bottom - area.BottomMm) / (area.TopMm - area.BottomMm), (tile.Right - tile.Left) / area.WidthMm, (tile.Top - tile.Bottom) / (area.TopMm - area.BottomMm) } });
         }
         model.Validate();
         return model;
