@@ -14,8 +14,7 @@ public static class TallApplianceFaces
   // An existing asset is reused by exact name and kind. If its file is gone, this throws instead
   // of adding a duplicate.
   string Pick(string k){var name="Console3D built-in "+k+" face v1";var existing=project.Assets.FirstOrDefault(a=>a.Name==name&&a.Kind=="texture");if(existing is not null){if(!File.Exists(project.Resolve(existing.Path)))throw new IOException("The saved appliance texture is missing. Restore the project asset first.");return existing.Id;}var src=Path.Combine(AppContext.BaseDirectory,"BuiltInLibrary",k+"-face.png");if(!File.Exists(src))throw new IOException("Built-in appliance image missing. Run from the complete application folder.");AssetLibrary.Add(project,[new LibraryCandidate("texture",src,name,"")]);return project.Assets.Single(a=>a.Name==name&&a.Kind=="texture").Id;}
-  var design=LocalKitchenLibrary.Cards.Single(c=>c.Name==request.Design).Kind;
-  if(design is "tallmicro" or "tallboth")request.MicrowaveTexture=Pick("microwave");
-  if(design is "talloven" or "tallboth")request.OvenTexture=Pick("otg");
+  if(kind is "tallmicro" or "tallboth")request.MicrowaveTexture=Pick("microwave");
+  if(kind is "talloven" or "tallboth")request.OvenTexture=Pick("otg");
  }
 }
