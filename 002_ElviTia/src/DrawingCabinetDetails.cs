@@ -19,19 +19,19 @@ public static class DrawingCabinetDetails {
             pieces.AddRange(parts.Length > 0 ? parts : [g.First().piece.KitchenBayFront!]);
         }
         static bool sizeBearing(SceneObject o) => ElevationVisibility.IsExteriorFront(o) && !Regex.IsMatch(o.AssemblyName + " " + o.Label, "(?i)window|refrigerator|fridge|entrance");
-        var out1 = pieces.DistinctBy(o => o.Id).Where(sizeBearing).Select(o => (piece: o, MarkedStorage.Bounds(o, face))).ToArray();
+        var frontBounds = pieces.DistinctBy(o => o.Id).Where(sizeBearing).Select(o => (piece: o, MarkedStorage.Bounds(o, face))).ToArray();
 
         // Appliance units are grouped by assembly; the bounds of their parts are merged into one box.
-        var out2 = all.Where(x => Regex.IsMatch(x.piece.Label, @"(?i)refrigerator|fridge|microwave|\boven\b|\bhob\b|chimney|\bhood\b|\bsink\b")
+        var applianceBounds = all.Where(x => Regex.IsMatch(x.piece.Label, @"(?i)refrigerator|fridge|microwave|\boven\b|\bhob\b|chimney|\bhood\b|\bsink\b")
             && !Regex.IsMatch(x.piece.Label, @"(?i)handle|pull|plinth|cabinet|carcass|panel|platform")).GroupBy(x => x.piece.AssemblyId.Length > 0 ? x.piece.AssemblyId : x.piece.Id).Select(g => (g.First().piece,
             new[] { g.Min(x => x.b[0]), g.Max(x => x.b[1]), g.Min(x => x.b[2]), g.Max(x => x.b[3]), g.Min(x => x.b[4]), g.Max(x => x.b[5]) })).ToArray();
         // Fallback when no cabinet fronts remain: each assembly is measured as one merged box
         // without its hardware, and appliance boxes are not added.
-        if (out1.Length == 0) return all.Where(x => x.piece.AssemblyId.Length > 0 && !Regex.IsMatch(x.piece.Label, @"(?i)handle|runner|woven|hinge")).GroupBy(x => x.piece.AssemblyId).Select(g => (g.First().piece,
+        if (frontBounds.Length == 0) return all.Where(x => x.piece.AssemblyId.Length > 0 && !Regex.IsMatch(x.piece.Label, @"(?i)handle|runner|woven|hinge")).GroupBy(x => x.piece.AssemblyId).Select(g => (g.First().piece,
             new[] { g.Min(x => x.b[0]), g.Max(x => x.b[1]), g.Min(x => x.b[2]), g.Max(x => x.b[3]), g.Min(x => x.b[4]), g.Max(x => x.b[5]) })).ToArray();
         // DistinctBy keeps the first entry, so a cabinet entry wins over an appliance entry with
         // the same id.
-        return out1.Concat(out2).DistinctBy(x => x.piece.Id).ToArray();
+        return frontBounds.Concat(applianceBounds).DistinctBy(x => x.piece.Id).ToArray();
     }
 
     public static SizeNote[] Notes(Scene scene, WallFace face, double depth, string units, DrawingSettings settings) {
