@@ -85,9 +85,9 @@ public static class DrawingModelResize
             double local = ((h.Position[0]-o.Position[0])*ux+(h.Position[1]-o.Position[1])*uy)*(r.Width/size[0]-1)+fixedAlong;
             h.Position[0]+=local*ux; h.Position[1]+=local*uy; h.Position[2]=o.Position[2]+(h.Position[2]-o.Position[2])*r.Height/size[2];
             // This picks the handle size axis that lies along the front.
-            int local2 = Math.Abs(Math.Cos(h.Rotation[2]*Math.PI/180)*ux+Math.Sin(h.Rotation[2]*Math.PI/180)*uy)>.99 ? 0 : 1;
+            int lengthAxis = Math.Abs(Math.Cos(h.Rotation[2]*Math.PI/180)*ux+Math.Sin(h.Rotation[2]*Math.PI/180)*uy)>.99 ? 0 : 1;
             // Only handles nearly as long as the front, within 80, stretch; knobs keep their size.
-            if(Math.Abs(h.Size[local2]-size[0])<80)h.Size[local2]*=r.Width/size[0];
+            if(Math.Abs(h.Size[lengthAxis]-size[0])<80)h.Size[lengthAxis]*=r.Width/size[0];
             ids.Add(h.Id);
         }
         // The stamp is refreshed to match the edited position, size and rotation.
