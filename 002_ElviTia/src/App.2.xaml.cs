@@ -26,14 +26,14 @@ public sealed class KitchenConfigurationEditor:StackPanel{
  foreach(var c in checks)grid.Children.Add(c);void ApplyBreakfast(bool selected)=>checks.Single(c=>(string?)c.Tag=="Breakfast counter").IsChecked=selected;void ApplyService(bool selected)=>checks.Single(c=>(string?)c.Tag=="Service counter").IsChecked=selected;
  setBreakfast=ApplyBreakfast;setService=ApplyService;
  var factor=OutputUnits.For(units).MillimetersPerUnit;var fields=new List<TextBox>();
- foreach(var (label,emm) in new[]{("Counter finished height",value.CounterHeight),("Counter depth",value.CounterDepth),("Upper cabinet depth",value.UpperDepth),
+ foreach(var (label,millimeters) in new[]{("Counter finished height",value.CounterHeight),("Counter depth",value.CounterDepth),("Upper cabinet depth",value.UpperDepth),
  ("Upper cabinet height",value.UpperHeight),("Gap above counter",value.UpperGap),("Top trolley height · default 6 in",value.TopDrawerHeight),
  ("Middle trolley height · default 8 in",value.MiddleDrawerHeight),("Bottom trolley height · default 12 in",value.BottomDrawerHeight),
  ("Dado height · default 24 in",value.DadoHeight),("Breakfast finished top height · default 42 in",value.BreakfastHeight),("Service counter top height · default 33 in",value.ServiceHeight),
  ("Base cabinet setback · 0 = flush",value.BaseSetback)}){
   var row=new Grid{Margin=new Thickness(0,5,0,0)};row.ColumnDefinitions.Add(new ColumnDefinition());row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(78)});
   row.Children.Add(new TextBlock{Text=label+" ("+DimensionDisplay.UnitLabel(units)+")",VerticalAlignment=VerticalAlignment.Center,TextWrapping=TextWrapping.Wrap});
-  var input=new TextBox{Text=DimensionDisplay.FromMillimeters(emm,units)};Grid.SetColumn(input,1);row.Children.Add(input);fields.Add(input);Children.Add(row);
+  var input=new TextBox{Text=DimensionDisplay.FromMillimeters(millimeters,units)};Grid.SetColumn(input,1);row.Children.Add(input);fields.Add(input);Children.Add(row);
   // The setback row moves to just below the Counter depth row, which is fields[1]. Only the visual
   // order changes. The fields list keeps setback at index 11.
   if(label.StartsWith("Base cabinet setback")){input.Tag="BaseSetback";Children.Remove(row);Children.Insert(Children.IndexOf((UIElement)fields[1].Parent)+1,row);
