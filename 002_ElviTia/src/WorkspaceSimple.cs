@@ -167,10 +167,10 @@ public sealed class PelmetWidthDialog : Window
         {
             // Inches become millimetres here, so 1″ is 25.4. Text that does not parse throws, and
             // Preview shows the error.
-            double leftIn = double.Parse(left.Text, CultureInfo.InvariantCulture) * 25.4, rightIn = double.Parse(right.Text, CultureInfo.InvariantCulture) * 25.4;
+            double leftMm = double.Parse(left.Text, CultureInfo.InvariantCulture) * 25.4, rightMm = double.Parse(right.Text, CultureInfo.InvariantCulture) * 25.4;
             // When reverse is set, the two inputs are swapped so that left and right match the
             // view.
-            return new() { Ids = ids.ToArray(), PelmetWidth = new PelmetWidthChange { Left = reverse ? rightIn : leftIn, Right = reverse ? leftIn : rightIn } };
+            return new() { Ids = ids.ToArray(), PelmetWidth = new PelmetWidthChange { Left = reverse ? rightMm : leftMm, Right = reverse ? leftMm : rightMm } };
         }
         void Preview()
         {
