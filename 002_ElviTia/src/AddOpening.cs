@@ -19,8 +19,7 @@ public static class AddOpening
 			var unit = explicitHeight.Groups[2].Value.ToLowerInvariant();
 			// Units other than mm and the inch forms are feet: 7 ft gives 7 × 304.8 = 2133.6 mm,
 			// 84 in gives 2133.6 mm.
-			var millimeters = value * (unit == "mm" ? 1 : unit is "inches" or "inch" or "in" or "\"" ? 25.4 : 304.8);
-			return millimeters;
+			return value * (unit == "mm" ? 1 : unit is "inches" or "inch" or "in" or "\"" ? 25.4 : 304.8);
 		}
 		// Uses the top of each existing window or door group, keeping only tops between 1200 and
 		// 4000 mm.
