@@ -54,9 +54,9 @@ public static class ServiceDrawingDimensions
             // is.
             if (planX is not null)
             {
-                var living = face.Area;
-                double source = living.EndMm - p.X;
-                double surface = living.SurfaceMm;
+                var area = face.Area;
+                double source = area.EndMm - p.X;
+                double surface = area.SurfaceMm;
                 x = (source * face.Normal[1] + surface * face.Normal[0] - planX.Value) / factor;
                 y = (-source * face.Normal[0] + surface * face.Normal[1] - planY!.Value) / factor;
             }
