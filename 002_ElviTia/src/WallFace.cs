@@ -35,9 +35,9 @@ if(!(names??(!ObjectGroups.SurfaceRequest(instruction)&&(!ObjectGroups.MentionsF
 HashSet<string> parents=faces.Where(f=>Mentions(instruction,f.WallCode)).Select(f=>f.WallCode).ToHashSet();
 var named=faces.Where(f=>parents.Count==0||parents.Contains(f.WallCode)).Where(f=>Friendly(f.Name).Length>0&&!Friendly(f.Name).Equals("name this room/face",StringComparison.OrdinalIgnoreCase)).ToList();
 // A face matches when every term of its name appears in the instruction.
-var faceWords=Terms(instruction);var subset=named.Where(f=>Terms(f.Name).Count>0&&Terms(f.Name).IsSubsetOf(faceWords)).ToList();
+var instructionWords=Terms(instruction);var subset=named.Where(f=>Terms(f.Name).Count>0&&Terms(f.Name).IsSubsetOf(instructionWords)).ToList();
 // Otherwise the face with the most overlapping terms wins, and a tie asks the user.
-if(subset.Count==0){var scored=named.Select(f=>(f,matched:Terms(f.Name).Count(faceWords.Contains))).Where(x=>x.matched>0).ToList();if(scored.Count>0){var best=scored.Where(x=>x.matched==scored.Max(y=>y.matched)).ToList();if(best.Count==1)return[best[0].f];throw Ambiguous(best.Select(x=>x.f));}}
+if(subset.Count==0){var scored=named.Select(f=>(f,matched:Terms(f.Name).Count(instructionWords.Contains))).Where(x=>x.matched>0).ToList();if(scored.Count>0){var best=scored.Where(x=>x.matched==scored.Max(y=>y.matched)).ToList();if(best.Count==1)return[best[0].f];throw Ambiguous(best.Select(x=>x.f));}}
 // Faces with identical term sets cannot be told apart.
 if(subset.Count>0){if(subset.GroupBy(f=>string.Join(" ",Terms(f.Name).Order())).Any(g=>g.Count()>1)) throw Ambiguous(subset);return subset;}
 // Ask the user which exact face/section they mean.
