@@ -338,11 +338,11 @@ public sealed class WallMapPanel : StackPanel
         // There is a 25 px left margin, and y is flipped so plan north points up. 215 is the
         // canvas height of 240 less the 25 px margin.
         Point P(Point p) => new(25 + (p.X - minX) * scale, 215 - (p.Y - minY) * scale);
-        void SelectListItemByCode(string code)
+        void SelectListItemById(string id)
         {
-            if (list.Items.Cast<ListBoxItem>().FirstOrDefault(i => (string)i.Tag == code) is { } item) list.SelectedItem = item;
+            if (list.Items.Cast<ListBoxItem>().FirstOrDefault(i => (string)i.Tag == id) is { } item) list.SelectedItem = item;
         }
-        var selectedCode = (list.SelectedItem as ListBoxItem)?.Tag as string;
+        var selectedId = (list.SelectedItem as ListBoxItem)?.Tag as string;
         var faces = visibleFaces;
         foreach (var wall in walls)
         {
@@ -356,7 +356,7 @@ public sealed class WallMapPanel : StackPanel
                 // checked against the face's Start–End range. A face without an Area matches
                 // anywhere on its wall.
                 var hit = faces.FirstOrDefault(f => f.WallCode == wall.WallCode && (f.Area is null || x * f.Normal[1] - y * f.Normal[0] >= f.Area.StartMm && x * f.Normal[1] - y * f.Normal[0] <= f.Area.EndMm));
-                if (hit is not null) SelectListItemByCode(hit.Id);
+                if (hit is not null) SelectListItemById(hit.Id);
                 e.Handled = true;
             };
             map.Children.Add(poly);
@@ -376,23 +376,23 @@ public sealed class WallMapPanel : StackPanel
             {
                 var span0 = WallPoint(inclusiveSpan.StartMm);
                 var span1 = WallPoint(inclusiveSpan.EndMm);
-                var spanLine = new Line { X1 = span0.X, Y1 = span0.Y, X2 = span1.X, Y2 = span1.Y, Stroke = face.Id == selectedCode ? Brushes.DarkOrange : Brushes.SlateGray, StrokeThickness = face.Id == selectedCode ? 5 : 2, ToolTip = face.Id + " — " + SizeText(face) };
-                spanLine.MouseLeftButtonDown += (_, e) => { SelectListItemByCode(face.Id); e.Handled = true; };
+                var spanLine = new Line { X1 = span0.X, Y1 = span0.Y, X2 = span1.X, Y2 = span1.Y, Stroke = face.Id == selectedId ? Brushes.DarkOrange : Brushes.SlateGray, StrokeThickness = face.Id == selectedId ? 5 : 2, ToolTip = face.Id + " — " + SizeText(face) };
+                spanLine.MouseLeftButtonDown += (_, e) => { SelectListItemById(face.Id); e.Handled = true; };
                 map.Children.Add(spanLine);
             }
             // Faces that are not selected get only a dot; the arrow and label are drawn for the
             // selected face alone.
-            if (face.Id != selectedCode)
+            if (face.Id != selectedId)
             {
                 var marker = new Ellipse { Width = 6, Height = 6, Fill = Brushes.SteelBlue, ToolTip = face.Id + " — " + face.Name, ContextMenu = RenameMenu(face.Id) };
                 Canvas.SetLeft(marker, start.X - 3); Canvas.SetTop(marker, start.Y - 3);
-                marker.MouseLeftButtonDown += (_, e) => { SelectListItemByCode(face.Id); e.Handled = true; };
+                marker.MouseLeftButtonDown += (_, e) => { SelectListItemById(face.Id); e.Handled = true; };
                 map.Children.Add(marker);
                 continue;
             }
             // The arrow runs 27 px along the normal; its y is negated for canvas coordinates.
             var end = new Point(start.X + face.Normal[0] * 27, start.Y - face.Normal[1] * 27);
-            var color = face.Id == selectedCode ? Brushes.DarkOrange : Brushes.DarkBlue;
+            var color = face.Id == selectedId ? Brushes.DarkOrange : Brushes.DarkBlue;
             map.Children.Add(new Line { X1 = start.X, Y1 = start.Y, X2 = end.X, Y2 = end.Y, Stroke = color, StrokeThickness = 2 });
             var tx = face.Normal[0]; var ty = -face.Normal[1];
             var arrow = new Polygon { Fill = color, IsHitTestVisible = false, Points = new PointCollection { end, new Point(end.X - tx * 7 - ty * 3, end.Y - ty * 7 + tx * 3), new Point(end.X - tx * 7 + ty * 3, end.Y - ty * 7 - tx * 3) } };
@@ -400,7 +400,7 @@ public sealed class WallMapPanel : StackPanel
             var label = new TextBlock { Text = face.Id.Replace("Wall ", ""), Background = Brushes.White, Foreground = color, FontSize = 11, ToolTip = face.Name + " · " + SizeText(face), ContextMenu = RenameMenu(face.Id) };
             // Clamping keeps the label start inside the 300 × 240 canvas.
             Canvas.SetLeft(label, Math.Clamp(end.X, 0, 270)); Canvas.SetTop(label, Math.Clamp(end.Y, 0, 220));
-            label.MouseLeftButtonDown += (_, e) => { SelectListItemByCode(face.Id); e.Handled = true; };
+            label.MouseLeftButtonDown += (_, e) => { SelectListItemById(face.Id); e.Handled = true; };
             map.Children.Add(label);
         }
     }
