@@ -126,8 +126,8 @@ def build_part(o, assets, collection):
     bmesh.ops.transform(bm, matrix=Matrix.Diagonal((SCALE, SCALE, SCALE, 1)), verts=bm.verts)
     bmesh.ops.recalc_face_normals(bm, faces=bm.faces)
     if o.get("textureId"):
-        mm = [v * SCALE for v in o["size"]]
-        box_uv(bm, dict(o, size=mm))
+        metres = [v * SCALE for v in o["size"]]
+        box_uv(bm, dict(o, size=metres))
     mesh = bpy.data.meshes.new(o["id"])
     bm.to_mesh(mesh)
     bm.free()
