@@ -301,9 +301,8 @@ public static class LocalKitchenLibrary
             if (r.Handle == "Handleless") return;
             if (recessed || r.Handle == "Edge profile")
             {
-                var lipWidth = width;
-                if (r.Handle == "Edge profile") { AddInsertBox("handle edge lip", x, 0, z + 16, lipWidth, 18, 2, metal); AddInsertBox("handle edge return", x, 8, z + 16, lipWidth, 2, 5, metal); }
-                else { AddInsertBox("handle recessed back", x, 3.5, z - 3, lipWidth, 3, 24, metal); AddInsertBox("handle recessed lower lip", x, -2, z - 3, lipWidth, 14, 3, metal); if (r.Handle != "J-profile recessed") AddInsertBox("handle recessed upper lip", x, -2, z + 18, lipWidth, 14, 3, metal); if (r.Handle == "G-profile recessed") AddInsertBox("handle recessed return", x, -7.5, z + 13, lipWidth, 3, 8, metal); }
+                if (r.Handle == "Edge profile") { AddInsertBox("handle edge lip", x, 0, z + 16, width, 18, 2, metal); AddInsertBox("handle edge return", x, 8, z + 16, width, 2, 5, metal); }
+                else { AddInsertBox("handle recessed back", x, 3.5, z - 3, width, 3, 24, metal); AddInsertBox("handle recessed lower lip", x, -2, z - 3, width, 14, 3, metal); if (r.Handle != "J-profile recessed") AddInsertBox("handle recessed upper lip", x, -2, z + 18, width, 14, 3, metal); if (r.Handle == "G-profile recessed") AddInsertBox("handle recessed return", x, -7.5, z + 13, width, 3, 8, metal); }
             }
             else AddInsertBox("handle", x, r.Handle == "Edge profile" ? -12 : -24, z, r.Handle == "Knob" ? 16 : r.Handle == "Edge profile" ? width - 8 : Math.Min(150, width * .5), r.Handle == "Edge profile" ? 8 : 12, r.Handle == "Knob" ? 16 : 8, metal);
         }
@@ -433,7 +432,7 @@ public static class LocalKitchenLibrary
             if (right <= 0 && Math.Abs(right + b.Width / 2) <= 100) ax = Math.Max(ax, right + 2);
             if (left >= 0 && Math.Abs(left - b.Width / 2) <= 100) bx = Math.Min(bx, left - 2);
         }
-        double insertCenter = (ax + bx) / 2; insertCentre = insertCenter;
+        insertCentre = (ax + bx) / 2;
         // The insert width is the clear span minus 28, which leaves room for the 8 mm runners on
         // each side. A span from -292 to 292 gives 556.
         w = bx - ax - 28;
@@ -508,7 +507,7 @@ public static class LocalKitchenLibrary
             {
                 AddInsertBox("shelf appliance support", 0, d / 2 + 18, level, w, d, 18);
                 // Use the approved appliance media as material on true appliance proportions.
-                AddInsertBox(label + " body", insertCenter, Math.Min(d, 500) / 2 + 22, level + 20, w - 8, Math.Min(d, 500), applianceHeight - 24, new[] { 38.0, 40, 43 });
+                AddInsertBox(label + " body", insertCentre, Math.Min(d, 500) / 2 + 22, level + 20, w - 8, Math.Min(d, 500), applianceHeight - 24, new[] { 38.0, 40, 43 });
                 AddInsertBox(label + " image front", 0, 0, level + 20, b.Width - 8, 8, applianceHeight - 24, new[] { 255.0, 255, 255 }); scene.Objects[^1].TextureId = texture; scene.Objects[^1].FinishUv = new[] { 0.0, 0, 1, 1 };
                 level += applianceHeight;
             }

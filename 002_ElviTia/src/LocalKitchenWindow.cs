@@ -23,14 +23,14 @@ public sealed class LocalKitchenWindow : Window {
  root.Children.Add(new TextBlock { Text = "Choose a kitchen design", FontSize = 24, FontWeight = FontWeights.SemiBold }); root.Children.Add(new TextBlock { Text = "Console 3D kitchen designs", Margin = new(0,6,0,14) });
  // Shutters that share a bay key collapse into one entry. Fronts without a bay key stay separate,
  // keyed by Id.
- var first = LocalKitchenLibrary.Fronts(scene, ids).DistinctBy(o => o.KitchenBayKey.Length > 0 ? o.KitchenBayKey : o.Id).ToArray();
- var target = new ComboBox { ItemsSource = first, DisplayMemberPath = "DisplayLabel", Margin = new(0, 4, 0, 10) };
+ var fronts = LocalKitchenLibrary.Fronts(scene, ids).DistinctBy(o => o.KitchenBayKey.Length > 0 ? o.KitchenBayKey : o.Id).ToArray();
+ var target = new ComboBox { ItemsSource = fronts, DisplayMemberPath = "DisplayLabel", Margin = new(0, 4, 0, 10) };
  // Preselect the clicked front or the entry for the clicked object's bay. With no match, a lone
  // entry is chosen; otherwise nothing is selected.
- root.Children.Add(new TextBlock { Text = "Selected shutter / bay" }); root.Children.Add(target); target.SelectedItem = first.FirstOrDefault(f => f.Id == clicked || (f.KitchenBayKey.Length > 0 && scene.Objects.Any(o => o.Id == clicked && o.KitchenBayKey == f.KitchenBayKey))) ?? (first.Length == 1 ? first[0] : null);
+ root.Children.Add(new TextBlock { Text = "Selected shutter / bay" }); root.Children.Add(target); target.SelectedItem = fronts.FirstOrDefault(f => f.Id == clicked || (f.KitchenBayKey.Length > 0 && scene.Objects.Any(o => o.Id == clicked && o.KitchenBayKey == f.KitchenBayKey))) ?? (fronts.Length == 1 ? fronts[0] : null);
  var dimensions = new TextBlock { TextWrapping = TextWrapping.Wrap }; root.Children.Add(dimensions);
  var category = new ComboBox { ItemsSource = new[] { "Base cabinet", "Upper cabinet", "Tall unit" }, SelectedIndex = 0, Margin = new(0, 12, 0, 8) }; var categoryLabel = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new(0, 12, 0, 8) }; root.Children.Add(categoryLabel);
- if (first.Length > 0) { string design = KitchenDesign.Detect(first); if (category.Items.Contains(design)) category.SelectedItem = design; }
+ if (fronts.Length > 0) { string design = KitchenDesign.Detect(fronts); if (category.Items.Contains(design)) category.SelectedItem = design; }
  var gallery = new WrapPanel(); root.Children.Add(gallery); string chosen = "";
  // factor converts display units to millimetres; with a factor of 10, an entered depth of 60
  // becomes 600.
@@ -89,7 +89,7 @@ public sealed class LocalKitchenWindow : Window {
  // Count is the combo index, so 0 means the preset count and 1 to 6 are literal counts. Depth is
  // typed in display units and stored in millimetres through factor. Create runs before the dialog
  // closes, so a failure keeps it open and shows the message.
- apply.Click += (_, _) => { try { if (!(target.SelectedItem is SceneObject front)) throw new IOException("Select one shutter first."); if (!KitchenContext.Allows(front, chosen)) throw new IOException("Choose a design for the selected cabinet type."); var d=ParseDepth(depth.Text, units); var r=new LocalKitchenRequest{FrontId=front.Id,Design=chosen,Depth=d * factor,Count=compartments.SelectedIndex,Handle=(string?)handles.SelectedItem,SetBaseHandles=(string?)category.SelectedItem == "Base cabinet",BasketFront=(string?)basketFront.SelectedItem,Finish=(string?)finish.SelectedItem}; LocalKitchenLibrary.Create(scene,r); Request=r; DialogResult=true; } catch (Exception e) { error.Text=ProjectUnitText.Convert(e.Message,units); } };
+ apply.Click += (_, _) => { try { if (!(target.SelectedItem is SceneObject front)) throw new IOException("Select one shutter first."); if (!KitchenContext.Allows(front, chosen)) throw new IOException("Choose a design for the selected cabinet type."); var r=new LocalKitchenRequest{FrontId=front.Id,Design=chosen,Depth=ParseDepth(depth.Text, units) * factor,Count=compartments.SelectedIndex,Handle=(string?)handles.SelectedItem,SetBaseHandles=(string?)category.SelectedItem == "Base cabinet",BasketFront=(string?)basketFront.SelectedItem,Finish=(string?)finish.SelectedItem}; LocalKitchenLibrary.Create(scene,r); Request=r; DialogResult=true; } catch (Exception e) { error.Text=ProjectUnitText.Convert(e.Message,units); } };
  string SelectedCategory() => target.SelectedItem is SceneObject front ? KitchenContext.Category(front) : "";
  void SetOptionVisible(ComboBox box, bool show) { box.Visibility = optionLabels[box].Visibility = show ? Visibility.Visible : Visibility.Collapsed; }
  // Special kinds get no handle. Basket fronts apply to wicker and to every kind starting with
@@ -99,12 +99,12 @@ public sealed class LocalKitchenWindow : Window {
   SetOptionVisible(compartments, card?.Kind is "drawer" or "wicker" or "cutlery" or "pullout" or "wire" or "shelf" or "crockery"); SetOptionVisible(basketFront, basket); SetOptionVisible(finish, card!=null);
   // Before any card is picked, the handle section shows only for base cabinets. After a pick, it
   // is hidden for special, shelf, wicker and rolling cards.
-  bool advanced = (isBase&&card==null) || (card!=null&&!special&&card.Kind is not ("shelf" or "wicker" or "rolling"));
-  handleSection.Visibility = advanced ? Visibility.Visible : Visibility.Collapsed;
-  handleCards.IsEnabled = advanced;
+  bool showHandles = (isBase&&card==null) || (card!=null&&!special&&card.Kind is not ("shelf" or "wicker" or "rolling"));
+  handleSection.Visibility = showHandles ? Visibility.Visible : Visibility.Collapsed;
+  handleCards.IsEnabled = showHandles;
   // Only base cabinets offer every style; other cabinets are limited to bar, knob and handleless.
   // A card's name is read back from its last TextBlock.
-  optionLabels[handles].Text = isBase ? "Handle · all base cabinets" : "Shutter handle"; optionLabels[handles].Visibility = handleCards.Visibility = advanced ? Visibility.Visible : Visibility.Collapsed; foreach (Button choice in handleCards.Children) { string name=((StackPanel)choice.Content).Children.OfType<TextBlock>().Last().Text; choice.Visibility = isBase || (name is "Bar handle" or "Knob" or "Handleless") ? Visibility.Visible : Visibility.Collapsed; } allHandles.Visibility = isBase&advanced?Visibility.Visible:Visibility.Collapsed;
+  optionLabels[handles].Text = isBase ? "Handle · all base cabinets" : "Shutter handle"; optionLabels[handles].Visibility = handleCards.Visibility = showHandles ? Visibility.Visible : Visibility.Collapsed; foreach (Button choice in handleCards.Children) { string name=((StackPanel)choice.Content).Children.OfType<TextBlock>().Last().Text; choice.Visibility = isBase || (name is "Bar handle" or "Knob" or "Handleless") ? Visibility.Visible : Visibility.Collapsed; } allHandles.Visibility = isBase&showHandles?Visibility.Visible:Visibility.Collapsed;
   convertLoft.Visibility=SelectedCategory()!="Loft"&&target.SelectedItem is SceneObject?Visibility.Visible:Visibility.Collapsed;loftDepth.Visibility=loftHeight.Visibility=SelectedCategory()=="Loft"?Visibility.Visible:Visibility.Collapsed;
   // Resize applies only to objects with a bay key, and gap filling only to base cabinets.
   resize.Visibility = target.SelectedItem is SceneObject selected && selected.KitchenBayKey.Length > 0 ? Visibility.Visible : Visibility.Collapsed; gapSection.Visibility = isBase ? Visibility.Visible : Visibility.Collapsed;
