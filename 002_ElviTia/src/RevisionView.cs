@@ -60,7 +60,7 @@ public static class RevisionView
             var center = right * ((minRight + maxRight) / 2) + normal * ((minNormal + maxNormal) / 2) + new Vector3D(0, 0, (minZ + maxZ) / 2);
             // Half-width to fit is the span, or the height at 4:3, whichever is larger, plus 12%.
             // For span 3000 and height 2700: max(1500, 1800) × 1.12 = 2016.
-            var limit = new Point3D(center.X, center.Y, center.Z); var horizontal = Math.Max((maxRight - minRight) / 2, (maxZ - minZ) * 4 / 3.0 / 2.0) * 1.12;
+            var focus = new Point3D(center.X, center.Y, center.Z); var horizontal = Math.Max((maxRight - minRight) / 2, (maxZ - minZ) * 4 / 3.0 / 2.0) * 1.12;
             // Backs off so a 58° field covers that half-width, never nearer than 1200. With 2016:
             // 2016 / tan 29° ≈ 3637, plus half the depth.
             var wallDepth = (maxNormal - minNormal) / 2; var distance = Math.Max(1200, horizontal / Math.Tan(29 * Math.PI / 180) + wallDepth);
@@ -68,10 +68,10 @@ public static class RevisionView
             // A boundary wall on the camera line would hide the face, so the camera is pulled in
             // to 100 in front of it.
             foreach (var wall in scene.Objects.Where(o => !ignored.Contains(o.Id) && WallFaceSections.BoundaryWall(o)))
-                if (RayEnter(wall, limit, normal) is { } enter && enter > 1 && enter < distance) distance = Math.Max(100, enter - 100);
+                if (RayEnter(wall, focus, normal) is { } enter && enter > 1 && enter < distance) distance = Math.Max(100, enter - 100);
             // Unobstructed, this comes back to 58°. Pulling in widens it, up to 100.
             var fov = Math.Clamp(2 * Math.Atan(horizontal / Math.Max(50, distance - wallDepth)) * 180 / Math.PI, 35, 100);
-            cameras.Add(new() { Name = face.Id + " — " + face.Name + " · correction", Perspective = "Front review", Position = [limit.X + normal.X * distance, limit.Y + normal.Y * distance, limit.Z], Target = [limit.X, limit.Y, limit.Z], Fov = fov });
+            cameras.Add(new() { Name = face.Id + " — " + face.Name + " · correction", Perspective = "Front review", Position = [focus.X + normal.X * distance, focus.Y + normal.Y * distance, focus.Z], Target = [focus.X, focus.Y, focus.Z], Fov = fov });
         }
         // New cameras overwrite slots from index 0, replacing earlier views there. Extras are
         // appended.
@@ -131,10 +131,10 @@ public static class RevisionView
                 if (distance <= 1) continue;
                 // Fov spans the view width. Image height is 0.75 of it (4:3). Offsets above 1 fall
                 // outside the frame.
-                var vertical = distance * Math.Tan(camera.Fov * Math.PI / 360);
-                var horizontal = Math.Abs(Vector3D.DotProduct(delta, right)) / vertical;
-                var vertical1 = Math.Abs(Vector3D.DotProduct(delta, up)) / (vertical * .75);
-                if (horizontal > 1 || vertical1 > 1) continue;
+                var halfWidth = distance * Math.Tan(camera.Fov * Math.PI / 360);
+                var horizontal = Math.Abs(Vector3D.DotProduct(delta, right)) / halfWidth;
+                var verticalOffset = Math.Abs(Vector3D.DotProduct(delta, up)) / (halfWidth * .75);
+                if (horizontal > 1 || verticalOffset > 1) continue;
                 var ray = delta;
                 ray.Normalize();
                 // Walls hit more than 30 short of the target block the view; the part itself never
@@ -142,7 +142,7 @@ public static class RevisionView
                 var occluded = scene.Objects.Where(o => o.Id != part.Id && WallFaceSections.BoundaryWall(o)).Any(o => RayEnter(o, eye, ray) is { } hit && hit >= 0 && hit < delta.Length - 30);
                 // Lower wins: squared off-centre offsets, a small distance term, and a 0.2 bonus
                 // for front-review cameras. Ties go to the lower index.
-                if (!occluded) scored.Add((i, horizontal * horizontal + vertical1 * vertical1 + delta.Length / 100000 + (camera.Perspective == "Front review" ? -.2 : 0)));
+                if (!occluded) scored.Add((i, horizontal * horizontal + verticalOffset * verticalOffset + delta.Length / 100000 + (camera.Perspective == "Front review" ? -.2 : 0)));
             }
             if (scored.Count > 0) indexes.Add(scored.OrderBy(x => x.Score).ThenBy(x => x.Index).First().Index);
         }
@@ -167,7 +167,7 @@ public static class RevisionView
             x = ray[first] * cos - ray[second] * sin; y = ray[first] * sin + ray[second] * cos;
             ray[first] = x; ray[second] = y;
         }
-        double exit = 0, enter = double.PositiveInfinity;
+        double near = 0, far = double.PositiveInfinity;
         for (var axis = 0; axis < 3; axis++)
         {
             var minimum = axis == 2 ? 0 : -o.Size[axis] / 2;
@@ -175,10 +175,10 @@ public static class RevisionView
             // A ray parallel to a slab misses unless the origin already lies inside it.
             if (Math.Abs(ray[axis]) < 1e-10) { if (point[axis] < minimum || point[axis] > maximum) return null; continue; }
             var low = (minimum - point[axis]) / ray[axis]; var high = (maximum - point[axis]) / ray[axis];
-            exit = Math.Max(exit, Math.Min(low, high)); enter = Math.Min(enter, Math.Max(low, high)); if (exit > enter) return null;
+            near = Math.Max(near, Math.Min(low, high)); far = Math.Min(far, Math.Max(low, high)); if (near > far) return null;
         }
-        // exit starts at 0, so an origin inside the box returns 0. A box wholly behind returns
+        // near starts at 0, so an origin inside the box returns 0. A box wholly behind returns
         // null.
-        return enter < 0 ? null : exit;
+        return far < 0 ? null : near;
     }
 }
