@@ -256,9 +256,9 @@ public static class MeasurementSettings
         if (!Fractions.Contains(precision)) throw new InvalidDataException("Choose a supported fraction precision.");
         // Rounds half away from zero to whole steps of 1/precision inch. For example, 1000 mm at
         // precision 16 gives 39.37 × 16 = 629.92, which rounds to 630.
-        var eighths = (long)Math.Round(mm / 25.4 * precision, MidpointRounding.AwayFromZero);
-        // With 630 and 16: fpp is 192, so 3 ft, 54 remain, 3 in, n is 6. The result is 3′ 3 3/8″.
-        long fpp = 12L * precision, ft = eighths / fpp, inch = eighths % fpp / precision, n = eighths % precision, d = precision;
+        var steps = (long)Math.Round(mm / 25.4 * precision, MidpointRounding.AwayFromZero);
+        // With 630 and 16: stepsPerFoot is 192, so 3 ft, 54 remain, 3 in, n is 6. The result is 3′ 3 3/8″.
+        long stepsPerFoot = 12L * precision, ft = steps / stepsPerFoot, inch = steps % stepsPerFoot / precision, n = steps % precision, d = precision;
         // All precisions are powers of two, so halving while n is even fully reduces the fraction,
         // e.g. 6/16 becomes 3/8.
         while (n > 0 && n % 2 == 0) { n /= 2; d /= 2; }
