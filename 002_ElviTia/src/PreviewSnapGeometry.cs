@@ -59,7 +59,7 @@ public sealed class PreviewSnapGeometry
 		foreach(var x in Points)if(mode=="All"||mode==x.Kind)consider(x.Point,x.Kind);
 		if(mode is "All"or"Edge")foreach(var(a,b)in Edges)
 		{
-			var dov=PreviewRuler.Project(a,camera,width,height);var end=PreviewRuler.Project(b,camera,width,height);if(dov is not Point A||end is not Point B)continue;var segment=B-A;if(segment.LengthSquared<.00000001)continue;var f=Math.Clamp(Vector.Multiply(pixel-A,segment)/segment.LengthSquared,0,1);
+			var start=PreviewRuler.Project(a,camera,width,height);var end=PreviewRuler.Project(b,camera,width,height);if(start is not Point A||end is not Point B)continue;var segment=B-A;if(segment.LengthSquared<.00000001)continue;var f=Math.Clamp(Vector.Multiply(pixel-A,segment)/segment.LengthSquared,0,1);
 			if((A+f*segment-pixel).Length>14)continue;
 			var direction=camera.LookDirection;direction.Normalize();
 			var da=Vector3D.DotProduct(a-camera.Position,direction);var ea=Vector3D.DotProduct(b-camera.Position,direction);
