@@ -162,8 +162,7 @@ _N
         if (!line.StartsWith("((0 . \"INSERT\")", StringComparison.Ordinal)) return null;
         var match = System.Text.RegularExpressions.Regex.Match(line, @"\(2 \. ""([^""]+)""\)");
         if (!match.Success) return null;
-        string name = match.Groups[1].Value;
-        return name;
+        return match.Groups[1].Value;
     }
 }
 
@@ -238,9 +237,9 @@ public static class MaxRunner
         string script = Path.Combine(run, "build_scene.py");
         // The job path becomes a JSON string literal, which quotes it and escapes its backslashes.
         // The template line must match this text exactly, or Replace leaves JOB_PATH unset.
-        string job2 = JsonSerializerString(Path.Combine(run, "job.json"));
+        string jobPathLiteral = JsonSerializerString(Path.Combine(run, "job.json"));
         await File.WriteAllTextAsync(script,
-            template.Replace("JOB_PATH = None # substituted for batch execution", "JOB_PATH = " + job2),
+            template.Replace("JOB_PATH = None # substituted for batch execution", "JOB_PATH = " + jobPathLiteral),
             new System.Text.UTF8Encoding(false), token);
         // In live mode the request goes to the running session and the method returns. No batch
         // run happens, and none of the output checks below apply.
