@@ -20,8 +20,8 @@ public static class PreviewSnapshot
 		height=Math.Max(1,height);
 		// Clones are rendered, so the live camera and scene are never placed into this second
 		// viewport.
-		var viewport=new Viewport3D{Camera=CameraLens.Projection((PerspectiveCamera)camera.Clone(),aspect)};
-		viewport.Children.Add(new ModelVisual3D{Content=(Model3DGroup)world.Clone()});
+		var viewport=new Viewport3D{Camera=CameraLens.Projection(camera.Clone(),aspect)};
+		viewport.Children.Add(new ModelVisual3D{Content=world.Clone()});
 		var surface=new Border{Width=width,Height=height,Background=new SolidColorBrush(Color.FromRgb(57,61,66)),Child=viewport};
 		// The surface is never shown, so layout must run explicitly before rendering.
 		surface.Measure(new Size(width,height));
