@@ -14,8 +14,7 @@ public static class ProjectUnits
         if (selected != "From drawing") return selected;
         // "From drawing" follows the current run's output unit. It falls back to the room setup
         // units when there is no run or that unit is empty.
-        string current = Normalize(p.CurrentRun.Length == 0 || p.OutputUnit.Length == 0 ? p.RoomSetup.Units : p.OutputUnit);
-        return current;
+        return Normalize(p.CurrentRun.Length == 0 || p.OutputUnit.Length == 0 ? p.RoomSetup.Units : p.OutputUnit);
     }
     public static RoomSetup Convert(RoomSetup source, string target)
     {
