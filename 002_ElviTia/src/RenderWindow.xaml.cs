@@ -207,8 +207,7 @@ public sealed class RenderAppearancePanel : StackPanel
                 // With OnLoad, the file is read completely during EndInit, so no handle stays open
                 // on it. DecodePixelWidth limits the decoded size.
                 var image=new System.Windows.Media.Imaging.BitmapImage();image.BeginInit();image.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;image.DecodePixelWidth=260;
-                var resolvedPath=project.Resolve(board.Path);
-                image.UriSource=new Uri(resolvedPath);image.EndInit();image.Freeze();
+                image.UriSource=new Uri(project.Resolve(board.Path));image.EndInit();image.Freeze();
                 card.Children.Add(new Image{Source=image,Height=100,Stretch=Stretch.Uniform});
             }
             catch { card.Children.Add(new TextBlock{Text="Thumbnail unavailable — check the image file",TextWrapping=TextWrapping.Wrap}); }
