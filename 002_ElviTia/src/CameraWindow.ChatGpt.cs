@@ -126,7 +126,7 @@ function state(){
         }
         if (state.GetProperty("busy").GetBoolean()) throw new InvalidOperationException("ChatGPT is generating. Wait for it to finish, then retry.");
         // Limits are 1 to 20 images, each at most 20 MiB (20,971,520 bytes), and 60 MiB together.
-        if (package.Images.Length < 1 || package.Images.Length > 20 || package.Images.Any(f => !File.Exists(f) || !ChatGptRender.IsImage(f) || new FileInfo(f).Length > 20L * 1024 * 1024) || package.Images.Sum(f => new FileInfo(f).Length) > 60L * 1024 * 1024) throw new InvalidDataException("Prepared images are missing or exceed the attachment limits.");
+        if (package.Images.Length < 1 || package.Images.Length > ChatGptRender.MaxAttachments || package.Images.Any(f => !File.Exists(f) || !ChatGptRender.IsImage(f) || new FileInfo(f).Length > 20L * 1024 * 1024) || package.Images.Sum(f => new FileInfo(f).Length) > 60L * 1024 * 1024) throw new InvalidDataException("Prepared images are missing or exceed the attachment limits.");
         EnsureChatGptOrigin();
         // The drop point is the horizontal centre and at most 24 pixels below the top edge; a
         // 200-pixel-tall box gives y = top + 24.
@@ -200,8 +200,7 @@ function state(){
         // confirm this send.
         int prior = await UserMessageCount(core);
         beforeClick?.Invoke();
-        string r = await core.ExecuteScriptAsync(sendScript);
-        using JsonDocument result = JsonDocument.Parse(r);
+        using JsonDocument result = JsonDocument.Parse(await core.ExecuteScriptAsync(sendScript));
         // This exception means the click never happened; once it has, later failures raise
         // IOException and the prompt is never resent.
         if (!result.RootElement.TryGetProperty("sent", out JsonElement sent) || !sent.GetBoolean())
