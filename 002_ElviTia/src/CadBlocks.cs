@@ -71,12 +71,12 @@ public sealed class CadPreviewGeometry {
  }
 
  static double Value(string s, int c, double fallback = 0) {
-  var match = Regex.Match(s, @"\(" + c + @" \. ([-+]?(?:\d*\.)?\d+(?:[eE][-+]?\d+)?)\)");
+  var match = Regex.Match(s, @"\(" + c + @" \. (" + Num + @")\)");
   return match.Success ? Parse(match.Groups[1].Value) : fallback;
  }
 
  static Point PointAt(string s, int c) {
-  var match = Regex.Match(s, @"\(" + c + @"\s+([-+]?(?:\d*\.)?\d+(?:[eE][-+]?\d+)?)\s+([-+]?(?:\d*\.)?\d+(?:[eE][-+]?\d+)?)");
+  var match = Regex.Match(s, @"\(" + c + @"\s+(" + Num + @")\s+(" + Num + @")");
   return match.Success ? new Point(Parse(match.Groups[1].Value), Parse(match.Groups[2].Value)) : default;
  }
 
