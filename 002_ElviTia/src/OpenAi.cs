@@ -122,8 +122,8 @@ public sealed class OpenAi : IDisposable
   var content=new List<object>();
   // The asset list is left empty for the wall-shell task and for modelers whose constraints
   // exclude asset models.
-  bool patchAssets=ModelingPolicy.SimpleShell(p,revision)||p.Modeler is "AutoCAD 3D" or "Rhino" or "AutoCAD 2D Layout";
-  string assets=patchAssets?"":CompactPlanning.Assets(p,usedPatch?revision!:p.DesignBrief,revisionContext);
+  bool omitAssets=ModelingPolicy.SimpleShell(p,revision)||p.Modeler is "AutoCAD 3D" or "Rhino" or "AutoCAD 2D Layout";
+  string assets=omitAssets?"":CompactPlanning.Assets(p,usedPatch?revision!:p.DesignBrief,revisionContext);
   string request=$"Project type: {p.Type}\r\nClient colour theme: {(string.IsNullOrWhiteSpace(p.ColourTheme)?"Follow supplied design reference colours; otherwise retain the existing palette.":p.ColourTheme)}\r\n{ProjectUnits.Prompt(p.Units)}\r\nRequirements: {(directWallEdit?"Apply only the current wall request; preserve the existing model.":p.DesignBrief)}\r\nModeling software: {p.Modeler}\r\nImported existing MAX scene: {p.ImportedMax}";
   bool initialKitchen=previous==null&&!p.ImportedMax&&!p.LiveMax&&p.Modeler=="Blender"&&SpaceLayouts.KitchenSelected(p.SpaceLayout,p.ModelContentsSelection);
   string firstModelWorkflow=previous==null&&!p.ImportedMax&&!p.LiveMax&&p.Modeler!="AutoCAD 2D Layout"?"FIRST-MODEL WORKFLOW: Read the supplied plan and the user's heights, then produce the requested geometry for review. Use readable wall lines, parallel-line thicknesses, door swings and opening widths from the source; do not ask the user to retype dimensions already available. Respect every explicit dimension and unit. Where scale and essential wall/opening geometry are established, use ordinary reversible concept-design choices for unspecified door leaf thickness, frame profile, finish and camera framing; briefly disclose material assumptions instead of blocking. A reference image supplies appearance, not scale. Ask one concise physical question only if missing/conflicting scale, essential dimensions or genuinely ambiguous wall/opening location prevents a defensible model. Never invent a measured footprint, hide uncertainty or fill an opening with a solid wall. Do not request confirmation of routine implementation choices. Return a short completion sentence and the requested model; previews and file saving are handled locally.":"";
@@ -149,11 +149,11 @@ public sealed class OpenAi : IDisposable
   RevisionEconomy.CheckInput(p,usedPatch,request+input+string.Join("",revisionContent?.Select(RevisionEconomy.ContentText)??[]));
   // Content order is: dynamic text, primary input, references, then revision content.
   content.Add(new{type="input_text",text=input});
-  string input2=p.Resolve(p.Input);
-  if(previous==null&&!p.ImportedMax&&!ProjectInputs.IsCad(input2))
+  string inputPath=p.Resolve(p.Input);
+  if(previous==null&&!p.ImportedMax&&!ProjectInputs.IsCad(inputPath))
   {
-   ProjectInputs.Validate(input2);
-   content.Add(await FilePart(input2,token));
+   ProjectInputs.Validate(inputPath);
+   content.Add(await FilePart(inputPath,token));
   }
   Project.ValidateReferences((usedPatch?[]:p.References).Select(p.Resolve).ToList());
   // References are always sent as images, and only for a new or converted scene.
