@@ -152,15 +152,15 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
         Func<string, CancellationToken, Task<MeasurementInfo>>? measurements, string[]? referenceIds, CancellationToken token)
     {
         string input = project.Resolve(project.Input), drawing = "";
-        bool dwg = ProjectInputs.IsCad(input);
-        if (dwg && !project.ImportedMax && (previous == null || project.Modeler == "AutoCAD 2D Layout"))
+        bool cadInput = ProjectInputs.IsCad(input);
+        if (cadInput && !project.ImportedMax && (previous == null || project.Modeler == "AutoCAD 2D Layout"))
         {
             report("Reading the drawing in AutoCAD…");
             drawing = await Cad.Extract(installed.CoreConsole ?? throw Missing("AutoCAD Core Console"), input, run, token);
         }
         if (project.ImportedMax && previous == null) drawing = await File.ReadAllTextAsync(project.Resolve(project.CurrentRun + "/inventory.json"), token);
         var content = new List<object>();
-        string[] files = previous == null ? (dwg || project.ImportedMax ? [] : [project.Input]) : measurements == null ? [] : project.RevisionAttachments.ToArray();
+        string[] files = previous == null ? (cadInput || project.ImportedMax ? [] : [project.Input]) : measurements == null ? [] : project.RevisionAttachments.ToArray();
         foreach (var file in files)
         {
             Func<string, CancellationToken, Task<MeasurementInfo?>>? ask = measurements == null ? null : async (name, t) => await measurements(name, t);
