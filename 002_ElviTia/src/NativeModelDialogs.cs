@@ -247,16 +247,16 @@ public static class SketchUpRunner
     {
       UseShellExecute = true, WorkingDirectory = run
     };
-    string? resources = Path.Combine(Path.GetDirectoryName(sketchUp)!, "Resources") is var r && Directory.Exists(r)
+    string? blankTemplate = Path.Combine(Path.GetDirectoryName(sketchUp)!, "Resources") is var r && Directory.Exists(r)
       ? Directory.EnumerateFiles(r, "Temp01a - Simple.skp", SearchOption.AllDirectories).FirstOrDefault() : null;
     // Opens the previous model, or else a copy of the built-in template placed in the run folder.
     // The copy overwrites one left by an earlier run.
     string? first = previous;
     if (first == null)
     {
-      if (resources == null) throw new IOException("SketchUp has no built-in blank template.");
+      if (blankTemplate == null) throw new IOException("SketchUp has no built-in blank template.");
       first = Path.Combine(run, "blank.skp");
-      File.Copy(resources, first, true);
+      File.Copy(blankTemplate, first, true);
     }
     // The model file must come before -RubyStartup and the script path.
     startInfo.ArgumentList.Add(first);
