@@ -188,8 +188,8 @@ public static class ObjectGroups
             {
                 // "Wall " is stripped from the face id, so face "Wall A" matches "from A" or "from
                 // wall A".
-                var namedWords = faces.Where(f => Regex.IsMatch(text, @"(?i)\bfrom\s+(?:wall\s+)?" + Regex.Escape(f.Id.Replace("Wall ", "")) + @"\b")).ToList();
-                var scope = namedWords.Count > 0 ? namedWords : faces;
+                var namedFaces = faces.Where(f => Regex.IsMatch(text, @"(?i)\bfrom\s+(?:wall\s+)?" + Regex.Escape(f.Id.Replace("Wall ", "")) + @"\b")).ToList();
+                var scope = namedFaces.Count > 0 ? namedFaces : faces;
                 var near = candidates.Where(g => scene.Objects.Any(o => g.ObjectIds.Contains(o.Id) && scope.Any(f => UnitRevisionScope.NearFace(f, o)))).ToList();
                 if (near.Count == 1) candidates = near;
                 else
