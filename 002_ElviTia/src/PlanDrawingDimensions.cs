@@ -14,9 +14,9 @@ public static class PlanDrawingDimensions
         var items = source.Where(b => b.Right > b.Left && b.Top > b.Bottom)
             .DistinctBy(b => (Math.Round(b.Left * f), Math.Round(b.Right * f), Math.Round(b.Bottom * f), Math.Round(b.Top * f))).ToArray();
         var bounds = inside ?? new DimensionBounds(0, s.Width, 0, s.Height);
-        double text = s.LabelHeight;
+        double labelHeight = s.LabelHeight;
         // Rows are spaced 2.5 to 6 label heights apart, whatever the setting says.
-        double step = text * Math.Clamp(settings.RowSpacing, 2.5, 6);
+        double step = labelHeight * Math.Clamp(settings.RowSpacing, 2.5, 6);
         string label(double v)
         {
             double display = settings.Format == "Decimal"
@@ -51,15 +51,15 @@ public static class PlanDrawingDimensions
             {
                 s.Lines.Add(horizontal ? new DrawingLine(u, v, w, z, "DIMENSIONS") : new DrawingLine(v, u, z, w, "DIMENSIONS"));
             }
-            line(a, interior, a, offset + direction * text * .25);
-            line(b, interior, b, offset + direction * text * .25);
+            line(a, interior, a, offset + direction * labelHeight * .25);
+            line(b, interior, b, offset + direction * labelHeight * .25);
             line(a, offset, b, offset);
-            double t = text * .22;
+            double t = labelHeight * .22;
             // Ticks are 45° slashes reaching 0.22 label heights each way. Vertical sides swap
             // coordinates, so the ticks keep the same slant.
             line(a - t, offset - t, a + t, offset + t);
             line(b - t, offset - t, b + t, offset + t);
-            s.Texts.Add(horizontal ? new DrawingText((a + b) / 2, offset + direction * text * .8, label(b - a), "DIMENSIONS", 0) : new DrawingText(offset + direction * text * .8, (a + b) / 2, label(b - a), "DIMENSIONS", 90));
+            s.Texts.Add(horizontal ? new DrawingText((a + b) / 2, offset + direction * labelHeight * .8, label(b - a), "DIMENSIONS", 0) : new DrawingText(offset + direction * labelHeight * .8, (a + b) / 2, label(b - a), "DIMENSIONS", 90));
         }
         for (int side = 0; side < 4; side++)
         {
@@ -77,7 +77,7 @@ public static class PlanDrawingDimensions
                     double span = p - points[^1];
                     // The label width is estimated at 0.64 label heights per character plus one
                     // label height. For example, "1200" at height 2.5 needs (4×0.64+1)×2.5 = 8.9.
-                    double needed = Math.Max(settings.MinimumDetailMm / f, (label(span).Length * .64 + 1) * text);
+                    double needed = Math.Max(settings.MinimumDetailMm / f, (label(span).Length * .64 + 1) * labelHeight);
                     // A point is kept only when both the gap before it and the rest of the side
                     // fit a label. This also skips start and total themselves, so neither end is
                     // added twice.
