@@ -19,7 +19,6 @@ using Colors = System.Windows.Media.Colors;
 using Rect = System.Windows.Rect;
 using Size = System.Windows.Size;
 using Thickness = System.Windows.Thickness;
-using Cube = System.Windows.Media.Media3D.MeshGeometry3D;
 using System.Windows.Media.Media3D;
 
 public static class PreviewRuler {
