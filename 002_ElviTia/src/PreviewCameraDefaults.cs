@@ -15,7 +15,6 @@ public static class PreviewCameraDefaults
             // The room scene shares the Objects list but holds only this room, so Apply builds
             // cameras for that room alone.
             var roomScene = new Scene { Objects = scene.Objects, Rooms = [room] };
-            Scene generated = roomScene;
             try
             {
                 RoomCameras.Apply(roomScene, 4);
@@ -25,7 +24,7 @@ public static class PreviewCameraDefaults
                 // A room whose data is rejected is skipped, and the other rooms still get cameras.
                 continue;
             }
-            foreach (var camera in generated.Cameras)
+            foreach (var camera in roomScene.Cameras)
             {
                 // Keeps the text after the last " · ", so "Kitchen · North" becomes "North".
                 var label = camera.Name[(camera.Name.LastIndexOf(" · ", StringComparison.Ordinal) + 3)..];
