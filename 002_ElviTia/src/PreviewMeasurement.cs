@@ -68,7 +68,7 @@ public sealed class PreviewMeasurement
   AddActionButton("Remove last",()=>{if(pinned.Count>0){pinned.RemoveAt(pinned.Count-1);SaveDimensions();Draw();}});
   // Item values are doubles, so the selection must be 32.0 to match the field's starting offset.
   var offset=new ComboBox{ItemsSource=new double[]{-96,-64,-32,0,32,64,96},SelectedItem=32.0,Width=65,ToolTip="Dimension offset from picked points (screen pixels)"};offset.SelectionChanged+=(_,_)=>{dimensionOffset=(double)offset.SelectedItem;Draw();};actions.Children.Add(offset);
-  var dims=showDimensionToggle;dims.Checked+=(_,_)=>{showDimensions=true;Draw();};dims.Unchecked+=(_,_)=>{showDimensions=false;Draw();};actions.Children.Add(dims);
+  showDimensionToggle.Checked+=(_,_)=>{showDimensions=true;Draw();};showDimensionToggle.Unchecked+=(_,_)=>{showDimensions=false;Draw();};actions.Children.Add(showDimensionToggle);
   // The overlay is redrawn first so the image matches the screen. At 96 DPI one pixel equals one
   // layout unit, and the size is at least 1×1 so a collapsed view still renders.
   AddActionButton("Export dimensioned view",()=>{if(mesh==null)throw new IOException("Load a model first.");var d=new SaveFileDialog{Filter="PNG image|*.png",FileName="Console3d-dimensions.png"};if(d.ShowDialog()!=true)return;Draw();var source=Overlay.Parent as FrameworkElement??throw new IOException("View unavailable.");var bitmap=new RenderTargetBitmap(Math.Max(1,(int)source.ActualWidth),Math.Max(1,(int)source.ActualHeight),96,96,PixelFormats.Pbgra32);bitmap.Render(source);var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));using var stream=File.Create(d.FileName);encoder.Save(stream);result.Text="Dimensioned view exported.";});
