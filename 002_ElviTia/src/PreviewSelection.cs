@@ -10,7 +10,7 @@ public static class PreviewSelection
         if (hidden.Count == 0) return null;
         var excluded = new bool[triangles];
         foreach (var range in ranges.Where(r => hidden.Contains(r.Id)))
-            for (int i = Math.Max(0, range.Start), end = (int)Math.Min((long)triangles, (long)range.Start + range.Count); i < end; i++) excluded[i] = true;
+            for (int i = Math.Max(0, range.Start), end = (int)Math.Min(triangles, (long)range.Start + range.Count); i < end; i++) excluded[i] = true;
         // Indices outside the mesh are never drawn.
         return t => t >= 0 && t < excluded.Length && !excluded[t];
     }
