@@ -285,7 +285,7 @@ partial class MainWindow
                 }
                 // Project state can change between rendering and the click, so the guards are
                 // checked again here.
-                if (work is not null || activeHistoryCount > 0 || ModelingChat.Lock(root))
+                if (work is not null || activeHistoryCount > 0 || ModelingChat.IsLocked(root))
                 {
                     StatusText.Text = "Project work finished before your option could be sent. Select it again or type continue.";
                     return;

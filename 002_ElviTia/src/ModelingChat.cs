@@ -204,7 +204,7 @@ public static class ModelingChat
     static string PathFor(Project p) => p.Resolve("Chat/modeling-messages.json");
 
     /// <summary>Whether another task holds the project's generation lock.</summary>
-    public static bool Lock(string root)
+    public static bool IsLocked(string root)
     {
         try { using var _ = new FileStream(Path.Combine(root, ".generation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); return false; }
         catch (IOException) { return true; }
