@@ -131,7 +131,8 @@ public static class RenderObjectVisibility
         var output = Path.Combine(folder, "visibility.json");
         Json.Save(job, new { stamp = WorkingModel.Current(p), ids = scene.Objects.Select(o => o.Id), cameras, output });
         var script = Path.Combine(folder, "visibility.py");
-        var py = await RuntimeTemplates.Read("reference_visibility.py", token);
+        var py = (await RuntimeTemplates.Read("reference_visibility.py", token))
+            .Replace("__RENDER_DEPENDENCIES__", await RuntimeTemplates.Read("render_dependencies.py", token));
         // The job path is inserted as a JSON string literal, so backslashes and quotes in the path
         // stay escaped inside the script.
         await File.WriteAllTextAsync(script, py.Replace("__JOB_LITERAL__",
