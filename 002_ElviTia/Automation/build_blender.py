@@ -92,10 +92,11 @@ def box_uv(bm, o):
 def material(o, assets):
     mat = bpy.data.materials.new(o["id"])
     rgb, alpha = o.get("color", [210, 210, 210]), float(o.get("opacity", 1))
-    mat.diffuse_color = ies_linear(rgb) + [alpha]
+    base = ies_linear(rgb)
+    mat.diffuse_color = base + [alpha]
     mat.use_nodes = True
     bsdf = mat.node_tree.nodes["Principled BSDF"]
-    bsdf.inputs["Base Color"].default_value = ies_linear(rgb) + [1]
+    bsdf.inputs["Base Color"].default_value = base + [1]
     text = (o.get("label", "") + " " + o.get("role", "")).lower()
     for words, metallic, roughness in FINISHES:
         if any(word in text for word in words):
@@ -215,7 +216,7 @@ def main(job):
     if not fresh:
         bpy.ops.wm.open_mainfile(filepath=job["previous"], load_ui=False)
     stale = [ob for ob in bpy.data.objects if fresh or "elvitia_camera" in ob or "elvitia_light" in ob or ob.get("elvitia_id", "") not in keep]
-    for ob in {p for ob in stale for p in [ob] + list(ob.children_recursive)}:
+    for ob in {p for ob in stale for p in preview_tree(ob)}:
         bpy.data.objects.remove(ob)
     present = {ob["elvitia_id"] for ob in bpy.data.objects if "elvitia_id" in ob}
     system, unit = UNITS.get(job.get("units"), UNITS["Millimeters"])
@@ -237,8 +238,9 @@ def main(job):
     mesh = os.path.join(run, "preview.stl")
     try:
         save_json(mesh + ".objects.json", write_preview_stl(mesh, preview_groups([o["id"] for o in scene["objects"]])))
-        save_json(mesh + ".source.json", {"source": "Blender model geometry", "meshStamp": ticks(mesh)})
-        save_json(os.path.join(run, "preview-receipt.json"), {"meshStamp": ticks(mesh), "objectIndexStamp": ticks(mesh + ".objects.json")})
+        stamp = ticks(mesh)
+        save_json(mesh + ".source.json", {"source": "Blender model geometry", "meshStamp": stamp})
+        save_json(os.path.join(run, "preview-receipt.json"), {"meshStamp": stamp, "objectIndexStamp": ticks(mesh + ".objects.json")})
         if os.path.exists(mesh + ".error.txt"):
             os.remove(mesh + ".error.txt")
     except Exception as error:

@@ -1,5 +1,5 @@
-# Lighting: scene lights as small area lights, a downlight under each lighting fixture (shaped by an
-# IES profile when one is given), and a soft world. Lights carry "elvitia_light" so a rebuild can drop them.
+# Lighting: scene lights as small area lights, a spot downlight under each lighting fixture, and a
+# soft world. Lights carry "elvitia_light" so a rebuild can drop them.
 import math
 
 
@@ -19,7 +19,7 @@ def ies_world(strength=0.35):
         background.inputs[1].default_value = strength
 
 
-def ies_light(name, location, rgb, watts, kind="AREA", size=0.5, ies=None):
+def ies_light(name, location, rgb, watts, kind="AREA", size=0.5):
     import bpy
     light = bpy.data.lights.new(name, kind)
     light.color = ies_linear(rgb)
@@ -29,13 +29,6 @@ def ies_light(name, location, rgb, watts, kind="AREA", size=0.5, ies=None):
     elif kind == "SPOT":
         light.spot_size = math.radians(120)
         light.spot_blend = 0.6
-    if ies:
-        light.use_nodes = True
-        nodes = light.node_tree.nodes
-        profile = nodes.new("ShaderNodeTexIES")
-        profile.mode = "EXTERNAL"
-        profile.filepath = ies
-        light.node_tree.links.new(profile.outputs[0], nodes["Emission"].inputs["Strength"])
     ob = bpy.data.objects.new(name, light)
     ob.location = location
     ob["elvitia_light"] = True
@@ -43,7 +36,7 @@ def ies_light(name, location, rgb, watts, kind="AREA", size=0.5, ies=None):
     return ob
 
 
-def ies_lighting(scene, scale, ies_profiles=None):
+def ies_lighting(scene, scale):
     """Adds the scene's lights and fixture downlights (positions in scene millimetres times scale)
     and returns one record per light for native-lighting.json."""
     records = []
@@ -55,9 +48,8 @@ def ies_lighting(scene, scale, ies_profiles=None):
         if o.get("category") != "lighting_fixture":
             continue
         x, y, z = o["position"]
-        profile = (ies_profiles or {}).get(o["id"])
-        ob = ies_light("Fixture " + o["id"], [x * scale, y * scale, (z - 10) * scale], [255, 240, 220], 60.0, "SPOT", ies=profile)
-        records.append({"name": ob.name, "kind": "ies" if profile else "spot", "object": o["id"], "position": [x, y, z - 10], "watts": 60.0})
+        ob = ies_light("Fixture " + o["id"], [x * scale, y * scale, (z - 10) * scale], [255, 240, 220], 60.0, "SPOT")
+        records.append({"name": ob.name, "kind": "spot", "object": o["id"], "position": [x, y, z - 10], "watts": 60.0})
     if not records:
         objects = scene.get("objects") or []
         if objects:

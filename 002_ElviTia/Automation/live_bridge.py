@@ -176,14 +176,12 @@ class Bridge:
         self.record(transaction, "preview")
         return {"run": data["run"], "checkpoint": transaction["checkpoint"]}
 
-    def do_apply(self, data, request):
+    def do_commit(self, data, request):
         transaction = self.pending(data.get("run"))
         model = os.path.join(self.path(transaction["run"]), "model.max")
         _save(model)
         self.record(transaction, "applied")
         return {"model": os.path.relpath(model, self.root)}
-
-    do_commit = do_apply
 
     def do_discard(self, data, request):
         transaction = self.pending(data.get("run"))

@@ -74,7 +74,7 @@ def write_preview_stl(path, groups):
     return ranges
 
 
-def preview_groups(ids, extra_limit=None):
+def preview_groups(ids):
     """Groups for the objects tagged with ids, in that order, then one group with any other geometry."""
     import bpy
     tagged = {}
@@ -93,5 +93,5 @@ def preview_groups(ids, extra_limit=None):
         groups.append((key, preview_colour(ob), preview_triangles(tree, limit)))
     rest = [o for o in bpy.context.scene.objects if o not in used and not o.get("elvitia_id")]
     if rest:
-        groups.append(("", [180, 180, 180], preview_triangles(rest, extra_limit or limit * 4)))
+        groups.append(("", [180, 180, 180], preview_triangles(rest, limit * 4)))
     return groups
