@@ -22,7 +22,8 @@ Items.Add(new TabItem{Header=tab=="2D Drawings"?"2D Drawings (Beta)":tab,ToolTip
 /// flows into the wrap panel. An unknown tab name throws KeyNotFoundException.
 /// </summary>
 public void Add(string tab,UIElement control){if(control is CameraViewControls or DockPanel)rows[tab].Children.Add(control);else((WrapPanel)rows[tab].Children[0]).Children.Add(control);}
-public void Command(string tab,string title,string glyph,Action action){var b=new Button();Icon(b,title,glyph);b.Click+=(_,_)=>action();Add(tab,b);}
+public void Command(string tab,string title,string glyph,Action action)=>Command(tab,title,glyph,(_,_)=>action());
+public void Command(string tab,string title,string glyph,RoutedEventHandler click){var b=new Button();Icon(b,title,glyph);b.Click+=click;Add(tab,b);}
 public static void Icon(Button button,string title,string glyph){button.Content=new TextBlock{Text=glyph,FontFamily=new FontFamily("Segoe MDL2 Assets"),FontSize=20,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};
 // This one glyph is replaced by a drawn outline with tick marks instead of the font character.
 if(glyph=="\uE80A")button.Content=new Path{Data=Geometry.Parse("M2,5 L22,5 22,17 2,17 Z M6,5 L6,10 M10,5 L10,13 M14,5 L14,10 M18,5 L18,13"),Stroke=new SolidColorBrush(Color.FromRgb(37,70,60)),StrokeThickness=1.6,Width=24,Height=22};
