@@ -181,12 +181,6 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
         UndoLinkedResize = DrawingUndoRequested
     };
 
-    public void ShowMessage(string message)
-    {
-        status.Text = message;
-        ThemedMessageBox.Show(DialogOwner, message, "3D Preview", MessageBoxButton.OK, MessageBoxImage.Information);
-    }
-
     public void ShowTextureUploadFailure(Exception exception)
     {
         status.Text = "Texture could not be queued: " + exception.Message;
@@ -235,11 +229,11 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
     }
 
     /// <summary>The run's preview.stl, or null while it is missing or older than the scene it shows.</summary>
-    (PreviewMesh Mesh, string Path)? LoadPreferredMesh(string run, DateTime created)
+    PreviewMesh? LoadPreferredMesh(string run, DateTime created)
     {
         var path = project.Resolve(run + "/preview.stl");
         if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) < created) return null;
-        return (PreviewMeshReader.Read(path, litWork.Token), path);
+        return PreviewMeshReader.Read(path, litWork.Token);
     }
 
     /// <summary>Shows the saved preview mesh without editable objects.</summary>

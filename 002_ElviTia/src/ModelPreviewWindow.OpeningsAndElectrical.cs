@@ -397,7 +397,7 @@ public sealed partial class ModelPreviewWindow : WorkspaceDocumentWindow
             // BIM modelers write meters, all others millimeters. The units must be set before the
             // mesh loads.
             externalMesh = false; run = project.CurrentRun; outputUnits = project.CurrentModeler.StartsWith("BIM", StringComparison.OrdinalIgnoreCase) ? OutputUnits.Meters : OutputUnits.Millimeters;
-            loadedMesh = await Task.Run(() => LoadPreferredMesh(run, editableScene.Created)?.Mesh);
+            loadedMesh = await Task.Run(() => LoadPreferredMesh(run, editableScene.Created));
             if (loadedMesh == null) return false;
             DrawMesh();
             // Boards are drawn after the new mesh because the occlusion test picks against it.
