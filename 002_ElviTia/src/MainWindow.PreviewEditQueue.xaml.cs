@@ -403,7 +403,7 @@ public partial class MainWindow
                         // The open project may have changed while the job waited in the queue.
                         if (!ReferenceEquals(project, job.Owner)) throw new IOException("Saving failed: project changed before queued edit started.");
                         if (job.LocalKitchen != null) await SubmitLocalKitchen(job.LocalKitchen, job, token);
-                        else if (job.OpeningCreation != null || job.InstructionRemodel || job.ObjectTransform != null || job.CopiedObjects.Count > 0 || job.WindowCovering != null || job.LibraryAddition != null || job.MovedObjects.Count > 0 || job.DeleteObjects || job.RemoveTexture || job.Face != null || job.FaceTexture != null)
+                        else if (job.OpeningCreation != null || job.InstructionRemodel || job.ObjectTransform != null || job.CopiedObjects.Count > 0 || job.WindowCovering != null || job.LibraryAddition != null || job.MovedObjects.Count > 0 || job.DeleteObjects || job.RemoveTexture || job.FaceTexture != null)
                         {
                             if (job.OpeningCreation != null || job.ObjectTransform != null || job.CopiedObjects.Count > 0 || job.WindowCovering != null || job.LibraryAddition != null || job.MovedObjects.Count > 0 || job.DeleteObjects || job.InstructionRemodel)
                             {

@@ -124,9 +124,6 @@ public sealed class PreviewQueuedEdit
     public ElevationImportRequest? ElevationImport { get; set; }
     public MarkedStorageRequest? MarkedStorage { get; set; }
     public WallFace? AdditionFace { get; set; }
-    /// <summary>The face a texture goes on.</summary>
-    public WallFace? Face { get; set; }
-    public LocalMoveRequest? LocalMove { get; set; }
     /// <summary>The run the completed edit produced.</summary>
     public string Run { get; set; } = "";
     public bool DeleteObjects { get; set; }
