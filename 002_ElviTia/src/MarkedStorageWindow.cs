@@ -85,11 +85,12 @@ namespace ElviTia
             // marked.
             canvas.MouseMove += (_, e) => { if (!drawing) return; var point = ToWallPoint(e.GetPosition(canvas)); MarkedRect.Left = Math.Min(anchor.X, point.X); MarkedRect.Bottom = Math.Min(anchor.Y, point.Y); MarkedRect.Width = Math.Abs(point.X - anchor.X); MarkedRect.Height = Math.Abs(point.Y - anchor.Y); marked = true; UpdateFields(); SaveFieldTexts(); Redraw(); };
             // Create stays disabled until the fitted rectangle is at least 150 mm on each side.
-            canvas.MouseLeftButtonUp += (_, e) => { drawing = false; canvas.ReleaseMouseCapture(); if (marked) { MarkedStorage.FitBelowCeiling(scene, MarkedRect); UpdateFields(); SaveFieldTexts(); Redraw();} create.IsEnabled = marked && MarkedRect.Width >= 150 && MarkedRect.Height >= 150; e.Handled = true; };
+            void UpdateCreate() => create.IsEnabled = marked && MarkedRect.Width >= 150 && MarkedRect.Height >= 150;
+            canvas.MouseLeftButtonUp += (_, e) => { drawing = false; canvas.ReleaseMouseCapture(); if (marked) { MarkedStorage.FitBelowCeiling(scene, MarkedRect); UpdateFields(); SaveFieldTexts(); Redraw();} UpdateCreate(); e.Handled = true; };
             // The last design is the AI option. It shows the notes box and disables the section
             // and shelf pickers.
             design.SelectionChanged += (_, _) => { var ai = design.SelectedIndex == MarkedStorage.Designs.Length - 1; notes.Visibility = ai ? Visibility.Visible : Visibility.Collapsed; columns.IsEnabled = shelves.IsEnabled = !ai; create.Content = ai ? "Create with AI" : "Create"; };
-            update.Click += (_, _) => { try { ApplyFieldsToRequest(); MarkedStorage.Check(scene, MarkedRect); create.IsEnabled = marked && MarkedRect.Width >= 150 && MarkedRect.Height >= 150; Redraw(); error.Text = ""; } catch (Exception exception) { error.Text = ProjectUnitText.Convert(exception.Message, units); } };
+            update.Click += (_, _) => { try { ApplyFieldsToRequest(); MarkedStorage.Check(scene, MarkedRect); UpdateCreate(); Redraw(); error.Text = ""; } catch (Exception exception) { error.Text = ProjectUnitText.Convert(exception.Message, units); } };
             // Request is set only after every check passes, and setting DialogResult closes the
             // dialog.
             create.Click += (_, _) => { try { ApplyFieldsToRequest(); MarkedStorage.Check(scene, MarkedRect); if (MarkedRect.Design == MarkedStorage.Designs[^1] && MarkedRect.Notes.Length == 0) throw new IOException("Describe what to build inside the marked area."); Request = MarkedRect; DialogResult = true; } catch (Exception exception) { error.Text = ProjectUnitText.Convert(exception.Message, units); } };
