@@ -115,7 +115,7 @@ namespace ElviTia
             });
             // Editing works on a JSON round-trip copy, so form changes reach the saved list only
             // through Save.
-            saved.SelectionChanged += (_, _) => { if (saved.SelectedItem is ElectricalBoard b) Draft(JsonSerializer.Deserialize<ElectricalBoard>(JsonSerializer.Serialize(b))!); };
+            saved.SelectionChanged += (_, _) => { if (saved.SelectedItem is ElectricalBoard b) Draft(Copy(b)); };
             // Draft reads Face, which throws when no wall is selected. For that reason the first
             // draft is made only when a wall exists.
             if (face.SelectedItem != null) Draft(ElectricalPlanner.Preset("Entry / lighting"));
@@ -182,10 +182,11 @@ namespace ElviTia
             // A board with the same Id is replaced and the board moves to the end of the list. The
             // snapshot is retaken after writing, so this window's own save does not trip Guard on
             // the next save.
-            boards = boards.Where(b => b.Id != current.Id).Append(JsonSerializer.Deserialize<ElectricalBoard>(JsonSerializer.Serialize(current))!).ToList(); ElectricalLayout.Save(project, boards); original = Snapshot(); Refresh(); status.Text = "Proposed board saved. " + string.Join(" ", warnings); }
+            boards = boards.Where(b => b.Id != current.Id).Append(Copy(current)).ToList(); ElectricalLayout.Save(project, boards); original = Snapshot(); Refresh(); status.Text = "Proposed board saved. " + string.Join(" ", warnings); }
         private void Remove()
         {
             Guard(); if (saved.SelectedItem is not ElectricalBoard b) throw new IOException("Select a saved board."); boards = boards.Where(v => v.Id != b.Id).ToList(); ElectricalLayout.Save(project, boards); original = Snapshot(); Refresh(); status.Text = "Selected board removed."; }
+        private static ElectricalBoard Copy(ElectricalBoard board) => JsonSerializer.Deserialize<ElectricalBoard>(JsonSerializer.Serialize(board))!;
         private static void AddText(string text, StackPanel panel) => panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 5), });
     }
 }
