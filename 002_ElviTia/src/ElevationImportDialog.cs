@@ -27,11 +27,11 @@ public sealed class ElevationImportDialog : Window
         var earlier = Directory.Exists(owner.Resolve("References/Elevations"))
             ? Directory.EnumerateDirectories(owner.Resolve("References/Elevations"))
                 .Where(d => File.Exists(Path.Combine(d, "request.json")) && File.Exists(Path.Combine(d, "source-name.txt")))
-                .Select(d => (Folder: d, Request: Json.Read<ElevationImportRequest>(Path.Combine(d, "request.json"))))
+                .Select(d => (Folder: d, Request: Json.Read<ElevationImportRequest>(Path.Combine(d, "request.json")), Name: File.ReadAllText(Path.Combine(d, "source-name.txt")).Trim()))
                 .Where(x => x.Request.Face?.Id == face.Id && x.Request.BaselineRun == owner.CurrentRun)
                 .OrderByDescending(x => Directory.GetLastWriteTimeUtc(x.Folder)).ToList()
             : [];
-        var resume = new ComboBox { Margin = new Thickness(0, 4, 0, 10), ItemsSource = new[] { "New import" }.Concat(earlier.Select(x => "Resume: " + File.ReadAllText(Path.Combine(x.Folder, "source-name.txt")).Trim())).ToArray(), SelectedIndex = 0 };
+        var resume = new ComboBox { Margin = new Thickness(0, 4, 0, 10), ItemsSource = new[] { "New import" }.Concat(earlier.Select(x => "Resume: " + x.Name)).ToArray(), SelectedIndex = 0 };
         if (earlier.Count > 0) { panel.Children.Add(new TextBlock { Text = "Earlier imports of this wall" }); panel.Children.Add(resume); }
         var file = new Button { Content = "Choose elevation file (PNG, JPG, PDF or DWG)…", Margin = new Thickness(0, 0, 0, 10) };
         file.Click += (_, _) =>
@@ -65,9 +65,9 @@ public sealed class ElevationImportDialog : Window
             {
                 if (resume.SelectedIndex > 0)
                 {
-                    var (folder, saved) = earlier[resume.SelectedIndex - 1];
+                    var (folder, saved, name) = earlier[resume.SelectedIndex - 1];
                     Request = saved; Resume = true;
-                    Source = Path.Combine(folder, File.ReadAllText(Path.Combine(folder, "source-name.txt")).Trim());
+                    Source = Path.Combine(folder, name);
                 }
                 else
                 {
