@@ -91,14 +91,18 @@ public static class DrawingRoomScope
         if (p.SpaceLayout == "Bedroom")
         {
             // A clicked choice settles one multi-bedroom ambiguity, but only for that exact bedroom.
-            string? lastChoice = Regex.Matches(userContext, @"(?im)My choice:\s*Build only ([^\r\n]+)").Cast<Match>().LastOrDefault()?.Groups[1].Value.Trim().TrimEnd('.');
+            string? lastChoice = LastChoice(userContext);
             // Without a click, any match named as a whole word in the user text counts as chosen.
             // With a click, only a label equal to it after normalizing counts.
             string[] chosenMatches = lastChoice is null ? matches.Where(m => Named(userContext, m)).ToArray() : matches.Where(m=>Normalize(m)==Normalize(lastChoice)).ToArray();
             // There must always be exactly one selection. With several matches it must equal the
             // single chosen match, while a lone bedroom needs no choice.
             if (selected.Length != 1 || (matches.Length > 1 && (chosenMatches.Length != 1 || !string.Equals(chosenMatches[0], selected[0], StringComparison.OrdinalIgnoreCase))))
-                throw new InvalidDataException("Please clarify: Which bedroom should I model?\n" + string.Join("\n", matches.Take(26).Select((name, i) => "Option " + (char)('A' + i) + ": Build only " + name + ".")));
+                throw new InvalidDataException("Please clarify: Which bedroom should I model?\n" + Options(matches));
         }
     }
+    /// <summary>The label of the user's latest clicked "My choice: Build only …" reply, or null.</summary>
+    internal static string? LastChoice(string userContext) => Regex.Matches(userContext, @"(?im)My choice:\s*Build only ([^\r\n]+)").Cast<Match>().LastOrDefault()?.Groups[1].Value.Trim().TrimEnd('.');
+    /// <summary>One "Option A: Build only &lt;label&gt;." line per label, at most 26.</summary>
+    internal static string Options(IEnumerable<string> labels) => string.Join("\n", labels.Take(26).Select((name, i) => "Option " + (char)('A' + i) + ": Build only " + name + "."));
 }

@@ -52,10 +52,10 @@ public static class DrawingSelection
         string[] selected = root["selectedSourceRooms"] is JsonArray a ? a.Select(n => n?.GetValue<string>() ?? "").ToArray() : [];
         if (complete.Length == 0)
             throw new InvalidDataException("Please clarify: No floor in the drawing holds all the requested rooms. Which floor and rooms should be modeled?");
-        string? choice = Regex.Matches(userContext, @"(?im)My choice:\s*Build only ([^\r\n]+)").Cast<Match>().LastOrDefault()?.Groups[1].Value.Trim().TrimEnd('.');
+        string? choice = DrawingRoomScope.LastChoice(userContext);
         if (selected.Length != 1 || !complete.Any(c => Normalize(c) == Normalize(selected[0]))
             || complete.Length > 1 && (choice is null || Normalize(choice) != Normalize(selected[0])))
-            throw new InvalidDataException("Please clarify: Which floor and area should I model?\n" + string.Join("\n", complete.Take(26).Select((name, i) => "Option " + (char)('A' + i) + ": Build only " + name + ".")));
+            throw new InvalidDataException("Please clarify: Which floor and area should I model?\n" + DrawingRoomScope.Options(complete));
         var scale = root["drawingScale"];
         double length = scale?["lengthMm"]?.GetValue<double>() ?? 0;
         if (Normalize(scale?["scope"]?.GetValue<string>() ?? "") != Normalize(selected[0]))
