@@ -444,7 +444,8 @@ public partial class MainWindow
             {
                 kitchenSettings.Items = [.. kitchenSettings.Items, "Service counter"];
             }
-            KitchenConfigurationButton.Content = new KitchenConfigurationEditor(this, kitchenSettings, ReadRoomSetup().Units, ReadRoomSetup(),
+            var room = ReadRoomSetup();
+            KitchenConfigurationButton.Content = new KitchenConfigurationEditor(this, kitchenSettings, room.Units, room,
                 next =>
                 {
                     // A change is committed only after it validates against the current room
