@@ -145,7 +145,7 @@ public partial class MainWindow
 
     void ConnectPreviewEditing(ModelPreviewWindow window, Project owner)
     {
-        window.OpenDrawingTabRequested = factory => OpenWorkspaceTab("drawings:" + owner.Manifest, "2D Working Drawings (Beta) - " + owner.Name, factory);
+        window.OpenDrawingTabRequested = factory => OpenDrawingsTab(owner, factory);
         ConnectWorkProgress(window, owner);
         // Undo and redo are silently ignored while anything is running, queued or being captured.
         window.UndoModelRequested = async () =>

@@ -185,6 +185,10 @@ public partial class MainWindow : Window
         workspaceTabs.SelectedItem = projectTab;
     }
 
+    /// <summary>One working-drawings tab per project, keyed by its manifest.</summary>
+    private void OpenDrawingsTab(Project owner, Func<WorkspaceDocumentWindow> create) =>
+        OpenWorkspaceTab("drawings:" + owner.Manifest, "2D Working Drawings (Beta) - " + owner.Name, create);
+
     private void OpenWorkspaceTab(string key, string title, Func<WorkspaceDocumentWindow> create)
     {
         if (workspaceTabs is null || workspaceViews is null) return;

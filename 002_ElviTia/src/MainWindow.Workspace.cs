@@ -175,9 +175,7 @@ public partial class MainWindow
             }
             // The tab key is built from the project manifest, so each project gets its own
             // drawings tab.
-            OpenWorkspaceTab("drawings:" + context.owner.Manifest,
-                "2D Working Drawings (Beta) - " + context.owner.Name,
-                context.CreateDocumentWindow);
+            OpenDrawingsTab(context.owner, context.CreateDocumentWindow);
         });
     }
 
