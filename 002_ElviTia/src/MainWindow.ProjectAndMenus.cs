@@ -97,6 +97,12 @@ public partial class MainWindow
 
     static string HeightText(double? value) => value?.ToString("0.######", CultureInfo.InvariantCulture) ?? "";
 
+    void ShowRoomHeights(RoomSetup setup)
+    {
+        WallHeightBox.Text = HeightText(setup.WallHeight); LintelBox.Text = HeightText(setup.LintelLevel);
+        SillBox.Text = HeightText(setup.SillLevel); KitchenSillBox.Text = HeightText(setup.KitchenSillLevel);
+    }
+
     void LoadProject(string manifest)
     {
         var opened = Project.Open(manifest);
@@ -115,8 +121,7 @@ public partial class MainWindow
         LayoutOptionsChoice.SelectedIndex = opened.LayoutOptions - 1;
         kitchenSettings = opened.Kitchen;
         KitchenConfigurationButton.Content = null; KitchenConfigurationButton.IsExpanded = false;
-        WallHeightBox.Text = HeightText(opened.RoomSetup.WallHeight); LintelBox.Text = HeightText(opened.RoomSetup.LintelLevel);
-        SillBox.Text = HeightText(opened.RoomSetup.SillLevel); KitchenSillBox.Text = HeightText(opened.RoomSetup.KitchenSillLevel);
+        ShowRoomHeights(opened.RoomSetup);
         Select(DoorChoice, opened.RoomSetup.DoorPosition);
         LoadSpaceLayout(opened.SpaceLayout, opened.SpaceLayout.Length == 0 ? ModelContents.Defaults : opened.ModelContentsSelection, opened.FloorFinish, opened.RoomFloorFinishes, opened.Staircase);
         RenderHistory.ItemsSource = Directory.Exists(opened.Resolve("Renders/ChatGPT"))
@@ -314,8 +319,7 @@ public partial class MainWindow
         var setup = ReadRoomSetup();
         Select(Units, (string)((MenuItem)sender).Tag switch { "in" => "Inches", "ft" => "Feet", "mm" => "Millimeters", "cm" => "Centimeters", _ => "Meters" });
         setup = ProjectUnits.Convert(setup, Choice(Units));
-        WallHeightBox.Text = HeightText(setup.WallHeight); LintelBox.Text = HeightText(setup.LintelLevel);
-        SillBox.Text = HeightText(setup.SillLevel); KitchenSillBox.Text = HeightText(setup.KitchenSillLevel);
+        ShowRoomHeights(setup);
         if (project != null && work == null) SaveBrief();
     });
 
