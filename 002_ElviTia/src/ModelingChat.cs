@@ -210,15 +210,6 @@ public static class ModelingChat
         catch (IOException) { return true; }
     }
 
-    /// <summary>Saves a queued entry; false when the same text is already the newest queued entry.</summary>
-    public static bool Append(Project p, ModelingChatEntry entry)
-    {
-        var entries = Read(p);
-        if (entries.LastOrDefault() is { Status: "Queued" } last && last.Text == entry.Text && last.HistoryCount == entry.HistoryCount) return false;
-        entries.Add(entry);
-        Json.Save(PathFor(p), entries);
-        return true;
-    }
     /// <summary>
     /// Reads the file from disk on every call, so each caller gets its own list and changes persist
     /// only through Json.Save. A missing file gives an empty list.

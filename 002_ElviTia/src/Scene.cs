@@ -213,7 +213,6 @@ public sealed class SceneObject
     public ObjectGeometry Geometry { get; set; } = new();
 
     /// <summary>Plan centre and footprint: Position[0..1] and Size[0..1].</summary>
-    [JsonIgnore] public double[] Location { get => Position; set => Position = value; }
     [JsonIgnore] public double X { get => Position[0]; set => Position[0] = value; }
     [JsonIgnore] public double Y { get => Position[1]; set => Position[1] = value; }
     [JsonIgnore] public double Width { get => Size[0]; set => Size[0] = value; }
