@@ -9,7 +9,6 @@ namespace ElviTia;
 public sealed partial class Project
 {
     public const string ManifestName = "project.json";
-    static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".webp"];
 
     [JsonIgnore] public string Root { get; private set; } = "";
     [JsonIgnore] public string Manifest { get; private set; } = "";
@@ -104,9 +103,7 @@ public sealed partial class Project
     /// </summary>
     public static Project Create(string storage, string name, string input, List<string> references)
     {
-        name = name.Trim();
-        if (name.Length is < 1 or > 70 || name.Any(char.IsControl))
-            throw new ArgumentException("Enter a project name of 1–70 characters.");
+        name = ProjectRename.ValidName(name);
         if (!File.Exists(input)) throw new FileNotFoundException("Select an existing input file.", input);
         ValidateReferences(references);
         string folder = Path.Combine(storage, string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)));
@@ -132,7 +129,7 @@ public sealed partial class Project
     {
         foreach (var file in files)
         {
-            if (!ImageExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()))
+            if (!RevisionFiles.IsImage(file))
                 throw new InvalidDataException("Design references must be PNG, JPG or WebP images: " + Path.GetFileName(file));
             if (!File.Exists(file)) throw new FileNotFoundException("Design reference is missing.", file);
             long length = new FileInfo(file).Length;

@@ -4,12 +4,21 @@ namespace ElviTia;
 
 public static class ProjectRename
 {
-    public static DateTime Save(string manifest, string name, DateTime? expected = null)
+    /// <summary>
+    /// The trimmed name. The length is checked after trimming. Control characters are rejected at
+    /// any position.
+    /// </summary>
+    internal static string ValidName(string name)
     {
         name = name.Trim();
-        // The length is checked after trimming. Control characters are rejected at any position.
         if (name.Length is < 1 or > 70 || name.Any(char.IsControl))
             throw new ArgumentException("Enter a project name of 1–70 characters.");
+        return name;
+    }
+
+    public static DateTime Save(string manifest, string name, DateTime? expected = null)
+    {
+        name = ValidName(name);
         string project = Path.GetDirectoryName(manifest)!;
         // The lock file is held with no sharing until this method returns, so a concurrent holder
         // makes this open throw instead of interleaving writes.
