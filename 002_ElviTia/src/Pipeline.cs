@@ -199,17 +199,19 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             var units = OutputUnits.For(project.OutputUnit.Length > 0 ? project.OutputUnit : "Millimeters");
             draft = new LayoutDraft { Source = input, SourceStamp = WorkingModel.Stamp(input), Units = units.Name, Signature = CadAgentGeometry.Fingerprint(first) };
             int count = direct || client == null ? 1 : Math.Clamp(project.LayoutOptions, 1, 3);
+            string listing = Path.Combine(run, "drawing.txt");
+            string? alternativeDrawing = null;
             for (int n = 1; n <= count; n++)
             {
                 token.ThrowIfCancellationRequested();
-                var scene = n == 1 ? first : await client!.Plan(project, File.Exists(Path.Combine(run, "drawing.txt")) ? Cad.ForAi(await File.ReadAllTextAsync(Path.Combine(run, "drawing.txt"), token)) : "", previous,
+                var scene = n == 1 ? first : await client!.Plan(project, alternativeDrawing ??= File.Exists(listing) ? Cad.ForAi(await File.ReadAllTextAsync(listing, token)) : "", previous,
                     instruction + "\nAlternative layout " + n + ". Earlier options: " + string.Join(" | ", draft.Options.Select(o => o.Summary)), token, null, run);
                 scene.Objects.ForEach(CadAgentGeometry.Validate);
                 string folder = Path.Combine(run, "option-" + n);
                 Directory.CreateDirectory(folder);
                 Json.Save(Path.Combine(folder, "scene.json"), scene);
                 Json.Save(Path.Combine(folder, "output-units.json"), units);
-                if (File.Exists(Path.Combine(run, "drawing.txt"))) File.Copy(Path.Combine(run, "drawing.txt"), Path.Combine(folder, "drawing.txt"), true);
+                if (File.Exists(listing)) File.Copy(listing, Path.Combine(folder, "drawing.txt"), true);
                 report("Drawing layout option " + n + " of " + count + "…");
                 await LayoutBackend.AutoCad.Build(console, scene, input, folder, CadAgentGeometry.Changes(previous, scene), units, token);
                 string preview = Path.Combine(folder, "preview.png"), drawing = Path.Combine(folder, "model.dwg");
@@ -227,7 +229,8 @@ public sealed class Pipeline(Installation installed, Action<string> report, IWor
             File.Copy(Path.Combine(chosen.Folder, name), Path.Combine(run, name), true);
         Directory.CreateDirectory(renders);
         File.Copy(chosen.Preview, Path.Combine(renders, "view-01.png"), true);
-        Json.Save(draftPath, new LayoutDraft { Signature = draft.Signature, Source = draft.Source, SourceStamp = draft.SourceStamp, Units = draft.Units, Options = [chosen] });
+        draft.Options = [chosen];
+        Json.Save(draftPath, draft);
         return Json.Read<Scene>(Path.Combine(run, "scene.json"));
     }
 
