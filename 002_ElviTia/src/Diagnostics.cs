@@ -125,7 +125,7 @@ public static class Diagnostics
         },
         ["--self-test"] = async (i, w, t) =>
         {
-            var p = await NewProject(w, "Rhino", "Diagnostic room");
+            var p = NewProject(w, "Rhino", "Diagnostic room");
             var pipeline = new Pipeline(i, Console.WriteLine);
             await pipeline.Generate(p, "", t, draft: Sample());
             string first = p.CurrentRun;
@@ -185,21 +185,21 @@ public static class Diagnostics
         Cameras = [new Camera { Name = "View 1", Position = [3000, -3000, 1600], Target = [0, 0, 700], Fov = 60 }]
     };
 
-    static async Task<Project> NewProject(string work, string modeler, string brief)
+    static Project NewProject(string work, string modeler, string brief)
     {
         string input = Path.Combine(work, "plan.png");
         ScenePreview.Save(Sample(), input, 0);
         var p = Project.Create(Path.Combine(work, "Projects"), "Diagnostic " + modeler, input, []);
         p.Modeler = modeler; p.Type = "Interior"; p.Units = "Millimeters"; p.PlanningModel = "gpt-6-astra"; p.PlanningEffort = "low"; p.Instructions = brief;
         p.Save();
-        return await Task.FromResult(p);
+        return p;
     }
 
     /// <summary>The first model planned by OpenAI from the test plan and brief, built by the given modeler.</summary>
     static async Task<Project> Generated(Installation i, string work, string modeler, CancellationToken t)
     {
         if (modeler == "Blender") Host(i.Blender, "Blender");
-        var p = await NewProject(work, modeler, "One rectangular room 4000 x 3000 mm, 2700 mm high: walls and one 900 mm door only.");
+        var p = NewProject(work, modeler, "One rectangular room 4000 x 3000 mm, 2700 mm high: walls and one 900 mm door only.");
         await new Pipeline(i, Console.WriteLine).Generate(p, "", t, measurements: (_, _) => Task.FromResult(new MeasurementInfo { Units = "Millimeters", Feature = "Room width", Size = "4000 mm" }));
         return p.CurrentRun.Length > 0 ? p : throw new IOException("The generation recorded no model.");
     }
@@ -208,7 +208,7 @@ public static class Diagnostics
     static async Task<Project> Placed(Installation i, string work, Project? p, CancellationToken t)
     {
         string blender = Host(i.Blender, "Blender");
-        if (p == null) { p = await NewProject(work, "Blender", "Diagnostic room"); await new Pipeline(i, Console.WriteLine).Generate(p, "", t, draft: Sample()); }
+        if (p == null) { p = NewProject(work, "Blender", "Diagnostic room"); await new Pipeline(i, Console.WriteLine).Generate(p, "", t, draft: Sample()); }
         var chair = new Scene { Summary = "Diagnostic asset", Objects = [Box("seat", "Seat", 0, 0, 500, 500, 450)], Cameras = Sample().Cameras };
         await BlenderRunner.Build(blender, chair, Path.Combine(work, "asset"), Path.Combine(work, "asset-renders"), null, t, renderViews: false);
         var scene = Scene.Read(p);
