@@ -94,22 +94,24 @@ public static class CompactPlanning
             throw new InvalidDataException("The design response changed an object outside the requested scope. No changes were applied.");
         var scene = previous.Clone();
         scene.Objects.RemoveAll(o => patch.RemoveIds.Contains(o.Id));
-        foreach (var o in patch.UpsertObjects)
-        {
-            int index = scene.Objects.FindIndex(x => x.Id == o.Id);
-            if (index >= 0) scene.Objects[index] = o; else scene.Objects.Add(o);
-        }
+        Upsert(scene.Objects, patch.UpsertObjects, o => o.Id);
         scene.Rooms.RemoveAll(r => patch.RemoveRoomIds.Contains(r.Id));
-        foreach (var r in patch.UpsertRooms)
-        {
-            int index = scene.Rooms.FindIndex(x => x.Id == r.Id);
-            if (index >= 0) scene.Rooms[index] = r; else scene.Rooms.Add(r);
-        }
+        Upsert(scene.Rooms, patch.UpsertRooms, r => r.Id);
         scene.NativeEdits = patch.NativeEdits;
         scene.Summary = patch.Summary; scene.Assumptions = patch.Assumptions; scene.Clarification = "";
         Finish(scene);
         scene.Validate();
         return scene;
+    }
+
+    /// <summary>Replaces each item with the same id in place, or adds it at the end.</summary>
+    static void Upsert<T>(List<T> list, IEnumerable<T> items, Func<T, string> id)
+    {
+        foreach (var item in items)
+        {
+            int index = list.FindIndex(x => id(x) == id(item));
+            if (index >= 0) list[index] = item; else list.Add(item);
+        }
     }
 
     /// <summary>Local completion of a returned scene: wall codes and faces, and an overview camera when there is none.</summary>
