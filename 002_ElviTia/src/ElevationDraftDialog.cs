@@ -44,7 +44,6 @@ public sealed class ElevationDraftDialog : Window
         var added = draft.Objects.Where(o => before.Objects.All(b => b.Id != o.Id)).ToList();
         var units = ProjectUnits.ForProject(project);
         var a = r.Face.Area;
-        var n = r.Face.Normal;
         // Fits the wall into a 540 × 450 px area. A 6000 mm wide, 3000 mm tall wall gives
         // min(0.09, 0.15) = 0.09 px per mm.
         double scale = Math.Min(540 / a.WidthMm, 450 / (a.TopMm - a.BottomMm));
@@ -89,9 +88,9 @@ public sealed class ElevationDraftDialog : Window
             // Maps corners into wall-face coordinates: x runs leftward from the face end, y is
             // distance out from the wall surface, z is height above the face bottom. With n =
             // (0,1), EndMm 5000, SurfaceMm 200 and a corner at (1200, 350, z), the result is x
-            // 3800, y 150. The same mapping appears in the 3D view and the table, so all three
-            // must stay identical.
-            var pts = WallFaceSections.Corners(o).Select(p => new Point3D(a.EndMm - (p.X * n[1] - p.Y * n[0]), p.X * n[0] + p.Y * n[1] - a.SurfaceMm, p.Z - a.BottomMm)).ToArray();
+            // 3800, y 150. The 3D view, the table and ElevationImportRequest.Validate use the same
+            // FaceCorners.
+            var pts = r.FaceCorners(o);
             R(pts.Min(p => p.X), pts.Min(p => p.Z), pts.Max(p => p.X) - pts.Min(p => p.X), pts.Max(p => p.Z) - pts.Min(p => p.Z), Brushes.DarkSlateGray, 1, o.Label);
         }
         tabs.Items.Add(new TabItem { Header = "Reference + front elevation", Content = source_grid });
@@ -103,7 +102,7 @@ public sealed class ElevationDraftDialog : Window
         int[] faces = { 0,1,3,0,3,2, 4,6,7,4,7,5, 0,4,5,0,5,1, 2,3,7,2,7,6, 0,2,6,0,6,4, 1,5,7,1,7,3 };
         foreach (var o in added)
         {
-            var mesh = new MeshGeometry3D { Positions = new Point3DCollection(WallFaceSections.Corners(o).Select(p => new Point3D(a.EndMm - (p.X * n[1] - p.Y * n[0]), p.X * n[0] + p.Y * n[1] - a.SurfaceMm, p.Z - a.BottomMm))), TriangleIndices = new Int32Collection(faces) };
+            var mesh = new MeshGeometry3D { Positions = new Point3DCollection(r.FaceCorners(o)), TriangleIndices = new Int32Collection(faces) };
             var m = new DiffuseMaterial(new SolidColorBrush(Color.FromRgb((byte)o.Color[0], (byte)o.Color[1], (byte)o.Color[2])));
             // BackMaterial makes each face visible from both sides, whatever its winding.
             group.Children.Add(new GeometryModel3D(mesh, m) { BackMaterial = m });
@@ -136,7 +135,7 @@ public sealed class ElevationDraftDialog : Window
 
         var grid = new DataGrid { ItemsSource = added.Select(o =>
         {
-            var pts = WallFaceSections.Corners(o).Select(p => new Point3D(a.EndMm - (p.X * n[1] - p.Y * n[0]), p.X * n[0] + p.Y * n[1] - a.SurfaceMm, p.Z - a.BottomMm)).ToArray();
+            var pts = r.FaceCorners(o);
             string F(double v) => DrawingSizeText.Format(v, units, 16);
             return new { Part = o.Label, X = F(pts.Min(p => p.X)), Z = F(pts.Min(p => p.Z)), Width = F(pts.Max(p => p.X) - pts.Min(p => p.X)), Height = F(pts.Max(p => p.Z) - pts.Min(p => p.Z)), Depth = F(pts.Max(p => p.Y) - pts.Min(p => p.Y)), Projection = F(pts.Max(p => p.Y)) };
         }).ToArray(), IsReadOnly = true, AutoGenerateColumns = true, CanUserAddRows = false };

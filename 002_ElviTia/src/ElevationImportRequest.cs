@@ -28,6 +28,16 @@ public sealed class ElevationImportRequest
     /// one object is added, and each added object lies inside the confirmed extent (10 mm tolerance),
     /// in front of the wall surface.
     /// </summary>
+    /// <summary>
+    /// The corners of o in face coordinates, as the review dialog draws them: x runs leftward from
+    /// the face end, y is distance out from the wall surface, z is height above the face bottom.
+    /// </summary>
+    public System.Windows.Media.Media3D.Point3D[] FaceCorners(SceneObject o)
+    {
+        var a = Face.Area!; var n = Face.Normal;
+        return WallFaceSections.Corners(o).Select(p => new System.Windows.Media.Media3D.Point3D(a.EndMm - (p.X * n[1] - p.Y * n[0]), p.X * n[0] + p.Y * n[1] - a.SurfaceMm, p.Z - a.BottomMm)).ToArray();
+    }
+
     public void Validate(Scene before, Scene draft)
     {
         if (!(Width > 0 && Height > 0 && Depth > 0 && double.IsFinite(Left) && double.IsFinite(Bottom))) throw new IOException("Enter the elevation extent and depth.");
@@ -38,11 +48,9 @@ public sealed class ElevationImportRequest
                 throw new IOException("The elevation draft changed or removed an existing object: " + old.Label + ".");
         var added = draft.Objects.Where(o => before.Objects.All(b => b.Id != o.Id)).ToList();
         if (added.Count == 0) throw new IOException("The elevation draft added no objects.");
-        var n = Face.Normal;
         foreach (var o in added)
         {
-            // The same face mapping as the review dialog draws.
-            var pts = WallFaceSections.Corners(o).Select(p => (X: area.EndMm - (p.X * n[1] - p.Y * n[0]), Y: p.X * n[0] + p.Y * n[1] - area.SurfaceMm, Z: p.Z - area.BottomMm)).ToArray();
+            var pts = FaceCorners(o);
             if (pts.Min(p => p.X) < Left - 10 || pts.Max(p => p.X) > Left + Width + 10 || pts.Min(p => p.Z) < Bottom - 10 || pts.Max(p => p.Z) > Bottom + Height + 10
                 || pts.Min(p => p.Y) < -10 || pts.Max(p => p.Y) > Depth + 10)
                 throw new IOException(o.Label + " lies outside the confirmed elevation extent.");
