@@ -83,7 +83,6 @@ public static class DrawerShelfClearance
             // Removing the shelf first lets piece 0 reuse its Id without tripping the duplicate
             // check.
             scene.Objects.Remove(o);
-            int suffix = 0;
             for (int r = 0; r < remaining.Count; r++)
             {
                 var s = remaining[r];
@@ -91,10 +90,7 @@ public static class DrawerShelfClearance
                 // rotation included.
                 var part = JsonSerializer.Deserialize<SceneObject>(
                     Json.Encode(o), Json.Options)!;
-                part.Id = o.Id;
-                if (r > 0)
-                    do part.Id = $"{o.Id}_retained_{++suffix}";
-                    while (scene.Objects.Any(v => v.Id == part.Id));
+                part.Id = r == 0 ? o.Id : ModelPlacement.FreeId(scene, o.Id + "_retained");
                 if (scene.Objects.Any(v => v.Id == part.Id))
                     throw new System.IO.IOException(
                         "A retained shelf ID already exists. Reopen this " +
