@@ -6,9 +6,5 @@ public sealed class MarkedStorageRequest
     /// Defaults describe a two-column upper cabinet with three shelves, depth 350.
     /// </summary>
     public string FaceId { get; set; } = ""; public double Left { get; set; } public double Bottom { get; set; } public double Width { get; set; } public double Height { get; set; } public double Depth { get; set; } = 350;
-    /// <summary>The run the volume was marked on; not part of the geometry sent to the model.</summary>
-    [System.Text.Json.Serialization.JsonIgnore] public string Run { get; set; } = "";
-    [System.Text.Json.Serialization.JsonIgnore] public string Size => $"{Width:0} × {Height:0} × {Depth:0} mm";
-    [System.Text.Json.Serialization.JsonIgnore] public string Control => $"{Design}, {Columns} column(s), {Shelves} shelf/shelves" + (Notes.Length > 0 ? ". " + Notes : "");
     public int Columns { get; set; } = 2; public int Shelves { get; set; } = 3; public string Design { get; set; } = "Upper cabinet"; public string Notes { get; set; } = "";
 }

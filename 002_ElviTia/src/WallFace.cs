@@ -4,8 +4,6 @@ namespace ElviTia;
 
 public sealed record WallFace(string Id,string WallCode,string Name,double[] Normal,string[] ObjectIds){
  public string BaseId{get;init;}="";public string NameKey{get;init;}="";public WallFaceArea? Area{get;init;}
- /// <summary>The face's first (host) object, and the name shown for the face.</summary>
- [System.Text.Json.Serialization.JsonIgnore]public string ObjectId=>ObjectIds.FirstOrDefault()??"";[System.Text.Json.Serialization.JsonIgnore]public string Face=>Name;
 }public static class WallFaces{public static void Ensure(Scene s){foreach(var g in s.Objects.Where(o=>o.WallCode.Length>0).GroupBy(o=>o.WallCode)){var first=g.OrderByDescending(o=>o.Size.Length==3?Math.Max(o.Size[0],o.Size[1]):0).First();var n=g.Select(o=>o.WallFaceNormal).FirstOrDefault(v=>v is{Length:3}&&v.All(double.IsFinite)&&Math.Abs(v[0]*v[0]+v[1]*v[1]-1)<.001&&Math.Abs(v[2])<.001);
  // Derives the normal from Z rotation, then flips it so y is positive (x positive when y≈0) to fix
  // side 1. A wide wall at 90° gives (-1,0), flipped to (1,0).
