@@ -9,7 +9,8 @@ public static class BuiltInWallLibrary
     /// <summary>
     /// Read once on first use; every caller gets the same list instance.
     /// </summary>
-    private static readonly Lazy<List<WallLibraryItem>> Catalog = new(() => Json.Read<List<WallLibraryItem>>(Path.Combine(AppContext.BaseDirectory, "BuiltInLibrary", "wall-items.json")));
+    internal static readonly string CatalogPath = Path.Combine(AppContext.BaseDirectory, "BuiltInLibrary", "wall-items.json");
+    private static readonly Lazy<List<WallLibraryItem>> Catalog = new(() => Json.Read<List<WallLibraryItem>>(CatalogPath));
     public static List<WallLibraryItem> Items() => Catalog.Value;
 
     public static List<SceneObject> Parts(WallLibraryItem item, double w, double h, string id)

@@ -3,5 +3,5 @@ namespace ElviTia;
 public static class FurnitureCatalog
 {
     /// <summary>Whether the built-in library data shipped beside the app (BuiltInLibrary/wall-items.json) is present.</summary>
-    public static bool HasBundleData => File.Exists(Path.Combine(AppContext.BaseDirectory, "BuiltInLibrary", "wall-items.json"));
+    public static bool HasBundleData => File.Exists(BuiltInWallLibrary.CatalogPath);
 }
