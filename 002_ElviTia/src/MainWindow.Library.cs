@@ -95,8 +95,8 @@ public partial class MainWindow : Window
         var current = project;
         try
         {
-            string? walletStamp = await Task.Run(() => File.Exists(UsageLedger.Path(current.Root))
-                ? File.GetLastWriteTimeUtc(UsageLedger.Path(current.Root)).ToString("O") : null);
+            string? walletStamp = await Task.Run(() => File.Exists(UsageLedger.PathFor(current))
+                ? File.GetLastWriteTimeUtc(UsageLedger.PathFor(current)).ToString("O") : null);
             // The ledger's last-write time in round-trip format acts as a change stamp. An
             // unchanged stamp skips the reload.
             if (walletStamp == creditReadStamp) return;

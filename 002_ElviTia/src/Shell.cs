@@ -80,8 +80,6 @@ public sealed class UsageRequest{
 }
 public sealed class UsageLedger{public int Version{get;set;}=1;public List<UsageStep>Steps{get;set;}=new();public string CreditTrackingError{get;set;}="";
  public static string PathFor(Project p)=>p.Resolve("Usage/token-usage.json");
- /// <summary>The ledger file of the project folder at root.</summary>
- public static string Path(string root)=>System.IO.Path.Combine(root,"Usage","token-usage.json");
  /// <summary>
  /// A missing file gives an empty ledger and writes nothing.
  /// </summary>
