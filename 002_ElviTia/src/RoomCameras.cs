@@ -140,7 +140,7 @@ public sealed class FloorFinishEditor : StackPanel
     /// dropped from values.
     /// </summary>
     public Dictionary<string, string> Read() =>
-        values.Where(p => roomNames.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
+        values.Where(p => roomNames.Contains(p.Key, StringComparer.OrdinalIgnoreCase)).ToDictionary(p => p.Key, p => p.Value);
     private readonly StackPanel rows = new();
     private readonly TextBlock message = new() { TextWrapping = TextWrapping.Wrap };
 
